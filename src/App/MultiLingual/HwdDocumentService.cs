@@ -1,0 +1,271 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using FunctionChartExport;
+using Siemens.Engineering;
+using Siemens.Engineering.HW;
+using Siemens.Engineering.HW.Features;
+using TiaOpennessWrapper.Models;
+
+namespace App.MultiLingual
+{
+    // Exports the open project's hardware configuration into an HWD document and
+    // imports such a document back into the project.
+    public class HwdDocumentService
+    {
+        internal const string HwdDocumentExtension = ".yml";
+        internal const string LockFileSuffix = ".tia.lock.json";
+
+        private readonly Func<Project?> _project;
+        public HwdDocumentService(Func<Project?> project)
+        {
+            // The project is fetched lazily on every call, so each run sees the project that is
+            // open at that moment.
+            _project = project ?? throw new ArgumentNullException("project");
+        }
+        public Task<object?> StartExport(string saveDirectory, string documentName)
+        {
+            return Task.Run<object?>(() =>
+            {
+                // ExportAsDocuments works against a file system path, so the export is
+                // written into a plain directory and then copied into the target folder.
+                List<ExportMessage> list = new List<ExportMessage>();
+                Project? project = _project();
+                if (project == null)
+                {
+                    return new
+                    {
+                        success = false,
+                        error = "No project selected",
+                        messages = list
+                    };
+                }
+                // GetService returns null when this TIA Portal installation has no HWD provider,
+                // so that case is reported instead of throwing.
+                HwdProvider service = ((ProjectBase)project).GetService<HwdProvider>();
+                if (service == null)
+                {
+                    return new
+                    {
+                        success = false,
+                        error = "This TIA Portal offers no HWD export (HwdProvider)",
+                        messages = list
+                    };
+                }
+                // Each export gets its own GUID-named temp folder, so parallel runs never share
+                // files. The finally block deletes it whatever the outcome.
+                string text = Path.Combine(Path.GetTempPath(), $"TiaHwd_{Guid.NewGuid():N}");
+                Directory.CreateDirectory(text);
+                try
+                {
+                    HwdDocumentExportResult result = service.ExportAsDocuments(new DirectoryInfo(text), documentName);
+                    (List<string> messages, List<string> list2) valueTuple = DeviceLogParser.Format(result.Messages.Select((HwdDocumentResultMessage message) => message.Message));
+                    List<string> item = valueTuple.messages;
+                    List<string> item2 = valueTuple.Item2;
+                    // Only Cancelled stops the export. HasWarnings still copies the files and is
+                    // reported through hasWarnings.
+                    if (result.State == HwdDocumentResultState.Cancelled)
+                    {
+                        return new
+                        {
+                            success = false,
+                            error = "TIA Portal could not export the hardware: " + string.Join(" ", item),
+                            messages = list
+                        };
+                    }
+                    Directory.CreateDirectory(saveDirectory);
+                    // The document and its lock file share the base name. A file TIA Portal did
+                    // not write is skipped, so a missing lock file is not an error.
+                    var array = new string[2] { documentName + ".yml", documentName + ".tia.lock.json" };
+                    int num = 0;
+                    foreach (string text2 in array)
+                    {
+                        string text3 = Path.Combine(text, text2);
+                        if (File.Exists(text3))
+                        {
+                            string destFileName = Path.Combine(saveDirectory, text2);
+                            // Only rewrite a file when its content really differs.
+                            if (!File.Exists(destFileName) || !File.ReadAllBytes(destFileName).SequenceEqual(File.ReadAllBytes(text3)))
+                            {
+                                File.Copy(text3, destFileName, overwrite: true);
+                                // num counts every file that was rewritten, the document or the
+                                // lock file. If both are identical to what is already in
+                                // saveDirectory, num stays 0 and hardwareLockSaved is false.
+                                num++;
+                            }
+                        }
+                    }
+                    // This checks the target folder, not the temp folder. A document left there by
+                    // an earlier export also passes, even when nothing was copied this time.
+                    string text4 = Path.Combine(saveDirectory, documentName + ".yml");
+                    if (!File.Exists(text4))
+                    {
+                        return new
+                        {
+                            success = false,
+                            error = "TIA Portal wrote no HWD document",
+                            messages = list
+                        };
+                    }
+                    // Each formatted TIA message becomes a warning tied to the saved document.
+                    // Skipped modules are returned separately in skippedModules.
+                    foreach (string item3 in item)
+                    {
+                        list.Add(ExportMessage.Warning(documentName + ".yml", "HWD", item3, null, text4));
+                    }
+                    // hasWarnings is also true when modules were skipped, even if TIA reported
+                    // Success.
+                    return new
+                    {
+                        success = true,
+                        savedPath = text4,
+                        hardwareLockSaved = (num > 0),
+                        deviceCount = DeviceLogParser.CountDevices(File.ReadAllText(text4)),
+                        skippedModules = item2,
+                        hasWarnings = (result.State == HwdDocumentResultState.HasWarnings || item2.Count > 0),
+                        messages = list
+                    };
+                }
+                catch (Exception ex)
+                {
+                    return new
+                    {
+                        success = false,
+                        error = ExceptionFormatter.Summarize(ex),
+                        messages = list
+                    };
+                }
+                finally
+                {
+                    // A failed cleanup must not replace the real result, so delete errors are
+                    // ignored.
+                    try
+                    {
+                        Directory.Delete(text, recursive: true);
+                    }
+                    catch (Exception _)
+                    {
+                    }
+                }
+            });
+        }
+        public Task<object?> StartImport(string documentPath)
+        {
+            return Task.Run<object?>(() =>
+            {
+                List<ExportMessage> list = new List<ExportMessage>();
+                Project? project = _project();
+                if (project == null)
+                {
+                    return new
+                    {
+                        success = false,
+                        error = "No project selected",
+                        messages = list
+                    };
+                }
+                if (!File.Exists(documentPath))
+                {
+                    return new
+                    {
+                        success = false,
+                        error = "File not found: " + documentPath,
+                        messages = list
+                    };
+                }
+                HwdProvider service = ((ProjectBase)project).GetService<HwdProvider>();
+                if (service == null)
+                {
+                    return new
+                    {
+                        success = false,
+                        error = "This TIA Portal offers no HWD import (HwdProvider)",
+                        messages = list
+                    };
+                }
+                // ImportFromDocuments reads a whole directory, so the document is
+                // staged alone, next to its lock file when one exists.
+                string fileName = Path.GetFileName(documentPath);
+                string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(documentPath);
+                // The folder is created inside the try, so a failure to create it is reported as
+                // an import error and still reaches the cleanup.
+                string text = Path.Combine(Path.GetTempPath(), $"TiaHwdImport_{Guid.NewGuid():N}");
+                try
+                {
+                    Directory.CreateDirectory(text);
+                    File.Copy(documentPath, Path.Combine(text, fileName));
+                    // The lock file is looked up by the document's base name in the document's own
+                    // folder. For "Plant.yml" that is "Plant.tia.lock.json".
+                    string text2 = Path.Combine(Path.GetDirectoryName(documentPath)!, fileNameWithoutExtension + ".tia.lock.json");
+                    if (File.Exists(text2))
+                    {
+                        File.Copy(text2, Path.Combine(text, fileNameWithoutExtension + ".tia.lock.json"));
+                    }
+                    // The device count is taken before the import because the result does not
+                    // report how many devices were created. For example, 3 devices before and 5
+                    // after gives 2 created devices.
+                    int count = ((ProjectBase)project).Devices.Count;
+                    // The base name passed here must match the staged file names, or the import
+                    // will not find the document.
+                    HwdDocumentImportResult result = service.ImportFromDocuments(new DirectoryInfo(text), fileNameWithoutExtension, HwdImportDocumentOptions.None);
+                    (List<string> messages, List<string> list2) valueTuple = DeviceLogParser.Format(result.Messages.Select((HwdDocumentResultMessage message) => message.Message));
+                    List<string> item = valueTuple.messages;
+                    if (result.State == HwdDocumentResultState.Cancelled)
+                    {
+                        // A cancelled import can come back without any messages, so a fixed text
+                        // keeps the error from being empty.
+                        string text3 = ((item.Count > 0) ? string.Join(" ", item) : "TIA Portal refused the HWD document");
+                        list.Add(ExportMessage.Error(fileName, "HWD", text3, null, documentPath));
+                        return new
+                        {
+                            success = false,
+                            error = text3,
+                            messages = list
+                        };
+                    }
+                    foreach (string item3 in item)
+                    {
+                        list.Add(ExportMessage.Warning(fileName, "HWD", item3, null, documentPath));
+                    }
+                    int num = ((ProjectBase)project).Devices.Count - count;
+                    list.Add(ExportMessage.Success(fileName, "HWD", documentPath, string.Format("Hardware created from {0}: {1} device(s)", fileName, num)));
+                    return new
+                    {
+                        success = true,
+                        path = documentPath,
+                        createdDevices = num,
+                        hasWarnings = (result.State != HwdDocumentResultState.Success),
+                        messages = list
+                    };
+                }
+                catch (Exception ex2)
+                {
+                    // Unlike a failed export, a failed import also adds an error entry to
+                    // messages, so callers that only read messages still see it.
+                    string message = ExceptionFormatter.Summarize(ex2);
+                    list.Add(ExportMessage.Error(fileName, "HWD", "Failed to import the HWD document", message, documentPath));
+                    return new
+                    {
+                        success = false,
+                        error = message,
+                        messages = list
+                    };
+                }
+                finally
+                {
+                    try
+                    {
+                        // As with export, cleanup errors are swallowed so they cannot mask the
+                        // import result.
+                        Directory.Delete(text, recursive: true);
+                    }
+                    catch (Exception _)
+                    {
+                    }
+                }
+            });
+        }
+    }
+}

@@ -1,0 +1,5 @@
+namespace TiaOpennessWrapper.Services.Export
+{
+    // Result of hardware configuration comparison
+    public enum HwConfigComparisonResult { Same, Different, ComparisonFailed }
+}
