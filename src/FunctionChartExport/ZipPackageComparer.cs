@@ -140,3 +140,10 @@ internal static class ZipPackageComparer
         System.Text.RegularExpressions.RegexOptions.IgnoreCase
         | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
 }
+
+internal enum PackageReplaceResult
+{
+    Created,
+    Unchanged,
+    Replaced
+}

@@ -94,7 +94,7 @@ namespace Licensing
             IReadOnlyList<KeyValuePair<string, int>> files = CollectImportItems(method, parameters);
             // Null means resolving threw, and that case counts 11. An unknown method name gives an
             // empty list, so it counts 0 instead.
-            return files == null ? 11 : QuotaTracker.SumWeights(files);
+            return files == null ? 11 : QuotaTracker.PlannedCost(files);
         }
 
         /// <summary>

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using TiaOpennessWrapper.Interop;
+using OperationGroup = Licensing.Edition;
+using OperationCategory = Licensing.GatePathKind;
 
 namespace Licensing
 {
@@ -150,7 +152,7 @@ namespace Licensing
                         switch (OperationCatalog.GetCategory(operationId))
                         {
                             case OperationCategory.Commit:
-                                return quota.CommitFiles(GetQuotaOperationId(parameters), FeatureCounts.FromParameters(operationId, parameters), ImportGroupId);
+                                return quota.CommitFiles(GetQuotaOperationId(parameters), ImportScanner.CollectImportItems(operationId, parameters), ImportGroupId);
                             case OperationCategory.Start:
                                 return quota.StartImport(GetQuotaOperationId(parameters), ImportGroupId);
                             case OperationCategory.Finish:
@@ -210,7 +212,7 @@ namespace Licensing
                     completedEntries = 0
                 };
             }
-            IReadOnlyList<KeyValuePair<string, int>> counts = (ownedEntryIds.Length == 0) ? (IReadOnlyList<KeyValuePair<string, int>>)Array.Empty<KeyValuePair<string, int>>() : FeatureCounts.FromEntries(ownedEntryIds);
+            IReadOnlyList<KeyValuePair<string, int>> counts = (ownedEntryIds.Length == 0) ? (IReadOnlyList<KeyValuePair<string, int>>)Array.Empty<KeyValuePair<string, int>>() : ImportScanner.CollectPaths(ownedEntryIds);
             return quota.Reserve(reservationId, n, counts, ImportGroupId);
         }
 
@@ -354,7 +356,7 @@ namespace Licensing
             LicenseCheckResult check;
             try
             {
-                LicenseVerifier verifier = new LicenseVerifier(KeyMaterial.GetPublicKey(), null);
+                LicenseVerifier verifier = new LicenseVerifier(KeyMaterial.GetKeyTable(), null);
                 check = verifier.VerifyLicense(token, new MachineIdentity().ReadFingerprint());
             }
             catch
@@ -385,7 +387,7 @@ namespace Licensing
                 LicenseVerdict valid = new LicenseVerdict();
                 valid.IsOffline = true;
                 valid.Status = check.Status;
-                valid.Flags = new uint?(check.License?.Flags ?? 0U);
+                valid.Flags = new uint?(check.License?.Features ?? 0U);
                 valid.Schedule = check.License;
                 return valid;
             }

@@ -92,6 +92,17 @@ namespace Licensing
 
     internal enum LicenseState2
     {
+        None,
+        Active,
+        Valid = Active,
+        Grace,
+        ExpiredButValid = Grace,
+        Expired,
+        Tamper,
+        Tampered = Tamper,
+        Blocked,
+        Suspicious,
+        Invalid,
         Init,
         InitRetry,
         Load,

@@ -39,30 +39,30 @@ namespace Licensing
             try { payload = LicenseRecord.FromJson(LicenseKeyCodec.Inflate(raw)); }
             catch { return Fail(); }
             // Only payload version 1 is accepted, and an empty product slug is rejected.
-            if (payload == null || payload.Version() != 1 || payload.KeyGeneration() < 0 || payload.ProductSlug().Length == 0) return Fail();
+            if (payload == null || payload.Version != 1 || payload.KeyId < 0 || payload.Product.Length == 0) return Fail();
             byte[] pub;
             // An unknown key generation fails and never falls back to another key.
-            if (!_publicKeys.TryGetValue(payload.KeyGeneration(), out pub)) return Fail();
+            if (!_publicKeys.TryGetValue(payload.KeyId, out pub)) return Fail();
             if (!Verify(pub, raw, sig)) return Fail();
             // The product name is compared only after the signature has covered the payload.
-            if (!string.Equals(payload.Product(), "RalvoTia.tia-import", StringComparison.Ordinal)) return Fail();
+            if (!string.Equals(payload.Extension, "RalvoTia.tia-import", StringComparison.Ordinal)) return Fail();
 
             long now = _clock().ToUnixTimeSeconds();
             // An issue time in the future fails; no clock skew is tolerated here.
-            if (payload.IssuedUtc() > now) return Fail();
+            if (payload.IssuedAt > now) return Fail();
             // An expiry of 0 or less means no expiry and no deadline.
-            bool subscription = payload.ExpiresUtc() > 0;
+            bool subscription = payload.Expires > 0;
             // Negative grace counts as 0. For example, expiry 1,000,000 with 3 grace days gives a
             // deadline of 1,000,000 + 259,200 = 1,259,200.
-            long deadline = payload.ExpiresUtc() + (long)Math.Max(payload.GraceDays(), 0) * 86400L;
+            long deadline = payload.Expires + (long)Math.Max(payload.GraceDays, 0) * 86400L;
             // Expiry is checked before the machine binding, so an expired key reports
             // LICENSE_EXPIRED even on another machine.
             if (subscription && now > deadline) return new LicenseCheckResult { IsValid = false, Status = LicenseState2.Expired, Reason = "LICENSE_EXPIRED", License = payload };
-            if (!MachineIdentity.MeetsThreshold(payload.HwidFingerprint(), fingerprint, payload.HwidMatchThreshold()))
+            if (!MachineIdentity.MeetsThreshold(payload.Parts, fingerprint, payload.MatchLevel))
                 return new LicenseCheckResult { IsValid = false, Status = LicenseState2.Invalid, Reason = "LICENSE_HWID_MISMATCH", License = payload };
             // Grace means past the expiry but not past the deadline, and the result is still
             // valid.
-            bool inGrace = subscription && now > payload.ExpiresUtc();
+            bool inGrace = subscription && now > payload.Expires;
             return new LicenseCheckResult { IsValid = true, Status = inGrace ? LicenseState2.ExpiredButValid : LicenseState2.Valid, License = payload, IsInGrace = inGrace };
         }
 

@@ -44,6 +44,30 @@ namespace Licensing
 
 		internal long Term { get; set; }
 
+		internal long ExpiresAt => Expires;
+
+		internal long ActivatedAt => IssuedAt;
+
+		internal string GetLicenseId() => LicenseId;
+
+		internal string GetLicenseKey() => LicenseId;
+
+		internal string GetLicensee() => Organization;
+
+		internal string GetProduct() => Product;
+
+		internal uint GetSeats() => (uint)Seats;
+
+		internal long GetExp() => Expires;
+
+		internal int GetGraceDays() => GraceDays;
+
+		internal int GetMaxSessionHrs() => (int)Term;
+
+		internal bool GetIsTrial() => Leased;
+
+		internal long GetTrialExp() => IssuedAt + Math.Max(GraceDays, 0) * 86400L;
+
 		internal byte[] ToJson()
 		{
 			StringBuilder p = new StringBuilder(256);

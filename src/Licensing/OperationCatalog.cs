@@ -265,4 +265,47 @@ namespace Licensing
                 "DeleteOrphanedTechnologyObjects"
             };
     }
+    /// <summary>
+    /// One bit per feature id, in the layout of AccessFlags; Basic | Read | Write (7) is the free
+    /// tier. OperationGroup names the same values.
+    /// </summary>
+    [Flags]
+    internal enum Edition : uint
+    {
+        None = 0u,
+        Free = None,
+        Ping = 1u,
+        Basic = Ping,
+        Core = 2u,
+        Read = Core,
+        CoreImportLimited = 4u,
+        Write = CoreImportLimited,
+        Import = CoreImportLimited,
+        Pro = 16u,
+        ProWorkspaceInit = 32u,
+        ProCli = 64u,
+        ProLmTools = 128u,
+        ProHwConfigImport = 256u,
+        ProCrossReferences = 512u,
+        ProSoftwareUnits = 1024u,
+        ProHmi = 2048u,
+        ProLanguages = 4096u,
+        ProLibraries = 8192u,
+        ProDownloadToPlc = 16384u,
+        ProAll = 2147483648u
+    }
+
+    /// <summary>
+    /// How the gate counts an operation; OperationCategory names the same values.
+    /// </summary>
+    internal enum GatePathKind
+    {
+        NotGated,
+        Edition,
+        Commit = Edition,
+        PerItemCounter,
+        Start = PerItemCounter,
+        CoreDefault,
+        Finish = CoreDefault
+    }
 }

@@ -350,4 +350,27 @@ namespace Licensing
             catch { /* best-effort */ }
         }
     }
+
+    /// <summary>A granted lease, in the shape of an anonymous type; EndLimitedOperation reads operationId back.</summary>
+    internal sealed class ReservationResult<TReserved, TBypassed, TId, TKind, TCost, TLimit, TSeconds>(TReserved reserved, TBypassed bypassed, TId operationId, TKind kind, TCost cost, TLimit limit, TSeconds leaseSeconds)
+    {
+        public TReserved reserved { get; } = reserved;
+
+        public TBypassed bypassed { get; } = bypassed;
+
+        public TId operationId { get; } = operationId;
+
+        public TKind kind { get; } = kind;
+
+        public TCost cost { get; } = cost;
+
+        public TLimit limit { get; } = limit;
+
+        public TSeconds leaseSeconds { get; } = leaseSeconds;
+    }
+
+    internal sealed class SuccessResponse<TSuccess>(TSuccess success)
+    {
+        public TSuccess success { get; } = success;
+    }
 }

@@ -125,7 +125,7 @@ namespace App.MultiLingual
                 {
                     // Only IO errors are caught here; any other exception from reading or parsing
                     // propagates.
-                    udtName = UdtNameReader.ReadName(File.ReadAllText(file));
+                    udtName = BlockNameReader.ExtractBlockName(File.ReadAllText(file));
                 }
                 catch (IOException)
                 {

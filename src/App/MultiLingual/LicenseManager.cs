@@ -14,7 +14,12 @@ namespace App.MultiLingual
     {
         Pending,
         Running,
-        Completed
+        Completed,
+        NotAllowed,
+        noAction = NotAllowed,
+        Reinitialize,
+        reinitialize = Reinitialize,
+        keepActualValues
     }
 
     internal enum ExportCounts
@@ -22,6 +27,10 @@ namespace App.MultiLingual
         Valid,
         Invalid,
         Skipped,
-        Unknown
+        Unknown,
+        Created,
+        Kept,
+        Overwritten,
+        Unchanged
     }
 }

@@ -133,7 +133,7 @@ namespace App.MultiLingual
 
         internal static Version ParseVersion(string text)
         {
-            if (U.A(text, out var major, out var minor))
+            if (TiaVersion.TryParseVersion(text, out var major, out var minor))
             {
                 return new Version(major, minor);
             }
@@ -179,4 +179,7 @@ namespace App.MultiLingual
             return text.TrimEnd('\\');
         }
     }
+
+    /// <summary>One group of API installations under one install root.</summary>
+    internal sealed record dg<TRoot, TVersion, TApis>(TRoot Root, TVersion Version, TApis Apis);
 }

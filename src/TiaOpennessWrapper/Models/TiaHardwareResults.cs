@@ -42,4 +42,36 @@ namespace TiaOpennessWrapper.Models
         [JsonProperty("modules")]
         public List<TiaModuleInfo> Modules { get; set; } = new List<TiaModuleInfo>();
     }
+    public class TiaHwDeviceInfo
+    {
+        [JsonProperty("name")]
+        public string Name { get; set; } = "";
+
+        [JsonProperty("typeIdentifier")]
+        public string TypeIdentifier { get; set; } = "";
+
+        [JsonProperty("racks")]
+        public List<TiaRackInfo> Racks { get; set; } = new List<TiaRackInfo>();
+    }
+
+    public class TiaSubnetInfo
+    {
+        [JsonProperty("name")]
+        public string Name { get; set; } = "";
+
+        [JsonProperty("typeIdentifier")]
+        public string TypeIdentifier { get; set; } = "";
+    }
+
+    public class TiaModuleInfo
+    {
+        [JsonProperty("name")]
+        public string Name { get; set; } = "";
+
+        [JsonProperty("typeIdentifier")]
+        public string TypeIdentifier { get; set; } = "";
+
+        [JsonProperty("positionNumber")]
+        public int PositionNumber { get; set; }
+    }
 }

@@ -52,12 +52,12 @@ namespace TiaOpennessWrapper.Interop.Handlers
             LicenseState s = LicenseGuard.CurrentState();
             // With a record, the top-level license details are included. Without one, only state
             // and products are returned.
-            if (s.Schedule() != null)
+            if (s.Schedule != null)
             {
-                LicenseRecord c = s.Schedule();
+                LicenseRecord c = s.Schedule;
                 return System.Threading.Tasks.Task.FromResult<object>(new {
                     ok = true,
-                    state = StateName(s.Status()),
+                    state = StateName(s.Status),
                     licenseId = c.GetLicenseId(),
                     licensee = c.GetLicensee(),
                     seats = c.GetSeats(),
@@ -73,7 +73,7 @@ namespace TiaOpennessWrapper.Interop.Handlers
             }
             return System.Threading.Tasks.Task.FromResult<object>(new {
                 ok = true,
-                state = StateName(s.Status()),
+                state = StateName(s.Status),
                 products = ProductStatuses(s),
                 mode = "production"
             });
@@ -85,10 +85,10 @@ namespace TiaOpennessWrapper.Interop.Handlers
             foreach (LicenseFeature product in status.Features)
             {
                 // When a product has no record, every record field is null and trial is false.
-                LicenseRecord c = product.Schedule();
+                LicenseRecord c = product.Schedule;
                 products.Add(new {
                     product = product.Name,
-                    state = StateName(product.Status()),
+                    state = StateName(product.Status),
                     licenseId = c == null ? null : c.GetLicenseId(),
                     licensee = c == null ? null : c.GetLicensee(),
                     seats = c == null ? (uint?)null : c.GetSeats(),
@@ -121,8 +121,8 @@ namespace TiaOpennessWrapper.Interop.Handlers
             }
             string org = TiaRequestBinder.GetOptionalString(p, "org", "");
             string country = TiaRequestBinder.GetOptionalString(p, "country", "");
-            string normOrg = ActivationRequest.NormOrg(org);
-            string normCountry = ActivationRequest.NormCountry(country);
+            string normOrg = ActivationRequest.CollapseWhitespace(org);
+            string normCountry = ActivationRequest.NormalizeCountryCode(country);
             // A null from either normaliser means the input was rejected, and the request is
             // refused as a whole.
             if (normOrg == null || normCountry == null)
@@ -131,32 +131,32 @@ namespace TiaOpennessWrapper.Interop.Handlers
             }
             // The version from the request is normalised together with this assembly's version as
             // a fallback. If the assembly has no version, an empty string is passed instead.
-            string ver = ActivationRequest.NormVer((string)TiaRequestBinder.GetOptionalString(p, "version", ""),
+            string ver = ActivationRequest.ChooseValue((string)TiaRequestBinder.GetOptionalString(p, "version", ""),
                 typeof(TiaConnector).Assembly.GetName().Version?.ToString() ?? "");
 
             MachineIdentity storage = new MachineIdentity();
             HardwareFingerprint machineStatus = storage.ReadFingerprint();
             ActivationRequest r = new ActivationRequest();
-            r.SetSchemaVersion(1);
-            r.SetEmail(email);
-            r.SetProductId("ExampleVendor.tia-import");
-            r.SetAppVersion(ver);
-            r.SetHwid(MachineIdentity.ComputeKey(machineStatus));
-            r.SetFingerprint(machineStatus);
-            r.SetOsVersion(System.Environment.OSVersion.Version.ToString());
-            r.SetTiaVersions((int[])ReadIntArray(parameters, "tia"));
-            r.SetEulaVersion((string)(TiaRequestBinder.GetOptionalString(p, "eulaVer", "") ?? ""));
-            r.SetEulaTimestamp((long)TiaRequestBinder.GetOptionalLong(p, "eulaTs", 0));
+            r.Version = 1;
+            r.Email = email;
+            r.Extension = "ExampleVendor.tia-import";
+            r.ExtensionVersion = ver;
+            r.HardwareId = MachineIdentity.ComputeKey(machineStatus);
+            r.Parts = machineStatus;
+            r.OsName = System.Environment.OSVersion.Version.ToString();
+            r.TiaVersions = (int[])ReadIntArray(parameters, "tia");
+            r.EulaVersion = (string)(TiaRequestBinder.GetOptionalString(p, "eulaVer", "") ?? "");
+            r.EulaAcceptedAt = (long)TiaRequestBinder.GetOptionalLong(p, "eulaTs", 0);
             // Sixteen random bytes in base64url make a 22-character nonce, so two requests built
             // in the same second still differ.
-            r.SetNonce(LicenseKeyCodec.ToBase64Url(LicenseKeyCodec.GenerateRandomBytes(16)));
-            r.SetTimestamp(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-            r.SetProduct(product);
-            r.SetOrg(normOrg);
-            r.SetCountry(normCountry);
+            r.Nonce = LicenseKeyCodec.ToBase64Url(LicenseKeyCodec.GenerateRandomBytes(16));
+            r.Timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            r.Product = product;
+            r.Organization = normOrg;
+            r.Country = normCountry;
             // The request bytes are encoded with the third entry of the key set, so the order of
-            // KeyMaterial.GetKeys() must not change.
-            string encoded = LicenseKeyCodec.CreateRequestCode(r.ToBytes(), KeyMaterial.GetKeys()[2]);
+            // KeyMaterial.GetKeyTable() must not change.
+            string encoded = LicenseKeyCodec.CreateRequestCode(r.ToJson(), KeyMaterial.GetKeyTable()[2]);
             return System.Threading.Tasks.Task.FromResult<object>(new { ok = true, request = encoded });
         }
 
@@ -168,16 +168,16 @@ namespace TiaOpennessWrapper.Interop.Handlers
             {
                 return System.Threading.Tasks.Task.FromResult<object>(new { ok = false, changed = false, error = "LICENSE_INVALID" });
             }
-            LicenseVerifier verifier = new LicenseVerifier(KeyMaterial.GetKeys(), null);
+            LicenseVerifier verifier = new LicenseVerifier(KeyMaterial.GetKeyTable(), null);
             // Verification is bound to this machine's current fingerprint, so a key issued for
             // other hardware does not activate here.
             LicenseCheckResult vr = verifier.VerifyLicense(key, new MachineIdentity().ReadFingerprint());
-            if (!vr.IsValid() || vr.License() == null)
+            if (!vr.IsValid || vr.License == null)
             {
                 // A failed verification without a reason is reported as LICENSE_INVALID.
-                return System.Threading.Tasks.Task.FromResult<object>(new { ok = false, changed = false, error = vr.Reason() ?? "LICENSE_INVALID" });
+                return System.Threading.Tasks.Task.FromResult<object>(new { ok = false, changed = false, error = vr.Reason ?? "LICENSE_INVALID" });
             }
-            string lic = vr.License().GetProduct();
+            string lic = vr.License.GetProduct();
             // The product comes from the verified claim and is checked as a slug before it is used
             // as a storage slot.
             if (!LicenseStore.IsValidProductSlug(lic))
@@ -187,21 +187,21 @@ namespace TiaOpennessWrapper.Interop.Handlers
             LicenseStore store = new LicenseStore(null, null, null);
             // The blocked check uses the license key of the verified claim, not the raw input
             // string.
-            if (store.IsBlocked(vr.License().GetLicenseKey()))
+            if (store.IsBlocked(vr.License.GetLicenseKey()))
             {
-                return System.Threading.Tasks.Task.FromResult<object>(new { ok = false, changed = false, error = "LICENSE_BLOCKED", licenseId = vr.License().GetLicenseKey() });
+                return System.Threading.Tasks.Task.FromResult<object>(new { ok = false, changed = false, error = "LICENSE_BLOCKED", licenseId = vr.License.GetLicenseKey() });
             }
             // The key is stored before the guard is invalidated, so the next state read already
             // sees the new license.
             store.StoreLicense(key, SlotForClaim(lic));
             // Clears the guard's cached state so that status calls reflect the stored key.
             LicenseGuard.Invalidate();
-            LicenseRecord c = vr.License();
+            LicenseRecord c = vr.License;
             return System.Threading.Tasks.Task.FromResult<object>(new
             {
                 ok = true,
                 changed = true,
-                state = StateName(vr.Status()),
+                state = StateName(vr.Status),
                 seats = c.GetSeats(),
                 expiresAt = ExpIso(c.GetExp()),
                 licenseId = c.GetLicenseId(),

@@ -1,0 +1,29 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using TiaOpennessWrapper;
+
+namespace TiaOpennessWrapper.Tests
+{
+    /// <summary>Calls the connector the way the front end does and reads the answer as JSON.</summary>
+    internal static class Call
+    {
+        internal static async Task<JObject> Invoke(TiaConnector connector, string method, object parameters = null)
+        {
+            var request = new Dictionary<string, object> { ["method"] = method, ["parameters"] = Bag(parameters) };
+            return JObject.FromObject(await connector.Invoke(request));
+        }
+
+        internal static async Task<JObject> Route(TiaConnector connector, string method, object parameters = null)
+        {
+            return JObject.FromObject(await connector.Router.RouteAsync(method, Bag(parameters)));
+        }
+
+        /// <summary>An anonymous object as the front end's bag: a string-keyed dictionary.</summary>
+        internal static IDictionary<string, object> Bag(object parameters)
+        {
+            return JObject.FromObject(parameters ?? new { }).ToObject<Dictionary<string, object>>();
+        }
+    }
+}
