@@ -147,7 +147,7 @@ namespace FunctionChartExport
                     }
                     catch (EngineeringException genEx)
                     {
-                        string genError = ExceptionFormatter.GetFormattedMessage(genEx);
+                        string genError = ExceptionFormatter.Format(genEx);
                         // The existing type is never deleted before generation, so after a
                         // rejection it is still the previous definition.
                         string genFailureMessage = "TIA Portal rejected " + displayName + ": " + CompileMessageFormatter.FormatMessage(genError) + " - nothing was imported" +
@@ -174,7 +174,7 @@ namespace FunctionChartExport
                         }
                         catch (EngineeringException moveEx)
                         {
-                            string moveError = ExceptionFormatter.GetFormattedMessage(moveEx);
+                            string moveError = ExceptionFormatter.Format(moveEx);
                             string moveFailureMessage = misplacedNames + " could not be moved to " + plc.Name + groupNote + ": " + CompileMessageFormatter.FormatMessage(moveError);
                             messages.Add(ExportMessage.Error(displayName, "UDT Source", moveFailureMessage, moveError, sourceFilePath));
                             return new { success = false, error = moveFailureMessage, importedFile = sourceFilePath, messages = messages };
@@ -221,13 +221,13 @@ namespace FunctionChartExport
             }
             catch (EngineeringException ex)
             {
-                string error = ExceptionFormatter.GetFormattedMessage(ex);
+                string error = ExceptionFormatter.Format(ex);
                 messages.Add(ExportMessage.Error(displayName, "UDT Source", "Failed to export UDT source to TIA Portal", error, sourceFilePath));
                 return new { success = false, error = error, importedFile = sourceFilePath, messages = messages };
             }
             catch (Exception ex)
             {
-                string error = ExceptionFormatter.GetFormattedMessage(ex);
+                string error = ExceptionFormatter.Format(ex);
                 messages.Add(ExportMessage.Error(displayName, "UDT Source", "Failed to export UDT source to TIA Portal", error, sourceFilePath));
                 return new { success = false, error = error, importedFile = sourceFilePath, messages = messages };
             }

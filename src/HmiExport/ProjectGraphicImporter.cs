@@ -116,4 +116,32 @@ namespace HmiExport
         }
     }
 
+
+    /// <summary>A failed import, in the shape of an anonymous { Success, Error, Messages }.</summary>
+    internal sealed class FailureResult<TSuccess, TError, TMessages>(TSuccess success, TError error, TMessages messages)
+    {
+        public TSuccess Success { get; } = success;
+
+        public TError Error { get; } = error;
+
+        public TMessages Messages { get; } = messages;
+    }
+
+    /// <summary>The counts of an import, in the shape of the graphics export's result.</summary>
+    internal sealed class ImportSummary<TSuccess, TError, TTotal, TSuccessful, TErrors, TSkipped, TMessages>(TSuccess success, TError error, TTotal total, TSuccessful successful, TErrors errors, TSkipped skipped, TMessages messages)
+    {
+        public TSuccess Success { get; } = success;
+
+        public TError Error { get; } = error;
+
+        public TTotal Total { get; } = total;
+
+        public TSuccessful Successful { get; } = successful;
+
+        public TErrors Errors { get; } = errors;
+
+        public TSkipped Skipped { get; } = skipped;
+
+        public TMessages Messages { get; } = messages;
+    }
 }

@@ -14,6 +14,15 @@ namespace App.MultiLingual
     {
         internal static string ToFilesLabel(string name) => $"{name} files";
         /// <summary>
+        /// The texts of the file that <paramref name="path"/> names, or of every file in the folder
+        /// it names and its subfolders; nothing when neither exists.
+        /// </summary>
+        internal static IEnumerable<string> EnumerateStrings(string path)
+        {
+            IEnumerable<string> files = Directory.Exists(path) ? Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories) : File.Exists(path) ? new[] { path } : Enumerable.Empty<string>();
+            return files.Select(File.ReadAllText);
+        }
+        /// <summary>
         /// Replaces every character the file system rejects with an underscore, then trims trailing
         /// dots and spaces, which Windows drops from names. For "a:b. " the result is "a_b"; a name
         /// made only of dots or spaces becomes "_" so the result is never empty.

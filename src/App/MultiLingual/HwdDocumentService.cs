@@ -133,7 +133,7 @@ namespace App.MultiLingual
                     return new
                     {
                         success = false,
-                        error = ExceptionFormatter.Summarize(ex),
+                        error = ExceptionFormatter.Format(ex),
                         messages = list
                     };
                 }
@@ -244,7 +244,7 @@ namespace App.MultiLingual
                 {
                     // Unlike a failed export, a failed import also adds an error entry to
                     // messages, so callers that only read messages still see it.
-                    string message = ExceptionFormatter.Summarize(ex2);
+                    string message = ExceptionFormatter.Format(ex2);
                     list.Add(ExportMessage.Error(fileName, "HWD", "Failed to import the HWD document", message, documentPath));
                     return new
                     {

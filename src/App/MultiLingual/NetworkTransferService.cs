@@ -42,7 +42,7 @@ namespace App.MultiLingual
                 }
                 catch (Exception ex)
                 {
-                    var msg = FunctionChartExport.ExceptionFormatter.Summarize(ex);
+                    var msg = FunctionChartExport.ExceptionFormatter.Format(ex);
                     res.Add(ExportMessage.Error("Network", "Network", "Network export failed", msg, null));
                     return new { Success = false, Message = msg, Result = res };
                 }
@@ -92,7 +92,7 @@ namespace App.MultiLingual
                 }
                 catch (Exception ex)
                 {
-                    var msg = FunctionChartExport.ExceptionFormatter.Summarize(ex);
+                    var msg = FunctionChartExport.ExceptionFormatter.Format(ex);
                     res.Add(ExportMessage.Error(fileName, "Network", "Cannot read the network of the project", msg, filePath));
                     return new { Success = false, Message = msg, Result = res };
                 }
@@ -172,7 +172,7 @@ namespace App.MultiLingual
                 }
                 catch (Exception ex)
                 {
-                    var message = FunctionChartExport.ExceptionFormatter.Summarize(ex);
+                    var message = FunctionChartExport.ExceptionFormatter.Format(ex);
                     var title = applier.CurrentStep ?? "preparing";
                     var stepSummary = transaction != null
                         ? "Network import stopped at \"" + title + "\": " + FirstLine(message) + " - nothing was changed in TIA Portal (rolled back)."
