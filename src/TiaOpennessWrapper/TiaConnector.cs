@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using HmiExport;
 using Licensing;
 using TiaOpennessWrapper.Interop;
 using TiaOpennessWrapper.Interop.Handlers;
@@ -27,11 +28,30 @@ namespace TiaOpennessWrapper
             _router.Register("SetLicenseBlocked", license.SetLicenseBlocked);
             _router.Register("BeginLimitedOperation", license.BeginLimitedOperation);
             _router.Register("EndLimitedOperation", license.EndLimitedOperation);
+            _router.Register("Connect", Connect);
+            LanguageMethodsHandler language = new LanguageMethodsHandler(() => Service);
+            _router.Register("GetProjectLanguages", language.GetProjectLanguages);
+            _router.Register("ExportProjectTexts", language.ExportProjectTexts);
+            _router.Register("ImportProjectTexts", language.ImportProjectTexts);
+            _router.Register("ExportProjectGraphics", language.ExportProjectGraphics);
+            _router.Register("ImportProjectGraphics", language.ImportProjectGraphics);
+            ProjectMethodsHandler project = new ProjectMethodsHandler(() => Service);
+            _router.Register("ValidateProject", project.ValidateProject);
         }
+
+        /// <summary>The open project's facade; null until Connect.</summary>
+        internal TiaProjectService Service { get; private set; }
 
         internal TiaMethodRouter Router
         {
             get { return _router; }
+        }
+
+        private Task<object> Connect(object parameters)
+        {
+            string projectPath = TiaRequestBinder.GetRequiredString(parameters, "projectPath");
+            Service = new TiaProjectService(projectPath);
+            return Task.FromResult<object>(new { success = true, projectName = Service.Project.Name, projectPath });
         }
 
         /// <summary>
