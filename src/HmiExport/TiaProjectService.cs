@@ -13,7 +13,7 @@ namespace HmiExport
     /// The facade the handlers call: holds the portal and its open project, and hands the
     /// project to one service per route, returning that service's own result.
     /// </summary>
-    public class TiaProjectService : DeviceLocator
+    public partial class TiaProjectService : DeviceLocator
     {
         private readonly TiaPortal _portal;
 
