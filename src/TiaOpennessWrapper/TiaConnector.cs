@@ -37,6 +37,11 @@ namespace TiaOpennessWrapper
             _router.Register("ImportProjectGraphics", language.ImportProjectGraphics);
             ProjectMethodsHandler project = new ProjectMethodsHandler(() => Service);
             _router.Register("ValidateProject", project.ValidateProject);
+            HardwareMethodsHandler hardware = new HardwareMethodsHandler(() => Service);
+            _router.Register("ExportNetwork", hardware.ExportNetwork);
+            _router.Register("ImportNetworkFileToTia", hardware.ImportNetworkFileToTia);
+            _router.Register("ExportHwdDocuments", hardware.ExportHwdDocuments);
+            _router.Register("ImportHwdDocuments", hardware.ImportHwdDocuments);
         }
 
         /// <summary>The open project's facade; null until Connect.</summary>

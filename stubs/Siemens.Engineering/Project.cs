@@ -11,6 +11,7 @@ public abstract class ProjectBase : EngineeringObject
     {
         AddService(new ValidateAndRepairService());
         AddService(new GraphicsProvider());
+        AddService(new HwdProvider());
     }
 
     public string Name { get; internal set; } = "";

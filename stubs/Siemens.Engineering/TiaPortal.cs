@@ -46,12 +46,16 @@ public class ProjectComposition(EngineeringObject owner) : Composition<Project>(
     }
 }
 
+/// <summary>A service that the project file places below an object, such as a device item's network interface.</summary>
+internal interface IFileService;
+
 /// <summary>
 /// Reads the stand-in's project file. An element names a stand-in type (by simple name, or by its
 /// name below "Siemens.Engineering." when the simple name is ambiguous) and its attributes set the
 /// same-named properties. A child element goes into the first composition of the parent whose
 /// element type fits it, else into an empty single-object property of a fitting type, else the
-/// same search in the parent's services. An element named after a property of its parent fills
+/// same search in the parent's services; a child of a type marked <see cref="IFileService"/> becomes
+/// a service of the parent instead. An element named after a property of its parent fills
 /// that property's object (created when empty) or, for a composition, receives the children.
 /// </summary>
 internal static class ProjectFile
@@ -92,7 +96,7 @@ internal static class ProjectFile
             return;
         }
         var created = New(element);
-        if (!Attach(parent, created)) throw new EngineeringException($"<{element.Name}> has no place in <{parent.GetType().Name}>");
+        if (!(created is IFileService && parent.AddService(created) != null) && !Attach(parent, created)) throw new EngineeringException($"<{element.Name}> has no place in <{parent.GetType().Name}>");
         Fill(created, element);
     }
 

@@ -61,7 +61,7 @@ namespace App.MultiLingual
                 try
                 {
                     HwdDocumentExportResult result = service.ExportAsDocuments(new DirectoryInfo(text), documentName);
-                    (List<string> messages, List<string> list2) valueTuple = DeviceLogParser.Format(result.Messages.Select((HwdDocumentResultMessage message) => message.Message));
+                    (List<string> messages, List<string> list2) valueTuple = DeviceLogParser.ExtractIssueLines(result.Messages.Select((HwdDocumentResultMessage message) => message.Message));
                     List<string> item = valueTuple.messages;
                     List<string> item2 = valueTuple.Item2;
                     // Only Cancelled stops the export. HasWarnings still copies the files and is
@@ -206,11 +206,11 @@ namespace App.MultiLingual
                     // The device count is taken before the import because the result does not
                     // report how many devices were created. For example, 3 devices before and 5
                     // after gives 2 created devices.
-                    int count = ((ProjectBase)project).Devices.Count;
+                    int count = project.Devices.Count;
                     // The base name passed here must match the staged file names, or the import
                     // will not find the document.
                     HwdDocumentImportResult result = service.ImportFromDocuments(new DirectoryInfo(text), fileNameWithoutExtension, HwdImportDocumentOptions.None);
-                    (List<string> messages, List<string> list2) valueTuple = DeviceLogParser.Format(result.Messages.Select((HwdDocumentResultMessage message) => message.Message));
+                    (List<string> messages, List<string> list2) valueTuple = DeviceLogParser.ExtractIssueLines(result.Messages.Select((HwdDocumentResultMessage message) => message.Message));
                     List<string> item = valueTuple.messages;
                     if (result.State == HwdDocumentResultState.Cancelled)
                     {
@@ -229,7 +229,7 @@ namespace App.MultiLingual
                     {
                         list.Add(ExportMessage.Warning(fileName, "HWD", item3, null, documentPath));
                     }
-                    int num = ((ProjectBase)project).Devices.Count - count;
+                    int num = project.Devices.Count - count;
                     list.Add(ExportMessage.Success(fileName, "HWD", documentPath, string.Format("Hardware created from {0}: {1} device(s)", fileName, num)));
                     return new
                     {

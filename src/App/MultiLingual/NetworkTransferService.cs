@@ -38,7 +38,7 @@ namespace App.MultiLingual
                         data.Devices.Count, data.Devices.Sum(d => d.Modules?.Count ?? 0), data.Links.Count);
                     // The summary goes first so it heads the result list.
                     res.Insert(0, ExportMessage.Success(Path.GetFileName(filePath), "Network", filePath, "Network exported: " + summary));
-                    return new { Success = true, FilePath = filePath, DeviceCount = data.Devices.Count, LinkCount = data.Links.Count, ModuleCount = data.Devices.Count, Result = res };
+                    return new { Success = true, FilePath = filePath, DeviceCount = data.Devices.Count, LinkCount = data.Links.Count, ModuleCount = data.Devices.Sum(d => d.Modules?.Count ?? 0), Result = res };
                 }
                 catch (Exception ex)
                 {
@@ -72,15 +72,15 @@ namespace App.MultiLingual
                     return new { Success = false, Message = "File not found: " + filePath, Result = res };
 
                 NetworkFile.ParseResult parsed = NetworkFile.ParseNetwork(File.ReadAllText(filePath));
-                foreach (var warning in parsed.Warnings())
+                foreach (var warning in parsed.Warnings)
                     res.Add(ExportMessage.Warning(fileName, "Network", warning, null, filePath));
 
-                if (!parsed.IsValid())
+                if (!parsed.IsValid)
                 {
-                    foreach (var error in parsed.Errors())
+                    foreach (var error in parsed.Errors)
                         res.Add(ExportMessage.Error(fileName, "Network", error, null, filePath));
-                    return new { Success = false, Message = fileName + ": " + string.Join(" ", parsed.Errors().Take(5)) + (parsed.Errors().Count > 5 ? string.Format(" (+{0} more)", parsed.Errors().Count - 5) : ""),
-                        ErrorCount = parsed.Errors().Count, Result = res };
+                    return new { Success = false, Message = fileName + ": " + string.Join(" ", parsed.Errors.Take(5)) + (parsed.Errors.Count > 5 ? string.Format(" (+{0} more)", parsed.Errors.Count - 5) : ""),
+                        ErrorCount = parsed.Errors.Count, Result = res };
                 }
 
                 var file = parsed.Network;
@@ -99,23 +99,23 @@ namespace App.MultiLingual
 
                 // The plan is the list of changes needed to make the project match the file.
                 var plan = NetworkFile.BuildPlan(file, current);
-                foreach (var warning in plan.Warnings())
+                foreach (var warning in plan.Warnings)
                     res.Add(ExportMessage.Warning(fileName, "Network", warning, null, filePath));
 
                 var directionCounts = plan.CountByOperation();
                 var deviceCount = file.Devices.Count;
-                if (plan.Errors().Count > 0)
+                if (plan.Errors.Count > 0)
                 {
-                    foreach (var error in plan.Errors())
+                    foreach (var error in plan.Errors)
                         res.Add(ExportMessage.Error(fileName, "Network", error, null, filePath));
-                    return new { Success = false, Message = fileName + ": " + string.Join(" ", plan.Errors().Take(5)) + (plan.Errors().Count > 5 ? string.Format(" (+{0} more)", plan.Errors().Count - 5) : ""),
-                        ErrorCount = plan.Errors().Count, DirectionCounts = directionCounts, DeviceCount = deviceCount, Result = res };
+                    return new { Success = false, Message = fileName + ": " + string.Join(" ", plan.Errors.Take(5)) + (plan.Errors.Count > 5 ? string.Format(" (+{0} more)", plan.Errors.Count - 5) : ""),
+                        ErrorCount = plan.Errors.Count, DirectionCounts = directionCounts, DeviceCount = deviceCount, Result = res };
                 }
 
-                var actions = plan.Steps();
+                var actions = plan.Steps;
                 // A device counts once however many steps it has; names are compared without case.
                 var distinctDevices = actions.Select(a => a.DeviceName).Distinct(StringComparer.OrdinalIgnoreCase).Count();
-                if (!plan.HasSteps())
+                if (!plan.HasSteps)
                 {
                     res.Add(ExportMessage.Info(fileName, "Network", string.Format("The project matches the file ({0} device(s), {1} link(s)) - nothing to change", deviceCount, file.Links.Count)));
                     return new
@@ -297,13 +297,13 @@ namespace App.MultiLingual
             foreach (var entry in entries)
             {
                 var exported = new NetworkFile.DeviceSpec { Name = entry.HeadItem.Name };
-                exported.SetTypeIdentifier(GetTypeIdentifier(entry.HeadItem));
+                exported.TypeIdentifier = GetTypeIdentifier(entry.HeadItem);
                 exported.Groups.AddRange(EntryPathPrefix(entry.Device));
-                exported.SetHasSoftware(HasSoftware(entry.Device));
-                exported.SetPortCount(entry.Ports.Count);
+                exported.HasSoftware = HasSoftware(entry.Device);
+                exported.PortCount = entry.Ports.Count;
                 var (inputAddress, outputAddress) = GetStartAddresses(entry.HeadItem, true);
-                exported.SetInputAddress(inputAddress);
-                exported.SetOutputAddress(outputAddress);
+                exported.InputAddress = inputAddress;
+                exported.OutputAddress = outputAddress;
 
                 if (entry.NetworkInterface != null)
                 {
@@ -313,20 +313,20 @@ namespace App.MultiLingual
                     Node firstNode = entry.NetworkInterface.Nodes.Count > 0 ? entry.NetworkInterface.Nodes[0] : null;
                     if (firstNode != null)
                     {
-                        node.SetSubnet(firstNode.ConnectedSubnet?.Name);
-                        node.SetIpAddress(GetAttributeText(firstNode, "Address"));
-                        node.SetSubnetMask(GetAttributeText(firstNode, "SubnetMask"));
-                        node.SetPnDeviceName(GetAttributeText(firstNode, "PnDeviceName"));
+                        node.Subnet = firstNode.ConnectedSubnet?.Name;
+                        node.IpAddress = GetAttributeText(firstNode, "Address");
+                        node.SubnetMask = GetAttributeText(firstNode, "SubnetMask");
+                        node.PnDeviceName = GetAttributeText(firstNode, "PnDeviceName");
                     }
                     if (entry.NetworkInterface.IoControllers.Count > 0)
                     {
-                        exported.SetIsIoController(true);
+                        exported.IsIoController = true;
                         var ioSystem = entry.NetworkInterface.IoControllers[0].IoSystem;
                         if (ioSystem != null)
                         {
-                            exported.SetIoSystemName(ioSystem.Name);
-                            exported.SetIoController(true);
-                            node.SetIoSystem(ioSystem.Name);
+                            exported.IoSystemName = ioSystem.Name;
+                            exported.IoController = true;
+                            node.IoSystem = ioSystem.Name;
                             firstIoSystem = firstIoSystem ?? ioSystem.Name;
                         }
                     }
@@ -336,12 +336,12 @@ namespace App.MultiLingual
                         var ioSystem = connector.ConnectedToIoSystem;
                         if (ioSystem != null)
                         {
-                            node.SetIoSystem(ioSystem.Name);
+                            node.IoSystem = ioSystem.Name;
                             try
                             {
                                 // A device number that cannot be read or converted is left out
                                 // instead of failing the export.
-                                node.SetPnDeviceNumber(Convert.ToInt32(connector.GetAttribute("PnDeviceNumber")));
+                                node.PnDeviceNumber = Convert.ToInt32(connector.GetAttribute("PnDeviceNumber"));
                             }
                             catch { }
                         }
@@ -354,12 +354,12 @@ namespace App.MultiLingual
                         // NotInRing is not written, so a device outside a ring has no MRP role in
                         // the file.
                         if (role != null && role != "NotInRing")
-                            node.SetMrpRole(role);
+                            node.MrpRole = role;
                     }
 
-                    if (node.Subnet() != null)
-                        primarySubnet = primarySubnet ?? node.Subnet();
-                    exported.SetInterface(node);
+                    if (node.Subnet != null)
+                        primarySubnet = primarySubnet ?? node.Subnet;
+                    exported.Interface = node;
                 }
 
                 var modules = new List<NetworkFile.ModuleSpec>();
@@ -367,11 +367,11 @@ namespace App.MultiLingual
                 {
                     var (moduleInput, moduleOutput) = GetStartAddresses(module, true);
                     var spec = new NetworkFile.ModuleSpec();
-                    spec.SetPosition(module.PositionNumber);
-                    spec.SetName(module.Name);
+                    spec.Position = module.PositionNumber;
+                    spec.Name = module.Name;
                     spec.TypeIdentifier = GetTypeIdentifier(module) ?? "";
-                    spec.SetInputAddress(moduleInput);
-                    spec.SetOutputAddress(moduleOutput);
+                    spec.InputAddress = moduleInput;
+                    spec.OutputAddress = moduleOutput;
                     modules.Add(spec);
                 }
                 // Modules are reduced to one per position.
@@ -389,21 +389,21 @@ namespace App.MultiLingual
                         if (!portsByPort.TryGetValue(other, out var to))
                             continue;
                         var link = new NetworkFile.LinkSpec();
-                        link.SetFirstDevice(entry.HeadItem.Name);
-                        link.SetFirstPort(i + 1);
-                        link.SetSecondDevice(to.Item1);
-                        link.SetSecondPort(to.Item2);
+                        link.FirstDevice = entry.HeadItem.Name;
+                        link.FirstPort = i + 1;
+                        link.SecondDevice = to.Item1;
+                        link.SecondPort = to.Item2;
                         // The key is taken to name both ends, so a link also seen from its other
                         // device is not written a second time.
-                        if (!emitted.Add(link.Key()))
+                        if (!emitted.Add(link.Key))
                             continue;
                         data.Links.Add(link);
                     }
                 }
             }
 
-            data.SetSubnet(primarySubnet);
-            data.SetIoSystem(firstIoSystem);
+            data.Subnet = primarySubnet;
+            data.IoSystem = firstIoSystem;
             return data;
         }
 
@@ -743,7 +743,7 @@ namespace App.MultiLingual
                 var spec = target.FindDevice(device);
                 // The interface named in the file is preferred, so a device with several Ethernet
                 // interfaces uses the same one as on export.
-                FillDeviceEntry(handle, spec?.Interface()?.Name(), entry);
+                FillDeviceEntry(handle, spec?.Interface?.Name, entry);
                 deviceByName[device] = entry;
             }
 
@@ -764,7 +764,7 @@ namespace App.MultiLingual
 
             internal void Apply(NetworkFile.PlanResult plan)
             {
-                var steps = plan.Steps();
+                var steps = plan.Steps;
                 var total = steps.Count;
                 var done = 0;
                 // The order matters: devices must exist before their modules are changed, modules
@@ -782,16 +782,16 @@ namespace App.MultiLingual
                 };
                 foreach (var kind in order)
                 {
-                    var batch = steps.Where(s => s.Operation() == kind).ToList();
+                    var batch = steps.Where(s => s.Operation == kind).ToList();
                     if (batch.Count == 0)
                         continue;
                     var watch = Stopwatch.StartNew();
                     // Modules are removed from the highest position down, per device, and plugged
                     // from the lowest up.
                     if (kind == NetworkFile.OperationKind.RemoveModule)
-                        batch = batch.OrderBy(s => s.DeviceName).ThenByDescending(s => s.Position()).ToList();
+                        batch = batch.OrderBy(s => s.DeviceName).ThenByDescending(s => s.Position).ToList();
                     if (kind == NetworkFile.OperationKind.PlugModule)
-                        batch = batch.OrderBy(s => s.DeviceName).ThenBy(s => s.Position()).ToList();
+                        batch = batch.OrderBy(s => s.DeviceName).ThenBy(s => s.Position).ToList();
                     if (kind == NetworkFile.OperationKind.SetModuleAddress || kind == NetworkFile.OperationKind.SetDeviceAddress)
                     {
                         ApplyAddresses(batch, step =>
@@ -842,7 +842,7 @@ namespace App.MultiLingual
                             apply(step);
                             continue;
                         }
-                        int start = int.Parse(step.Value(), CultureInfo.InvariantCulture);
+                        int start = int.Parse(step.Value, CultureInfo.InvariantCulture);
                         // End is inclusive: a 16-bit address at start 64 covers bytes 64 to 65 (64
                         // + 2 - 1).
                         int end = start + ByteLength(address.Length) - 1;
@@ -903,12 +903,12 @@ namespace App.MultiLingual
             private Address FindStepAddress(NetworkFile.PlanStep step)
             {
                 var entry = Entry(step.DeviceName);
-                var ioType = step.NewValue() == "Input" ? AddressIoType.Input : AddressIoType.Output;
-                if (step.Operation() == NetworkFile.OperationKind.SetDeviceAddress)
+                var ioType = step.NewValue == "Input" ? AddressIoType.Input : AddressIoType.Output;
+                if (step.Operation == NetworkFile.OperationKind.SetDeviceAddress)
                     return FindAddress(entry.HeadItem, true, ioType);
                 // Only items other than the first item and the head item can be modules, the same
                 // set as on export.
-                DeviceItem module = GetOtherNamedItems(entry.Device, entry.HeadItem).FirstOrDefault(i => i.PositionNumber == step.Position());
+                DeviceItem module = GetOtherNamedItems(entry.Device, entry.HeadItem).FirstOrDefault(i => i.PositionNumber == step.Position);
                 Address address;
                 if (module != null)
                 {
@@ -927,12 +927,12 @@ namespace App.MultiLingual
 
             private void ApplyStep(NetworkFile.PlanStep step)
             {
-                switch (step.Operation())
+                switch (step.Operation)
                 {
                     // -------------------------------------------------- create
                     case NetworkFile.OperationKind.CreateDevice:
                     {
-                        CreateDevice(step.DeviceName, step.Value());
+                        CreateDevice(step.DeviceName, step.Value);
                         return;
                     }
 
@@ -943,7 +943,7 @@ namespace App.MultiLingual
                         // every later step for it works on the new device.
                         Entry(step.DeviceName).Device.Delete();
                         deviceByName.Remove(step.DeviceName);
-                        CreateDevice(step.DeviceName, step.Value());
+                        CreateDevice(step.DeviceName, step.Value);
                         return;
                     }
 
@@ -951,10 +951,10 @@ namespace App.MultiLingual
                     case NetworkFile.OperationKind.RemoveModule:
                     {
                         var entry = Entry(step.DeviceName);
-                        GetOtherNamedItems(entry.Device, entry.HeadItem).First(i => i.PositionNumber == step.Position()).Delete();
+                        GetOtherNamedItems(entry.Device, entry.HeadItem).First(i => i.PositionNumber == step.Position).Delete();
                         // Removing or plugging at position 100 or higher reads the device again,
                         // since its interface and ports are looked up anew from the changed items.
-                        if (step.Position() >= 100)
+                        if (step.Position >= 100)
                             RegisterDevice(step.DeviceName);
                         return;
                     }
@@ -963,13 +963,13 @@ namespace App.MultiLingual
                         var entry = Entry(step.DeviceName);
                         DeviceItem rack = entry.Device.DeviceItems.First();
                         var spec = target.FindDevice(step.DeviceName);
-                        var defaultName = string.Format("M{0}", step.Position());
-                        var moduleName = spec?.Modules?.FirstOrDefault(m => m.Position() == step.Position())?.Name() ?? defaultName;
-                        DeviceItem occupant = GetOtherNamedItems(entry.Device, entry.HeadItem).FirstOrDefault(i => i.PositionNumber == step.Position());
+                        var defaultName = string.Format("M{0}", step.Position);
+                        var moduleName = spec?.Modules?.FirstOrDefault(m => m.Position == step.Position)?.Name ?? defaultName;
+                        DeviceItem occupant = GetOtherNamedItems(entry.Device, entry.HeadItem).FirstOrDefault(i => i.PositionNumber == step.Position);
                         if (occupant != null)
                         {
                             var occupantType = GetTypeIdentifier(occupant);
-                            if (occupantType != null && NetworkFile.AreEquivalentNames(occupantType, step.Value()))
+                            if (occupantType != null && NetworkFile.AreEquivalentNames(occupantType, step.Value))
                             {
                                 // The module that belongs there is already in the slot - only its name may differ.
                                 if (string.Equals(occupant.Name, moduleName, StringComparison.Ordinal) || moduleName == defaultName)
@@ -982,15 +982,15 @@ namespace App.MultiLingual
                             occupant.Delete();
                         }
 
-                        if (!rack.CanPlugNew(step.Value(), moduleName, step.Position().Value))
+                        if (!rack.CanPlugNew(step.Value, moduleName, step.Position.Value))
                         {
                             throw new InvalidOperationException(string.Format(
-                                "{0}: {1} cannot be plugged at position {2}", step.DeviceName, step.Value(), step.Position()));
+                                "{0}: {1} cannot be plugged at position {2}", step.DeviceName, step.Value, step.Position));
                         }
-                        rack.PlugNew(step.Value(), moduleName, step.Position().Value);
+                        rack.PlugNew(step.Value, moduleName, step.Position.Value);
                         // Same as for removal: a module at position 100 or higher can change the
                         // interface or ports, so the entry is rebuilt.
-                        if (step.Position() >= 100)
+                        if (step.Position >= 100)
                             RegisterDevice(step.DeviceName);
                         return;
                     }
@@ -999,8 +999,8 @@ namespace App.MultiLingual
                     case NetworkFile.OperationKind.RenameModule:
                     {
                         var entry = Entry(step.DeviceName);
-                        DeviceItem module = GetOtherNamedItems(entry.Device, entry.HeadItem).First(i => i.PositionNumber == step.Position());
-                        module.Name = step.Value();
+                        DeviceItem module = GetOtherNamedItems(entry.Device, entry.HeadItem).First(i => i.PositionNumber == step.Position);
+                        module.Name = step.Value;
                         return;
                     }
 
@@ -1010,15 +1010,15 @@ namespace App.MultiLingual
                         var node = GetNode(step.DeviceName);
                         if (node.ConnectedSubnet != null)
                         {
-                            if (node.ConnectedSubnet.Name == step.Value())
+                            if (node.ConnectedSubnet.Name == step.Value)
                                 return;
                             node.DisconnectFromSubnet();
                         }
                         // An existing subnet is looked up by its exact name; when none exists, one
                         // is created with that name.
-                        var subnet = project.Subnets.FirstOrDefault(s => s.Name == step.Value());
+                        var subnet = project.Subnets.FirstOrDefault(s => s.Name == step.Value);
                         if (subnet == null)
-                            node.CreateAndConnectToSubnet(step.Value());
+                            node.CreateAndConnectToSubnet(step.Value);
                         else
                             node.ConnectToSubnet(subnet);
                         return;
@@ -1034,7 +1034,7 @@ namespace App.MultiLingual
                         // A controller that already has an IO system keeps it, even if its name
                         // differs from the file.
                         if (controller.IoSystem == null)
-                            controller.CreateIoSystem(step.Value());
+                            controller.CreateIoSystem(step.Value);
                         return;
                     }
                     case NetworkFile.OperationKind.ConnectIoSystem:
@@ -1042,7 +1042,7 @@ namespace App.MultiLingual
                         var entry = Entry(step.DeviceName);
                         if (entry.NetworkInterface == null || entry.NetworkInterface.IoConnectors.Count == 0)
                             throw new InvalidOperationException(step.DeviceName + " cannot be an IO device");
-                        var ioSystem = FindIoSystem(step.Value()) ?? throw new InvalidOperationException("IO system \"" + step.Value() + "\" not found");
+                        var ioSystem = FindIoSystem(step.Value) ?? throw new InvalidOperationException("IO system \"" + step.Value + "\" not found");
                         var connector = entry.NetworkInterface.IoConnectors[0];
                         // A connector on another IO system is disconnected first; already being on
                         // the right one does nothing.
@@ -1065,18 +1065,18 @@ namespace App.MultiLingual
                     case NetworkFile.OperationKind.SetSubnetMask:
                     {
                         var node = GetNode(step.DeviceName);
-                        if (GetAttributeText(node, "SubnetMask") == step.Value())
+                        if (GetAttributeText(node, "SubnetMask") == step.Value)
                             return;
                         // An unwritable subnet mask only gives a warning; an unwritable IP address
                         // or PROFINET name makes the step fail.
                         if (!IsWritable(node, "SubnetMask"))
                         {
                             messages.Add(ExportMessage.Warning(step.DeviceName, "Network",
-                                "Subnet mask " + step.Value() + " not set: TIA Portal does not allow it here (it stays " +
+                                "Subnet mask " + step.Value + " not set: TIA Portal does not allow it here (it stays " +
                                 (GetAttributeText(node, "SubnetMask") ?? "unknown") + ")", null, null));
                             return;
                         }
-                        node.SetAttribute("SubnetMask", step.Value());
+                        node.SetAttribute("SubnetMask", step.Value);
                         return;
                     }
                     case NetworkFile.OperationKind.SetPnDeviceName:
@@ -1091,7 +1091,7 @@ namespace App.MultiLingual
                     }
                     case NetworkFile.OperationKind.SetPnDeviceNumber:
                     {
-                        SetIoDeviceNumber(step.DeviceName, int.Parse(step.Value(), CultureInfo.InvariantCulture));
+                        SetIoDeviceNumber(step.DeviceName, int.Parse(step.Value, CultureInfo.InvariantCulture));
                         return;
                     }
                     case NetworkFile.OperationKind.SetMrpRole:
@@ -1099,7 +1099,7 @@ namespace App.MultiLingual
                         var entry = Entry(step.DeviceName);
                         // The role text must be a member name of MediaRedundancyRole; anything
                         // else makes Enum.Parse throw, which stops the import.
-                        var role = (MediaRedundancyRole)Enum.Parse(typeof(MediaRedundancyRole), step.Value());
+                        var role = (MediaRedundancyRole)Enum.Parse(typeof(MediaRedundancyRole), step.Value);
                         var mrp = entry.InterfaceItem?.GetService<MrpInstancesOwner>();
                         if (mrp == null || mrp.MrpInstances.Count == 0)
                             throw new InvalidOperationException(step.DeviceName + " does not support media redundancy (MRP)");
@@ -1110,9 +1110,9 @@ namespace App.MultiLingual
                     // -------------------------------------------------- links
                     case NetworkFile.OperationKind.Unlink:
                     {
-                        var link = step.Link();
-                        var first = GetPort(link.FirstDevice(), link.FirstPort());
-                        var second = GetPort(link.SecondDevice(), link.SecondPort());
+                        var link = step.Link;
+                        var first = GetPort(link.FirstDevice, link.FirstPort);
+                        var second = GetPort(link.SecondDevice, link.SecondPort);
                         // Unlinking an already separate pair does nothing.
                         if (first.ConnectedPorts.Contains(second))
                             first.DisconnectFromPort(second);
@@ -1120,9 +1120,9 @@ namespace App.MultiLingual
                     }
                     case NetworkFile.OperationKind.Link:
                     {
-                        var link = step.Link();
-                        var first = GetPort(link.FirstDevice(), link.FirstPort());
-                        var second = GetPort(link.SecondDevice(), link.SecondPort());
+                        var link = step.Link;
+                        var first = GetPort(link.FirstDevice, link.FirstPort);
+                        var second = GetPort(link.SecondDevice, link.SecondPort);
                         if (first.ConnectedPorts.Contains(second))
                             return;
                         // A port connects with one partner only - free both ports first.
@@ -1134,7 +1134,7 @@ namespace App.MultiLingual
                         return;
                     }
                     default:
-                        throw new InvalidOperationException("unknown action " + step.Operation());
+                        throw new InvalidOperationException("unknown action " + step.Operation);
                 }
             }
 
@@ -1167,24 +1167,24 @@ namespace App.MultiLingual
             private void SetAddress(NetworkFile.PlanStep step)
             {
                 var entry = Entry(step.DeviceName);
-                var ioType = step.NewValue() == "Input" ? AddressIoType.Input : AddressIoType.Output;
+                var ioType = step.NewValue == "Input" ? AddressIoType.Input : AddressIoType.Output;
                 Address address;
-                if (step.Operation() == NetworkFile.OperationKind.SetDeviceAddress)
+                if (step.Operation == NetworkFile.OperationKind.SetDeviceAddress)
                 {
                     address = FindAddress(entry.HeadItem, true, ioType);
                 }
                 else
                 {
-                    DeviceItem module = GetOtherNamedItems(entry.Device, entry.HeadItem).First(i => i.PositionNumber == step.Position());
+                    DeviceItem module = GetOtherNamedItems(entry.Device, entry.HeadItem).First(i => i.PositionNumber == step.Position);
                     address = FindAddress(module, false, ioType) ?? FindAddress(module, true, ioType);
                 }
                 if (address == null)
                 {
                     messages.Add(ExportMessage.Warning(step.DeviceName, "Network",
-                        string.Format("{0}: the module has no {1} address - ignored", step, step.NewValue()?.ToLowerInvariant()), null, null));
+                        string.Format("{0}: the module has no {1} address - ignored", step, step.NewValue?.ToLowerInvariant()), null, null));
                     return;
                 }
-                address.StartAddress = int.Parse(step.Value(), CultureInfo.InvariantCulture);
+                address.StartAddress = int.Parse(step.Value, CultureInfo.InvariantCulture);
             }
 
             private static bool IsWritable(IEngineeringObject target, string attribute)
@@ -1240,14 +1240,14 @@ namespace App.MultiLingual
                 var node = GetNode(step.DeviceName);
                 var nodes = NodesByValue(attribute);
                 var previous = GetAttributeText(node, attribute);
-                if (previous == step.Value())
+                if (previous == step.Value)
                     return;
                 if (!IsWritable(node, attribute))
                     throw new InvalidOperationException(step.DeviceName + ": TIA Portal does not allow " + attribute + " to be written");
 
                 // The value is taken by another node: that node first gets a placeholder, so the
                 // two never hold the same value at once.
-                if (nodes.TryGetValue(step.Value(), out var holder) && !holder.Equals(node))
+                if (nodes.TryGetValue(step.Value, out var holder) && !holder.Equals(node))
                 {
                     // Automatic name generation is switched off on the holder first, because it
                     // keeps the name from being written.
@@ -1259,12 +1259,12 @@ namespace App.MultiLingual
                     // out twice.
                     nodes[moved] = holder;
                 }
-                node.SetAttribute(attribute, step.Value());
+                node.SetAttribute(attribute, step.Value);
                 // The old value is dropped only when this node owned it in the map, so an entry
                 // for another node stays.
                 if (previous != null && nodes.TryGetValue(previous, out var owner) && owner.Equals(node))
                     nodes.Remove(previous);
-                nodes[step.Value()] = node;
+                nodes[step.Value] = node;
             }
 
             /// <summary>
@@ -1274,7 +1274,7 @@ namespace App.MultiLingual
             {
                 // A placeholder IP must be free both in the file and in the project, so no later
                 // step of this import collides with it.
-                var taken = new HashSet<string>(target.Devices.Select(d => d.Interface()?.IpAddress()).Where(a => a != null), StringComparer.Ordinal);
+                var taken = new HashSet<string>(target.Devices.Select(d => d.Interface?.IpAddress).Where(a => a != null), StringComparer.Ordinal);
                 foreach (var address in NodesByValue("Address").Keys)
                     taken.Add(address);
                 // Keeps the first three parts of the node's address, or falls back to the

@@ -20,6 +20,14 @@ namespace Siemens.Engineering.HW
         public string Name { get; set; } = "";
         public DeviceItemClassifications Classification { get; internal set; }
         public DeviceItemComposition DeviceItems => field ??= new(this);
+        public string? TypeIdentifier { get; internal set; }
+        public int PositionNumber { get; internal set; }
+        public Composition<Address> Addresses => field ??= new(this);
+
+        /// <summary>The stand-in keeps a device's modules beside its rack: a module is plugged into the composition that holds this item.</summary>
+        Composition<DeviceItem> Slots => (Composition<DeviceItem>)Container!;
+        public bool CanPlugNew(string typeIdentifier, string name, int positionNumber) => Slots.All(i => i.PositionNumber != positionNumber);
+        public DeviceItem PlugNew(string typeIdentifier, string name, int positionNumber) => Slots.Add(new DeviceItem { TypeIdentifier = typeIdentifier, Name = name, PositionNumber = positionNumber });
     }
 
     public abstract class DeviceGroup : EngineeringObject
@@ -35,7 +43,19 @@ namespace Siemens.Engineering.HW
 
     public class DeviceSystemGroup : DeviceGroup { }
 
-    public class DeviceComposition(EngineeringObject owner) : Composition<Device>(owner);
+    public class DeviceComposition(EngineeringObject owner) : Composition<Device>(owner)
+    {
+        /// <summary>A device with one item of the given type; nothing comes from a catalog, so the item gets a plain Ethernet interface with one node, an IO controller and an IO connector.</summary>
+        public Device CreateWithItem(string typeIdentifier, string itemName, string deviceName)
+        {
+            var device = Create(deviceName);
+            var network = device.DeviceItems.Add(new DeviceItem { Name = itemName, TypeIdentifier = typeIdentifier }).AddService(new NetworkInterface());
+            network.Nodes.Add(new Node());
+            network.IoControllers.Add(new IoController());
+            network.IoConnectors.Add(new IoConnector());
+            return device;
+        }
+    }
     public class DeviceItemComposition(EngineeringObject owner) : Composition<DeviceItem>(owner);
     public class DeviceUserGroupComposition(EngineeringObject owner) : Composition<DeviceUserGroup>(owner);
 }
