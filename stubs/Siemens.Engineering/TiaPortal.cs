@@ -52,7 +52,8 @@ public class ProjectComposition(EngineeringObject owner) : Composition<Project>(
 /// same-named properties. A child element goes into the first composition of the parent whose
 /// element type fits it, else into an empty single-object property of a fitting type, else the
 /// same search in the parent's services. An element named after a property of its parent fills
-/// that property's object (created when empty) or, for a composition, receives the children.
+/// that property's object (created when empty) or, for a composition, receives the children; one
+/// named after a service of its parent fills that service.
 /// </summary>
 internal static class ProjectFile
 {
@@ -89,6 +90,11 @@ internal static class ProjectFile
                 ((EngineeringObject)value).Parent = parent;
             }
             Fill((EngineeringObject)value, element);
+            return;
+        }
+        if (parent.Services.FirstOrDefault(service => service.GetType().Name == element.Name.LocalName) is { } filled)
+        {
+            Fill(filled, element);
             return;
         }
         var created = New(element);

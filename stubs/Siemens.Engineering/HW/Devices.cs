@@ -13,12 +13,12 @@ namespace Siemens.Engineering.HW
 
     public enum DeviceItemClassifications { None, CPU, HM }
 
-    /// <summary>Every item carries a SoftwareContainer service; its Software is set when the project file puts software below the item.</summary>
+    /// <summary>Every item carries a SoftwareContainer service; its Software is set when the project file puts software below the item. A CPU also carries a DownloadProvider.</summary>
     public class DeviceItem : EngineeringObject
     {
         public DeviceItem() => AddService(new SoftwareContainer());
         public string Name { get; set; } = "";
-        public DeviceItemClassifications Classification { get; internal set; }
+        public DeviceItemClassifications Classification { get; internal set { field = value; if (value == DeviceItemClassifications.CPU) AddService(new Download.DownloadProvider()); } }
         public DeviceItemComposition DeviceItems => field ??= new(this);
     }
 
