@@ -72,7 +72,7 @@ namespace HmiExport
                             messages = messages
                         };
                     }
-                    Device device = devices.A(deviceId);
+                    Device device = devices.FindDevice(deviceId);
                     if (device == null)
                     {
                         return new

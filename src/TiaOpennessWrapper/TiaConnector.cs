@@ -37,6 +37,8 @@ namespace TiaOpennessWrapper
             _router.Register("ImportProjectGraphics", language.ImportProjectGraphics);
             ProjectMethodsHandler project = new ProjectMethodsHandler(() => Service);
             _router.Register("ValidateProject", project.ValidateProject);
+            DownloadMethodsHandler download = new DownloadMethodsHandler(() => Service);
+            _router.Register("DownloadToPlc", download.DownloadToPlc);
         }
 
         /// <summary>The open project's facade; null until Connect.</summary>
