@@ -42,6 +42,8 @@ namespace TiaOpennessWrapper
             _router.Register("ImportNetworkFileToTia", hardware.ImportNetworkFileToTia);
             _router.Register("ExportHwdDocuments", hardware.ExportHwdDocuments);
             _router.Register("ImportHwdDocuments", hardware.ImportHwdDocuments);
+            DownloadMethodsHandler download = new DownloadMethodsHandler(() => Service);
+            _router.Register("DownloadToPlc", download.DownloadToPlc);
         }
 
         /// <summary>The open project's facade; null until Connect.</summary>

@@ -56,7 +56,8 @@ internal interface IFileService;
 /// element type fits it, else into an empty single-object property of a fitting type, else the
 /// same search in the parent's services; a child of a type marked <see cref="IFileService"/> becomes
 /// a service of the parent instead. An element named after a property of its parent fills
-/// that property's object (created when empty) or, for a composition, receives the children.
+/// that property's object (created when empty) or, for a composition, receives the children; one
+/// named after a service of its parent fills that service.
 /// </summary>
 internal static class ProjectFile
 {
@@ -93,6 +94,11 @@ internal static class ProjectFile
                 ((EngineeringObject)value).Parent = parent;
             }
             Fill((EngineeringObject)value, element);
+            return;
+        }
+        if (parent.Services.FirstOrDefault(service => service.GetType().Name == element.Name.LocalName) is { } filled)
+        {
+            Fill(filled, element);
             return;
         }
         var created = New(element);
