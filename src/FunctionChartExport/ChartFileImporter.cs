@@ -572,7 +572,7 @@ namespace FunctionChartExport
                 return;
             }
             string problem;
-            if (!l.A(sub.DataType, value.Value, out problem))
+            if (!PinValues.Fits(sub.DataType, value.Value, out problem))
             {
                 chart.ChartFile.AddWarning("Chart " + chart.ChartPath.TrimStart('/') + ", block " + label + ": the value \"" + value.Value.Trim() + "\" of pin " + pin + " does not fit its data type " + sub.DataType + " (" + problem + ").", value);
             }

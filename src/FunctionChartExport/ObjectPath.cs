@@ -21,16 +21,16 @@ internal sealed class ObjectPath
     }
 
     /// <summary>The folder components in tree order (without the last component).</summary>
-    internal IReadOnlyList<string> Segments => this.segments;
+    internal IReadOnlyList<string> Segments() => this.segments;
 
     /// <summary>The name of the last component.</summary>
-    internal string ObjectName => this.objectName;
+    internal string ObjectName() => this.objectName;
 
     /// <summary>The dotted parts that follow the name in the last component.</summary>
-    internal IReadOnlyList<string> PropertyNames => this.propertyNames;
+    internal IReadOnlyList<string> PropertyNames() => this.propertyNames;
 
     /// <summary>The writer's form: the components joined with <c>/</c>, <c>"</c> placed around names that contain the delimiter or a dot.</summary>
-    internal string ContainerPath => JoinPath(this.Segments);
+    internal string ContainerPath() => JoinPath(this.Segments());
 
     /// <summary>One name as a component: quoted when it contains <c>/</c>, <c>.</c> or <c>"</c>.</summary>
     internal static string QuoteIfNeeded(string name)
@@ -66,7 +66,7 @@ internal sealed class ObjectPath
     /// TryParse always yields at least one property name, so the result always has a dot after the
     /// object name.
     /// </summary>
-    internal string Format() => this.ContainerPath + "/" + QuoteIfNeeded(this.ObjectName) + "." + string.Join(".", this.PropertyNames);
+    internal string Format() => this.ContainerPath() + "/" + QuoteIfNeeded(this.ObjectName()) + "." + string.Join(".", this.PropertyNames());
 
     /// <summary>Brings a path into its canonical form; anything that does not parse stays as given, trimmed.</summary>
     internal static string Normalize(string? text) => TryParse(text, out ObjectPath as1) ? as1.Format() : (text ?? "").Trim();

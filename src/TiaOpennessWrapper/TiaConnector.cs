@@ -37,6 +37,8 @@ namespace TiaOpennessWrapper
             _router.Register("ImportProjectGraphics", language.ImportProjectGraphics);
             ProjectMethodsHandler project = new ProjectMethodsHandler(() => Service);
             _router.Register("ValidateProject", project.ValidateProject);
+            CfcMethodsHandler cfc = new CfcMethodsHandler(() => Service);
+            _router.Register("ValidateCfcCharts", cfc.ValidateCfcCharts);
         }
 
         /// <summary>The open project's facade; null until Connect.</summary>

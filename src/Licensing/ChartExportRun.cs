@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using System.Xml.Linq;
+using FunctionChartExport;
+
+namespace Licensing
+{
+    /// <summary>What one export or import call left: its exception, the dialog texts and log messages, its time.</summary>
+    internal sealed class ImportOutcome
+    {
+        private IReadOnlyList<string> messages = Array.Empty<string>();
+        private IReadOnlyList<LogMessage> blocks = Array.Empty<LogMessage>();
+        private long count;
+
+        internal Exception? Error { get; set; }
+
+        internal void SetBlocks(IReadOnlyList<string> dialogTexts) => messages = dialogTexts;
+
+        internal void SetBlocks(IReadOnlyList<LogMessage> logMessages) => blocks = logMessages;
+
+        /// <summary>The texts of the host dialogs that popped up during the call.</summary>
+        internal IReadOnlyList<string> GetMessages() => messages;
+
+        /// <summary>The log messages written during the call.</summary>
+        internal IReadOnlyList<LogMessage> GetBlocks() => blocks;
+
+        internal void SetCount(long milliseconds) => count = milliseconds;
+
+        internal long GetCount() => count;
+    }
+
+    /// <summary>
+    /// Gathers, while a call runs, the texts of the host's dialogs that pop up. The host's dialogs are
+    /// windows of TIA Portal itself; without TIA Portal there are none.
+    /// </summary>
+    internal sealed class DialogWatchdog : IDisposable
+    {
+        internal static DialogWatchdog Start() => new DialogWatchdog();
+
+        internal IReadOnlyList<string> GetMessages() => Array.Empty<string>();
+
+        public void Dispose()
+        {
+        }
+    }
+
+    /// <summary>An unpacked chart document and the path it was read from.</summary>
+    internal sealed class BlockTypeEntry
+    {
+        private readonly string label;
+        private readonly XDocument definition;
+
+        internal BlockTypeEntry(string path, XDocument document)
+        {
+            label = path;
+            definition = document;
+        }
+
+        internal string GetLabel() => label;
+
+        internal XDocument GetBlockDefinition() => definition;
+    }
+}
