@@ -37,6 +37,8 @@ namespace TiaOpennessWrapper
             _router.Register("ImportProjectGraphics", language.ImportProjectGraphics);
             ProjectMethodsHandler project = new ProjectMethodsHandler(() => Service);
             _router.Register("ValidateProject", project.ValidateProject);
+            DownloadMethodsHandler download = new DownloadMethodsHandler(() => Service);
+            _router.Register("DownloadToPlc", download.DownloadToPlc);
             CfcMethodsHandler cfc = new CfcMethodsHandler(() => Service);
             _router.Register("ValidateCfcCharts", cfc.ValidateCfcCharts);
         }
