@@ -10,6 +10,7 @@ using Siemens.Engineering;
 using Siemens.Engineering.HW;
 using Siemens.Engineering.SW;
 using TiaOpennessWrapper.Models;
+using ChartExporter = Licensing.ChartExporter;
 
 namespace HmiExport
 {
@@ -34,7 +35,7 @@ namespace HmiExport
         {
             var exportStopwatch = Stopwatch.StartNew();
 
-            var (plcSoftware, device, deviceError) = PlcSoftwareLocator.A(deviceLocator, project, deviceName);
+            var (plcSoftware, device, deviceError) = PlcSoftwareLocator.FindDeviceAndPlc(deviceLocator, project, deviceName);
             if (deviceError != null) return deviceError;
 
             var result = new CfcChartExportResult
@@ -43,10 +44,10 @@ namespace HmiExport
                 Plc = plcSoftware.Name
             };
 
-            var capability = BlockValidator.A(plcSoftware, out var skipReason);
+            var capability = BlockValidator.Create(plcSoftware, out var skipReason);
             if (capability == null) return Fail(result, skipReason);
 
-            var capabilityError = BlockValidator.a(plcSoftware);
+            var capabilityError = BlockValidator.Validate(plcSoftware);
             if (capabilityError != null) return Fail(result, capabilityError);
 
             // Blank entries are dropped and names are trimmed and deduplicated ordinally, so
@@ -86,35 +87,35 @@ namespace HmiExport
             try
             {
                 var exportedExport = selective
-                    ? ChartExporter.A(capability, selectedCharts, exportRoot)
-                    : ChartExporter.A(capability, exportRoot);
+                    ? ChartExporter.ExportCharts(capability, selectedCharts, exportRoot)
+                    : ChartExporter.ExportChart(capability, exportRoot);
 
-                result.ExportMs = exportedExport.c();
-                AddTiaMessages(result, exportedExport.B(), exportedExport.b());
+                result.ExportMs = exportedExport.GetTotalMs();
+                AddTiaMessages(result, exportedExport.GetMessages(), exportedExport.GetNotes());
                 // Missing names get their own error messages here, so Fail later adds no second,
                 // generic error for the same run.
-                result.MissingCharts.AddRange(exportedExport.a());
+                result.MissingCharts.AddRange(exportedExport.GetNames());
                 foreach (var missing in result.MissingCharts)
                     result.Messages.Add(ExportMessage.Error(missing, ChartCategory, "TIA Portal has no CFC chart \"" + missing + "\" - the names are case-sensitive; export all charts to see the existing ones."));
 
-                if (exportedExport.ac_ != null) return Fail(result, exportedExport.ac_);
+                if (exportedExport.Error != null) return Fail(result, exportedExport.Error);
                 // Only reached when nothing was exported at all. In a selective run this means
                 // none of the names matched, so the error lists every missing name.
-                if (exportedExport.A().Count == 0)
+                if (exportedExport.GetDistinctNames().Count == 0)
                     return Fail(result, "TIA Portal has no CFC chart " + string.Join(", ", result.MissingCharts.Select(name => "\"" + name + "\"")) + " - the names are case-sensitive; export all charts to see the existing ones.");
 
                 // Complete exports are checked a second time against the count the export itself
                 // reports, once the real number of charts is known.
                 if (!selective)
                 {
-                    var pendingCount = exportedExport.epa();
+                    var pendingCount = exportedExport.CountNames();
                     var chartOutputError = LicenseGuard.ExecuteOperation(() => pendingCount);
                     if (chartOutputError != null) return chartOutputError;
                 }
 
                 // The last argument is true only for a complete export; files that no longer have
                 // a chart are reported back as stale and are kept, not deleted.
-                var written = ChartWriter.WriteChartFiles(exportedExport.E(), fullExportPath, !selective);
+                var written = ChartWriter.WriteChartFiles(exportedExport.GetAllItems(), fullExportPath, !selective);
 
                 foreach (var chart in written.Files)
                 {
@@ -185,7 +186,7 @@ namespace HmiExport
                     : ExportMessage.Warning(source, ChartCategory, "TIA Portal: " + message.Message, message.Category));
             }
             // Identical dialog texts are reported once each.
-            foreach (var message in unavailableMessages.Where(text => !ChartExporter.A(text)).Distinct())
+            foreach (var message in unavailableMessages.Where(text => !ChartExporter.IsRootAdapter(text)).Distinct())
                 result.Messages.Add(ExportMessage.Error(result.Plc, ChartCategory, "TIA Portal showed the message \"" + message + "\" - the add-on closed it (OK)."));
         }
 

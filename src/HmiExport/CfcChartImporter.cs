@@ -13,6 +13,7 @@ using Siemens.Engineering.Compiler;
 using Siemens.Engineering.SW;
 using Siemens.Engineering.SW.Blocks;
 using TiaOpennessWrapper.Models;
+using ChartExporter = Licensing.ChartExporter;
 
 namespace HmiExport
 {
@@ -43,7 +44,7 @@ namespace HmiExport
         {
             return Task.Run(() =>
             {
-                var (plcSoftware, plcDevice, error) = PlcSoftwareLocator.FindPlcSoftware(deviceLocator, project, device);
+                var (plcSoftware, plcDevice, error) = PlcSoftwareLocator.FindDeviceAndPlc(deviceLocator, project, device);
                 if (error != null)
                 {
                     return (object)error;
@@ -74,7 +75,7 @@ namespace HmiExport
 
             List<ChartFile> orderedFiles = ChartFiles.LoadAll(files);
             Dictionary<ChartFile, int> chartOrder = orderedFiles.ToDictionary(file => file, file => ElementChecks.CountElements(file));
-            Dictionary<ChartFile, IReadOnlyList<string>> usedBlocksByChart = BlockTypeUpdates.FindChartsUsingBlocks(orderedFiles, changedBlocks);
+            Dictionary<ChartFile, IReadOnlyList<string>> usedBlocksByChart = BlockTypeUpdates.CollectChangedUsages(orderedFiles, changedBlocks);
             // the blocks of the charts that use no changed block are checked (and compiled) right away
             ISet<string> usedBlockNames = AddChangedBlockProblems(
                 plcSoftware, orderedFiles.Where(file => !usedBlocksByChart.ContainsKey(file)).ToList(), true, null);
@@ -102,21 +103,21 @@ namespace HmiExport
                 bool checkData = pendingCharts.Count > 0;
                 if (checkData)
                 {
-                    ChartExportResult before = ChartExporter.Export(validator,
+                    ChartExportResult before = ChartExporter.ExportCharts(validator,
                         pendingCharts.Select(file => file.GetChartName()).ToList(), Path.Combine(directory, "before"));
-                    ExportMessages(result, before.GetMessages(), before.GetDialogMessages(), true);
+                    ExportMessages(result, before.GetMessages(), before.GetNotes(), true);
                     if (before.Error != null)
                     {
                         return Finish(Fail(result, "Reading the charts from TIA Portal failed: " + before.Error),
                             chartInfos, stopwatch, null);
                     }
-                    foreach (ChartContext chart in before.GetCharts()
+                    foreach (ChartContext chart in before.GetAllItems()
                         .Where(chart => pendingCharts.Any(file => file.GetChartName() == chart.GetName())))
                     {
                         sent[chart.GetName()] = chart.GetDocument();
                     }
-                    sequenceBefore = before.GetSequence();
-                    tasksBefore = before.GetTasks();
+                    sequenceBefore = before.GetDistinctNames();
+                    tasksBefore = before.MergeProperties();
                 }
 
                 ISet<string> differentNamedFilesPresent = new HashSet<string>(pendingCharts.Select(file => file.GetChartName()), StringComparer.Ordinal);
@@ -244,9 +245,9 @@ namespace HmiExport
                 string dataXml = Path.Combine(round, "Data.xml");
                 ChartXmlWriter.Write(ChartExporter2.BuildFromCharts(attempts, Environment.UserName, DateTime.Now, sequenceBefore), dataXml);
                 string zipFile = Path.Combine(round, "charts.xml.zip");
-                ChartExporter.Compress(dataXml, zipFile);
+                ChartExporter.PackDataXml(dataXml, zipFile);
 
-                ImportOutcome import = ChartExporter.Import(validator, zipFile, true);
+                ImportOutcome import = ChartExporter.RunExportWithFlag(validator, zipFile, true);
                 // An error here refuses the whole zip, so every chart of this round is failed and
                 // the charts of an earlier round keep their outcome.
                 if (import.Error != null)
@@ -261,31 +262,31 @@ namespace HmiExport
                 }
                 // Messages assigned to a chart are reported on that chart; the loop below adds
                 // only the ones no chart claimed, so none is shown twice.
-                Dictionary<LogMessage, List<string>> referencedBlocks = WarningsFromMessages(import.GetMessages(), attempts, chartInfos);
-                foreach (string message in import.GetDialogMessages())
+                Dictionary<LogMessage, List<string>> referencedBlocks = WarningsFromMessages(import.GetBlocks(), attempts, chartInfos);
+                foreach (string message in import.GetMessages())
                 {
                     // the add-on closed the TIA Portal dialog itself
                     result.Messages.Add(ExportMessage.Error(result.Plc, ChartCategory, "TIA Portal showed the message \"" + message + "\" - the add-on closed it (OK).", null, null));
                 }
-                foreach (LogMessage m in import.GetMessages().Where(message => (message.IsError() || message.IsWarning()) && !referencedBlocks.ContainsKey(message)))
+                foreach (LogMessage m in import.GetBlocks().Where(message => (message.IsError || message.IsWarning) && !referencedBlocks.ContainsKey(message)))
                 {
-                    result.Messages.Add(m.IsError()
-                        ? ExportMessage.Error(result.Plc, ChartCategory, "TIA Portal: " + m.Message(), m.Category(), null)
-                        : ExportMessage.Warning(result.Plc, ChartCategory, "TIA Portal: " + m.Message(), m.Category(), null));
+                    result.Messages.Add(m.IsError
+                        ? ExportMessage.Error(result.Plc, ChartCategory, "TIA Portal: " + m.Message, m.Category, null)
+                        : ExportMessage.Warning(result.Plc, ChartCategory, "TIA Portal: " + m.Message, m.Category, null));
                 }
 
-                ChartExportResult after = ChartExporter.Export(validator,
+                ChartExportResult after = ChartExporter.ExportCharts(validator,
                     attempts.Select(file => file.GetChartName()).ToList(), Path.Combine(round, "after"));
                 if (after.Error != null)
                 {
                     result.Messages.Add(ExportMessage.Warning(result.Plc, ChartCategory, "Reading the charts back from TIA Portal failed: " + after.Error, null, null));
                     return;
                 }
-                Dictionary<string, XDocument> exported = after.GetCharts()
+                Dictionary<string, XDocument> exported = after.GetAllItems()
                     .Where(chart => attempts.Any(file => file.GetChartName() == chart.GetName()))
                     .ToDictionary(chart => chart.GetName(), chart => chart.GetDocument(), StringComparer.Ordinal);
-                Dictionary<string, string> tasksAfter = after.GetTasks();
-                string relocation = ChartSequenceRules.DescribeSequenceChange(sequenceBefore, after.GetSequence(), tasksBefore, tasksAfter);
+                Dictionary<string, string> tasksAfter = after.MergeProperties();
+                string relocation = ChartSequenceRules.DescribeSequenceChange(sequenceBefore, after.GetDistinctNames(), tasksBefore, tasksAfter);
                 if (relocation != null)
                 {
                     result.Messages.Add(ExportMessage.Warning(result.Plc, ChartCategory, "TIA Portal changed the run sequence of the charts: " + relocation + " - check Charts > Chart sequence & extras in TIA Portal.", null, null));
@@ -358,13 +359,13 @@ namespace HmiExport
         {
             Dictionary<string, ChartFile> byName = charts.ToDictionary(chart => chart.GetChartName(), StringComparer.Ordinal);
             Dictionary<LogMessage, List<string>> result = new Dictionary<LogMessage, List<string>>();
-            foreach (LogMessage message in messages.Where(item => item.IsError() || item.IsWarning()))
+            foreach (LogMessage message in messages.Where(item => item.IsError || item.IsWarning))
             {
                 List<string> names = new List<string>();
                 // Source and message are searched together; the lookbehind skips a slash preceded
                 // by a word character or another slash, so parts of a path like a/b/c do not count
                 // as a name.
-                foreach (Match match in SlashedNamePattern.Matches(message.Source() + " " + message.Message()))
+                foreach (Match match in SlashedNamePattern.Matches(message.Source + " " + message.Message))
                 {
                     string name = match.Groups[1].Value;
                     if (byName.ContainsKey(name) && !names.Contains(name))
@@ -374,9 +375,9 @@ namespace HmiExport
                 }
                 // The message target counts only when no /name/ in the text matched a chart of
                 // this round.
-                if (names.Count == 0 && byName.ContainsKey(message.Target()))
+                if (names.Count == 0 && byName.ContainsKey(message.Target))
                 {
-                    names.Add(message.Target());
+                    names.Add(message.Target);
                 }
                 if (names.Count == 0)
                 {
@@ -384,13 +385,13 @@ namespace HmiExport
                 }
                 // Warnings map to an empty list so they are still recognised as assigned but never
                 // mark a chart as the cause of a dropped import.
-                result[message] = message.IsError() ? names : new List<string>();
+                result[message] = message.IsError ? names : new List<string>();
                 foreach (string name in names)
                 {
                     info[byName[name]].Issues.Add(new CfcChartIssueInfo
                     {
-                        Severity = message.IsError() ? "error" : "warning",
-                        Message = "TIA Portal: " + message.Message() + (message.Source().Length > 0 ? " (" + message.Source() + ")" : "")
+                        Severity = message.IsError ? "error" : "warning",
+                        Message = "TIA Portal: " + message.Message + (message.Source.Length > 0 ? " (" + message.Source + ")" : "")
                     });
                 }
             }
@@ -441,7 +442,7 @@ namespace HmiExport
                 else if (!IsCompiled(value))
                 {
                     // Without addIssues an uncompiled block is only a warning and is not compiled;
-                    // this method is always called with true here.
+                    // the check of the chart files (ValidateCfcCharts with a device) calls it so.
                     if (!addIssues)
                     {
                         foreach (ChartFile item2 in item.Value.Item2.Distinct())
@@ -590,15 +591,15 @@ namespace HmiExport
         {
             // Before the import, the charts that do not exist yet make TIA Portal report missing
             // objects; ignoreMissingObjects drops those expected messages.
-            foreach (LogMessage message in messages.Where(item => (item.IsError() || item.IsWarning())
+            foreach (LogMessage message in messages.Where(item => (item.IsError || item.IsWarning)
                 && (!ignoreMissingObjects || !LogReader.IsMissingObject(item))))
             {
-                result.Messages.Add(message.IsError()
-                    ? ExportMessage.Error(result.Plc, ChartCategory, "TIA Portal: " + message.Message(), message.Category(), null)
-                    : ExportMessage.Warning(result.Plc, ChartCategory, "TIA Portal: " + message.Message(), message.Category(), null));
+                result.Messages.Add(message.IsError
+                    ? ExportMessage.Error(result.Plc, ChartCategory, "TIA Portal: " + message.Message, message.Category, null)
+                    : ExportMessage.Warning(result.Plc, ChartCategory, "TIA Portal: " + message.Message, message.Category, null));
             }
             // Known dialogs are left out and each remaining text is reported once.
-            foreach (string dialog in dialogs.Where(item => !ChartExporter.IsKnownDialog(item)).Distinct())
+            foreach (string dialog in dialogs.Where(item => !ChartExporter.IsRootAdapter(item)).Distinct())
             {
                 result.Messages.Add(ExportMessage.Error(result.Plc, ChartCategory, "TIA Portal showed the message \"" + dialog + "\" - the add-on closed it (OK).", null, null));
             }
