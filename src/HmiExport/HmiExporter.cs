@@ -41,6 +41,33 @@ namespace HmiExport
         }
 
         /// <summary>
+        /// The ExportAllHmi route: all four parts of the device's classic WinCC software into one
+        /// root folder, counted into one result.
+        /// </summary>
+        internal static ExportResult ExportAll(DeviceLocator devices, string deviceName, string exportPath)
+        {
+            var device = devices.FindDevice(deviceName);
+            if (device == null)
+                return new ExportResult { Error = "Device not found: " + deviceName };
+            var hmiTarget = HmiImporter.FindHmiTarget(device.DeviceItems);
+            // A device without classic WinCC software goes to the WinCC Unified branch here.
+            if (hmiTarget == null)
+                return new ExportResult { Error = deviceName + " has no classic WinCC software" };
+            var result = new ExportResult { FilePath = exportPath };
+            var exporter = new HmiExporter(new TiaExportOptions { OverwriteExisting = true }, result.Messages);
+            exporter.ExportHmi(hmiTarget, exportPath);
+            exporter.ExportTags(hmiTarget, exportPath);
+            exporter.ExportConnections(hmiTarget, exportPath);
+            exporter.ExportCyclesAndLists(hmiTarget, exportPath);
+            result.SuccessCount = exporter.SuccessCount;
+            result.ErrorCount = exporter.ErrorCount;
+            result.SkippedCount = exporter.SkippedCount;
+            result.ItemCount = exporter.SuccessCount + exporter.ErrorCount + exporter.SkippedCount;
+            result.Success = exporter.ErrorCount == 0;
+            return result;
+        }
+
+        /// <summary>
         /// Export entire HMI structure from HmiTarget
         /// </summary>
         internal void ExportHmi(HmiTarget hmiTarget, string rootFolder)
@@ -248,7 +275,7 @@ namespace HmiExport
         /// </summary>
         private static string MakeFolder(string rootFolder, string typeName)
         {
-            return Path.Combine(EnumerableExtensions.Concat((IEnumerable<string>)new string[] { rootFolder }, ExportFormat.FromTypeName(typeName).GetPathSegments()).ToArray());
+            return Path.Combine(Enumerable.Concat((IEnumerable<string>)new string[] { rootFolder }, ExportFormat.GetObjectType(typeName).FolderSegments).ToArray());
         }
 
         /// <summary>

@@ -48,7 +48,7 @@ namespace HmiExport
                         return new { ok = false, error = "No project selected" };
                     }
 
-                    Siemens.Engineering.HW.Device device = _devices.Get(deviceName);
+                    Siemens.Engineering.HW.Device device = _devices.FindDevice(deviceName);
                     if (device == null)
                     {
                         return new { ok = false, error = "Device not found: " + deviceName };
@@ -186,7 +186,7 @@ namespace HmiExport
                         return new { ok = false, error = "No project selected" };
                     }
 
-                    Siemens.Engineering.HW.Device device = _devices.Get(deviceName);
+                    Siemens.Engineering.HW.Device device = _devices.FindDevice(deviceName);
                     if (device == null)
                     {
                         return new { ok = false, error = "Device not found: " + deviceName };
@@ -315,10 +315,10 @@ namespace HmiExport
             // entries are not tried.
             foreach (string entry in new[] { "Hmi.Screen.Screen", "Hmi.Screen.ScreenTemplate", "Hmi.Screen.ScreenPopup", "Hmi.Tag.TagTable", "Hmi.RuntimeScripting.VBScript" })
             {
-                ExportFormat.FolderPattern pattern = ExportFormat.GetPattern(entry);
+                ExportFormat.FolderPattern pattern = ExportFormat.GetObjectType(entry);
                 List<string> names;
                 // names.Count != 0 excludes the type's root folder, which always exists.
-                if (ProjectLocator.TryMatchRelativePath(root, pattern.FolderHierarchy, out names) && names.Count != 0)
+                if (ProjectLocator.TryMatchRelativePath(root, pattern.FolderSegments, out names) && names.Count != 0)
                 {
                     // With create false this is only an existence check. An existing folder
                     // returns null, meaning nothing to create.
@@ -654,7 +654,7 @@ namespace HmiExport
                 {
                     // Any screen item found counts as grouped content and keeps the screen. If
                     // reading the items throws, the reason is null, so the screen stays deletable.
-                    return EngineeringObjectReader.CollectScreenItemBounds(screen).Count > 0 ? ScreenFile.GroupedItemsKeptReason : null;
+                    return EngineeringObjectReader.CollectScreenItemBounds(screen).Count > 0 ? ScreenFile.GroupedItemsKeptReason() : null;
                 }
                 catch (Exception)
                 {
@@ -784,7 +784,7 @@ namespace HmiExport
         /// </summary>
         private static string GetName(IDictionary<string, object> node)
         {
-            return Convert.ToString(ScreenFile.GetValue(node, "Name")) ?? "";
+            return Convert.ToString(ScreenFile.GetProperty(node, "Name")) ?? "";
         }
 
         /// <summary>
@@ -833,18 +833,18 @@ namespace HmiExport
         /// </summary>
         private static void CollectComposition(HmiTarget hmi, ProjectLocator.ProjectRoot root, string typeIdentifier, Func<FolderNode> collectRootFolder, ObjectKind kind, DeletionPlan plan)
         {
-            ExportFormat.FolderPattern pattern = ExportFormat.GetPattern(typeIdentifier);
+            ExportFormat.FolderPattern pattern = ExportFormat.GetObjectType(typeIdentifier);
             List<string> names;
             // The selected export folder must lie inside this type's folder hierarchy; otherwise
             // the type is not touched.
-            if (!ProjectLocator.TryMatchRelativePath(root, pattern.FolderHierarchy, out names))
+            if (!ProjectLocator.TryMatchRelativePath(root, pattern.FolderSegments, out names))
             {
                 return;
             }
-            string path = Path.Combine(new[] { root.Root }.Concat(pattern.FolderHierarchy).ToArray());
+            string path = Path.Combine(new[] { root.Root }.Concat(pattern.FolderSegments).ToArray());
             // Only XML files whose type identifier equals this type contribute names, so screen
             // and pop-up files in the same tree do not mix.
-            HashSet<string> namesInFolder = ReadNamesInFolder(path, pattern.DisplayName, file => ExportFormat.GetTypeIdentifier(file) == typeIdentifier ? ExportFormat.GetObjectName(file) : null, "*.xml", plan);
+            HashSet<string> namesInFolder = ReadNamesInFolder(path, pattern.DisplayName, file => ExportFormat.ReadRootElementName(file) == typeIdentifier ? ExportFormat.GetDisplayName(file) : null, "*.xml", plan);
             if (namesInFolder == null)
             {
                 return;
@@ -859,16 +859,16 @@ namespace HmiExport
         /// </summary>
         private static void CollectList(ProjectLocator.ProjectRoot root, string typeIdentifier, string itemScope, int order, Func<IEnumerable<DeleteEntry>> entries, DeletionPlan plan)
         {
-            ExportFormat.FolderPattern pattern = ExportFormat.GetPattern(typeIdentifier);
+            ExportFormat.FolderPattern pattern = ExportFormat.GetObjectType(typeIdentifier);
             List<string> names;
             // These types have no folders, so they are only checked when the export root is the
             // type folder itself.
-            if (!ProjectLocator.TryMatchRelativePath(root, pattern.FolderHierarchy, out names) || names.Count > 0)
+            if (!ProjectLocator.TryMatchRelativePath(root, pattern.FolderSegments, out names) || names.Count > 0)
             {
                 return;
             }
-            string path = Path.Combine(new[] { root.Root }.Concat(pattern.FolderHierarchy).ToArray());
-            HashSet<string> namesInFolder = ReadNamesInFolder(path, pattern.DisplayName, file => ExportFormat.GetTypeIdentifier(file) == typeIdentifier ? ExportFormat.GetObjectName(file) : null, "*.xml", plan);
+            string path = Path.Combine(new[] { root.Root }.Concat(pattern.FolderSegments).ToArray());
+            HashSet<string> namesInFolder = ReadNamesInFolder(path, pattern.DisplayName, file => ExportFormat.ReadRootElementName(file) == typeIdentifier ? ExportFormat.GetDisplayName(file) : null, "*.xml", plan);
             if (namesInFolder == null)
             {
                 return;

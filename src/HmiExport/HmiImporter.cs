@@ -16,6 +16,7 @@ using Siemens.Engineering.Hmi.Tag;
 using Siemens.Engineering.Hmi.TextGraphicList;
 using Siemens.Engineering.HW;
 using Siemens.Engineering.HW.Features;
+using ExportOptions = Siemens.Engineering.ExportOptions;
 
 namespace HmiExport
 {
@@ -44,7 +45,7 @@ namespace HmiExport
                         return (object)new { Success = false, Message = "No project selected", Messages = messages };
                     }
 
-                    var device = devices.A(deviceName);
+                    var device = devices.FindDevice(deviceName);
                     if (device == null)
                     {
                         return (object)new { Success = false, Message = "Device not found: " + deviceName, Messages = messages };
@@ -61,20 +62,20 @@ namespace HmiExport
                         return (object)new { Success = false, Message = "File not found: " + filePath, Messages = messages };
                     }
 
-                    var elementClass = ExportFormat.B(filePath);
-                    var type = ExportFormat.A(elementClass);
+                    var elementClass = ExportFormat.ReadRootElementName(filePath);
+                    var type = ExportFormat.FindObjectType(elementClass);
                     if (type == null)
                     {
                         return (object)new { Success = false, Message = Path.GetFileName(filePath) + " is no classic WinCC object of TIA Portal (" + (elementClass ?? "no Hmi.* element") + ")", Messages = messages };
                     }
 
-                    var objectName = ExportFormat.b(filePath);
-                    if (!type.B())
+                    var objectName = ExportFormat.GetDisplayName(filePath);
+                    if (!type.IsSelectable)
                     {
                         return (object)new { Success = false, Message = "TIA Portal Openness cannot import the " + objectName + " - change it in TIA Portal", Messages = messages };
                     }
 
-                    var requestedFolderPath = ExportFormat.A(filePath, type);
+                    var requestedFolderPath = ExportFormat.GetRelativeSegments(filePath, type);
 
                     // an object in TIA Portal is found by its name only - replace where it is
                     // if it is in another folder than the path of the exported file says
@@ -86,7 +87,7 @@ namespace HmiExport
                     // path and always match.
                     if (existingFolderPath != null && !ProjectLocator.SequencesMatch(existingFolderPath, requestedFolderPath))
                     {
-                        messages.Add(ExportMessage.Info(objectName, type.A(), "'" + objectName + "' is in the folder '" + FormatFolderPath(existingFolderPath) + "' in TIA Portal - replaced there (the file is in '" + FormatFolderPath(requestedFolderPath) + "')"));
+                        messages.Add(ExportMessage.Info(objectName, type.RootElementName, "'" + objectName + "' is in the folder '" + FormatFolderPath(existingFolderPath) + "' in TIA Portal - replaced there (the file is in '" + FormatFolderPath(requestedFolderPath) + "')"));
                         // From here on every step works in the existing folder, both the content
                         // compare and the import.
                         requestedFolderPath = existingFolderPath;
@@ -96,13 +97,13 @@ namespace HmiExport
                     // when its folder differs from the file.
                     var exists = existingFolderPath != null;
 
-                    if (type.A() == "Hmi.Screen.Screen")
+                    if (type.RootElementName == "Hmi.Screen.Screen")
                     {
                         // TIA Portal stops on a screen whose screen number another screen has already
-                        var duplicates = ExportFormat.c(filePath);
+                        var duplicates = ExportFormat.FindSiblingScreens(filePath);
                         if (duplicates.Count > 0)
                         {
-                            return (object)new { Success = false, Message = "Screen " + objectName + " has the screen number " + ExportFormat.C(filePath) + " of " + string.Join(", ", duplicates) + " - TIA Portal would stop on this import. " +
+                            return (object)new { Success = false, Message = "Screen " + objectName + " has the screen number " + ExportFormat.ReadNumber(filePath) + " of " + string.Join(", ", duplicates) + " - TIA Portal would stop on this import. " +
                                                                             "Give one of the screens another number (<Number> in its file), then export again.", Messages = messages };
                         }
                     }
@@ -119,7 +120,7 @@ namespace HmiExport
                         // looked at as an existing one.
                         if (!addOnly)
                         {
-                            messages.Add(ExportMessage.Info(objectName, type.A(), identical == true ? "'" + objectName + "' is identical - skipped" : "Exists in TIA Portal - skipped (overwriting is off)"));
+                            messages.Add(ExportMessage.Info(objectName, type.RootElementName, identical == true ? "'" + objectName + "' is identical - skipped" : "Exists in TIA Portal - skipped (overwriting is off)"));
                         }
                         return (object)new
                         {
@@ -127,11 +128,11 @@ namespace HmiExport
                             AddedOnly = addOnly,
                             Skipped = !addOnly,
                             Identical = identical,
-                            ObjectType = type.A(),
+                            ObjectType = type.RootElementName,
                             ObjectName = objectName,
                             FolderPath = requestedFolderPath,
                             Replaced = exists,
-                            Created = 1,
+                            Created = 0,
                             Updated = 0,
                             Unchanged = !addOnly ? 1 : 0,
                             Failed = 0,
@@ -156,7 +157,7 @@ namespace HmiExport
                     catch (Exception ex)
                     {
                         // read-only server project or an editor lock - import anyway
-                        messages.Add(ExportMessage.Warning(objectName, type.A(), "No undoable transaction (" + ex.Message + ") - imported directly"));
+                        messages.Add(ExportMessage.Warning(objectName, type.RootElementName, "No undoable transaction (" + ex.Message + ") - imported directly"));
                     }
 
                     List<string> importedNames;
@@ -179,11 +180,11 @@ namespace HmiExport
                     }
 
                     var folderText = requestedFolderPath.Count > 0 ? " in " + string.Join("/", requestedFolderPath) : "";
-                    messages.Add(ExportMessage.Success(objectName, type.A(), filePath, (exists ? "Replaced" : "Created") + folderText));
+                    messages.Add(ExportMessage.Success(objectName, type.RootElementName, filePath, (exists ? "Replaced" : "Created") + folderText));
                     return (object)new
                     {
                         Success = true,
-                        ObjectType = type.A(),
+                        ObjectType = type.RootElementName,
                         ObjectName = objectName,
                         FolderPath = requestedFolderPath,
                         Replaced = exists,
@@ -211,7 +212,7 @@ namespace HmiExport
         /// </summary>
         private static List<string> ImportFile(HmiTarget target, ExportFormat.FolderPattern type, IList<string> folderPath, FileInfo file, ImportOptions importOptions)
         {
-            switch (type.A())
+            switch (type.RootElementName)
             {
                 case "Hmi.Screen.Screen":
                     return ToNameList(GetOrCreateScreenFolder(target.ScreenFolder, folderPath, true).Screens.Import(file, importOptions).Select(s => s.Name));
@@ -246,7 +247,7 @@ namespace HmiExport
                     return ToNameList(target.GraphicLists.Import(file, importOptions).Select(s => s.Name));
 
                 default:
-                    throw new NotSupportedException(type.A() + " cannot be imported");
+                    throw new NotSupportedException(type.RootElementName + " cannot be imported");
             }
         }
 
@@ -262,11 +263,11 @@ namespace HmiExport
             var exportedPath = Path.Combine(Path.GetTempPath(), "pelsaro-hmi-compare-" + Guid.NewGuid().ToString("N") + ".xml");
             try
             {
-                return ExportExisting(target, type, folderPath, objectName, new FileInfo(exportedPath)) && FileComparer.A(exportedPath, filePath, null);
+                return ExportExisting(target, type, folderPath, objectName, new FileInfo(exportedPath)) && FileComparer.IsEquivalent(exportedPath, filePath, null);
             }
             catch (Exception ex)
             {
-                messages.Add(ExportMessage.Warning(objectName, type.A(), "Could not compare '" + objectName + "' with TIA Portal (" + ex.Message + ") - it is imported"));
+                messages.Add(ExportMessage.Warning(objectName, type.RootElementName, "Could not compare '" + objectName + "' with TIA Portal (" + ex.Message + ") - it is imported"));
                 return false;
             }
             finally
@@ -294,7 +295,7 @@ namespace HmiExport
         /// </summary>
         private static bool ExportExisting(HmiTarget target, ExportFormat.FolderPattern type, IList<string> folderPath, string objectName, FileInfo file)
         {
-            switch (type.A())
+            switch (type.RootElementName)
             {
                 case "Hmi.Screen.Screen":
                     return InvokeIfFound(GetOrCreateScreenFolder(target.ScreenFolder, folderPath, false)?.Screens.Find(objectName), screen => screen.Export(file, ExportOptions.WithDefaults));
@@ -347,7 +348,7 @@ namespace HmiExport
         private static List<string> FindFolderPath(HmiTarget target, ExportFormat.FolderPattern type, string objectName)
         {
             var folderPath = new List<string>();
-            switch (type.A())
+            switch (type.RootElementName)
             {
                 case "Hmi.Screen.Screen":
                     return FindFolderPath(target.ScreenFolder, objectName, folderPath);

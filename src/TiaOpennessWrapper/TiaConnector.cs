@@ -37,6 +37,9 @@ namespace TiaOpennessWrapper
             _router.Register("ImportProjectGraphics", language.ImportProjectGraphics);
             ProjectMethodsHandler project = new ProjectMethodsHandler(() => Service);
             _router.Register("ValidateProject", project.ValidateProject);
+            HmiMethodsHandler hmi = new HmiMethodsHandler(() => Service);
+            _router.Register("ExportAllHmi", hmi.ExportAllHmi);
+            _router.Register("ImportClassicHmiFileToTia", hmi.ImportClassicHmiFileToTia);
         }
 
         /// <summary>The open project's facade; null until Connect.</summary>

@@ -48,6 +48,12 @@ namespace App.MultiLingual
                 // lists" gives two segments. The array is rebuilt on every call.
                 get { return this.FolderPath.Split(new char[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries); }
             }
+
+            internal string DisplayName
+            {
+                // The label in messages: the last folder segment, e.g. "Text lists".
+                get { return this.FolderSegments.Last(); }
+            }
         }
 
         /// <summary>
