@@ -39,6 +39,9 @@ namespace TiaOpennessWrapper
             _router.Register("ValidateProject", project.ValidateProject);
             DownloadMethodsHandler download = new DownloadMethodsHandler(() => Service);
             _router.Register("DownloadToPlc", download.DownloadToPlc);
+            HmiMethodsHandler hmi = new HmiMethodsHandler(() => Service);
+            _router.Register("ExportAllHmi", hmi.ExportAllHmi);
+            _router.Register("ImportClassicHmiFileToTia", hmi.ImportClassicHmiFileToTia);
         }
 
         /// <summary>The open project's facade; null until Connect.</summary>
