@@ -45,13 +45,13 @@ namespace FunctionChartExport
                     return new { Success = false, Error = errMsg, FilePath = importPath, Messages = messages };
                 }
 
-                string tagName = FileComparer.GetTechnologicalObjectName(importPath)
+                string tagName = BlockNameIndex.ReadXmlElementName(importPath, "SW.TechnologicalObjects.")
                                  ?? Path.GetFileNameWithoutExtension(importPath);
                 var (existing, existingGroup) = FindTechnologicalObject(taoGroup, tagName);
 
                 if (ExistenceRules.IsOverwriteAllowed(existing != null, options.Overwrite))
                 {
-                    messages.Add(ExportMessage.Info(fileName, "TechnologyObject", ExistenceRules.AlreadyExistsMessage("Technology object", tagName)));
+                    messages.Add(ExportMessage.Info(fileName, "TechnologyObject", ExistenceRules.BuildExistsMessage("Technology object", tagName)));
                     return new { Success = true, Skipped = true, FilePath = importPath, Messages = messages };
                 }
 
@@ -62,7 +62,7 @@ namespace FunctionChartExport
                     try
                     {
                         existing.Export(new FileInfo(snapshot), Siemens.Engineering.ExportOptions.WithDefaults);
-                        if (FileComparer.IsEquivalent(importPath, snapshot, null))
+                        if (FileComparer.IsEquivalent(importPath, snapshot))
                         {
                             messages.Add(ExportMessage.Info(fileName, "TechnologyObject",
                                 $"Technology object '{tagName}' is identical - skipped"));
@@ -96,7 +96,7 @@ namespace FunctionChartExport
                 {
                     // TIA's own reason tells the user why the file was rejected.
                     string exDetail = ExceptionFormatter.Format(ex);
-                    string errMsg = $"TIA Portal rejected {fileName}: {ErrorTextTranslator.Translate(exDetail)} - nothing was imported"
+                    string errMsg = $"TIA Portal rejected {fileName}: {CompileMessageFormatter.FormatMessage(exDetail)} - nothing was imported"
                         + (existing != null ? $", technology object '{tagName}' in TIA Portal is unchanged" : "");
                     messages.Add(ExportMessage.Error(fileName, "TechnologyObject", errMsg, exDetail, importPath));
                     return new { Success = false, Error = errMsg, FilePath = importPath, Messages = messages };
@@ -146,7 +146,7 @@ namespace FunctionChartExport
         private static TechnologicalInstanceDBGroup GetOrCreateGroupFromPath(TechnologicalInstanceDBGroup baseGroup, string importPath)
         {
             var group = baseGroup;
-            foreach (var groupName in PathSplitter.Split(importPath))
+            foreach (var groupName in TechnologyFolderLocator.GetPathBelowTechnologyFolder(importPath))
             {
                 group = group.Groups.FirstOrDefault(g => string.Equals(g.Name, groupName, StringComparison.OrdinalIgnoreCase))
                         ?? group.Groups.Create(groupName);

@@ -30,11 +30,11 @@ namespace FunctionChartExport
                 var fileText = System.IO.File.ReadAllText(sourceFilePath);
                 // The name is taken from the document element, falling back to the file name
                 // without its extension. For example, Motor.udt falls back to Motor.
-                string typeName = UdtNameReader.GetDocumentElementName(fileText) ?? fileBaseName;
+                string typeName = BlockNameReader.ExtractBlockName(fileText) ?? fileBaseName;
 
                 PlcTypeGroup baseGroup = importOptions.GetTargetTypeGroup() ?? plc.TypeGroup;
                 PlcTypeGroup targetGroup = baseGroup;
-                PlcTypeUserGroup? targetUserGroup = null;
+                PlcTypeUserGroup? targetUserGroup = baseGroup as PlcTypeUserGroup;
                 string groupNote = "";
                 if (importOptions.IsSubtree() && !string.IsNullOrEmpty(importOptions.GetSubtreeRootPathString()))
                 {

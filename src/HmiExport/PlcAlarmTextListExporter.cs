@@ -45,7 +45,7 @@ namespace HmiExport
                 {
                     // The locator reports failure through Item3. Item1 is read only after Item3
                     // was found to be null.
-                    var located = PlcSoftwareLocator.FindPlcSoftware(devices, currentProject, deviceName);
+                    var located = PlcSoftwareLocator.FindDeviceAndPlc(devices, currentProject, deviceName);
                     var plcSoftware = located.Item1;
                     var locateError = located.Item3;
                     if (locateError != null)
@@ -93,7 +93,7 @@ namespace HmiExport
                     return (object)new
                     {
                         Success = true,
-                        Total = stats.firstPart + stats.thirdPart,
+                        Total = stats.Sum(),
                         Successful = stats.firstPart,
                         Errors = stats.secondPart,
                         Unchanged = stats.thirdPart,

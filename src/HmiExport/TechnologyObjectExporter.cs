@@ -82,7 +82,7 @@ namespace HmiExport
                     string technologyObjectsFolder = Path.Combine(exportPath, "Technology objects");
                     Directory.CreateDirectory(technologyObjectsFolder);
 
-                    ExportGroup(technologyObjectGroup, technologyObjectsFolder, options, messages, ref exportedCount, ref skippedCount, ref errorCount);
+                    ExportGroup(technologyObjectGroup, technologyObjectsFolder, options, messages, ref exportedCount, ref errorCount, ref skippedCount);
 
                     return new
                     {
@@ -298,7 +298,7 @@ namespace HmiExport
                     // The fresh export is compared with the file on disk. If the comparer reports
                     // a match, the old file stays untouched and counts as skipped, the same as an
                     // existing file kept on purpose.
-                    if (global::FunctionChartExport.FileComparer.A(filePath, tempFilePath))
+                    if (global::FunctionChartExport.FileComparer.IsEquivalent(filePath, tempFilePath))
                     {
                         messages.Add(ExportMessage.Info(displayName, "TechnologyObject", "No changes: " + fileName));
                         return ExportResult.Skipped;
@@ -341,13 +341,13 @@ namespace HmiExport
                 return (null, CreateErrorResult("No project selected"));
             }
 
-            Device device = deviceLocator.A(deviceName);
+            Device device = deviceLocator.FindDevice(deviceName);
             if (device == null)
             {
                 return (null, CreateErrorResult("Device not found"));
             }
 
-            PlcSoftware plcSoftware = deviceLocator.A(device);
+            PlcSoftware plcSoftware = deviceLocator.GetPlcSoftware(device);
             if (plcSoftware == null)
             {
                 return (null, CreateErrorResult("PLC software not found"));

@@ -37,6 +37,13 @@ namespace TiaOpennessWrapper
             _router.Register("ImportProjectGraphics", language.ImportProjectGraphics);
             ProjectMethodsHandler project = new ProjectMethodsHandler(() => Service);
             _router.Register("ValidateProject", project.ValidateProject);
+            PlcMethodsHandler plc = new PlcMethodsHandler(() => Service);
+            _router.Register("ExportPlcAlarmTextLists", plc.ExportPlcAlarmTextLists);
+            _router.Register("ExportTechnologyObjects", plc.ExportTechnologyObjects);
+            _router.Register("ImportXmlFileToTia", plc.ImportXmlFileToTia);
+            _router.Register("ImportXmlFolderToTia", plc.ImportXmlFolderToTia);
+            _router.Register("ImportXlsxFileToTia", plc.ImportXlsxFileToTia);
+            _router.Register("ImportXlsxFolderToTia", plc.ImportXlsxFolderToTia);
         }
 
         /// <summary>The open project's facade; null until Connect.</summary>
