@@ -42,6 +42,13 @@ namespace TiaOpennessWrapper
             HmiMethodsHandler hmi = new HmiMethodsHandler(() => Service);
             _router.Register("ExportAllHmi", hmi.ExportAllHmi);
             _router.Register("ImportClassicHmiFileToTia", hmi.ImportClassicHmiFileToTia);
+            PlcMethodsHandler plc = new PlcMethodsHandler(() => Service);
+            _router.Register("ExportPlcAlarmTextLists", plc.ExportPlcAlarmTextLists);
+            _router.Register("ExportTechnologyObjects", plc.ExportTechnologyObjects);
+            _router.Register("ImportXmlFileToTia", plc.ImportXmlFileToTia);
+            _router.Register("ImportXmlFolderToTia", plc.ImportXmlFolderToTia);
+            _router.Register("ImportXlsxFileToTia", plc.ImportXlsxFileToTia);
+            _router.Register("ImportXlsxFolderToTia", plc.ImportXlsxFolderToTia);
         }
 
         /// <summary>The open project's facade; null until Connect.</summary>
