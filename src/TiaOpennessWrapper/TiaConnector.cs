@@ -39,6 +39,16 @@ namespace TiaOpennessWrapper
             _router.Register("ValidateProject", project.ValidateProject);
             DownloadMethodsHandler download = new DownloadMethodsHandler(() => Service);
             _router.Register("DownloadToPlc", download.DownloadToPlc);
+            HmiMethodsHandler hmi = new HmiMethodsHandler(() => Service);
+            _router.Register("ExportAllHmi", hmi.ExportAllHmi);
+            _router.Register("ImportClassicHmiFileToTia", hmi.ImportClassicHmiFileToTia);
+            PlcMethodsHandler plc = new PlcMethodsHandler(() => Service);
+            _router.Register("ExportPlcAlarmTextLists", plc.ExportPlcAlarmTextLists);
+            _router.Register("ExportTechnologyObjects", plc.ExportTechnologyObjects);
+            _router.Register("ImportXmlFileToTia", plc.ImportXmlFileToTia);
+            _router.Register("ImportXmlFolderToTia", plc.ImportXmlFolderToTia);
+            _router.Register("ImportXlsxFileToTia", plc.ImportXlsxFileToTia);
+            _router.Register("ImportXlsxFolderToTia", plc.ImportXlsxFolderToTia);
             CfcMethodsHandler cfc = new CfcMethodsHandler(() => Service);
             _router.Register("ValidateCfcCharts", cfc.ValidateCfcCharts);
         }
