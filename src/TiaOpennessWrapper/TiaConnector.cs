@@ -51,6 +51,8 @@ namespace TiaOpennessWrapper
             _router.Register("ImportXlsxFolderToTia", plc.ImportXlsxFolderToTia);
             CfcMethodsHandler cfc = new CfcMethodsHandler(() => Service);
             _router.Register("ValidateCfcCharts", cfc.ValidateCfcCharts);
+            _router.Register("ImportCfcChartsToTia", cfc.ImportCfcChartsToTia);
+            _router.Register("ExportCfcCharts", cfc.ExportCfcCharts);
         }
 
         /// <summary>The open project's facade; null until Connect.</summary>

@@ -12,7 +12,9 @@ namespace TiaOpennessWrapper.Tests
     {
         private const string ProjectXml = """
             <Project Name="Plant">
-              <Device Name="PLC_1"><DeviceItem Name="PLC_1" Classification="CPU"><PlcSoftware Name="PLC_1"/></DeviceItem></Device>
+              <Device Name="PLC_1"><DeviceItem Name="PLC_1" Classification="CPU"><PlcSoftware Name="PLC_1">
+                <BlockGroup><FB Name="Motor" IsConsistent="false"/><FC Name="Valve"/></BlockGroup>
+              </PlcSoftware></DeviceItem></Device>
             </Project>
             """;
 
@@ -67,6 +69,54 @@ namespace TiaOpennessWrapper.Tests
             Assert.Contains(issues, i => i.StartsWith("error:") && i.Contains("has no pin Sped"));
             Assert.Contains(issues, i => i.StartsWith("warning:") && i.Contains("\"abc\" of pin Speed does not fit its data type Int"));
             Assert.Contains(issues, i => i.StartsWith("warning:") && i.Contains("<Foo> below <Program/ObjectList>"));
+        }
+
+        [Fact]
+        public async Task ValidateCfcChartsWithADeviceChecksTheBlockTypesInItsPlc()
+        {
+            string folder = await Call.Connect(_connector, ProjectXml);
+            string dir = WriteCharts(folder, ("a.cfc.xml", Chart("Line1", Speed("1"))), ("b.cfc.xml", Chart("Line2", Speed("1"), "Valve")), ("c.cfc.xml", Chart("Line3", Speed("1"), "Pump")));
+            var result = await Call.Route(_connector, "ValidateCfcCharts", new { paths = new[] { dir }, deviceName = "PLC_1" });
+            Assert.True((bool)result["blockTypesChecked"]);
+            Assert.EndsWith("2 with errors, 1 with warnings - FBs / FCs checked in PLC_1", (string)result["message"]);
+            string Issue(string chart) => (string)result["charts"].Single(c => (string)c["name"] == chart)["issues"].Last()["message"];
+            Assert.StartsWith("The block Motor is not compiled", Issue("Line1"));
+            Assert.Equal("Valve is FC in TIA Portal, the chart uses it as FB.", Issue("Line2"));
+            Assert.StartsWith("The block Pump (FB) is not in the program of PLC_1", Issue("Line3"));
+        }
+
+        [Fact]
+        public async Task ImportCfcChartsToTiaCreatesThenLeavesUnchangedThenUpdates()
+        {
+            string folder = await Call.Connect(_connector, ProjectXml);
+            string dir = WriteCharts(folder, ("a.cfc.xml", Chart("Line1", Speed("1"))), ("b.cfc.xml", Chart("Line2", Speed("2"))));
+            var parameters = new { deviceName = "PLC_1", paths = new[] { dir } };
+            var first = await Call.Route(_connector, "ImportCfcChartsToTia", parameters);
+            Assert.Equal("2 CFC chart file(s) for PLC_1: 2 created, 0 updated, 0 unchanged", (string)first["message"]);
+            Assert.Empty(first["charts"].SelectMany(c => c["differences"]));
+            Assert.Equal("2 CFC chart file(s) for PLC_1: 0 created, 0 updated, 2 unchanged", (string)(await Call.Route(_connector, "ImportCfcChartsToTia", parameters))["message"]);
+            File.WriteAllText(Path.Combine(dir, "a.cfc.xml"), Chart("Line1", Speed("50")));
+            var changed = await Call.Route(_connector, "ImportCfcChartsToTia", parameters);
+            Assert.Equal("2 CFC chart file(s) for PLC_1: 0 created, 1 updated, 1 unchanged", (string)changed["message"]);
+        }
+
+        [Fact]
+        public async Task ExportCfcChartsWritesTheImportedChartsThenLeavesThemUnchanged()
+        {
+            string folder = await Call.Connect(_connector, ProjectXml);
+            string dir = WriteCharts(folder, ("a.cfc.xml", Chart("Line1", Speed("1"))), ("b.cfc.xml", Chart("Line2", Speed("2"))));
+            await Call.Route(_connector, "ImportCfcChartsToTia", new { deviceName = "PLC_1", paths = new[] { dir } });
+            string charts = Path.Combine(folder, "Charts");
+            var all = await Call.Route(_connector, "ExportCfcCharts", new { deviceName = "PLC_1", exportPath = charts });
+            Assert.Equal("2 CFC chart(s) of PLC_1: 2 written, 0 unchanged", (string)all["message"]);
+            Assert.True(File.Exists(Path.Combine(charts, "Plant", "Line1.cfc.xml")));
+            var one = await Call.Route(_connector, "ExportCfcCharts", new { deviceName = "PLC_1", exportPath = charts, charts = new[] { "Line2" } });
+            Assert.Equal("1 CFC chart(s) of PLC_1: 0 written, 1 unchanged", (string)one["message"]);
+            var valid = await Call.Route(_connector, "ValidateCfcCharts", new { paths = new[] { charts } });
+            Assert.Equal(2, (int)valid["valid"]);
+            var missing = await Call.Route(_connector, "ExportCfcCharts", new { deviceName = "PLC_1", exportPath = charts, charts = new[] { "Nope" } });
+            Assert.False((bool)missing["success"]);
+            Assert.StartsWith("TIA Portal has no CFC chart", (string)missing["error"]);
         }
 
         [Fact]

@@ -15,7 +15,9 @@ public class PlcBlockUserGroup : PlcBlockGroup
 /// <summary>A block; its kind is its subclass, whose name gives the SimaticML root (e.g. "SW.Blocks.FB").</summary>
 public abstract class PlcBlock : EngineeringObject
 {
+    public PlcBlock() => AddService(new Compiler.BlockCompiler());
     public string Name { get; set; } = "";
+    public bool IsConsistent { get; internal set; } = true;
 }
 
 public class FB : PlcBlock;

@@ -21,5 +21,28 @@ namespace TiaOpennessWrapper.Interop.Handlers
             var deviceName = TiaRequestBinder.GetOptionalString(parameters, "deviceName", null);
             return svc!.ValidateCfcChartsAsync(paths, deviceName);
         }
+
+        internal Task<object?> ImportCfcChartsToTia(dynamic parameters)
+        {
+            if (!TiaConnectionGuard.TryGetService(_getService(), out var svc, out var err))
+                return Task.FromResult<object?>(err);
+            var deviceName = TiaRequestBinder.GetRequiredString(parameters, "deviceName");
+            var paths = TiaRequestBinder.GetOptionalStringArray(parameters, "paths");
+            // An existing chart is overwritten and an unchanged one left alone unless the request says otherwise.
+            var overwrite = TiaRequestBinder.GetOptionalBool(parameters, "overwrite", true);
+            var compileBlocks = TiaRequestBinder.GetOptionalBool(parameters, "compileBlocks", true);
+            var compare = TiaRequestBinder.GetOptionalBool(parameters, "compare", false);
+            return svc!.ImportCfcChartsAsync(deviceName, paths, overwrite, compileBlocks, compare);
+        }
+
+        internal Task<object?> ExportCfcCharts(dynamic parameters)
+        {
+            if (!TiaConnectionGuard.TryGetService(_getService(), out var svc, out var err))
+                return Task.FromResult<object?>(err);
+            var deviceName = TiaRequestBinder.GetRequiredString(parameters, "deviceName");
+            var exportPath = TiaRequestBinder.GetRequiredString(parameters, "exportPath");
+            var charts = TiaRequestBinder.GetOptionalStringArray(parameters, "charts");
+            return svc!.ExportCfcChartsAsync(deviceName, exportPath, charts);
+        }
     }
 }
