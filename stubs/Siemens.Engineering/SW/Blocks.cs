@@ -18,7 +18,10 @@ public abstract class PlcBlock : EngineeringObject
     public PlcBlock() => AddService(new Compiler.BlockCompiler());
     public string Name { get; set; } = "";
     public bool IsConsistent { get; internal set; } = true;
+    public ProgrammingLanguage ProgrammingLanguage { get; internal set; }
 }
+
+public enum ProgrammingLanguage { LAD, FBD, STL, SCL, DB, CFC }
 
 public class FB : PlcBlock;
 public class FC : PlcBlock;
