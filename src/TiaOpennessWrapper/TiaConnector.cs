@@ -44,6 +44,20 @@ namespace TiaOpennessWrapper
             _router.Register("ImportHwdDocuments", hardware.ImportHwdDocuments);
             DownloadMethodsHandler download = new DownloadMethodsHandler(() => Service);
             _router.Register("DownloadToPlc", download.DownloadToPlc);
+            HmiMethodsHandler hmi = new HmiMethodsHandler(() => Service);
+            _router.Register("ExportAllHmi", hmi.ExportAllHmi);
+            _router.Register("ImportClassicHmiFileToTia", hmi.ImportClassicHmiFileToTia);
+            PlcMethodsHandler plc = new PlcMethodsHandler(() => Service);
+            _router.Register("ExportPlcAlarmTextLists", plc.ExportPlcAlarmTextLists);
+            _router.Register("ExportTechnologyObjects", plc.ExportTechnologyObjects);
+            _router.Register("ImportXmlFileToTia", plc.ImportXmlFileToTia);
+            _router.Register("ImportXmlFolderToTia", plc.ImportXmlFolderToTia);
+            _router.Register("ImportXlsxFileToTia", plc.ImportXlsxFileToTia);
+            _router.Register("ImportXlsxFolderToTia", plc.ImportXlsxFolderToTia);
+            CfcMethodsHandler cfc = new CfcMethodsHandler(() => Service);
+            _router.Register("ValidateCfcCharts", cfc.ValidateCfcCharts);
+            _router.Register("ImportCfcChartsToTia", cfc.ImportCfcChartsToTia);
+            _router.Register("ExportCfcCharts", cfc.ExportCfcCharts);
         }
 
         /// <summary>The open project's facade; null until Connect.</summary>
