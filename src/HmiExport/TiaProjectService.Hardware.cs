@@ -24,5 +24,10 @@ namespace HmiExport
         {
             return new HwdDocumentService(() => Project).StartImport(documentPath);
         }
+
+        public Task<object> ExportWinccTagsAsync(string deviceName, string exportFilePath)
+        {
+            return new WinCcTagExporter(this).ExportAsync(Project, deviceName, exportFilePath);
+        }
     }
 }

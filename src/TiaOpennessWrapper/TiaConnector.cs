@@ -42,6 +42,7 @@ namespace TiaOpennessWrapper
             _router.Register("ImportNetworkFileToTia", hardware.ImportNetworkFileToTia);
             _router.Register("ExportHwdDocuments", hardware.ExportHwdDocuments);
             _router.Register("ImportHwdDocuments", hardware.ImportHwdDocuments);
+            _router.Register("ExportWinccTags", hardware.ExportWinccTags);
             DownloadMethodsHandler download = new DownloadMethodsHandler(() => Service);
             _router.Register("DownloadToPlc", download.DownloadToPlc);
             HmiMethodsHandler hmi = new HmiMethodsHandler(() => Service);

@@ -14,7 +14,7 @@ namespace TiaOpennessWrapper.Tests
               <Device Name="PLC_1">
                 <DeviceItem Name="Rack_0" TypeIdentifier="System:Rack.S71500"/>
                 <DeviceItem Name="PLC_1" Classification="CPU" TypeIdentifier="OrderNumber:6ES7 513-1AL02-0AB0/V2.9" PositionNumber="1">
-                  <PlcSoftware Name="PLC_1"/>
+                  <PlcSoftware Name="PLC_1"><TagTableGroup><PlcTagTable Name="Motors"><PlcTag Name="Start" DataTypeName="Bool" LogicalAddress="%I0.0"/></PlcTagTable></TagTableGroup></PlcSoftware>
                   <DeviceItem Name="PROFINET interface_1">
                     <NetworkInterface>
                       <Node Address="192.168.0.1" SubnetMask="255.255.255.0" PnDeviceName="plc-1" ConnectedSubnet="PN/IE_1"/>
@@ -156,6 +156,20 @@ namespace TiaOpennessWrapper.Tests
             Assert.Equal(2, (int)import["createdDevices"]);
             Assert.Contains(import["messages"], m => ((string)m["message"]).StartsWith("Device 'PLC_1' skipped"));
             Assert.Equal("OrderNumber:6ES7 155-6AU01-0BN0/V4.2", other.Service.FindDevice("IO_1").DeviceItems[0].TypeIdentifier);
+        }
+
+        [Fact]
+        public async Task WinccTagsOfAPlcExportedAndADeviceWithoutPlcRefused()
+        {
+            string folder = await Call.Connect(_connector, ProjectXml);
+            string file = Path.Combine(folder, "scada", "PLC_1.xml");
+            var result = await Call.Route(_connector, "ExportWinccTags", new { deviceName = "PLC_1", exportFilePath = file });
+            Assert.True((bool)result["success"], result.ToString());
+            Assert.Equal("PlcSoftware", (string)result["serviceOwner"]);
+            Assert.Contains("<Tag Name=\"Start\" DataType=\"Bool\" Address=\"%I0.0\" TagTable=\"Motors\" />", File.ReadAllText(file));
+
+            var refused = await Call.Route(_connector, "ExportWinccTags", new { deviceName = "IO_1", exportFilePath = file });
+            Assert.Equal("PLC software not found", (string)refused["Error"]);
         }
     }
 }

@@ -11,7 +11,11 @@ namespace Siemens.Engineering.SW;
 /// <summary>In the project file the groups are elements named after these properties, e.g. &lt;BlockGroup&gt;&lt;FB Name="Motor"/&gt;&lt;/BlockGroup&gt;.</summary>
 public class PlcSoftware : EngineeringObject
 {
-    public PlcSoftware() => AddService(new CfcChartProvider());
+    public PlcSoftware()
+    {
+        AddService(new CfcChartProvider());
+        AddService(new SCADAExporter.ScadaExportProvider());
+    }
     public string Name { get; set; } = "";
     public PlcBlockGroup BlockGroup => field ??= Own(new PlcBlockGroup());
     public PlcTypeGroup TypeGroup => field ??= Own(new PlcTypeGroup());

@@ -46,5 +46,14 @@ namespace TiaOpennessWrapper.Interop.Handlers
             var documentPath = TiaRequestBinder.GetRequiredString(parameters, "documentPath");
             return svc!.ImportHwdDocumentsAsync(documentPath);
         }
+
+        internal Task<object?> ExportWinccTags(dynamic parameters)
+        {
+            if (!TiaConnectionGuard.TryGetService(_getService(), out var svc, out var err))
+                return Task.FromResult<object?>(err);
+            var deviceName = TiaRequestBinder.GetRequiredString(parameters, "deviceName");
+            var exportFilePath = TiaRequestBinder.GetRequiredString(parameters, "exportFilePath");
+            return svc!.ExportWinccTagsAsync(deviceName, exportFilePath);
+        }
     }
 }
