@@ -48,7 +48,7 @@ namespace HmiExport {
 			Dictionary<string, object> dictionary = ScreenFile.CreateTypedNode(typeName);
 			SortedDictionary<string, object> writable = new SortedDictionary<string, object>(StringComparer.Ordinal);
 			SortedDictionary<string, object> readOnly = new SortedDictionary<string, object>(StringComparer.Ordinal);
-			IReadOnlyDictionary<string, string> notRead = AttributeReadPolicy.GetSkippedAttributes(engineeringObject.GetType().Name, ownerType);
+			IReadOnlyDictionary<string, string> notRead = OpennessDefects.GetSkippedProperties(engineeringObject.GetType().Name, ownerType);
 			// A read plan is used only when no attributes are skipped for this type and owner,
 			// because the plan's batch read cannot leave names out.
 			ReadPlan plan = ((this.UseAttributeInfos && notRead.Count == 0) ? this.GetReadPlan(engineeringObject, path) : null);
@@ -260,8 +260,8 @@ namespace HmiExport {
 		/// Re-throws a failure that the read policy treats as fatal as an InvalidOperationException whose message
 		/// names the path and the owner's runtime type.
 		private static void RethrowIfFatal(Exception exception, string path, IEngineeringObject owner) {
-			if (AttributeReadPolicy.IsFatal(exception)) {
-				throw new InvalidOperationException(AttributeReadPolicy.FormatFatalMessage(path, owner.GetType().Name), exception);
+			if (OpennessDefects.IsNonRecoverableException(exception)) {
+				throw new InvalidOperationException(OpennessDefects.BuildDefectMessage(path, owner.GetType().Name), exception);
 			}
 		}
 

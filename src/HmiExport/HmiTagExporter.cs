@@ -128,7 +128,7 @@ namespace HmiExport
                         return reader;
                     }, this.options.ReadThreads, tags);
 
-                ScreenFile.WriteJson(objectName, ObjectFiles.CreateObjectsEnvelope("TagTable", this.exportPath, TiaVersionProvider.GetVersion(), rows, tableName, path));
+                ScreenFile.WriteScreenFile(objectName, ObjectFiles.CreateObjectsEnvelope("TagTable", this.exportPath, TiaVersionProvider.GetVersion(), rows, tableName, path));
                 // The JSON file replaces an older YAML export of the same table, so that file is
                 // deleted once the JSON has been written.
                 this.DeleteObsoleteFile(Path.Combine(Path.GetDirectoryName(objectName), ScreenFile.SanitizeFileName(tableName) + ".hmi.yml"), "replaced by the JSON file, which also holds the PLC tags");
@@ -194,7 +194,7 @@ namespace HmiExport
                         () => new EngineeringObjectReader { UseAttributeInfos = canReadTags },
                         canReadTags ? this.options.ReadThreads : 1, failed);
 
-                    ScreenFile.WriteJson(objectName, ObjectFiles.CreateObjectsEnvelope(entry.Name, this.exportPath, TiaVersionProvider.GetVersion(), rows, null, null));
+                    ScreenFile.WriteScreenFile(objectName, ObjectFiles.CreateObjectsEnvelope(entry.Name, this.exportPath, TiaVersionProvider.GetVersion(), rows, null, null));
 
                     this.messages.Add(ExportMessage.Success(entry.Name, entry.Name, objectName,
                         string.Format("Exported to {0} ({1} objects)", objectName, rows.Count)));
@@ -229,7 +229,7 @@ namespace HmiExport
 
                 // Runtime settings are written as a one-row objects envelope with no table name or
                 // path.
-                ScreenFile.WriteJson(objectName, ObjectFiles.CreateObjectsEnvelope("RuntimeSettings", this.exportPath, TiaVersionProvider.GetVersion(), new List<Dictionary<string, object>> { row }, null, null));
+                ScreenFile.WriteScreenFile(objectName, ObjectFiles.CreateObjectsEnvelope("RuntimeSettings", this.exportPath, TiaVersionProvider.GetVersion(), new List<Dictionary<string, object>> { row }, null, null));
 
                 this.messages.Add(ExportMessage.Success("RuntimeSettings", "RuntimeSettings", objectName, "Exported to " + objectName));
                 this.AddReadFailures(reader.Diagnostics, "RuntimeSettings", "RuntimeSettings", objectName);

@@ -153,8 +153,8 @@ namespace HmiExport
                 infos = new Dictionary<string, EngineeringAttributeInfo>(StringComparer.Ordinal);
             }
             Dictionary<string, object> current = ObjectImporter.ReadCurrentAttributes(target);
-            IDictionary<string, object> writable = ScreenFile.GetSection(node, "rw");
-            IDictionary<string, object> readOnly = ScreenFile.GetSection(node, "ro");
+            IDictionary<string, object> writable = ScreenFile.GetChildNode(node, "rw");
+            IDictionary<string, object> readOnly = ScreenFile.GetChildNode(node, "ro");
             bool flag = false;
             // These attributes go first because writing them can change which other attributes
             // exist or what values they hold. The current values are therefore read again
@@ -218,7 +218,7 @@ namespace HmiExport
             }
             // Compositions are imported last, after every attribute and part of this object has
             // been written.
-            IDictionary<string, object> compositions = ScreenFile.GetSection(node, "comp");
+            IDictionary<string, object> compositions = ScreenFile.GetChildNode(node, "comp");
             if (compositions == null)
             {
                 return;
@@ -255,7 +255,7 @@ namespace HmiExport
             Dictionary<string, object> result = new Dictionary<string, object>(StringComparer.Ordinal);
             // Types listed in KnownDefects get no attribute read at all. Later comparisons then
             // fall back to reading single attributes.
-            if (KnownDefects.SkipsAttributes(((object)target).GetType().Name))
+            if (OpennessDefects.IsDefectiveBlockType(((object)target).GetType().Name))
             {
                 return result;
             }
@@ -382,7 +382,7 @@ namespace HmiExport
                 this.ImportText(target, name, (IDictionary<string, object>)json, path, infos);
                 return;
             }
-            if (KnownDefects.ClosesOnRead(((object)target).GetType().Name, name))
+            if (OpennessDefects.IsSkippedProperty(((object)target).GetType().Name, name))
             {
                 this.AddIssue(path + "." + name, name, "not written - TIA Portal V21 closes itself when Openness reads this value (a TIA Portal defect)");
                 return;
@@ -634,7 +634,7 @@ namespace HmiExport
                         while (enumerator.MoveNext())
                         {
                             EngineeringCreationParameterInfo engineeringCreationParameterInfo = enumerator.Current;
-                            object obj = ScreenFile.GetValue(child, engineeringCreationParameterInfo.Name);
+                            object obj = ScreenFile.GetProperty(child, engineeringCreationParameterInfo.Name);
                             // Missing or nested values cannot be passed as creation parameters.
                             // Optional ones are left out, and a missing mandatory one stops
                             // creation with an issue.
@@ -661,7 +661,7 @@ namespace HmiExport
                 else
                 {
                     // Without creation info, only Name is passed, if the node has it.
-                    string text2 = ScreenFile.GetValue(child, "Name") as string;
+                    string text2 = ScreenFile.GetProperty(child, "Name") as string;
                     if (text2 != null)
                     {
                         list.Add(new KeyValuePair<string, object>("Name", text2));
@@ -755,14 +755,14 @@ namespace HmiExport
                 // The identity keys that the node actually carries must all resolve to the same
                 // existing child. A node with none of them never matches.
                 List<string> list = (from _ in ScreenFile.ItemIdentityKeys
-                where ScreenFile.GetValue(child, _) != null
+                where ScreenFile.GetProperty(child, _) != null
                 select _).ToList<string>();
                 if (list.Count == 0)
                 {
                     return null;
                 }
                 IEngineeringObject engineeringObject;
-                if (!this.GetIndex(list[0]).TryGetValue(ChildMatcher.ToKey(ScreenFile.GetValue(child, list[0])), out engineeringObject))
+                if (!this.GetIndex(list[0]).TryGetValue(ChildMatcher.ToKey(ScreenFile.GetProperty(child, list[0])), out engineeringObject))
                 {
                     return null;
                 }
@@ -774,7 +774,7 @@ namespace HmiExport
                         IEngineeringObject engineeringObject2;
                         // A different child found under a later key means the keys disagree, so
                         // there is no match.
-                        if (!this.GetIndex(text).TryGetValue(ChildMatcher.ToKey(ScreenFile.GetValue(child, text)), out engineeringObject2) || engineeringObject2 != engineeringObject)
+                        if (!this.GetIndex(text).TryGetValue(ChildMatcher.ToKey(ScreenFile.GetProperty(child, text)), out engineeringObject2) || engineeringObject2 != engineeringObject)
                         {
                             return null;
                         }

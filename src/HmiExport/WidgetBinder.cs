@@ -89,18 +89,18 @@ namespace HmiExport
             }
 
             TagTableExporter identity;
-            BindingFile file;
-            BindingSet bindings;
+            BindingsFile file;
+            WidgetInstanceBinding bindings;
             // With no name set in the settings, the bindings file is looked up next to the widget
             // file.
-            string source = string.IsNullOrWhiteSpace(op.Name())
-                ? BindingFile.DefaultPathFor(widgetFilePath)
-                : op.Name();
+            string source = string.IsNullOrWhiteSpace(op.Name)
+                ? BindingsFile.GetBindingsPath(widgetFilePath)
+                : op.Name;
 
             try
             {
                 // --- Widget-Beschreibung ---
-                identity = TagTableExporter.FromFile(widgetFilePath);
+                identity = TagTableExporter.LoadFromFile(widgetFilePath);
 
                 // --- Bindings-Datei ---
                 if (!System.IO.File.Exists(source))
@@ -115,8 +115,8 @@ namespace HmiExport
                     };
                 }
 
-                file = BindingFile.Load(source);
-                bindings = file.Of(op.Path());
+                file = BindingsFile.LoadFromFile(source);
+                bindings = file.FindInstance(op.Path);
             }
             catch (Exception ex) when (ex is InvalidDataException || ex is XmlException
                 || ex is IOException)
@@ -133,14 +133,14 @@ namespace HmiExport
             // A bindings file without a widget name is accepted silently. A different name only
             // warns and does not stop the binding.
             if (!string.IsNullOrEmpty(file.WidgetName)
-                && file.WidgetName != identity.WidgetName)
+                && file.WidgetName != identity.GetWidgetName())
             {
                 warnings.Add("The bindings file belongs to '" + file.WidgetName
-                    + "', the widget is '" + identity.WidgetName + "'");
+                    + "', the widget is '" + identity.GetWidgetName() + "'");
             }
 
             // --- HMI-Software zur Device finden ---
-            Device device = devices.FindDeviceByName(deviceName);
+            Device device = devices.FindDevice(deviceName);
             if (device == null)
             {
                 return new
@@ -192,9 +192,9 @@ namespace HmiExport
 
             // Blank or whitespace settings fall back to names derived from the widget's group id,
             // for example group "Tank" with instance "T1" gives an item name built from "Tank_T1".
-            string screenName = Str(op.Comment()) ?? identity.GroupId;
-            string itemName = Str(op.Category()) ?? UdtExporter.Identifier(identity.GroupId
-                + "_" + bindings.Instance);
+            string screenName = Str(op.Comment) ?? identity.GetDisplayName();
+            string itemName = Str(op.Category) ?? UdtExporter.SanitizeName(identity.GetDisplayName()
+                + "_" + bindings.GetInstanceName());
             bool screenWasCreated;
             HmiScreen screen = GetOrCreateScreen(hmiSoftware, screenName, messages,
                 out screenWasCreated);
@@ -203,13 +203,13 @@ namespace HmiExport
             // Screen-Window auf dem Zielbildschirm zeigt ihn unverzerrt.
             uint ownWidth = 0;
             uint ownHeight = 0;
-            bool windowed = op.IsEnabled();
+            bool windowed = op.IsEnabled;
             HmiScreen widgetScreen;
             if (windowed)
             {
                 // The own screen's size depends on both the widget size and the target screen
                 // size, and it is written back on every run.
-                UdtExporter.OwnScreenSize(identity.Width, identity.Height, screen.Width,
+                UdtExporter.CeilingSize(identity.GetWidth(), identity.GetHeight(), screen.Width,
                     screen.Height, out ownWidth, out ownHeight);
                 // The widget screen is named after the item, so each instance gets its own screen.
                 widgetScreen = GetOrCreateScreen(hmiSoftware, itemName, messages, out _);
@@ -250,7 +250,7 @@ namespace HmiExport
                 try
                 {
                     widget = widgetScreen.ScreenItems.Create<HmiCustomWidgetContainer>(itemName,
-                        identity.WidgetName);
+                        identity.GetWidgetName());
                 }
                 catch (Exception ex) when (ex.Message.IndexOf(UnregisteredWidgetMessage,
                     StringComparison.OrdinalIgnoreCase) >= 0)
@@ -259,7 +259,7 @@ namespace HmiExport
                     {
                         success = false,
                         widgetNotRegistered = true,
-                        error = "TIA Portal has not registered the widget '" + identity.WidgetName
+                        error = "TIA Portal has not registered the widget '" + identity.GetWidgetName()
                             + "' yet. Open a screen of '" + deviceName + "', click Update in "
                             + "Toolbox > Dynamic widgets and run the binding again.",
                         widgetFile = widgetFileTarget,
@@ -275,7 +275,7 @@ namespace HmiExport
                 // directly keeps the position and size it has.
                 if (!windowed)
                 {
-                    UdtExporter.FitToScreen(identity.Width, identity.Height, screen.Width,
+                    UdtExporter.ScaleToFit(identity.GetWidth(), identity.GetHeight(), screen.Width,
                         screen.Height, out uint fittedWidth, out uint fittedHeight);
                     widget.Left = 0;
                     widget.Top = 0;
@@ -283,7 +283,7 @@ namespace HmiExport
                     widget.Height = fittedHeight;
                     messages.Add(ExportMessage.Success(itemName, "Dynamic widget", "", string.Format(
                         "Placed '{0}' as '{1}' on screen '{2}' ({3} x {4})",
-                        identity.WidgetName,
+                        identity.GetWidgetName(),
                         itemName,
                         screenName,
                         fittedWidth,
@@ -307,7 +307,7 @@ namespace HmiExport
                 {
                     messages.Add(ExportMessage.Success(itemName, "Dynamic widget", "", string.Format(
                         "Placed '{0}' as '{1}' at its own size ({2} x {3}) on screen '{4}'",
-                        identity.WidgetName,
+                        identity.GetWidgetName(),
                         itemName,
                         ownWidth,
                         ownHeight,
@@ -366,7 +366,7 @@ namespace HmiExport
                 }
             }
 
-            string tableName = Str(op.Tag()) ?? UdtExporter.Identifier(identity.GroupId);
+            string tableName = Str(op.Tag) ?? UdtExporter.SanitizeName(identity.GetDisplayName());
             HmiTagTable table = hmiSoftware.TagTables.Find(tableName)
                 ?? hmiSoftware.TagTables.Create(tableName);
 
@@ -380,16 +380,16 @@ namespace HmiExport
             // Interface des Widgets stehen ---
             var targets = new Dictionary<string, string>(StringComparer.Ordinal);
             var tagCounts = new TagCounts();
-            foreach (BindingEntry entry in identity.Parameters)
+            foreach (ParsedBlockInfo entry in identity.GetParameters())
             {
-                if (!bindings.Parameters.TryGetValue(entry.PropertyName, out string memberName))
+                if (!bindings.GetTags().TryGetValue(entry.Name, out string memberName))
                 {
                     continue;
                 }
 
-                if (!widgetProperties.Contains(entry.PropertyName))
+                if (!widgetProperties.Contains(entry.Name))
                 {
-                    warnings.Add("Parameter '" + entry.PropertyName
+                    warnings.Add("Parameter '" + entry.Name
                         + "' is not in the interface of '" + itemName + "' - update Toolbox > "
                         + "Dynamic widgets and run the binding again");
                     continue;
@@ -397,13 +397,13 @@ namespace HmiExport
 
                 // Tag names are built from the instance and the property, so rerunning with the
                 // same instance reaches the same tags.
-                string hmiTag = UdtExporter.HmiTagName(bindings.Instance, entry.PropertyName);
+                string hmiTag = UdtExporter.MakeCompositeName(bindings.GetInstanceName(), entry.Name);
                 if (CreateOrUpdateHmiTag(hmiSoftware, table.Name, hmiTag, connection.Name
-                    , memberName, op.IsVisible(), tagCounts, warnings))
+                    , memberName, op.IsVisible, tagCounts, warnings))
                 {
                     // A tag only becomes a target when creating or reusing it succeeded, so a
                     // failed PLC tag leaves its property without a binding.
-                    targets[entry.PropertyName] = hmiTag;
+                    targets[entry.Name] = hmiTag;
                 }
             }
 
@@ -419,7 +419,7 @@ namespace HmiExport
                 // the warnings instead.
                 if (!targets.TryGetValue(propertyName, out string hmiTag))
                 {
-                    if (!bindings.Parameters.ContainsKey(propertyName))
+                    if (!bindings.GetTags().ContainsKey(propertyName))
                     {
                         unbound.Add(propertyName);
                     }
@@ -429,19 +429,19 @@ namespace HmiExport
                 // A binding is read-only unless the widget description or the bindings file marks
                 // the parameter writable. A parameter missing from the description counts as not
                 // writable there.
-                bool readOnly = !(identity.Parameters
-                        .FirstOrDefault(parameter => parameter.PropertyName == propertyName)
-                        ?.Writable ?? false)
-                    && !file.IsWritable(propertyName);
+                bool readOnly = !(identity.GetParameters()
+                        .FirstOrDefault(parameter => parameter.Name == propertyName)
+                        ?.IsFlagged ?? false)
+                    && !file.IsOutput(propertyName);
 
                 // Looked up under the property's own name, the same name a new TagDynamization is
                 // created under, so a second run finds what the first one made.
                 DynamizationBase existing = property.Dynamizations.Find(propertyName);
                 if (existing != null)
                 {
-                    // When the caller asks to keep bindings (op.IsVisible()), any existing
+                    // When the caller asks to keep bindings (op.IsVisible), any existing
                     // dynamization is left alone and only counted, whatever kind it is.
-                    if (ExistenceRules.IsOverwriteAllowed(true, op.IsVisible()))
+                    if (ExistenceRules.IsOverwriteAllowed(true, !op.IsVisible))
                     {
                         bindingsKept++;
                         continue;
@@ -470,7 +470,7 @@ namespace HmiExport
                 "Bound {0} parameter(s) of '{1}' to the tags of {2} (tag table '{3}', connection '{4}')",
                 parametersBound,
                 itemName,
-                bindings.Instance,
+                bindings.GetInstanceName(),
                 table.Name,
                 connection.Name)));
 
@@ -505,8 +505,8 @@ namespace HmiExport
             return new
             {
                 success = true,
-                widgetName = identity.WidgetName,
-                instanceName = bindings.Instance,
+                widgetName = identity.GetWidgetName(),
+                instanceName = bindings.GetInstanceName(),
                 connection = connection.Name,
                 widgetFile = widgetFileTarget,
                 widgetFileStatus,
@@ -561,7 +561,7 @@ namespace HmiExport
             bool wasCreated = (tag == null);
             // An existing tag is kept untouched and counted as reused when bindings are to be
             // kept. A new tag is never subject to this rule.
-            if (!wasCreated && ExistenceRules.IsOverwriteAllowed(true, keepBinding))
+            if (!wasCreated && ExistenceRules.IsOverwriteAllowed(true, !keepBinding))
             {
                 counts.Reused++;
                 return true;
@@ -651,13 +651,13 @@ namespace HmiExport
             // Precedence: a connection name (op.Version) comes first, then a partner PLC
             // (op.Author), then the sole connection. Both lookups trim the setting and ignore
             // case.
-            if (!string.IsNullOrWhiteSpace(op.Version()))
+            if (!string.IsNullOrWhiteSpace(op.Version))
             {
                 HmiConnection connection = connections.FirstOrDefault(c => string.Equals(c.Name,
-                    op.Version().Trim(), StringComparison.OrdinalIgnoreCase));
+                    op.Version.Trim(), StringComparison.OrdinalIgnoreCase));
                 if (connection == null)
                 {
-                    failure = "HMI connection '" + op.Version() + "' not found (connections: "
+                    failure = "HMI connection '" + op.Version + "' not found (connections: "
                         + (available.Length > 0 ? available : "none") + ")";
                 }
                 // When a setting is given but nothing matches, the method returns null without
@@ -665,13 +665,13 @@ namespace HmiExport
                 return connection;
             }
 
-            if (!string.IsNullOrWhiteSpace(op.Author()))
+            if (!string.IsNullOrWhiteSpace(op.Author))
             {
                 HmiConnection connection = connections.FirstOrDefault(c => string.Equals(c.Partner,
-                    op.Author().Trim(), StringComparison.OrdinalIgnoreCase));
+                    op.Author.Trim(), StringComparison.OrdinalIgnoreCase));
                 if (connection == null)
                 {
-                    failure = "No HMI connection to PLC '" + op.Author() + "' (connections: " + (
+                    failure = "No HMI connection to PLC '" + op.Author + "' (connections: " + (
                         available.Length > 0 ? available : "none")
                         + ") - create one in Devices & networks > Connections";
                 }

@@ -37,6 +37,9 @@ namespace TiaOpennessWrapper
             _router.Register("ImportProjectGraphics", language.ImportProjectGraphics);
             ProjectMethodsHandler project = new ProjectMethodsHandler(() => Service);
             _router.Register("ValidateProject", project.ValidateProject);
+            UnifiedHmiMethodsHandler unifiedHmi = new UnifiedHmiMethodsHandler(() => Service);
+            _router.Register("ImportUnifiedHmiFileToTia", unifiedHmi.ImportUnifiedHmiFileToTia);
+            _router.Register("BindSvgHmiWidget", unifiedHmi.BindSvgHmiWidget);
         }
 
         /// <summary>The open project's facade; null until Connect.</summary>

@@ -51,9 +51,9 @@ namespace App.MultiLingual
                 this.isRequired = isRequired;
             }
 
-            internal string Name() { return name; }
-            internal string RelativePath() { return relativePath; }
-            internal bool IsRequired() { return isRequired; }
+            internal string Name { get { return name; } }
+            internal string RelativePath { get { return relativePath; } }
+            internal bool IsRequired { get { return isRequired; } }
         }
         /// <summary>
         /// Names are matched by ordinal comparison, so "connections" finds nothing; null is
@@ -61,7 +61,7 @@ namespace App.MultiLingual
         /// </summary>
         internal static CatalogEntry FindCatalogEntry(string name)
         {
-            return Catalog.FirstOrDefault(k => string.Equals(k.Name(), name, StringComparison.Ordinal));
+            return Catalog.FirstOrDefault(k => string.Equals(k.Name, name, StringComparison.Ordinal));
         }
 
         internal static Dictionary<string, object> CreateObjectsEnvelope(

@@ -125,7 +125,7 @@ namespace App.MultiLingual
                     (((string) paramDef.Attribute("name")) ?? "").Trim(),
                     (((string) paramDef.Attribute("type")) ?? "").Trim(),
                     string.Equals((string) paramDef.Attribute("two-way"), "true", StringComparison.OrdinalIgnoreCase)))
-                .Where(parameter => parameter.Name().Length > 0)
+                .Where(parameter => parameter.Name.Length > 0)
                 .ToList();
 
             double width;
