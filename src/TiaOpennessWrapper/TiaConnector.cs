@@ -37,6 +37,8 @@ namespace TiaOpennessWrapper
             _router.Register("ImportProjectGraphics", language.ImportProjectGraphics);
             ProjectMethodsHandler project = new ProjectMethodsHandler(() => Service);
             _router.Register("ValidateProject", project.ValidateProject);
+            DownloadMethodsHandler download = new DownloadMethodsHandler(() => Service);
+            _router.Register("DownloadToPlc", download.DownloadToPlc);
             UnifiedHmiMethodsHandler unifiedHmi = new UnifiedHmiMethodsHandler(() => Service);
             _router.Register("ImportUnifiedHmiFileToTia", unifiedHmi.ImportUnifiedHmiFileToTia);
             _router.Register("BindSvgHmiWidget", unifiedHmi.BindSvgHmiWidget);
