@@ -52,7 +52,7 @@ namespace HmiExport
             var hmiTarget = HmiImporter.FindHmiTarget(device.DeviceItems);
             // A device without classic WinCC software goes to the WinCC Unified branch here.
             if (hmiTarget == null)
-                return new ExportResult { Error = deviceName + " has no classic WinCC software" };
+                return HmiTagExporter.ExportAll(device, exportPath);
             var result = new ExportResult { FilePath = exportPath };
             var exporter = new HmiExporter(new TiaExportOptions { OverwriteExisting = true }, result.Messages);
             exporter.ExportHmi(hmiTarget, exportPath);

@@ -4,11 +4,37 @@ using System.Linq;
 using System.Threading.Tasks;
 using App.MultiLingual;
 using Siemens.Engineering;
+using Siemens.Engineering.HW;
+using TiaOpennessWrapper.Models;
 
 namespace HmiExport
 {
     internal sealed partial class HmiTagExporter
     {
+        /// <summary>
+        /// The ExportAllHmi route for a WinCC Unified device: tag tables, every catalog entry, runtime
+        /// settings, text and graphic lists into one root folder, counted into one result.
+        /// </summary>
+        internal static ExportResult ExportAll(Device device, string exportPath)
+        {
+            var software = HmiLookup.FindHmiSoftware(device);
+            if (software == null)
+                return new ExportResult { Error = device.Name + " has no HMI software" };
+            var result = new ExportResult { FilePath = exportPath };
+            var exporter = new HmiTagExporter(device.Name, new TiaExportOptions { OverwriteExisting = true, ReadThreads = ParallelLimits.MaxParallelism }, result.Messages);
+            exporter.ExportTagTables(software, exportPath);
+            exporter.ExportFilteredObjects(software, exportPath, entry => true);
+            exporter.ExportRuntimeSettings(software, exportPath);
+            exporter.ExportTextAndGraphicLists(software, exportPath);
+            result.SuccessCount = exporter.SuccessCount;
+            result.ErrorCount = exporter.ErrorCount;
+            result.SkippedCount = exporter.SkippedCount;
+            result.WarningCount = result.Messages.Count(message => message.Type == "warning");
+            result.ItemCount = exporter.SuccessCount + exporter.ErrorCount + exporter.SkippedCount;
+            result.Success = exporter.ErrorCount == 0;
+            return result;
+        }
+
         /// <summary>
         /// Reads each object with a fresh reader, in batches of BatchSize on up to readThreads threads;
         /// the rows keep the objects' order, and every failure and reader diagnostic goes to failed.

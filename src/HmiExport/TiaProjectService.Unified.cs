@@ -7,6 +7,16 @@ namespace HmiExport
 {
     public partial class TiaProjectService
     {
+        public Task<object> DeleteOrphanedHmiObjectsAsync(string deviceName, string folder, bool previewOnly)
+        {
+            return new HmiFolderCleaner(this).DeleteHmiObjectsAsync(Project, deviceName, folder, previewOnly);
+        }
+
+        public Task<object> CreateHmiFoldersAsync(string deviceName, string[] folders, bool previewOnly)
+        {
+            return new HmiFolderCleaner(this).CreateFoldersAsync(Project, deviceName, folders, previewOnly);
+        }
+
         public Task<object> BindSvgHmiWidgetAsync(string deviceName, string widgetFilePath, ImportSettings settings)
         {
             return new WidgetBinder(this).BindAsync(Project, deviceName, widgetFilePath, settings);

@@ -56,6 +56,8 @@ namespace TiaOpennessWrapper
             UnifiedHmiMethodsHandler unifiedHmi = new UnifiedHmiMethodsHandler(() => Service);
             _router.Register("ImportUnifiedHmiFileToTia", unifiedHmi.ImportUnifiedHmiFileToTia);
             _router.Register("BindSvgHmiWidget", unifiedHmi.BindSvgHmiWidget);
+            _router.Register("DeleteOrphanedHmiObjects", unifiedHmi.DeleteOrphanedHmiObjects);
+            _router.Register("CreateHmiFolders", unifiedHmi.CreateHmiFolders);
         }
 
         /// <summary>The open project's facade; null until Connect.</summary>

@@ -38,7 +38,139 @@ namespace TiaOpennessWrapper.Tests
             </Project>
             """;
 
+        private const string ClassicProjectXml = """
+            <Project Name="Plant">
+              <Device Name="HMI_2">
+                <DeviceItem Name="HMI_RT_2">
+                  <HmiTarget>
+                    <ScreenFolder>
+                      <Screen Name="Main"/>
+                      <ScreenUserFolder Name="Area 1"><Screen Name="Detail"/></ScreenUserFolder>
+                    </ScreenFolder>
+                    <TagFolder><TagTable Name="Default tag table"/></TagFolder>
+                    <Cycle Name="Fast"/>
+                    <Cycle Name="Slow"/>
+                  </HmiTarget>
+                </DeviceItem>
+              </Device>
+            </Project>
+            """;
+
         private readonly TiaConnector _connector = new TiaConnector();
+
+        private Siemens.Engineering.Hmi.HmiTarget ClassicTarget => HmiExport.HmiImporter.FindHmiTarget(_connector.Service.FindDevice("HMI_2").DeviceItems);
+
+        [Fact]
+        public async Task ExportAllWritesObjectsFilesAndAnEditedTagTableImportsBack()
+        {
+            string folder = Path.Combine(await Call.Connect(_connector, ProjectXml), "HMI_1");
+            var export = await Call.Route(_connector, "ExportAllHmi", new { deviceName = "HMI_1", exportPath = folder });
+            Assert.True((bool)export["success"], export.ToString());
+            Assert.Equal(11, (int)export["successCount"]);
+            foreach (string file in new[] { "HMI Tags/Default tag table.json", "HMI Tags/Line1/Old/Pumps.json", "Connections/Connections.json", "Logs/Alarm logs.json",
+                "Alarms/Alarm classes.json", "Alarms/Discrete alarms.json", "Alarms/Analog alarms.json", "Runtime settings.json", "Text and graphic lists/GraphicLists.hmi.yml" })
+                Assert.True(File.Exists(Path.Combine(folder, file)), file);
+            string motors = Path.Combine(folder, "HMI Tags", "Line1", "Motors.json");
+            Assert.Equal("HMI_1", (string)JObject.Parse(File.ReadAllText(motors))["device"]);
+
+            File.WriteAllText(motors, File.ReadAllText(motors).Replace("Motor.Speed", "Motor.Rpm"));
+            var import = await Call.Route(_connector, "ImportUnifiedHmiFileToTia", new { deviceName = "HMI_1", filePath = motors });
+            Assert.True((bool)import["success"], import.ToString());
+            Assert.Equal(1, (int)import["attributesWritten"]);
+            Assert.Equal(5, (int)import["attributesUnchanged"]);
+            Assert.Equal("Motor.Rpm", HmiExport.HmiLookup.FindHmiSoftware(_connector.Service.FindDevice("HMI_1")).Tags.Find("Speed").PlcTag);
+        }
+
+        [Fact]
+        public async Task ImportOfANewTagTableCreatesItInItsGroups()
+        {
+            string folder = await Call.Connect(_connector, ProjectXml);
+            string file = Path.Combine(folder, "Valves.json");
+            File.WriteAllText(file, """
+                { "format": "pelsaro.wincc-unified.objects", "formatVersion": 1, "kind": "TagTable", "name": "Valves", "groupPath": [ "Line2" ],
+                  "items": [ { "$type": "Siemens.Engineering.HmiUnified.HmiTags.HmiTag", "rw": { "Name": "V1", "Connection": "HMI_Connection_1", "PlcTag": "V1.Open" } } ] }
+                """);
+            var import = await Call.Route(_connector, "ImportUnifiedHmiFileToTia", new { deviceName = "HMI_1", filePath = file });
+            Assert.Equal(1, (int)import["objectsCreated"]);
+            var software = HmiExport.HmiLookup.FindHmiSoftware(_connector.Service.FindDevice("HMI_1"));
+            Assert.Equal("V1.Open", software.TagTableGroups.Find("Line2").TagTables.Find("Valves").Tags.Find("V1").PlcTag);
+        }
+
+        [Fact]
+        public async Task DeleteOrphansPreviewsThenDeletesWhatHasNoFile()
+        {
+            string folder = Path.Combine(await Call.Connect(_connector, ProjectXml), "HMI_1");
+            await Call.Route(_connector, "ExportAllHmi", new { deviceName = "HMI_1", exportPath = folder });
+            Directory.Delete(Path.Combine(folder, "HMI Tags", "Line1", "Old"), true);
+            string alarms = Path.Combine(folder, "Alarms", "Discrete alarms.json");
+            File.WriteAllText(alarms, File.ReadAllText(alarms).Replace("MotorFault", "Other"));
+            string[] orphans = { "Discrete alarm MotorFault", "Tag table Line1/Old/Pumps", "Tag table group Line1/Old" };
+
+            var preview = await Call.Route(_connector, "DeleteOrphanedHmiObjects", new { deviceName = "HMI_1", folder, previewOnly = true });
+            Assert.True((bool)preview["willDelete"]);
+            Assert.Equal(orphans.OrderBy(o => o), preview["orphans"].Select(o => (string)o).OrderBy(o => o));
+
+            var deleted = await Call.Route(_connector, "DeleteOrphanedHmiObjects", new { deviceName = "HMI_1", folder, previewOnly = false });
+            Assert.True((bool)deleted["ok"], deleted.ToString());
+            Assert.Equal(3, (int)deleted["count"]);
+            var software = HmiExport.HmiLookup.FindHmiSoftware(_connector.Service.FindDevice("HMI_1"));
+            Assert.Null(software.DiscreteAlarms.Find("MotorFault"));
+            Assert.Null(software.TagTableGroups.Find("Line1").Groups.Find("Old"));
+        }
+
+        [Fact]
+        public async Task CreateFoldersPreviewsThenCreatesScreenAndTagTableGroups()
+        {
+            string folder = Path.Combine(await Call.Connect(_connector, ProjectXml), "HMI_1");
+            var folders = new[] { Path.Combine(folder, "Screens", "Area1"), Path.Combine(folder, "HMI Tags", "Line1", "Sub"), Path.Combine(folder, "Screens", "Legacy") };
+
+            var preview = await Call.Route(_connector, "CreateHmiFolders", new { deviceName = "HMI_1", folders, previewOnly = true });
+            Assert.Equal(new[] { "Screens/Area1", "HMI Tags/Line1/Sub" }, preview["created"].Select(c => (string)c));
+            var software = HmiExport.HmiLookup.FindHmiSoftware(_connector.Service.FindDevice("HMI_1"));
+            Assert.Null(software.ScreenGroups.Find("Area1"));
+
+            var created = await Call.Route(_connector, "CreateHmiFolders", new { deviceName = "HMI_1", folders, previewOnly = false });
+            Assert.Equal(2, (int)created["count"]);
+            Assert.NotNull(software.ScreenGroups.Find("Area1"));
+            Assert.NotNull(software.TagTableGroups.Find("Line1").Groups.Find("Sub"));
+        }
+
+        [Fact]
+        public async Task ClassicDeleteOrphansPreviewsThenDeletesInOneTransaction()
+        {
+            string folder = Path.Combine(await Call.Connect(_connector, ClassicProjectXml), "HMI_2");
+            await Call.Route(_connector, "ExportAllHmi", new { deviceName = "HMI_2", exportPath = folder });
+            Directory.Delete(Path.Combine(folder, "Screens", "Area 1"), true);
+            File.Delete(Path.Combine(folder, "Cycles", "Slow.xml"));
+            string[] orphans = { "Screen Area 1/Detail", "Screen folder Area 1", "Cycle Slow" };
+
+            var preview = await Call.Route(_connector, "DeleteOrphanedHmiObjects", new { deviceName = "HMI_2", folder, previewOnly = true });
+            Assert.Equal(orphans, preview["orphans"].Select(o => (string)o));
+            Assert.NotNull(ClassicTarget.Cycles.Find("Slow"));
+
+            var deleted = await Call.Route(_connector, "DeleteOrphanedHmiObjects", new { deviceName = "HMI_2", folder, previewOnly = false });
+            Assert.Equal(orphans, deleted["deleted"].Select(o => (string)o));
+            Assert.Empty(deleted["warnings"]);
+            Assert.Null(ClassicTarget.ScreenFolder.Folders.Find("Area 1"));
+            Assert.Null(ClassicTarget.Cycles.Find("Slow"));
+            Assert.NotNull(ClassicTarget.ScreenFolder.Screens.Find("Main"));
+        }
+
+        [Fact]
+        public async Task ClassicCreateFoldersPreviewsThenCreatesScreenAndTagFolders()
+        {
+            string folder = Path.Combine(await Call.Connect(_connector, ClassicProjectXml), "HMI_2");
+            var folders = new[] { Path.Combine(folder, "Screens", "New Area"), Path.Combine(folder, "HMI Tags", "Motors"), Path.Combine(folder, "Screens", "Area 1") };
+
+            var preview = await Call.Route(_connector, "CreateHmiFolders", new { deviceName = "HMI_2", folders, previewOnly = true });
+            Assert.Equal(new[] { "Screens/New Area", "HMI Tags/Motors" }, preview["created"].Select(c => (string)c));
+            Assert.Null(ClassicTarget.ScreenFolder.Folders.Find("New Area"));
+
+            var created = await Call.Route(_connector, "CreateHmiFolders", new { deviceName = "HMI_2", folders, previewOnly = false });
+            Assert.Equal(2, (int)created["count"]);
+            Assert.NotNull(ClassicTarget.ScreenFolder.Folders.Find("New Area"));
+            Assert.NotNull(ClassicTarget.TagFolder.Folders.Find("Motors"));
+        }
 
         [Fact]
         public async Task BindSvgWidgetCreatesScreenWidgetTagsAndDynamizationsAndKeepsThemOnRerun()

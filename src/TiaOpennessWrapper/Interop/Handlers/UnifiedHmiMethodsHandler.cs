@@ -22,6 +22,26 @@ namespace TiaOpennessWrapper.Interop.Handlers
             return svc!.ImportUnifiedHmiFileAsync(deviceName, filePath);
         }
 
+        internal Task<object?> DeleteOrphanedHmiObjects(dynamic parameters)
+        {
+            if (!TiaConnectionGuard.TryGetService(_getService(), out var svc, out var err))
+                return Task.FromResult<object?>(err);
+            var deviceName = TiaRequestBinder.GetRequiredString(parameters, "deviceName");
+            var folder = TiaRequestBinder.GetRequiredString(parameters, "folder");
+            var previewOnly = TiaRequestBinder.GetOptionalBool(parameters, "previewOnly", false);
+            return svc!.DeleteOrphanedHmiObjectsAsync(deviceName, folder, previewOnly);
+        }
+
+        internal Task<object?> CreateHmiFolders(dynamic parameters)
+        {
+            if (!TiaConnectionGuard.TryGetService(_getService(), out var svc, out var err))
+                return Task.FromResult<object?>(err);
+            var deviceName = TiaRequestBinder.GetRequiredString(parameters, "deviceName");
+            var folders = TiaRequestBinder.GetOptionalStringArray(parameters, "folders");
+            var previewOnly = TiaRequestBinder.GetOptionalBool(parameters, "previewOnly", false);
+            return svc!.CreateHmiFoldersAsync(deviceName, folders, previewOnly);
+        }
+
         internal Task<object?> BindSvgHmiWidget(dynamic parameters)
         {
             if (!TiaConnectionGuard.TryGetService(_getService(), out var svc, out var err))
