@@ -59,6 +59,11 @@ namespace TiaOpennessWrapper
             _router.Register("ValidateCfcCharts", cfc.ValidateCfcCharts);
             _router.Register("ImportCfcChartsToTia", cfc.ImportCfcChartsToTia);
             _router.Register("ExportCfcCharts", cfc.ExportCfcCharts);
+            UnifiedHmiMethodsHandler unifiedHmi = new UnifiedHmiMethodsHandler(() => Service);
+            _router.Register("ImportUnifiedHmiFileToTia", unifiedHmi.ImportUnifiedHmiFileToTia);
+            _router.Register("BindSvgHmiWidget", unifiedHmi.BindSvgHmiWidget);
+            _router.Register("DeleteOrphanedHmiObjects", unifiedHmi.DeleteOrphanedHmiObjects);
+            _router.Register("CreateHmiFolders", unifiedHmi.CreateHmiFolders);
         }
 
         /// <summary>The open project's facade; null until Connect.</summary>
