@@ -17,11 +17,11 @@ public abstract class ProjectBase : EngineeringObject
     public string Name { get; internal set; } = "";
     public FileInfo? Path { get; internal set; }
     public LanguageSettings LanguageSettings => field ??= Own(new LanguageSettings());
+    public DeviceComposition Devices => field ??= new(this);
 }
 
 public partial class Project : ProjectBase
 {
-    public DeviceComposition Devices => field ??= new(this);
     public DeviceUserGroupComposition DeviceGroups => field ??= new(this);
     public DeviceSystemGroup? UngroupedDevicesGroup { get; internal set; }
     public Composition<TextCategory> TextCategories => field ??= new(this);
