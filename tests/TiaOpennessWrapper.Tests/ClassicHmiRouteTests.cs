@@ -21,6 +21,7 @@ namespace TiaOpennessWrapper.Tests
                     <TagFolder><TagTable Name="Default tag table"/></TagFolder>
                     <Connection Name="PLC_Connection"/>
                     <Cycle Name="Fast"/>
+                    <Cycle Name="Slow"/>
                     <TextList Name="States"/>
                   </HmiTarget>
                 </DeviceItem>
@@ -45,10 +46,10 @@ namespace TiaOpennessWrapper.Tests
             string export = Path.Combine(await Call.Connect(_connector, ProjectXml), "HMI_1");
             var result = await Call.Route(_connector, "ExportAllHmi", new { deviceName = "HMI_1", exportPath = export });
             Assert.True((bool)result["success"]);
-            Assert.Equal(8, (int)result["successCount"]);
-            Assert.Equal(8, (int)result["itemCount"]);
+            Assert.Equal(9, (int)result["successCount"]);
+            Assert.Equal(9, (int)result["itemCount"]);
             foreach (var file in new[] { "Screens/Main.xml", "Screens/Area 1/Detail.xml", "Screen management/Global screen.xml", "Screen management/Screen overview.xml",
-                         "HMI Tags/Default tag table.xml", "Connections/PLC_Connection.xml", "Cycles/Fast.xml", "Text and graphic lists/Text lists/States.xml" })
+                         "HMI Tags/Default tag table.xml", "Connections/PLC_Connection.xml", "Cycles/Fast.xml", "Cycles/Slow.xml", "Text and graphic lists/Text lists/States.xml" })
                 Assert.True(File.Exists(Path.Combine(export, file)), file);
         }
 
@@ -77,6 +78,44 @@ namespace TiaOpennessWrapper.Tests
             Assert.True((bool)result["AddedOnly"]);
             Assert.Equal(0, (int)result["Created"]);
             Assert.Same(main, Target.ScreenFolder.Screens.Find("Main"));
+        }
+    
+
+        [Fact]
+        public async Task ClassicDeleteOrphansPreviewsThenDeletesInOneTransaction()
+        {
+            string folder = Path.Combine(await Call.Connect(_connector, ProjectXml), "HMI_1");
+            await Call.Route(_connector, "ExportAllHmi", new { deviceName = "HMI_1", exportPath = folder });
+            Directory.Delete(Path.Combine(folder, "Screens", "Area 1"), true);
+            File.Delete(Path.Combine(folder, "Cycles", "Slow.xml"));
+            string[] orphans = { "Screen Area 1/Detail", "Screen folder Area 1", "Cycle Slow" };
+
+            var preview = await Call.Route(_connector, "DeleteOrphanedHmiObjects", new { deviceName = "HMI_1", folder, previewOnly = true });
+            Assert.Equal(orphans, preview["orphans"].Select(o => (string)o));
+            Assert.NotNull(Target.Cycles.Find("Slow"));
+
+            var deleted = await Call.Route(_connector, "DeleteOrphanedHmiObjects", new { deviceName = "HMI_1", folder, previewOnly = false });
+            Assert.Equal(orphans, deleted["deleted"].Select(o => (string)o));
+            Assert.Empty(deleted["warnings"]);
+            Assert.Null(Target.ScreenFolder.Folders.Find("Area 1"));
+            Assert.Null(Target.Cycles.Find("Slow"));
+            Assert.NotNull(Target.ScreenFolder.Screens.Find("Main"));
+        }
+
+        [Fact]
+        public async Task ClassicCreateFoldersPreviewsThenCreatesScreenAndTagFolders()
+        {
+            string folder = Path.Combine(await Call.Connect(_connector, ProjectXml), "HMI_1");
+            var folders = new[] { Path.Combine(folder, "Screens", "New Area"), Path.Combine(folder, "HMI Tags", "Motors"), Path.Combine(folder, "Screens", "Area 1") };
+
+            var preview = await Call.Route(_connector, "CreateHmiFolders", new { deviceName = "HMI_1", folders, previewOnly = true });
+            Assert.Equal(new[] { "Screens/New Area", "HMI Tags/Motors" }, preview["created"].Select(c => (string)c));
+            Assert.Null(Target.ScreenFolder.Folders.Find("New Area"));
+
+            var created = await Call.Route(_connector, "CreateHmiFolders", new { deviceName = "HMI_1", folders, previewOnly = false });
+            Assert.Equal(2, (int)created["count"]);
+            Assert.NotNull(Target.ScreenFolder.Folders.Find("New Area"));
+            Assert.NotNull(Target.TagFolder.Folders.Find("Motors"));
         }
     }
 }

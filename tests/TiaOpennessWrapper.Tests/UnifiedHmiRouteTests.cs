@@ -38,27 +38,8 @@ namespace TiaOpennessWrapper.Tests
             </Project>
             """;
 
-        private const string ClassicProjectXml = """
-            <Project Name="Plant">
-              <Device Name="HMI_2">
-                <DeviceItem Name="HMI_RT_2">
-                  <HmiTarget>
-                    <ScreenFolder>
-                      <Screen Name="Main"/>
-                      <ScreenUserFolder Name="Area 1"><Screen Name="Detail"/></ScreenUserFolder>
-                    </ScreenFolder>
-                    <TagFolder><TagTable Name="Default tag table"/></TagFolder>
-                    <Cycle Name="Fast"/>
-                    <Cycle Name="Slow"/>
-                  </HmiTarget>
-                </DeviceItem>
-              </Device>
-            </Project>
-            """;
-
         private readonly TiaConnector _connector = new TiaConnector();
 
-        private Siemens.Engineering.Hmi.HmiTarget ClassicTarget => HmiExport.HmiImporter.FindHmiTarget(_connector.Service.FindDevice("HMI_2").DeviceItems);
 
         [Fact]
         public async Task ExportAllWritesObjectsFilesAndAnEditedTagTableImportsBack()
@@ -133,43 +114,6 @@ namespace TiaOpennessWrapper.Tests
             Assert.Equal(2, (int)created["count"]);
             Assert.NotNull(software.ScreenGroups.Find("Area1"));
             Assert.NotNull(software.TagTableGroups.Find("Line1").Groups.Find("Sub"));
-        }
-
-        [Fact]
-        public async Task ClassicDeleteOrphansPreviewsThenDeletesInOneTransaction()
-        {
-            string folder = Path.Combine(await Call.Connect(_connector, ClassicProjectXml), "HMI_2");
-            await Call.Route(_connector, "ExportAllHmi", new { deviceName = "HMI_2", exportPath = folder });
-            Directory.Delete(Path.Combine(folder, "Screens", "Area 1"), true);
-            File.Delete(Path.Combine(folder, "Cycles", "Slow.xml"));
-            string[] orphans = { "Screen Area 1/Detail", "Screen folder Area 1", "Cycle Slow" };
-
-            var preview = await Call.Route(_connector, "DeleteOrphanedHmiObjects", new { deviceName = "HMI_2", folder, previewOnly = true });
-            Assert.Equal(orphans, preview["orphans"].Select(o => (string)o));
-            Assert.NotNull(ClassicTarget.Cycles.Find("Slow"));
-
-            var deleted = await Call.Route(_connector, "DeleteOrphanedHmiObjects", new { deviceName = "HMI_2", folder, previewOnly = false });
-            Assert.Equal(orphans, deleted["deleted"].Select(o => (string)o));
-            Assert.Empty(deleted["warnings"]);
-            Assert.Null(ClassicTarget.ScreenFolder.Folders.Find("Area 1"));
-            Assert.Null(ClassicTarget.Cycles.Find("Slow"));
-            Assert.NotNull(ClassicTarget.ScreenFolder.Screens.Find("Main"));
-        }
-
-        [Fact]
-        public async Task ClassicCreateFoldersPreviewsThenCreatesScreenAndTagFolders()
-        {
-            string folder = Path.Combine(await Call.Connect(_connector, ClassicProjectXml), "HMI_2");
-            var folders = new[] { Path.Combine(folder, "Screens", "New Area"), Path.Combine(folder, "HMI Tags", "Motors"), Path.Combine(folder, "Screens", "Area 1") };
-
-            var preview = await Call.Route(_connector, "CreateHmiFolders", new { deviceName = "HMI_2", folders, previewOnly = true });
-            Assert.Equal(new[] { "Screens/New Area", "HMI Tags/Motors" }, preview["created"].Select(c => (string)c));
-            Assert.Null(ClassicTarget.ScreenFolder.Folders.Find("New Area"));
-
-            var created = await Call.Route(_connector, "CreateHmiFolders", new { deviceName = "HMI_2", folders, previewOnly = false });
-            Assert.Equal(2, (int)created["count"]);
-            Assert.NotNull(ClassicTarget.ScreenFolder.Folders.Find("New Area"));
-            Assert.NotNull(ClassicTarget.TagFolder.Folders.Find("Motors"));
         }
 
         [Fact]
