@@ -598,7 +598,7 @@ namespace HmiExport
                     return plan;
                 }
                 string blocksFolder = UnitPaths.Resolve(unitFolder, UnitPaths.ProgramBlocks);
-                PlcBlockGroup blockGroup = unit.BlockGroup;
+                PlcBlockGroup blockGroup = unit.BlockGroup();
                 // Each part is cleaned only when its local folder resolves, the unit has that
                 // group, and IsSafeToClean accepts the folder. A part that is absent or rejected
                 // leaves the project items untouched.
@@ -610,13 +610,13 @@ namespace HmiExport
                     OrphanDeleter.DeleteOrphanFolders(blockGroup, blocksFolder, plan.ProgramFolders, context);
                 }
                 string typesFolder = UnitPaths.Resolve(unitFolder, UnitPaths.DataTypes);
-                PlcTypeGroup typeGroup = unit.TypeGroup;
+                PlcTypeGroup typeGroup = unit.TypeGroup();
                 if (typesFolder != null && typeGroup != null && OrphanDeleter.IsSafeToClean(typesFolder, context))
                 {
                     OrphanDeleter.DeleteOrphanTypes(typeGroup, typesFolder, plan.TypeFolders, plan.Udts, context);
                 }
                 string tagsFolder = UnitPaths.Resolve(unitFolder, UnitPaths.PlcTags);
-                PlcTagTableGroup tagTableGroup = unit.TagTableGroup;
+                PlcTagTableGroup tagTableGroup = unit.TagTableGroup();
                 if (tagsFolder != null && tagTableGroup != null && OrphanDeleter.IsSafeToClean(tagsFolder, context))
                 {
                     OrphanDeleter.DeleteOrphanTagTables(tagTableGroup, tagsFolder, plan.TagFolders, plan.TagTables, context);

@@ -22,7 +22,7 @@ internal static class UnitGroupResolver
         // software's root block group, so callers never receive null.
         if (GetUnitId(path) is { } unitId)
         {
-            PlcBlockGroup? group = UnitLookup.FindUnit(software, unitId, null)?.D();
+            PlcBlockGroup? group = UnitLookup.FindUnit(software, unitId, null)?.BlockGroup();
             if (group != null)
                 return group;
         }
@@ -34,7 +34,7 @@ internal static class UnitGroupResolver
         if (GetUnitId(path) is { } unitId)
         {
             // Same fallback as the block group, here to the root type group.
-            PlcTypeGroup? group = UnitLookup.FindUnit(software, unitId, null)?.d();
+            PlcTypeGroup? group = UnitLookup.FindUnit(software, unitId, null)?.TypeGroup();
             if (group != null)
                 return group;
         }
@@ -46,7 +46,7 @@ internal static class UnitGroupResolver
         if (GetUnitId(path) is { } unitId)
         {
             // Same fallback as the block group, here to the root tag table group.
-            PlcTagTableGroup? group = UnitLookup.FindUnit(software, unitId, null)?.E();
+            PlcTagTableGroup? group = UnitLookup.FindUnit(software, unitId, null)?.TagTableGroup();
             if (group != null)
                 return group;
         }
