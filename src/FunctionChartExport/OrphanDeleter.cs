@@ -1,10 +1,20 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using App.MultiLingual;
+using HmiExport;
+using Siemens.Engineering.SW.Blocks;
+using Siemens.Engineering.SW.Tags;
 using Siemens.Engineering.SW.Types;
 
 namespace FunctionChartExport
 {
-    /// <summary>Where the files of a folder tree belong among the groups of a PLC.</summary>
+    /// <summary>
+    /// Where the files of a folder tree belong among the groups of a PLC, and which objects of a
+    /// group have no file (nor user group a folder) there: those are deleted, or in a dry run only listed.
+    /// </summary>
     internal static class OrphanDeleter
     {
         /// <summary>
@@ -31,6 +41,71 @@ namespace FunctionChartExport
             foreach (string name in relativeFolder.Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries))
                 group = group.Groups.Find(name) ?? group.Groups.Create(name);
             return group;
+        }
+    
+        /// <summary>False, with a warning, when <paramref name="folder"/> holds no file: an empty or wrong folder would make every object an orphan.</summary>
+        internal static bool IsSafeToClean(string folder, OperationContext context)
+        {
+            if (Directory.Exists(folder) && Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories).Any())
+                return true;
+            context.Warnings.Add("Nothing deleted below " + folder + ": it holds no files");
+            return false;
+        }
+
+        internal static void DeleteOrphanBlocks(PlcBlockGroup group, string folder, List<string> blocks, OperationContext context)
+        {
+            Clean(group, folder, "", g => g.Blocks, null, blocks, context);
+        }
+
+        internal static void DeleteOrphanFolders(PlcBlockGroup group, string folder, List<string> folders, OperationContext context)
+        {
+            Clean(group, folder, "", g => g.Blocks, folders, null, context);
+        }
+
+        internal static void DeleteOrphanTypes(PlcTypeGroup group, string folder, List<string> folders, List<string> types, OperationContext context)
+        {
+            Clean(group, folder, "", g => g.Types, folders, types, context);
+        }
+
+        internal static void DeleteOrphanTagTables(PlcTagTableGroup group, string folder, List<string> folders, List<string> tagTables, OperationContext context)
+        {
+            Clean(group, folder, "", g => g.TagTables, folders, tagTables, context);
+        }
+
+        /// <summary>
+        /// Into <paramref name="items"/> (when given) the objects of <paramref name="group"/> without a file of
+        /// their name in <paramref name="folder"/>; into <paramref name="folders"/> (when given) the user groups
+        /// without a folder; then the same below each user group that has one. Names carry their group path, e.g. "Motors/M1".
+        /// </summary>
+        private static void Clean(dynamic group, string folder, string prefix, Func<dynamic, IEnumerable> objects, List<string> folders, List<string> items, OperationContext context)
+        {
+            var files = new HashSet<string>(Directory.GetFiles(folder).Select(Path.GetFileNameWithoutExtension), StringComparer.OrdinalIgnoreCase);
+            foreach (dynamic item in ((IEnumerable)objects(group)).Cast<object>().ToList())
+            {
+                if (items != null && !files.Contains(BlockNameIndex.SanitizeFileName(item.Name)))
+                    Delete(item, prefix + item.Name, items, context);
+            }
+            foreach (dynamic sub in ((IEnumerable)group.Groups).Cast<object>().ToList())
+            {
+                string subFolder = Path.Combine(folder, BlockNameIndex.SanitizeFileName(sub.Name));
+                if (Directory.Exists(subFolder))
+                    Clean(sub, subFolder, prefix + sub.Name + "/", objects, folders, items, context);
+                else if (folders != null)
+                    Delete(sub, prefix + sub.Name, folders, context);
+            }
+        }
+
+        private static void Delete(dynamic item, string name, List<string> deleted, OperationContext context)
+        {
+            try
+            {
+                if (!context.IsDryRun) item.Delete();
+                deleted.Add(name);
+            }
+            catch (Exception ex)
+            {
+                context.Errors.Add("Failed to delete '" + name + "': " + ex.Message);
+            }
         }
     }
 }

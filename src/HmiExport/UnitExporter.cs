@@ -43,7 +43,7 @@ namespace HmiExport
             {
                 try
                 {
-                    var resolved = PlcSoftwareLocator.ResolvePlc(_devices, currentProject, plcIdentifier);
+                    var resolved = PlcSoftwareLocator.FindDeviceAndPlc(_devices, currentProject, plcIdentifier);
                     // Item3 carries a ready-made error result from PLC resolution; it is returned
                     // as is so every entry point reports lookup failures the same way.
                     if (resolved.Item3 != null) return resolved.Item3;
@@ -94,7 +94,7 @@ namespace HmiExport
                 var unitResults = new List<object>();
                 try
                 {
-                    var resolved = PlcSoftwareLocator.ResolvePlc(_devices, currentProject, plcIdentifier);
+                    var resolved = PlcSoftwareLocator.FindDeviceAndPlc(_devices, currentProject, plcIdentifier);
                     if (resolved.Item3 != null) return resolved.Item3;
                     var plc = resolved.Item1;
 
@@ -163,7 +163,7 @@ namespace HmiExport
                 var messages = new List<ExportMessage>();
                 try
                 {
-                    var resolved = PlcSoftwareLocator.ResolvePlc(_devices, currentProject, plcIdentifier);
+                    var resolved = PlcSoftwareLocator.FindDeviceAndPlc(_devices, currentProject, plcIdentifier);
                     if (resolved.Item3 != null) return resolved.Item3;
                     var plc = resolved.Item1;
 

@@ -26,7 +26,7 @@ namespace HmiExport
             this.devices = devices;
         }
 
-        /// <summary>An existing table is kept unless <paramref name="overwrite"/>; the unit (unitName, kind) is the software unit import's.</summary>
+        /// <summary>An existing table is kept unless <paramref name="overwrite"/>; the table goes into the software unit (unitName, kind) when it is found.</summary>
         public Task<object> ImportAsync(Project project, string deviceName, string xlsxFile, bool verbose, bool overwrite, string unitName, string kind, string tagFolder)
         {
             return Task.Run<object>(() =>
@@ -39,7 +39,8 @@ namespace HmiExport
                     var (plc, _, error) = PlcSoftwareLocator.FindDeviceAndPlc(devices, project, deviceName);
                     if (error != null) return error;
                     string folder = tagFolder == null ? null : OrphanDeleter.GetRelativeSubfolder(xlsxFile, tagFolder);
-                    PlcTagTableGroup group = string.IsNullOrEmpty(folder) ? plc.TagTableGroup : OrphanDeleter.ResolveGroup(plc.TagTableGroup, folder);
+                    PlcTagTableGroup root = UnitLookup.FindUnit(plc, unitName, UnitLookup.ParseKind(kind))?.TagTableGroup() ?? plc.TagTableGroup;
+                    PlcTagTableGroup group = string.IsNullOrEmpty(folder) ? root : OrphanDeleter.ResolveGroup(root, folder);
                     PlcTagTable existing = group.TagTables.Find(tableName);
                     if (existing != null && !overwrite)
                     {

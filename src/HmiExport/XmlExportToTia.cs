@@ -43,7 +43,7 @@ namespace HmiExport
 
         /// <summary>
         /// <paramref name="folder"/> may also name a single file. Without Verbose only warnings,
-        /// errors and successes are reported. The unit (unitName, kind) is the software unit import's.
+        /// errors and successes are reported. Blocks, data types and tag tables go into the software unit (unitName, kind) when it is found.
         /// </summary>
         public Task<object> ImportFolderAsync(Project project, string deviceName, string unitName, string kind, string folder, ExportOptions2 options)
         {
@@ -52,14 +52,15 @@ namespace HmiExport
                 var (plc, _, error) = PlcSoftwareLocator.FindDeviceAndPlc(devices, project, deviceName);
                 if (error != null) return error;
                 var messages = new List<ExportMessage>();
-                var settings = new FunctionChartExport.ExportSettings { Overwrite = options.Overwrite, IgnoreBlockDifferences = options.SkipUnchanged, SubtreeRoot = options.SourceFolder };
+                var unit = UnitLookup.FindUnit(plc, unitName, UnitLookup.ParseKind(kind));
+                var settings = new FunctionChartExport.ExportSettings { Overwrite = options.Overwrite, IgnoreBlockDifferences = options.SkipUnchanged, SubtreeRoot = options.SourceFolder, TargetTypeGroup = unit?.TypeGroup(), SubtreeExternalSourceGroup = unit?.ExternalSourceGroup() };
                 string[] files = File.Exists(folder) ? new[] { folder }
                     : Directory.GetFiles(folder, "*", options.Recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
                 int successCount = 0, skippedCount = 0, errorCount = 0;
                 string stoppedAt = null;
                 foreach (string file in files.Where(f => f.EndsWith(".xml", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".udt", StringComparison.OrdinalIgnoreCase)).OrderBy(f => f, StringComparer.Ordinal))
                 {
-                    object result = ImportFile(plc, file, settings, messages);
+                    object result = ImportFile(plc, unit?.UnitObject ?? plc, file, settings, messages);
                     if (!Flag(result, "success")) errorCount++;
                     else if (Flag(result, "skipped")) skippedCount++;
                     else successCount++;
@@ -74,7 +75,7 @@ namespace HmiExport
             });
         }
 
-        private static object ImportFile(PlcSoftware plc, string file, FunctionChartExport.ExportSettings settings, List<ExportMessage> messages)
+        private static object ImportFile(PlcSoftware plc, dynamic owner, string file, FunctionChartExport.ExportSettings settings, List<ExportMessage> messages)
         {
             string fileName = Path.GetFileName(file);
             try
@@ -84,9 +85,9 @@ namespace HmiExport
                 string root = XDocument.Load(file).Root?.Elements().Select(element => element.Name.LocalName).FirstOrDefault(name => name.StartsWith("SW.", StringComparison.Ordinal)) ?? "";
                 if (root.StartsWith("SW.TechnologicalObjects.", StringComparison.Ordinal))
                     return new FunctionChartExport.TechnologyObjectExporter().ExportTechnologyObject(plc, file, settings, messages);
-                dynamic group = root.StartsWith("SW.Blocks.", StringComparison.Ordinal) ? plc.BlockGroup
-                    : root.StartsWith("SW.Types.", StringComparison.Ordinal) ? plc.TypeGroup
-                    : root.StartsWith("SW.Tags.", StringComparison.Ordinal) ? (dynamic)plc.TagTableGroup
+                dynamic group = root.StartsWith("SW.Blocks.", StringComparison.Ordinal) ? owner.BlockGroup
+                    : root.StartsWith("SW.Types.", StringComparison.Ordinal) ? owner.TypeGroup
+                    : root.StartsWith("SW.Tags.", StringComparison.Ordinal) ? (dynamic)owner.TagTableGroup
                     : throw new EngineeringException("The file holds no PLC block, data type, tag table or technology object");
                 string folder = settings.IsSubtree() ? OrphanDeleter.GetRelativeSubfolder(file, settings.GetSubtreeRootPathString()) : null;
                 if (!string.IsNullOrEmpty(folder)) group = OrphanDeleter.ResolveGroup(group, folder);

@@ -15,6 +15,7 @@ public class PlcSoftware : EngineeringObject
     {
         AddService(new CfcChartProvider());
         AddService(new SCADAExporter.ScadaExportProvider());
+        AddService(new Units.PlcUnitProvider());
     }
     public string Name { get; set; } = "";
     public PlcBlockGroup BlockGroup => field ??= Own(new PlcBlockGroup());
