@@ -59,6 +59,13 @@ namespace TiaOpennessWrapper
             _router.Register("ValidateCfcCharts", cfc.ValidateCfcCharts);
             _router.Register("ImportCfcChartsToTia", cfc.ImportCfcChartsToTia);
             _router.Register("ExportCfcCharts", cfc.ExportCfcCharts);
+            UnitMethodsHandler units = new UnitMethodsHandler(() => Service);
+            _router.Register("ListUnits", units.ListUnits);
+            _router.Register("ExportUnits", units.ExportUnits);
+            _router.Register("ExportUnit", units.ExportUnit);
+            _router.Register("ImportUnit", units.ImportUnit);
+            _router.Register("DeleteOrphanedUnits", units.DeleteOrphanedUnits);
+            _router.Register("DeleteOrphanedUnitItems", units.DeleteOrphanedUnitItems);
             UnifiedHmiMethodsHandler unifiedHmi = new UnifiedHmiMethodsHandler(() => Service);
             _router.Register("ImportUnifiedHmiFileToTia", unifiedHmi.ImportUnifiedHmiFileToTia);
             _router.Register("BindSvgHmiWidget", unifiedHmi.BindSvgHmiWidget);
