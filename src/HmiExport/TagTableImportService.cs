@@ -13,7 +13,7 @@ namespace HmiExport
     {
         /// <summary>
         /// Writes each table to NAME.xml, with <paramref name="generateXlsx"/> also NAME.xlsx in the shape
-        /// XlsxTagTableImporter reads; user groups become subfolders. Totals as ExportSettings.ExportTypeFiles.
+        /// XlsxTagTableImporter reads (rewritten with the table, or when missing); user groups become subfolders. Totals as ExportSettings.ExportTypeFiles.
         /// </summary>
         public void ExportTagTables(PlcTagTableGroup group, string dir, List<ExportMessage> messages, ValueTotals totals, bool generateXlsx)
         {
@@ -24,7 +24,7 @@ namespace HmiExport
                 if (written == true) totals.firstPart++;
                 else if (written == false) totals.thirdPart++;
                 else totals.secondPart++;
-                if (generateXlsx && written != null)
+                if (generateXlsx && (written == true || written == false && !File.Exists(Path.ChangeExtension(path, ".xlsx"))))
                 {
                     using var book = new XLWorkbook();
                     book.Worksheets.Add("PLC Tags").Cell(1, 1).InsertData(table.Tags.Select(tag => new[] { tag.Name, tag.DataTypeName, tag.LogicalAddress }).Prepend(new[] { "Name", "Data Type", "Logical Address" }));
