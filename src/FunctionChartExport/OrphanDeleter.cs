@@ -42,6 +42,16 @@ namespace FunctionChartExport
                 group = group.Groups.Find(name) ?? group.Groups.Create(name);
             return group;
         }
+
+        /// <summary>The block, data type or tag table named <paramref name="name"/> in <paramref name="group"/> or a user group below it: a PLC holds each name once.</summary>
+        internal static dynamic FindInTree(dynamic group, string name)
+        {
+            dynamic found = Items(group).Find(name);
+            foreach (dynamic sub in group.Groups) found ??= FindInTree(sub, name);
+            return found;
+        }
+
+        internal static dynamic Items(dynamic group) => group is PlcBlockGroup ? group.Blocks : group is PlcTypeGroup ? group.Types : group.TagTables;
     
         /// <summary>False, with a warning, when <paramref name="folder"/> holds no file: an empty or wrong folder would make every object an orphan.</summary>
         internal static bool IsSafeToClean(string folder, OperationContext context)

@@ -40,8 +40,8 @@ namespace HmiExport
                     if (error != null) return error;
                     string folder = tagFolder == null ? null : OrphanDeleter.GetRelativeSubfolder(xlsxFile, tagFolder);
                     PlcTagTableGroup root = UnitLookup.FindUnit(plc, unitName, UnitLookup.ParseKind(kind))?.TagTableGroup() ?? plc.TagTableGroup;
-                    PlcTagTableGroup group = string.IsNullOrEmpty(folder) ? root : OrphanDeleter.ResolveGroup(root, folder);
-                    PlcTagTable existing = group.TagTables.Find(tableName);
+                    PlcTagTable existing = OrphanDeleter.FindInTree(root, tableName);
+                    PlcTagTableGroup group = existing?.Parent as PlcTagTableGroup ?? (string.IsNullOrEmpty(folder) ? root : OrphanDeleter.ResolveGroup(root, folder));
                     if (existing != null && !overwrite)
                     {
                         messages.Add(ExportMessage.Info(fileName, "TagTable", ExistenceRules.BuildExistsMessage("Tag table", tableName)));

@@ -85,15 +85,14 @@ namespace HmiExport
                 string root = XDocument.Load(file).Root?.Elements().Select(element => element.Name.LocalName).FirstOrDefault(name => name.StartsWith("SW.", StringComparison.Ordinal)) ?? "";
                 if (root.StartsWith("SW.TechnologicalObjects.", StringComparison.Ordinal))
                     return new FunctionChartExport.TechnologyObjectExporter().ExportTechnologyObject(plc, file, settings, messages);
-                dynamic group = root.StartsWith("SW.Blocks.", StringComparison.Ordinal) ? owner.BlockGroup
+                dynamic tree = root.StartsWith("SW.Blocks.", StringComparison.Ordinal) ? owner.BlockGroup
                     : root.StartsWith("SW.Types.", StringComparison.Ordinal) ? owner.TypeGroup
                     : root.StartsWith("SW.Tags.", StringComparison.Ordinal) ? (dynamic)owner.TagTableGroup
                     : throw new EngineeringException("The file holds no PLC block, data type, tag table or technology object");
                 string folder = settings.IsSubtree() ? OrphanDeleter.GetRelativeSubfolder(file, settings.GetSubtreeRootPathString()) : null;
-                if (!string.IsNullOrEmpty(folder)) group = OrphanDeleter.ResolveGroup(group, folder);
-                dynamic items = group is PlcBlockGroup ? group.Blocks : group is PlcTypeGroup ? group.Types : group.TagTables;
                 string name = BlockNameIndex.ReadXmlElementName(file, "SW.");
-                dynamic existing = items.Find(name);
+                dynamic existing = OrphanDeleter.FindInTree(tree, name);
+                dynamic items = OrphanDeleter.Items(existing?.Parent ?? (string.IsNullOrEmpty(folder) ? tree : OrphanDeleter.ResolveGroup(tree, folder)));
                 if (existing != null && !settings.Overwrite)
                 {
                     messages.Add(ExportMessage.Info(fileName, root, ExistenceRules.BuildExistsMessage(root, name)));

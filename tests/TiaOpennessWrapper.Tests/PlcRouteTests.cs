@@ -21,6 +21,7 @@ namespace TiaOpennessWrapper.Tests
                 <TechnologicalInstanceDBUserGroup Name="Axes"><TechnologicalInstanceDB Name="Axis1" InstanceOfName="TO_PositioningAxis"/></TechnologicalInstanceDBUserGroup>
               </TechnologicalObjectGroup>
               <TypeGroup><PlcType Name="Valve"/></TypeGroup>
+              <BlockGroup><PlcBlockUserGroup Name="Conveyors"><FC Name="FC_Belt"/></PlcBlockUserGroup></BlockGroup>
             </PlcSoftware></DeviceItem></Device></Project>
             """;
 
@@ -104,6 +105,27 @@ namespace TiaOpennessWrapper.Tests
             Assert.Equal(1, (int)replaced["successCount"]);
             Assert.NotSame(valve, plc.TypeGroup.Types.Find("Valve"));
             Assert.Single(plc.TypeGroup.Types);
+            var belt = plc.BlockGroup.Groups.Find("Conveyors").Blocks;
+            var original = belt.Find("FC_Belt");
+            var blockParameters = new { deviceName = "PLC_1", xmlFilePath = Write("FC_Belt.xml", SimaticMl("SW.Blocks.FC", "FC_Belt")), overwrite = false };
+            Assert.Equal(1, (int)(await Call.Route(_connector, "ImportXmlFileToTia", blockParameters))["skippedCount"]);
+            Assert.Same(original, belt.Find("FC_Belt"));
+            Assert.Equal(1, (int)(await Call.Route(_connector, "ImportXmlFileToTia", blockParameters with { overwrite = true }))["successCount"]);
+            Assert.NotSame(original, belt.Find("FC_Belt"));
+            Assert.Empty(plc.BlockGroup.Blocks);
+        }
+
+        [Fact]
+        public async Task ImportRoutesTakeOnlyTheirKindOfPathSoTheQuotaCountsWhatIsImported()
+        {
+            PlcSoftware plc = await Connect();
+            for (int i = 1; i <= 11; i++) Write($"Blocks/FB_{i}.xml", SimaticMl("SW.Blocks.FB", "FB_" + i));
+            string source = string.Concat(Enumerable.Range(1, 11).Select(i => TypeSource("T" + i)));
+            var file = await Call.Invoke(_connector, "ImportXmlFileToTia", new { deviceName = "PLC_1", xmlFilePath = Path.Combine(_dir, "Blocks") });
+            var folder = await Call.Invoke(_connector, "ImportXmlFolderToTia", new { deviceName = "PLC_1", folderPath = Write("Many.udt", source) });
+            Assert.False((bool)file["Success"] || (bool)folder["Success"]);
+            Assert.Empty(plc.BlockGroup.Blocks);
+            Assert.Single(plc.TypeGroup.Types);
         }
 
         [Fact]
@@ -125,6 +147,8 @@ namespace TiaOpennessWrapper.Tests
             var result = await Call.Route(_connector, "ImportXlsxFolderToTia", new { deviceName = "PLC_1", folderPath = Path.Combine(_dir, "Tags") });
             Assert.Equal(1, (int)result["successCount"]);
             Assert.Equal(2, plc.TagTableGroup.Groups.Find("Area1").TagTables.Find("Valves").Tags.Count);
+            var again = await Call.Route(_connector, "ImportXlsxFileToTia", new { deviceName = "PLC_1", xlsxFilePath = Path.Combine(_dir, "Tags", "Area1", "Valves.xlsx") });
+            Assert.True((bool)again["skipped"] && plc.TagTableGroup.TagTables.Count == 0);
         }
 
         [Fact]

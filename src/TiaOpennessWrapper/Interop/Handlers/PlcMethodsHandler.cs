@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Threading.Tasks;
 using HmiExport;
+using TiaOpennessWrapper.Models;
 
 namespace TiaOpennessWrapper.Interop.Handlers
 {
@@ -40,6 +43,8 @@ namespace TiaOpennessWrapper.Interop.Handlers
             var deviceName = TiaRequestBinder.GetRequiredString(parameters, "deviceName");
             var xmlFilePath = TiaRequestBinder.GetRequiredString(parameters, "xmlFilePath");
             var overwrite = TiaRequestBinder.GetOptionalBool(parameters, "overwrite", false);
+            // The quota counts a file here and a folder on the folder route, so each route takes its kind only.
+            if (!File.Exists(xmlFilePath)) return NotFound("XML file not found: " + xmlFilePath);
             return svc!.ImportXmlToTiaAsync(deviceName, xmlFilePath, false, overwrite);
         }
 
@@ -52,7 +57,13 @@ namespace TiaOpennessWrapper.Interop.Handlers
             // Subfolders are walked unless the request says otherwise, as the quota count does.
             var recursive = TiaRequestBinder.GetOptionalBool(parameters, "recursive", true);
             var overwrite = TiaRequestBinder.GetOptionalBool(parameters, "overwrite", false);
+            if (!Directory.Exists(folderPath)) return NotFound("Folder not found: " + folderPath);
             return svc!.ImportXmlToTiaAsync(deviceName, folderPath, recursive, overwrite);
+        }
+
+        private static Task<object?> NotFound(string error)
+        {
+            return Task.FromResult<object?>(new { Success = false, Error = error, Messages = new List<ExportMessage>() });
         }
 
         internal Task<object?> ImportXlsxFileToTia(dynamic parameters)
