@@ -54,12 +54,12 @@ namespace TiaOpennessWrapper.Tests
         }
 
         [Fact]
-        public async Task ValidateCfcChartsReportsTheValidAndTheBrokenFile()
+        public async Task ValidateCfcChartsReportsTheValidAndTheBrokenFileWithoutAProject()
         {
-            string folder = await Call.Connect(_connector, ProjectXml);
+            string folder = Directory.CreateTempSubdirectory("cfc-charts-").FullName;
             string dir = WriteCharts(folder, ("good.cfc.xml", Chart("Line1", Speed("100"))),
                 ("broken.cfc.xml", Chart("Line2", Speed("abc") + """<VariableMember Name="Sped" ID="21"/>""", extra: """<Foo ID="30"/>""")));
-            var result = await Call.Route(_connector, "ValidateCfcCharts", new { paths = new[] { dir } });
+            var result = await Call.Invoke(_connector, "ValidateCfcCharts", new { paths = new[] { dir } });
             Assert.Equal(1, (int)result["valid"]);
             Assert.Equal(1, (int)result["invalid"]);
             Assert.False((bool)result["blockTypesChecked"]);

@@ -67,6 +67,11 @@ namespace TiaOpennessWrapper.Tests
             Assert.True((bool)again["Identical"]);
             Assert.Equal(0, (int)again["Created"]);
             Assert.Equal(1, (int)again["Unchanged"]);
+
+            string twin = WriteScreenFile(Path.Combine(Path.GetDirectoryName(file), "Twin.xml"), "Twin");
+            var refused = await Call.Route(_connector, "ImportClassicHmiFileToTia", new { deviceName = "HMI_1", filePath = twin });
+            Assert.Contains("has the screen number 7 of Overview", (string)refused["Message"]);
+            Assert.Null(Target.ScreenFolder.Folders.Find("Line 2").Screens.Find("Twin"));
         }
 
         [Fact]

@@ -279,8 +279,9 @@ namespace App.MultiLingual
             {
                 return null;
             }
-            // The result ends with a separator: for the example above, "C:\Export\Screens\".
-            return string.Join(Path.DirectorySeparatorChar.ToString(), segments.Take(rootIndex + type.FolderSegments.Length))
+            // The result ends with a separator: for the example above, "C:\Export\Screens\". A full
+            // path that begins with the separator (not Windows) keeps it.
+            return (Path.GetFullPath(path)[0] == Path.DirectorySeparatorChar ? Path.DirectorySeparatorChar.ToString() : "") + string.Join(Path.DirectorySeparatorChar.ToString(), segments.Take(rootIndex + type.FolderSegments.Length))
                 + Path.DirectorySeparatorChar;
         }
 

@@ -15,10 +15,13 @@ namespace TiaOpennessWrapper.Interop.Handlers
 
         internal Task<object?> ValidateCfcCharts(dynamic parameters)
         {
-            if (!TiaConnectionGuard.TryGetService(_getService(), out var svc, out var err))
-                return Task.FromResult<object?>(err);
             var paths = TiaRequestBinder.GetOptionalStringArray(parameters, "paths");
             var deviceName = TiaRequestBinder.GetOptionalString(parameters, "deviceName", null);
+            // Checking the files needs no project; only a named device needs the connection.
+            if (string.IsNullOrEmpty(deviceName))
+                return Task.Run<object?>(() => FunctionChartExport.CfcChartChecker.CheckCfcCharts(paths, null));
+            if (!TiaConnectionGuard.TryGetService(_getService(), out var svc, out var err))
+                return Task.FromResult<object?>(err);
             return svc!.ValidateCfcChartsAsync(paths, deviceName);
         }
 
