@@ -146,6 +146,7 @@ public abstract class EngineeringObject : IEngineeringObject
             if (list.Element(p.Name) is { } element) element.SetValue(value);
             else if (Document == null || p.Name == "Name") list.Add(new XElement(p.Name, value));
         }
+        WriteContent(root);
         Directory.CreateDirectory(path.DirectoryName!);
         document.Save(path.FullName);
         if (Files is { Count: > 0 })
@@ -164,10 +165,16 @@ public abstract class EngineeringObject : IEngineeringObject
             var property = GetType().GetProperty(element.Name.LocalName);
             if (property?.SetMethod != null && IsPlain(property.PropertyType)) property.SetValue(this, ConvertValue(element.Value, property.PropertyType));
         }
+        ReadContent(RootOf(document)!);
         Document = document;
         var folder = Path.Combine(path.DirectoryName!, Path.GetFileNameWithoutExtension(path.Name) + " files");
         Files = Directory.Exists(folder) ? Directory.GetFiles(folder).ToDictionary(f => Path.GetFileName(f), File.ReadAllBytes) : null;
     }
+
+    /// <summary>Writes what this kind holds beyond its plain attributes into its document's object (replacing what was there); read back by ReadContent.</summary>
+    protected internal virtual void WriteContent(XElement root) { }
+
+    protected internal virtual void ReadContent(XElement root) { }
 
     internal static XElement? RootOf(XDocument document) =>
         document.Root?.Elements().FirstOrDefault(e => e.Name.LocalName is not ("Engineering" or "DocumentInfo"));

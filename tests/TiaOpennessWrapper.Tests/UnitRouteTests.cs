@@ -97,6 +97,19 @@ namespace TiaOpennessWrapper.Tests
             Assert.NotNull(unit.BlockGroup.Groups.Find("Valves").Blocks.Find("Open"));
             Assert.Equal(new[] { "Box", "PumpData" }, unit.TypeGroup.Types.Select(t => t.Name));
             Assert.Equal("Start Bool %I0.0", unit.TagTableGroup.TagTables.Find("IO").Tags.Select(t => t.Name + " " + t.DataTypeName + " " + t.LogicalAddress).Single());
+
+            // Round trip: the exported units, imported into an empty project, export to the same files.
+            string output = Path.Combine(_dir, "Out");
+            await Call.Route(_connector, "ExportUnits", new { deviceName = "PLC_1", outputPath = output });
+            Assert.Contains("<Member Name=\"Size\" Datatype=\"Int\" />", File.ReadAllText(Path.Combine(output, "Units", "Line2", "PLC data types", "Box.xml")));
+            string emptyDir = await Call.Connect(_connector, "<Project Name=\"Plant\"><Device Name=\"PLC_1\"><DeviceItem Name=\"PLC_1\" Classification=\"CPU\"><PlcSoftware Name=\"PLC_1\"/></DeviceItem></Device></Project>");
+            Directory.Delete(emptyDir, true);
+            foreach (string exported in Directory.GetDirectories(Path.Combine(output, "Units")))
+                Assert.True((bool)(await Call.Route(_connector, "ImportUnit", new { deviceName = "PLC_1", unitFolder = exported }))["success"]);
+            var again = await Call.Route(_connector, "ExportUnits", new { deviceName = "PLC_1", outputPath = output });
+            Assert.Equal(new[] { 3, 0, 9 }, new[] { "Units", "Blocks", "Warnings" }.Select(key => (int)again[key]));
+            unit = _connector.Service.GetPlcSoftware(_connector.Service.FindDevice("PLC_1")).GetService<PlcUnitProvider>().UnitGroup.Units.Find("Line1");
+            Assert.Equal("Start Bool %I0.0", unit.TagTableGroup.TagTables.Find("IO").Tags.Select(t => t.Name + " " + t.DataTypeName + " " + t.LogicalAddress).Single());
         }
 
         [Fact]
