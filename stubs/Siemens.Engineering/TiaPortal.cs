@@ -1,4 +1,6 @@
 // Stand-in for TIA Portal's Openness API (Siemens.Engineering): in-memory, for running this project without TIA Portal.
+using System.Collections;
+using System.Reflection;
 using System.Xml.Linq;
 
 namespace Siemens.Engineering;
@@ -19,18 +21,47 @@ public sealed class TiaPortal : EngineeringObject, IDisposable
     }
 }
 
-/// <summary>Changes apply at once; a transaction only marks the span of an import.</summary>
+/// <summary>Changes apply at once; a transaction disposed without commit undoes them.</summary>
 public sealed class ExclusiveAccess : IDisposable
 {
     public string Text { get; set; } = "";
-    public Transaction Transaction(Project project, string text) => new();
+    public Transaction Transaction(Project project, string text) => new(project);
     public void Dispose() { }
 }
 
+/// <summary>
+/// Keeps, when it begins, the fields of every stand-in object, list and document its project reaches;
+/// disposed without <see cref="CommitOnDispose"/>, it puts them back.
+/// </summary>
 public sealed class Transaction : IDisposable
 {
-    public void CommitOnDispose() { }
-    public void Dispose() { }
+    readonly Dictionary<object, object?[]> saved = new(ReferenceEqualityComparer.Instance);
+    bool commit;
+
+    internal Transaction(Project project) => Save(project);
+
+    void Save(object? value)
+    {
+        if (value is null or TiaPortal || saved.ContainsKey(value)) return;
+        if (value is XDocument document) saved[value] = [new XDocument(document)];
+        else if (value is IList { IsFixedSize: false } list) foreach (var item in saved[value] = list.Cast<object?>().ToArray()) Save(item);
+        else if (value.GetType() is { IsClass: true } type && type.Assembly == typeof(Transaction).Assembly)
+            foreach (var item in saved[value] = Fields(type).Select(f => f.GetValue(value)).ToArray()) Save(item);
+    }
+
+    static IEnumerable<FieldInfo> Fields(Type? type) => type == null ? []
+        : type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Concat(Fields(type.BaseType));
+
+    public void CommitOnDispose() => commit = true;
+
+    public void Dispose()
+    {
+        if (commit) return;
+        foreach (var (value, values) in saved)
+            if (value is XDocument document) document.ReplaceNodes(((XDocument)values[0]!).Nodes());
+            else if (value is IList list) { list.Clear(); foreach (var item in values) list.Add(item); }
+            else foreach (var (field, item) in Fields(value.GetType()).Zip(values)) field.SetValue(value, item);
+    }
 }
 
 public class ProjectComposition(EngineeringObject owner) : Composition<Project>(owner)

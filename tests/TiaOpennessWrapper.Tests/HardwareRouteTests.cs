@@ -76,6 +76,13 @@ namespace TiaOpennessWrapper.Tests
             return file;
         }
 
+        /// <summary>The devices of a network file with their types and MRP roles, and its links.</summary>
+        private static string DevicesAndLinks(string file)
+        {
+            var network = JObject.Parse(File.ReadAllText(file));
+            return string.Join(", ", network["devices"].Select(d => d["name"] + " " + d["typeIdentifier"] + " " + d["interface"]?["mrpRole"])) + " / " + network["links"];
+        }
+
         private Node NodeOf(string device)
         {
             return _connector.Service.FindDevice(device).DeviceItems.SelectMany(i => i.DeviceItems.Prepend(i))
@@ -122,11 +129,35 @@ namespace TiaOpennessWrapper.Tests
         public async Task ImportWritesAddressesNamesAndNewDevices()
         {
             string file = await ChangedFile(await Call.Connect(_connector, ProjectXml));
+            // Into an empty project: the same devices, links and MRP roles come back.
+            var fresh = new TiaConnector();
+            string folder = await Call.Connect(fresh, """<Project Name="Fresh"/>""");
+            string exported = await Export(folder);
+            var imported = await Call.Route(fresh, "ImportNetworkFileToTia", new { filePath = exported });
+            Assert.True((bool)imported["Success"], imported.ToString());
+            string again = Path.Combine(folder, "fresh.network.json");
+            await Call.Route(fresh, "ExportNetwork", new { filePath = again });
+            Assert.Equal(DevicesAndLinks(exported), DevicesAndLinks(again));
+
             var result = await Call.Route(_connector, "ImportNetworkFileToTia", new { filePath = file });
             Assert.True((bool)result["Success"], result.ToString());
             Assert.Equal("192.168.0.20", NodeOf("IO_1").Address);
             Assert.Equal("io-one", NodeOf("IO_1").PnDeviceName);
             Assert.Equal(("192.168.0.11", "PN/IE_1"), (NodeOf("IO_2").Address, NodeOf("IO_2").ConnectedSubnet.Name));
+        }
+
+        [Fact]
+        public async Task ImportFailingMidwayLeavesTheProjectAsItWas()
+        {
+            string folder = await Call.Connect(_connector, ProjectXml);
+            string before = File.ReadAllText(await Export(folder));
+            string file = await ChangedFile(folder);
+            var network = JObject.Parse(File.ReadAllText(file));
+            network["devices"].Single(d => (string)d["name"] == "IO_1")["interface"]["mrpRole"] = "Client";
+            File.WriteAllText(file, network.ToString());
+            var result = await Call.Route(_connector, "ImportNetworkFileToTia", new { filePath = file });
+            Assert.EndsWith("IO_1 does not support media redundancy (MRP) - nothing was changed in TIA Portal (rolled back).", (string)result["Message"]);
+            Assert.Equal(before, File.ReadAllText(await Export(folder)));
         }
 
         [Fact]

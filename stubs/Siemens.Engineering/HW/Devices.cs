@@ -45,11 +45,14 @@ namespace Siemens.Engineering.HW
 
     public class DeviceComposition(EngineeringObject owner) : Composition<Device>(owner)
     {
-        /// <summary>A device with one item of the given type; nothing comes from a catalog, so the item gets a plain Ethernet interface with one node, an IO controller and an IO connector.</summary>
+        /// <summary>A device with one item of the given type; nothing comes from a catalog, so the item gets a plain Ethernet interface with one node, an IO controller and an IO connector, media redundancy and two ports.</summary>
         public Device CreateWithItem(string typeIdentifier, string itemName, string deviceName)
         {
             var device = Create(deviceName);
-            var network = device.DeviceItems.Add(new DeviceItem { Name = itemName, TypeIdentifier = typeIdentifier }).AddService(new NetworkInterface());
+            var item = device.DeviceItems.Add(new DeviceItem { Name = itemName, TypeIdentifier = typeIdentifier });
+            item.AddService(new MrpInstancesOwner()).MrpInstances.Add(new MrpInstance());
+            for (int port = 1; port <= 2; port++) item.DeviceItems.Add(new DeviceItem { Name = "Port_" + port, PositionNumber = port }).AddService(new NetworkPort());
+            var network = item.AddService(new NetworkInterface());
             network.Nodes.Add(new Node());
             network.IoControllers.Add(new IoController());
             network.IoConnectors.Add(new IoConnector());
