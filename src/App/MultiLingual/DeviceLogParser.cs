@@ -76,7 +76,7 @@ namespace App.MultiLingual
             foreach (String line in text.Split('\n'))
             {
                 // Indented, blank and # lines never change the current section.
-                if (line.Length == 0 || line[0] == ' ' || line[0] == '#')
+                if (line.TrimEnd('\r').Length == 0 || line[0] == ' ' || line[0] == '#')
                 {
                     continue;
                 }

@@ -12,7 +12,8 @@ public sealed record HwdDocumentImportResult(HwdDocumentResultState State, IList
 
 /// <summary>
 /// Hardware documents: NAME.yml lists the project's devices ("Devices:", a "- Name:" entry per device
-/// with the names and type identifiers of its items), NAME.tia.lock.json the document and its device names.
+/// with the names and type identifiers of its items, a blank line after each, in Windows line ends), NAME.tia.lock.json
+/// the document and its device names.
 /// </summary>
 public class HwdProvider : EngineeringObject
 {
@@ -26,8 +27,9 @@ public class HwdProvider : EngineeringObject
         {
             lines.AddRange(["- Name: " + device.Name, "  Items:"]);
             foreach (var item in device.DeviceItems) lines.AddRange(["  - Name: " + item.Name, "    TypeIdentifier: " + item.TypeIdentifier]);
+            lines.Add("");
         }
-        File.WriteAllLines(Path.Combine(directory.FullName, name + ".yml"), lines);
+        File.WriteAllText(Path.Combine(directory.FullName, name + ".yml"), string.Join("\r\n", lines) + "\r\n");
         File.WriteAllText(Path.Combine(directory.FullName, name + ".tia.lock.json"), JsonSerializer.Serialize(new { Document = name + ".yml", Devices = devices.Select(d => d.Name) }));
         return new(HwdDocumentResultState.Success, []);
     }
