@@ -69,12 +69,14 @@ namespace TiaOpennessWrapper.Tests
             string file = Path.Combine(folder, "Valves.json");
             File.WriteAllText(file, """
                 { "format": "pelsaro.wincc-unified.objects", "formatVersion": 1, "kind": "TagTable", "name": "Valves", "groupPath": [ "Line2" ],
-                  "items": [ { "$type": "Siemens.Engineering.HmiUnified.HmiTags.HmiTag", "rw": { "Name": "V1", "Connection": "HMI_Connection_1", "PlcTag": "V1.Open" } } ] }
+                  "items": [ { "$type": "Siemens.Engineering.HmiUnified.HmiTags.HmiTag", "rw": { "Name": "V1", "Connection": "HMI_Connection_1", "PlcTag": "V1.Open" } },
+                             { "$type": "Siemens.Engineering.HmiUnified.HmiTags.HmiTag", "rw": { "Name": "V2", "Connection": "HMI_Connection_1", "PlcTag": "2024-05-01T06:00:00" } } ] }
                 """);
             var import = await Call.Route(_connector, "ImportUnifiedHmiFileToTia", new { deviceName = "HMI_1", filePath = file });
-            Assert.Equal(1, (int)import["objectsCreated"]);
+            Assert.Equal(2, (int)import["objectsCreated"]);
             var software = HmiExport.HmiLookup.FindHmiSoftware(_connector.Service.FindDevice("HMI_1"));
             Assert.Equal("V1.Open", software.TagTableGroups.Find("Line2").TagTables.Find("Valves").Tags.Find("V1").PlcTag);
+            Assert.Equal("2024-05-01T06:00:00", software.TagTableGroups.Find("Line2").TagTables.Find("Valves").Tags.Find("V2").PlcTag);
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace App.MultiLingual
@@ -100,7 +101,7 @@ namespace App.MultiLingual
         /// <summary>Reads and checks an HMI objects file; throws a plain InvalidDataException when it is not one.</summary>
         internal static Dictionary<string, object> ReadObjectsFile(string jsonPath)
         {
-            Dictionary<string, object> envelope = ScreenFile.ConvertJsonToken(JToken.Parse(File.ReadAllText(jsonPath, Encoding.UTF8))) as Dictionary<string, object>;
+            Dictionary<string, object> envelope = ScreenFile.ConvertJsonToken(JToken.ReadFrom(new JsonTextReader(new StringReader(File.ReadAllText(jsonPath, Encoding.UTF8))) { DateParseHandling = DateParseHandling.None })) as Dictionary<string, object>;
             if (envelope == null)
             {
                 throw new InvalidDataException(Path.GetFileName(jsonPath) + " is not a JSON object");

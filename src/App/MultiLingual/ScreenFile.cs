@@ -642,7 +642,7 @@ namespace App.MultiLingual
 
             Dictionary<string, object?>? envelope =
 
-                ConvertJsonToken(JToken.Parse(File.ReadAllText(path, Encoding.UTF8))) as Dictionary<string, object?>;
+                ConvertJsonToken(JToken.ReadFrom(new JsonTextReader(new StringReader(File.ReadAllText(path, Encoding.UTF8))) { DateParseHandling = DateParseHandling.None })) as Dictionary<string, object?>;
 
             if (envelope == null)
 
