@@ -17,7 +17,7 @@ namespace App.MultiLingual
             try
             {
                 ProgrammingLanguage language = block.ProgrammingLanguage;
-                return language == ProgrammingLanguage.CFC || language == ProgrammingLanguage.LAD;
+                return language == ProgrammingLanguage.CFC;
             }
             catch
             {
