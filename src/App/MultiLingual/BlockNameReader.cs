@@ -100,18 +100,19 @@ public static class BlockNameReader
     }
 
     /// <summary>
-    /// Ordered name candidates: the given name first, then the declared name only when it differs
-    /// ignoring case.
+    /// Ordered name candidates: the name read from the file first, then the declared name only when it
+    /// differs ignoring case.
     /// </summary>
     public static IReadOnlyList<string> ListBlockNames(string sclPath, string? declaredName)
     {
-        // The list holds zero, one or two entries. An empty path is skipped, and "Motor" after
-        // "MOTOR" adds nothing.
+        // The list holds zero, one or two entries. A file without a readable name is skipped, and
+        // "Motor" after "MOTOR" adds nothing.
         var candidates = new List<string>(capacity: 2);
 
-        if (!string.IsNullOrEmpty(sclPath))
+        var nameInFile = ReadBlockNameFromFile(sclPath);
+        if (!string.IsNullOrEmpty(nameInFile))
         {
-            candidates.Add(sclPath);
+            candidates.Add(nameInFile);
         }
 
         if (!string.IsNullOrWhiteSpace(declaredName) &&
