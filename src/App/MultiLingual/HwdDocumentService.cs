@@ -90,10 +90,9 @@ namespace App.MultiLingual
                             if (!File.Exists(destFileName) || !File.ReadAllBytes(destFileName).SequenceEqual(File.ReadAllBytes(text3)))
                             {
                                 File.Copy(text3, destFileName, overwrite: true);
-                                // num counts every file that was rewritten, the document or the
-                                // lock file. If both are identical to what is already in
-                                // saveDirectory, num stays 0 and hardwareLockSaved is false.
-                                num++;
+                                // num counts only the lock file, so hardwareLockSaved is false when
+                                // TIA Portal wrote none or it is identical to the one in saveDirectory.
+                                if (text2 == array[1]) num++;
                             }
                         }
                     }
