@@ -736,10 +736,10 @@ namespace FunctionChartExport
 
         private static IEnumerable<XElement> OrderByDataFlow(ChartContext chart, List<XElement> blocks)
         {
-            // Names must be unique among blocks and nested charts here, since ToDictionary throws
-            // on a duplicate key.
-            Dictionary<string, bool> isProgram = blocks.ToDictionary(GetNameAttribute, b => b.Name == ChartXmlWriter.A("Program"), StringComparer.Ordinal);
-            Dictionary<string, HashSet<string>> dependencies = blocks.ToDictionary(GetNameAttribute, b => new HashSet<string>(StringComparer.Ordinal), StringComparer.Ordinal);
+            // Blocks and nested charts of one name (two blocks of one name are reported in
+            // CheckChart) share one entry here.
+            Dictionary<string, bool> isProgram = blocks.GroupBy(GetNameAttribute, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.Any(b => b.Name == ChartXmlWriter.A("Program")), StringComparer.Ordinal);
+            Dictionary<string, HashSet<string>> dependencies = isProgram.Keys.ToDictionary(name => name, name => new HashSet<string>(StringComparer.Ordinal), StringComparer.Ordinal);
 
             // Returns the block or nested chart of this chart that a connection source comes from,
             // or null. A source inside a nested chart counts as coming from that nested chart
@@ -787,8 +787,8 @@ namespace FunctionChartExport
             // its sources placed (a cycle), the first unplaced block is taken anyway.
             while (order.Count < blocks.Count)
             {
-                XElement pick = blocks.FirstOrDefault(b => !placed.Contains(GetNameAttribute(b)) && dependencies[GetNameAttribute(b)].All(placed.Contains))
-                    ?? blocks.First(b => !placed.Contains(GetNameAttribute(b)));
+                XElement pick = blocks.FirstOrDefault(b => !order.Contains(b) && dependencies[GetNameAttribute(b)].All(placed.Contains))
+                    ?? blocks.First(b => !order.Contains(b));
                 placed.Add(GetNameAttribute(pick));
                 order.Add(pick);
             }

@@ -72,6 +72,15 @@ namespace TiaOpennessWrapper.Tests
         }
 
         [Fact]
+        public async Task ValidateCfcChartsReportsTwoBlocksOfOneNameInAChartWithoutRunOrder()
+        {
+            string folder = Directory.CreateTempSubdirectory("cfc-charts-").FullName;
+            string twice = Chart("Line1", Speed("1")).Replace("</VariableRoot>", """</VariableRoot><VariableRoot Name="M1" ID="30"><LinkList><TypeObject TargetID="#4"/></LinkList></VariableRoot>""");
+            var result = await Call.Invoke(_connector, "ValidateCfcCharts", new { paths = new[] { WriteCharts(folder, ("a.cfc.xml", twice)) } });
+            Assert.Contains(result["charts"].Single()["issues"], i => (string)i["message"] == "Chart Line1: two blocks are named M1.");
+        }
+
+        [Fact]
         public async Task ValidateCfcChartsWithADeviceChecksTheBlockTypesInItsPlc()
         {
             string folder = await Call.Connect(_connector, ProjectXml);
