@@ -206,7 +206,7 @@ namespace FunctionChartExport
 
         private static void AddElement(System.Collections.Generic.Dictionary<System.String, System.String> output, System.Collections.Generic.Dictionary<System.String, System.Xml.Linq.XElement> memberIds, System.Xml.Linq.XElement les, System.String me)
         {
-            var name = (System.String)les.Attribute("Name");
+            var name = (System.String)les.Attribute("Name") ?? (System.String)les.Attribute("Lang");
             var item = me + les.Name.LocalName + (name != null ? "[" + name + "]" : "");
             var targetAttribute = les.Attribute("TargetID");
             if (targetAttribute != null)
@@ -228,7 +228,7 @@ namespace FunctionChartExport
             foreach (var child in children)
             {
                 // Children with a Name or Lang attribute are already distinguished in the key by
-                // "[name]" or by their own attributes, so they are not numbered.
+                // "[name]" or "[lang]", so they are not numbered.
                 if ((System.String)child.Attribute("Name") == null && (System.String)child.Attribute("Lang") == null)
                 {
                     seen[child.Name.LocalName] = seen.TryGetValue(child.Name.LocalName, out var n) ? n + 1 : 1;

@@ -110,6 +110,18 @@ namespace TiaOpennessWrapper.Tests
         }
 
         [Fact]
+        public async Task ImportCfcChartsToTiaUpdatesAChartWhoseBlockAlarmTextChangedInOneLanguage()
+        {
+            string Alarm(string german) => $"""<Alarms Type="IntermediateFolder" ID="30"><ObjectList><Alarm Name="Fault" ID="31"><AttributeList><Attribute Name="Text"><Value Lang="de-DE">{german}</Value><Value Lang="en-US">Fault</Value></Attribute></AttributeList></Alarm></ObjectList></Alarms>""";
+            string folder = await Call.Connect(_connector, ProjectXml);
+            string dir = WriteCharts(folder, ("a.cfc.xml", Chart("Line1", Speed("1") + Alarm("Störung"))));
+            var parameters = new { deviceName = "PLC_1", paths = new[] { dir } };
+            await Call.Route(_connector, "ImportCfcChartsToTia", parameters);
+            File.WriteAllText(Path.Combine(dir, "a.cfc.xml"), Chart("Line1", Speed("1") + Alarm("Fehler")));
+            Assert.EndsWith("0 created, 1 updated, 0 unchanged", (string)(await Call.Route(_connector, "ImportCfcChartsToTia", parameters))["message"]);
+        }
+
+        [Fact]
         public async Task ExportCfcChartsWritesTheImportedChartsThenLeavesThemUnchanged()
         {
             string folder = await Call.Connect(_connector, ProjectXml);
