@@ -33,6 +33,10 @@ namespace FunctionChartExport
                 // enumerating.
                 foreach (var element in elements.ToList())
                 {
+                    // References to shared elements merged before are pointed at the kept copies,
+                    // so an equal copy compares equal and a kept one refers to no dropped copy.
+                    foreach (var reference in element.DescendantsAndSelf().Attributes("TargetID").Where(a => newIdByOriginal.ContainsKey(a.Value.TrimStart('#'))))
+                        reference.Value = "#" + newIdByOriginal[reference.Value.TrimStart('#')];
                     // Key is element kind plus Name, compared ordinally; an element without Name
                     // gets a key like "Tasks:" and merges with every other unnamed one of that
                     // kind.
@@ -101,8 +105,8 @@ namespace FunctionChartExport
                 // Only the run sequence named after this file's chart is taken; others in the file
                 // are dropped.
                 var runSequence = Items(resource?.Element(ChartXmlWriter.A("RunSequence"))).FirstOrDefault(e => (string)e.Attribute("Name") == file.GetChartName());
-                // Only the program and its run sequence are retargeted to the kept shared
-                // elements; references inside shared elements keep their own prefixed IDs.
+                // The program and its run sequence are retargeted to the kept shared elements too;
+                // shared elements were retargeted as they were merged.
                 foreach (var did in program.DescendantsAndSelf().Concat(runSequence?.DescendantsAndSelf() ?? Enumerable.Empty<XElement>()))
                 {
                     var targetId = did.Attribute("TargetID");

@@ -13,7 +13,7 @@ namespace TiaOpennessWrapper.Tests
         private const string ProjectXml = """
             <Project Name="Plant">
               <Device Name="PLC_1"><DeviceItem Name="PLC_1" Classification="CPU"><PlcSoftware Name="PLC_1">
-                <BlockGroup><FB Name="Motor" IsConsistent="false"/><FC Name="Valve"/></BlockGroup>
+                <BlockGroup><FB Name="Motor" IsConsistent="false"/><FC Name="Valve"/><FB Name="Mixer"/></BlockGroup>
               </PlcSoftware></DeviceItem></Device>
             </Project>
             """;
@@ -119,6 +119,19 @@ namespace TiaOpennessWrapper.Tests
             await Call.Route(_connector, "ImportCfcChartsToTia", parameters);
             File.WriteAllText(Path.Combine(dir, "a.cfc.xml"), Chart("Line1", Speed("1") + Alarm("Fehler")));
             Assert.EndsWith("0 created, 1 updated, 0 unchanged", (string)(await Call.Route(_connector, "ImportCfcChartsToTia", parameters))["message"]);
+        }
+
+        [Fact]
+        public async Task ImportCfcChartsToTiaSharesBlockTypesThatReferToOneAlarmClass()
+        {
+            static string WithAlarm(string xml) => xml
+                .Replace("""<FunctionChartsFolder ID="1"><ObjectList>""", """<FunctionChartsFolder ID="1"><ObjectList><UsedAlarmClasses Type="IntermediateFolder" ID="40"><ObjectList><AlarmClass Name="Warnings" ID="41"/></ObjectList></UsedAlarmClasses>""")
+                .Replace("</IOVarDeclaration>", """</IOVarDeclaration><TypeAlarms Type="IntermediateFolder" ID="42"><ObjectList><Alarm Name="Fault" ID="43"><LinkList><AlarmClass TargetID="#41"/></LinkList></Alarm></ObjectList></TypeAlarms>""");
+            string folder = await Call.Connect(_connector, ProjectXml);
+            string dir = WriteCharts(folder, ("a.cfc.xml", WithAlarm(Chart("Line1", Speed("1")))), ("b.cfc.xml", WithAlarm(Chart("Line2", Speed("2")))), ("c.cfc.xml", WithAlarm(Chart("Line3", Speed("3"), "Mixer"))));
+            var result = await Call.Route(_connector, "ImportCfcChartsToTia", new { deviceName = "PLC_1", paths = new[] { dir } });
+            Assert.Equal("3 CFC chart file(s) for PLC_1: 3 created, 0 updated, 0 unchanged", (string)result["message"]);
+            Assert.DoesNotContain(result["charts"].SelectMany(c => c["issues"]), i => ((string)i["message"]).Contains("differs"));
         }
 
         [Fact]

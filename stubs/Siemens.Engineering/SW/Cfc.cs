@@ -48,6 +48,10 @@ public class CfcChartProvider : EngineeringObject
         using (var zip = ZipFile.OpenRead(zipFile.FullName))
         using (var stream = (zip.GetEntry("Data.xml") ?? throw new EngineeringException($"'{zipFile.Name}' holds no Data.xml")).Open())
             incoming = XDocument.Load(stream);
+        // A reference that names no ID of the document makes TIA Portal refuse it.
+        var known = incoming.Descendants().Attributes("ID").Select(a => a.Value).ToHashSet();
+        if (incoming.Descendants().Attributes("TargetID").Any(a => !known.Contains(a.Value.TrimStart('#'))))
+            throw new EngineeringException("The command failed because of wrong parameters");
         var existing = Items(incoming, "Charts").Select(Name).FirstOrDefault(n => Items(charts, "Charts").Any(c => Name(c) == n));
         if (existing != null && !overwrite) throw new EngineeringException($"The CFC chart '{existing}' exists already");
         // The IDs of every import are kept apart from those of the charts the PLC has.
