@@ -135,7 +135,7 @@ internal static class LogReader
     internal static bool IsMissingObject(LogMessage message)
     {
         // A message without a target cannot name a missing object and is ignored.
-        return message.Message.IndexOf("does not exist", StringComparison.OrdinalIgnoreCase) >= 0 && message.Target.Length > 0;
+        return message.Message.IndexOf("does not exist", StringComparison.OrdinalIgnoreCase) >= 0 && message.Target.Length > 0 && message.Target != "---";
     }
 
     private static IEnumerable<string> ReadLinesShared(string path)
