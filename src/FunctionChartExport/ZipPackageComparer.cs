@@ -41,8 +41,8 @@ internal static class ZipPackageComparer
     {
         try
         {
-            using ZipArchive candidate = new(File.OpenRead(candidatePath), ZipArchiveMode.Read);
-            using ZipArchive existing = new(File.OpenRead(targetPath), ZipArchiveMode.Read);
+            using ZipArchive candidate = ZipFile.OpenRead(candidatePath);
+            using ZipArchive existing = ZipFile.OpenRead(targetPath);
 
             System.Collections.Generic.Dictionary<string, ZipArchiveEntry> cand = ReadEntries(candidate);
             System.Collections.Generic.Dictionary<string, ZipArchiveEntry> exist = ReadEntries(existing);
