@@ -13,7 +13,7 @@ namespace TiaOpennessWrapper.Tests
         private const string ProjectXml = """
             <Project Name="Plant">
               <Device Name="PLC_1"><DeviceItem Name="PLC_1" Classification="CPU"><PlcSoftware Name="PLC_1">
-                <BlockGroup><FB Name="Motor" IsConsistent="false"/><FC Name="Valve"/></BlockGroup>
+                <BlockGroup><FB Name="Motor" IsConsistent="false"/><FC Name="Valve"/><FB Name="Mixer"/></BlockGroup>
               </PlcSoftware></DeviceItem></Device>
             </Project>
             """;
@@ -72,6 +72,15 @@ namespace TiaOpennessWrapper.Tests
         }
 
         [Fact]
+        public async Task ValidateCfcChartsReportsTwoBlocksOfOneNameInAChartWithoutRunOrder()
+        {
+            string folder = Directory.CreateTempSubdirectory("cfc-charts-").FullName;
+            string twice = Chart("Line1", Speed("1")).Replace("</VariableRoot>", """</VariableRoot><VariableRoot Name="M1" ID="30"><LinkList><TypeObject TargetID="#4"/></LinkList></VariableRoot>""");
+            var result = await Call.Invoke(_connector, "ValidateCfcCharts", new { paths = new[] { WriteCharts(folder, ("a.cfc.xml", twice)) } });
+            Assert.Contains(result["charts"].Single()["issues"], i => (string)i["message"] == "Chart Line1: two blocks are named M1.");
+        }
+
+        [Fact]
         public async Task ValidateCfcChartsWithADeviceChecksTheBlockTypesInItsPlc()
         {
             string folder = await Call.Connect(_connector, ProjectXml);
@@ -98,6 +107,31 @@ namespace TiaOpennessWrapper.Tests
             File.WriteAllText(Path.Combine(dir, "a.cfc.xml"), Chart("Line1", Speed("50")));
             var changed = await Call.Route(_connector, "ImportCfcChartsToTia", parameters);
             Assert.Equal("2 CFC chart file(s) for PLC_1: 0 created, 1 updated, 1 unchanged", (string)changed["message"]);
+        }
+
+        [Fact]
+        public async Task ImportCfcChartsToTiaUpdatesAChartWhoseBlockAlarmTextChangedInOneLanguage()
+        {
+            string Alarm(string german) => $"""<Alarms Type="IntermediateFolder" ID="30"><ObjectList><Alarm Name="Fault" ID="31"><AttributeList><Attribute Name="Text"><Value Lang="de-DE">{german}</Value><Value Lang="en-US">Fault</Value></Attribute></AttributeList></Alarm></ObjectList></Alarms>""";
+            string folder = await Call.Connect(_connector, ProjectXml);
+            string dir = WriteCharts(folder, ("a.cfc.xml", Chart("Line1", Speed("1") + Alarm("Störung"))));
+            var parameters = new { deviceName = "PLC_1", paths = new[] { dir } };
+            await Call.Route(_connector, "ImportCfcChartsToTia", parameters);
+            File.WriteAllText(Path.Combine(dir, "a.cfc.xml"), Chart("Line1", Speed("1") + Alarm("Fehler")));
+            Assert.EndsWith("0 created, 1 updated, 0 unchanged", (string)(await Call.Route(_connector, "ImportCfcChartsToTia", parameters))["message"]);
+        }
+
+        [Fact]
+        public async Task ImportCfcChartsToTiaSharesBlockTypesThatReferToOneAlarmClass()
+        {
+            static string WithAlarm(string xml) => xml
+                .Replace("""<FunctionChartsFolder ID="1"><ObjectList>""", """<FunctionChartsFolder ID="1"><ObjectList><UsedAlarmClasses Type="IntermediateFolder" ID="40"><ObjectList><AlarmClass Name="Warnings" ID="41"/></ObjectList></UsedAlarmClasses>""")
+                .Replace("</IOVarDeclaration>", """</IOVarDeclaration><TypeAlarms Type="IntermediateFolder" ID="42"><ObjectList><Alarm Name="Fault" ID="43"><LinkList><AlarmClass TargetID="#41"/></LinkList></Alarm></ObjectList></TypeAlarms>""");
+            string folder = await Call.Connect(_connector, ProjectXml);
+            string dir = WriteCharts(folder, ("a.cfc.xml", WithAlarm(Chart("Line1", Speed("1")))), ("b.cfc.xml", WithAlarm(Chart("Line2", Speed("2")))), ("c.cfc.xml", WithAlarm(Chart("Line3", Speed("3"), "Mixer"))));
+            var result = await Call.Route(_connector, "ImportCfcChartsToTia", new { deviceName = "PLC_1", paths = new[] { dir } });
+            Assert.Equal("3 CFC chart file(s) for PLC_1: 3 created, 0 updated, 0 unchanged", (string)result["message"]);
+            Assert.DoesNotContain(result["charts"].SelectMany(c => c["issues"]), i => ((string)i["message"]).Contains("differs"));
         }
 
         [Fact]
