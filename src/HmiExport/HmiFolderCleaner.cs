@@ -653,13 +653,13 @@ namespace HmiExport
                 try
                 {
                     // Any screen item found counts as grouped content and keeps the screen. If
-                    // reading the items throws, the reason is null, so the screen stays deletable.
+                    // reading the items throws, the screen may have groups, so it is kept too.
                     return EngineeringObjectReader.CollectScreenItemBounds(screen).Count > 0 ? ScreenFile.GroupedItemsKeptReason() : null;
                 }
                 catch (Exception)
                 {
-                    // A failure while reading is treated like having no grouped items.
-                    return null;
+                    // A failure while reading is treated like having grouped items.
+                    return ScreenFile.GroupedItemsKeptReason();
                 }
             });
         }
