@@ -161,7 +161,7 @@ namespace HmiExport
                     // them as removed.
                     ChartFileImporter.PreserveForeignConnections(file, before, differentNamedFilesPresent);
                     // unchanged charts stay away, only real differences are imported
-                    if (compileBlocks && ChartComparer.CompareCharts(file.Document, before, true, 1).Count == 0)
+                    if (ChartComparer.CompareCharts(file.Document, before, true, 1).Count == 0)
                     {
                         info.Status = "unchanged";
                         continue;

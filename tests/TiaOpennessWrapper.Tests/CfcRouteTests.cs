@@ -95,6 +95,7 @@ namespace TiaOpennessWrapper.Tests
             Assert.Equal("2 CFC chart file(s) for PLC_1: 2 created, 0 updated, 0 unchanged", (string)first["message"]);
             Assert.Empty(first["charts"].SelectMany(c => c["differences"]));
             Assert.Equal("2 CFC chart file(s) for PLC_1: 0 created, 0 updated, 2 unchanged", (string)(await Call.Route(_connector, "ImportCfcChartsToTia", parameters))["message"]);
+            Assert.Equal("2 CFC chart file(s) for PLC_1: 0 created, 0 updated, 2 unchanged", (string)(await Call.Route(_connector, "ImportCfcChartsToTia", new { deviceName = "PLC_1", paths = new[] { dir }, compileBlocks = false }))["message"]);
             File.WriteAllText(Path.Combine(dir, "a.cfc.xml"), Chart("Line1", Speed("50")));
             var changed = await Call.Route(_connector, "ImportCfcChartsToTia", parameters);
             Assert.Equal("2 CFC chart file(s) for PLC_1: 0 created, 1 updated, 1 unchanged", (string)changed["message"]);
