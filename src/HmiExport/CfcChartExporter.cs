@@ -100,9 +100,11 @@ namespace HmiExport
 
                 if (exportedExport.Error != null) return Fail(result, exportedExport.Error);
                 // Only reached when nothing was exported at all. In a selective run this means
-                // none of the names matched, so the error lists every missing name.
+                // none of the names matched, so the error lists every missing name; in a complete
+                // run the PLC has no chart.
                 if (exportedExport.GetDistinctNames().Count == 0)
-                    return Fail(result, "TIA Portal has no CFC chart " + string.Join(", ", result.MissingCharts.Select(name => "\"" + name + "\"")) + " - the names are case-sensitive; export all charts to see the existing ones.");
+                    return Fail(result, selective ? "TIA Portal has no CFC chart " + string.Join(", ", result.MissingCharts.Select(name => "\"" + name + "\"")) + " - the names are case-sensitive; export all charts to see the existing ones."
+                        : "TIA Portal has no CFC chart in " + plcSoftware.Name + ".");
 
                 // Complete exports are checked a second time against the count the export itself
                 // reports, once the real number of charts is known.

@@ -261,7 +261,7 @@ namespace HmiExport
 
             try
             {
-                if (File.Exists(yamlName) && !this.options.OverwriteExisting)
+                if (count > 0 && File.Exists(yamlName) && !this.options.OverwriteExisting)
                 {
                     this.messages.Add(ExportMessage.Info(fileName, "TextList", "File already exists - skipped"));
                     this.SkippedCount++;

@@ -88,7 +88,7 @@ namespace HmiExport
                     {
                         success = true,
                         exportedInstanceDB = exportedCount,
-                        totalInstanceDB = exportedCount,
+                        totalInstanceDB = exportedCount + skippedCount + errorCount,
                         skippedInstanceDB = skippedCount,
                         errorCount = errorCount,
                         messages = messages
