@@ -31,8 +31,7 @@ namespace TiaOpennessWrapper.Interop
             // error result.
             if (_routes.TryGetValue(method, out handler))
             {
-                // The dynamic cast binds the call at runtime, which needs Microsoft.CSharp.
-                return handler((dynamic)parameters);
+                return handler(parameters);
             }
 
             // An unknown name gets a completed task holding an error that lists every registered
