@@ -26,34 +26,34 @@ namespace TiaOpennessWrapper.Models
         [JsonProperty("filePath")]
         public string FilePath { get; set; }
 
-        public static ExportMessage Info(string name, string type, string message)
+        public static ExportMessage Info(string name, string objectType, string message)
         {
-            return Create("info", name, type, message, null, null);
+            return Create("info", name, objectType, message, null, null);
         }
 
-        public static ExportMessage Success(string name, string type, string filePath, string message)
+        public static ExportMessage Success(string name, string objectType, string filePath, string message)
         {
-            return Create("success", name, type, message, null, filePath);
+            return Create("success", name, objectType, message, null, filePath);
         }
 
-        public static ExportMessage Warning(string name, string type, string message, string details = null, string filePath = null)
+        public static ExportMessage Warning(string name, string objectType, string message, string details = null, string filePath = null)
         {
-            return Create("warning", name, type, message, details, filePath);
+            return Create("warning", name, objectType, message, details, filePath);
         }
 
-        public static ExportMessage Error(string name, string type, string message, string details = null, string filePath = null)
+        public static ExportMessage Error(string name, string objectType, string message, string details = null, string filePath = null)
         {
-            return Create("error", name, type, message, details, filePath);
+            return Create("error", name, objectType, message, details, filePath);
         }
 
-        public static ExportMessage Deleted(string name, string type, string message)
+        public static ExportMessage Deleted(string name, string objectType, string message)
         {
-            return Create("deleted", name, type, message, null, null);
+            return Create("deleted", name, objectType, message, null, null);
         }
 
-        private static ExportMessage Create(string kind, string name, string type, string message, string details, string filePath)
+        private static ExportMessage Create(string kind, string name, string objectType, string message, string details, string filePath)
         {
-            return new ExportMessage { Type = kind, Name = name, ObjectType = type, Message = message, Details = details, FilePath = filePath };
+            return new ExportMessage { Type = kind, Name = name, ObjectType = objectType, Message = message, Details = details, FilePath = filePath };
         }
     }
 }
