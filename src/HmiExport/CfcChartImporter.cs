@@ -262,13 +262,13 @@ namespace HmiExport
                 }
                 // Messages assigned to a chart are reported on that chart; the loop below adds
                 // only the ones no chart claimed, so none is shown twice.
-                Dictionary<LogMessage, List<string>> referencedBlocks = WarningsFromMessages(import.GetBlocks(), attempts, chartInfos);
+                Dictionary<LogMessage, List<string>> referencedBlocks = WarningsFromMessages(import.GetLogs(), attempts, chartInfos);
                 foreach (string message in import.GetMessages())
                 {
                     // the add-on closed the TIA Portal dialog itself
                     result.Messages.Add(ExportMessage.Error(result.Plc, ChartCategory, "TIA Portal showed the message \"" + message + "\" - the add-on closed it (OK).", null, null));
                 }
-                foreach (LogMessage m in import.GetBlocks().Where(message => (message.IsError || message.IsWarning) && !referencedBlocks.ContainsKey(message)))
+                foreach (LogMessage m in import.GetLogs().Where(message => (message.IsError || message.IsWarning) && !referencedBlocks.ContainsKey(message)))
                 {
                     result.Messages.Add(m.IsError
                         ? ExportMessage.Error(result.Plc, ChartCategory, "TIA Portal: " + m.Message, m.Category, null)

@@ -9,24 +9,24 @@ namespace Licensing
     internal sealed class ImportOutcome
     {
         private IReadOnlyList<string> messages = Array.Empty<string>();
-        private IReadOnlyList<LogMessage> blocks = Array.Empty<LogMessage>();
-        private long count;
+        private IReadOnlyList<LogMessage> logs = Array.Empty<LogMessage>();
+        private long elapsedMs;
 
         internal Exception? Error { get; set; }
 
-        internal void SetBlocks(IReadOnlyList<string> dialogTexts) => messages = dialogTexts;
+        internal void SetMessages(IReadOnlyList<string> dialogTexts) => messages = dialogTexts;
 
-        internal void SetBlocks(IReadOnlyList<LogMessage> logMessages) => blocks = logMessages;
+        internal void SetLogs(IReadOnlyList<LogMessage> logMessages) => logs = logMessages;
 
         /// <summary>The texts of the host dialogs that popped up during the call.</summary>
         internal IReadOnlyList<string> GetMessages() => messages;
 
         /// <summary>The log messages written during the call.</summary>
-        internal IReadOnlyList<LogMessage> GetBlocks() => blocks;
+        internal IReadOnlyList<LogMessage> GetLogs() => logs;
 
-        internal void SetCount(long milliseconds) => count = milliseconds;
+        internal void SetElapsedMs(long milliseconds) => elapsedMs = milliseconds;
 
-        internal long GetCount() => count;
+        internal long GetElapsedMs() => elapsedMs;
     }
 
     /// <summary>

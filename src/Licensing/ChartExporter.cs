@@ -43,18 +43,18 @@ namespace Licensing
                 // Read inside the using block, before the watchdog is disposed.
                 messages = watchdog.GetMessages();
             }
-            long exportMs = stopwatch.ElapsedMilliseconds;
+            long elapsedMs = stopwatch.ElapsedMilliseconds;
 
             // With no check given, the last term is true. Any exception, any message or a check
             // that fails counts as not done.
             bool done = failure == null && messages.Count == 0 && (succeeded?.Invoke() ?? true);
             ImportOutcome result = new ImportOutcome { Error = failure };
-            result.SetBlocks(messages);
+            result.SetMessages(messages);
             // The wait after the run depends on the outcome: 4 s when done, 1.5 s otherwise.
-            result.SetBlocks(LogReader.ReadLogs(start, null, done ? SuccessDelay : FailureDelay));
+            result.SetLogs(LogReader.ReadLogs(start, null, done ? SuccessDelay : FailureDelay));
             // Only the call itself is timed. The log wait above is not included, since the
             // stopwatch was read before it.
-            result.SetCount(exportMs);
+            result.SetElapsedMs(elapsedMs);
             return result;
         }
 
@@ -119,7 +119,7 @@ namespace Licensing
             }
             // Only logged charts that this chunk asked for count. Names outside the chunk are
             // ignored.
-            List<string> parsed = LogReader.DistinctTargets(outcome.GetBlocks()).Where(name => Array.IndexOf(names, name) >= 0).ToList();
+            List<string> parsed = LogReader.DistinctTargets(outcome.GetLogs()).Where(name => Array.IndexOf(names, name) >= 0).ToList();
             // With no chart named in the logs and no root adapter message, there is nothing to
             // split on, so the run ends with the cause.
             if (parsed.Count == 0 && !outcome.GetMessages().Any(IsRootAdapter))
@@ -224,8 +224,8 @@ namespace Licensing
         private static void Append(ChartExportResult result, ImportOutcome outcome)
         {
             // Times add up over every attempt, the failed ones included.
-            result.SetTotalMs(result.GetTotalMs() + outcome.GetCount());
-            result.GetMessages().AddRange(outcome.GetBlocks());
+            result.SetTotalMs(result.GetTotalMs() + outcome.GetElapsedMs());
+            result.GetMessages().AddRange(outcome.GetLogs());
             result.GetNotes().AddRange(outcome.GetMessages());
         }
 
