@@ -94,7 +94,7 @@ namespace HmiExport
                 AddTiaMessages(result, exportedExport.GetMessages(), exportedExport.GetNotes());
                 // Missing names get their own error messages here, so Fail later adds no second,
                 // generic error for the same run.
-                result.MissingCharts.AddRange(exportedExport.GetNames());
+                result.MissingCharts.AddRange(exportedExport.GetMissingCharts());
                 foreach (var missing in result.MissingCharts)
                     result.Messages.Add(ExportMessage.Error(missing, ChartCategory, "TIA Portal has no CFC chart \"" + missing + "\" - the names are case-sensitive; export all charts to see the existing ones."));
 
@@ -110,7 +110,7 @@ namespace HmiExport
                 // reports, once the real number of charts is known.
                 if (!selective)
                 {
-                    var pendingCount = exportedExport.CountNames();
+                    var pendingCount = exportedExport.CountCharts();
                     var chartOutputError = LicenseGuard.ExecuteOperation(() => pendingCount);
                     if (chartOutputError != null) return chartOutputError;
                 }

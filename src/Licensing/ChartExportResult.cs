@@ -16,9 +16,9 @@ namespace Licensing
             return entries;
         }
 
-        internal List<string> GetNames()
+        internal List<string> GetMissingCharts()
         {
-            return names;
+            return missingCharts;
         }
 
         internal List<LogMessage> GetMessages()
@@ -58,7 +58,7 @@ namespace Licensing
         }
 
         /// <summary>The number of charts over every unpacked document.</summary>
-        internal int CountNames()
+        internal int CountCharts()
         {
             // Counted per document, so a chart held by two documents counts twice here but once in
             // GetDistinctNames.
@@ -100,7 +100,7 @@ namespace Licensing
         private long totalMs;
         private int exportCounter;
         private readonly List<BlockTypeEntry> entries = new List<BlockTypeEntry>();
-        private readonly List<string> names = new List<string>();
+        private readonly List<string> missingCharts = new List<string>();
         private readonly List<LogMessage> messages = new List<LogMessage>();
         private readonly List<string> notes = new List<string>();
     }

@@ -127,18 +127,18 @@ namespace Licensing
                 result.Error = BuildMissingFileMessage(outcome);
                 return;
             }
-            // A single chart that still writes no file goes into the names list, and the other
+            // A single chart that still writes no file goes into the missing charts, and the other
             // chunks carry on.
             if (names.Length == 1)
             {
-                result.GetNames().Add(names[0]);
+                result.GetMissingCharts().Add(names[0]);
                 return;
             }
             // The logged charts are recorded and the rest are exported again without them. From A,
             // B, C with B logged, B is recorded and A, C are retried.
             if (parsed.Count > 0)
             {
-                result.GetNames().AddRange(parsed);
+                result.GetMissingCharts().AddRange(parsed);
                 ExportChunk(exporter, names.Where(name => !parsed.Contains(name)).ToArray(), dir, result);
                 return;
             }
