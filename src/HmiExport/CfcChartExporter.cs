@@ -88,7 +88,7 @@ namespace HmiExport
             {
                 var exportedExport = selective
                     ? ChartExporter.ExportCharts(capability, selectedCharts, exportRoot)
-                    : ChartExporter.ExportChart(capability, exportRoot);
+                    : ChartExporter.ExportAllCharts(capability, exportRoot);
 
                 result.ExportMs = exportedExport.GetTotalMs();
                 AddTiaMessages(result, exportedExport.GetMessages(), exportedExport.GetNotes());

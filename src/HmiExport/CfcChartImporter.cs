@@ -247,7 +247,7 @@ namespace HmiExport
                 string zipFile = Path.Combine(round, "charts.xml.zip");
                 ChartExporter.PackDataXml(dataXml, zipFile);
 
-                ImportOutcome import = ChartExporter.RunExportWithFlag(validator, zipFile, true);
+                ImportOutcome import = ChartExporter.RunImport(validator, zipFile, true);
                 // An error here refuses the whole zip, so every chart of this round is failed and
                 // the charts of an earlier round keep their outcome.
                 if (import.Error != null)

@@ -59,7 +59,7 @@ namespace Licensing
         }
 
         /// <summary>Exports every chart of the plc in one call and unpacks the chart document.</summary>
-        internal static ChartExportResult ExportChart(BlockValidator exporter, string dir)
+        internal static ChartExportResult ExportAllCharts(BlockValidator exporter, string dir)
         {
             ChartExportResult result = new ChartExportResult();
             // Each call writes into its own numbered folder, so a file left by an earlier attempt
@@ -119,10 +119,10 @@ namespace Licensing
             }
             // Only logged charts that this chunk asked for count. Names outside the chunk are
             // ignored.
-            List<string> parsed = LogReader.DistinctTargets(outcome.GetLogs()).Where(name => Array.IndexOf(names, name) >= 0).ToList();
+            List<string> logged = LogReader.DistinctTargets(outcome.GetLogs()).Where(name => Array.IndexOf(names, name) >= 0).ToList();
             // With no chart named in the logs and no root adapter message, there is nothing to
             // split on, so the run ends with the cause.
-            if (parsed.Count == 0 && !outcome.GetMessages().Any(IsRootAdapter))
+            if (logged.Count == 0 && !outcome.GetMessages().Any(IsRootAdapter))
             {
                 result.Error = BuildMissingFileMessage(outcome);
                 return;
@@ -136,10 +136,10 @@ namespace Licensing
             }
             // The logged charts are recorded and the rest are exported again without them. From A,
             // B, C with B logged, B is recorded and A, C are retried.
-            if (parsed.Count > 0)
+            if (logged.Count > 0)
             {
-                result.GetMissingCharts().AddRange(parsed);
-                ExportChunk(exporter, names.Where(name => !parsed.Contains(name)).ToArray(), dir, result);
+                result.GetMissingCharts().AddRange(logged);
+                ExportChunk(exporter, names.Where(name => !logged.Contains(name)).ToArray(), dir, result);
                 return;
             }
             // Otherwise the chunk is split. Five names give halves of 2 and 3, each recursing
@@ -158,9 +158,9 @@ namespace Licensing
         }
 
         /// <summary>Runs the call that takes an export file and a flag.</summary>
-        internal static ImportOutcome RunExportWithFlag(BlockValidator exporter, string outputFile, bool force)
+        internal static ImportOutcome RunImport(BlockValidator exporter, string zipFile, bool force)
         {
-            return RunTimed(() => exporter.Import(outputFile, force), null);
+            return RunTimed(() => exporter.Import(zipFile, force), null);
         }
 
         /// <summary>
