@@ -62,20 +62,20 @@ namespace Licensing
         {
             // Counted per document, so a chart held by two documents counts twice here but once in
             // GetDistinctNames.
-            return GetEntries().Sum(entry => entry.GetBlockDefinition().GetChartCount());
+            return GetEntries().Sum(entry => entry.GetChartDocument().GetChartCount());
         }
 
         /// <summary>The charts of every unpacked document.</summary>
         internal IEnumerable<ChartContext> GetAllItems()
         {
-            return GetEntries().SelectMany(entry => FunctionChartExport.ChartExporter.CreateChartEntries(entry.GetBlockDefinition(), entry.GetLabel()));
+            return GetEntries().SelectMany(entry => FunctionChartExport.ChartExporter.CreateChartEntries(entry.GetChartDocument(), entry.GetLabel()));
         }
 
         /// <summary>The chart names of every unpacked document, each once.</summary>
         internal IReadOnlyList<string> GetDistinctNames()
         {
             // Ordinal comparison keeps names that differ only in case apart.
-            return GetEntries().SelectMany(entry => entry.GetBlockDefinition().GetChartNames()).Distinct(StringComparer.Ordinal).ToList();
+            return GetEntries().SelectMany(entry => entry.GetChartDocument().GetChartNames()).Distinct(StringComparer.Ordinal).ToList();
         }
 
         /// <summary>The properties of every unpacked document; the first document that has a key wins.</summary>
@@ -84,7 +84,7 @@ namespace Licensing
             Dictionary<string, string> merged = new Dictionary<string, string>(StringComparer.Ordinal);
             foreach (BlockTypeEntry entry in GetEntries())
             {
-                foreach (KeyValuePair<string, string> property in ChartSequenceRules.ReadProperties(entry.GetBlockDefinition()))
+                foreach (KeyValuePair<string, string> property in ChartSequenceRules.ReadProperties(entry.GetChartDocument()))
                 {
                     // A later document never overrides an earlier one, so the order of the entries
                     // decides which value is kept.

@@ -48,16 +48,16 @@ namespace Licensing
     internal sealed class BlockTypeEntry
     {
         private readonly string label;
-        private readonly XDocument definition;
+        private readonly XDocument chartDocument;
 
         internal BlockTypeEntry(string path, XDocument document)
         {
             label = path;
-            definition = document;
+            chartDocument = document;
         }
 
         internal string GetLabel() => label;
 
-        internal XDocument GetBlockDefinition() => definition;
+        internal XDocument GetChartDocument() => chartDocument;
     }
 }
