@@ -157,7 +157,7 @@ namespace Licensing
             return message.IndexOf("RootAdapter", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
-        /// <summary>Runs the call that takes an export file and a flag.</summary>
+        /// <summary>Runs the import of a chart file with its force flag.</summary>
         internal static ImportOutcome RunImport(BlockValidator exporter, string zipFile, bool force)
         {
             return RunTimed(() => exporter.Import(zipFile, force), null);
