@@ -43,23 +43,23 @@ namespace Licensing
                 // Read inside the using block, before the watchdog is disposed.
                 messages = watchdog.GetMessages();
             }
-            long exportMs = stopwatch.ElapsedMilliseconds;
+            long elapsedMs = stopwatch.ElapsedMilliseconds;
 
             // With no check given, the last term is true. Any exception, any message or a check
             // that fails counts as not done.
             bool done = failure == null && messages.Count == 0 && (succeeded?.Invoke() ?? true);
             ImportOutcome result = new ImportOutcome { Error = failure };
-            result.SetBlocks(messages);
+            result.SetMessages(messages);
             // The wait after the run depends on the outcome: 4 s when done, 1.5 s otherwise.
-            result.SetBlocks(LogReader.ReadLogs(start, null, done ? SuccessDelay : FailureDelay));
+            result.SetLogs(LogReader.ReadLogs(start, null, done ? SuccessDelay : FailureDelay));
             // Only the call itself is timed. The log wait above is not included, since the
             // stopwatch was read before it.
-            result.SetCount(exportMs);
+            result.SetElapsedMs(elapsedMs);
             return result;
         }
 
         /// <summary>Exports every chart of the plc in one call and unpacks the chart document.</summary>
-        internal static ChartExportResult ExportChart(BlockValidator exporter, string dir)
+        internal static ChartExportResult ExportAllCharts(BlockValidator exporter, string dir)
         {
             ChartExportResult result = new ChartExportResult();
             // Each call writes into its own numbered folder, so a file left by an earlier attempt
@@ -119,27 +119,27 @@ namespace Licensing
             }
             // Only logged charts that this chunk asked for count. Names outside the chunk are
             // ignored.
-            List<string> parsed = LogReader.DistinctTargets(outcome.GetBlocks()).Where(name => Array.IndexOf(names, name) >= 0).ToList();
+            List<string> logged = LogReader.DistinctTargets(outcome.GetLogs()).Where(name => Array.IndexOf(names, name) >= 0).ToList();
             // With no chart named in the logs and no root adapter message, there is nothing to
             // split on, so the run ends with the cause.
-            if (parsed.Count == 0 && !outcome.GetMessages().Any(IsRootAdapter))
+            if (logged.Count == 0 && !outcome.GetMessages().Any(IsRootAdapter))
             {
                 result.Error = BuildMissingFileMessage(outcome);
                 return;
             }
-            // A single chart that still writes no file goes into the names list, and the other
+            // A single chart that still writes no file goes into the missing charts, and the other
             // chunks carry on.
             if (names.Length == 1)
             {
-                result.GetNames().Add(names[0]);
+                result.GetMissingCharts().Add(names[0]);
                 return;
             }
             // The logged charts are recorded and the rest are exported again without them. From A,
             // B, C with B logged, B is recorded and A, C are retried.
-            if (parsed.Count > 0)
+            if (logged.Count > 0)
             {
-                result.GetNames().AddRange(parsed);
-                ExportChunk(exporter, names.Where(name => !parsed.Contains(name)).ToArray(), dir, result);
+                result.GetMissingCharts().AddRange(logged);
+                ExportChunk(exporter, names.Where(name => !logged.Contains(name)).ToArray(), dir, result);
                 return;
             }
             // Otherwise the chunk is split. Five names give halves of 2 and 3, each recursing
@@ -157,10 +157,10 @@ namespace Licensing
             return message.IndexOf("RootAdapter", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
-        /// <summary>Runs the call that takes an export file and a flag.</summary>
-        internal static ImportOutcome RunExportWithFlag(BlockValidator exporter, string outputFile, bool force)
+        /// <summary>Runs the import of a chart file with its force flag.</summary>
+        internal static ImportOutcome RunImport(BlockValidator exporter, string zipFile, bool force)
         {
-            return RunTimed(() => exporter.Import(outputFile, force), null);
+            return RunTimed(() => exporter.Import(zipFile, force), null);
         }
 
         /// <summary>
@@ -224,8 +224,8 @@ namespace Licensing
         private static void Append(ChartExportResult result, ImportOutcome outcome)
         {
             // Times add up over every attempt, the failed ones included.
-            result.SetTotalMs(result.GetTotalMs() + outcome.GetCount());
-            result.GetMessages().AddRange(outcome.GetBlocks());
+            result.SetTotalMs(result.GetTotalMs() + outcome.GetElapsedMs());
+            result.GetMessages().AddRange(outcome.GetLogs());
             result.GetNotes().AddRange(outcome.GetMessages());
         }
 
