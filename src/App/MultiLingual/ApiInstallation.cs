@@ -7,32 +7,32 @@ namespace App.MultiLingual
 {
     internal sealed class ApiInstallation
     {
-        private readonly string dkg;
+        private readonly string apiName;
 
-        private readonly Version dkh;
+        private readonly Version version;
 
-        private readonly string dki;
+        private readonly string directory;
 
-        internal ApiInstallation(string A_0, Version A_1, string A_2)
+        internal ApiInstallation(string apiName, Version version, string directory)
         {
-            dkg = A_0;
-            dkh = A_1;
-            dki = A_2;
+            this.apiName = apiName;
+            this.version = version;
+            this.directory = directory;
         }
 
         internal string GetApiName()
         {
-            return dkg;
+            return apiName;
         }
 
         internal Version GetVersion()
         {
-            return dkh;
+            return version;
         }
 
         internal string GetDirectory()
         {
-            return dki;
+            return directory;
         }
 
         internal string RootPath
@@ -50,9 +50,9 @@ namespace App.MultiLingual
     }
     internal static class ApiInstallationSelector
     {
-        internal static ApiInstallation SelectApiInstallation(IEnumerable<ApiInstallation> A_0, Version A_1, IEnumerable<string> runningExecutables)
+        internal static ApiInstallation SelectApiInstallation(IEnumerable<ApiInstallation> installations, Version requestedVersion, IEnumerable<string> runningExecutables)
         {
-            List<ApiInstallation> apis = A_0.Where(api => api.RootPath != null).ToList();
+            List<ApiInstallation> apis = installations.Where(api => api.RootPath != null).ToList();
             if (apis.Count == 0)
             {
                 return null;
@@ -61,12 +61,12 @@ namespace App.MultiLingual
             HashSet<string> roots = new HashSet<string>(runningExecutables.Select(FindRootFromBin).Where(root => root != null).Select(root => root), StringComparer.OrdinalIgnoreCase);
             // Entries are grouped by install root, ignoring case; a group's version is parsed from
             // the name of its first entry only.
-            List<dg<string, Version, List<ApiInstallation>>> all = apis.GroupBy(api => api.RootPath, StringComparer.OrdinalIgnoreCase).Select(grouping => new dg<string, Version, List<ApiInstallation>>(grouping.Key, ParseVersion(grouping.First().GetApiName()), grouping.ToList())).ToList();
+            List<ApiInstallationGroup<string, Version, List<ApiInstallation>>> all = apis.GroupBy(api => api.RootPath, StringComparer.OrdinalIgnoreCase).Select(grouping => new ApiInstallationGroup<string, Version, List<ApiInstallation>>(grouping.Key, ParseVersion(grouping.First().GetApiName()), grouping.ToList())).ToList();
             // Among groups whose API version equals the requested one (major and minor), take the
             // highest version; null when none matches.
-            dg<string, Version, List<ApiInstallation>> preferred = all.Where(candidate => VersionsMatch(candidate.Version, A_1)).OrderByDescending(candidate => candidate.Version).FirstOrDefault();
-            List<dg<string, Version, List<ApiInstallation>>> matching = all.Where(candidate => roots.Contains(candidate.Root)).ToList();
-            dg<string, Version, List<ApiInstallation>> group;
+            ApiInstallationGroup<string, Version, List<ApiInstallation>> preferred = all.Where(candidate => VersionsMatch(candidate.Version, requestedVersion)).OrderByDescending(candidate => candidate.Version).FirstOrDefault();
+            List<ApiInstallationGroup<string, Version, List<ApiInstallation>>> matching = all.Where(candidate => roots.Contains(candidate.Root)).ToList();
+            ApiInstallationGroup<string, Version, List<ApiInstallation>> group;
             if (matching.Count > 0)
             {
                 // A group that sits under a running executable's install root wins, so the loaded
@@ -79,21 +79,21 @@ namespace App.MultiLingual
                 // overall. The list is non-empty here, so First cannot throw.
                 group = preferred ?? all.OrderByDescending(candidate => candidate.Version).First();
             }
-            dg<string, Version, List<ApiInstallation>> selectedGroup = group;
+            ApiInstallationGroup<string, Version, List<ApiInstallation>> selectedGroup = group;
             // Inside the chosen group, prefer the entry with the requested version, else the
             // group's newest entry.
-            return selectedGroup.Apis.FirstOrDefault(api => VersionsMatch(api.GetVersion(), A_1)) ?? selectedGroup.Apis.OrderByDescending(api => api.GetVersion()).First();
+            return selectedGroup.Apis.FirstOrDefault(api => VersionsMatch(api.GetVersion(), requestedVersion)) ?? selectedGroup.Apis.OrderByDescending(api => api.GetVersion()).First();
         }
 
-        internal static string FindPublicApiRoot(string A_0)
+        internal static string FindPublicApiRoot(string directory)
         {
-            if (string.IsNullOrEmpty(A_0))
+            if (string.IsNullOrEmpty(directory))
             {
                 return null;
             }
             // Walks upward until a folder named "PublicAPI" is found; its parent is the root. With
             // no such ancestor, the result is null.
-            for (DirectoryInfo directoryInfo = new DirectoryInfo(NormalizePath(A_0)); directoryInfo != null; directoryInfo = directoryInfo.Parent)
+            for (DirectoryInfo directoryInfo = new DirectoryInfo(NormalizePath(directory)); directoryInfo != null; directoryInfo = directoryInfo.Parent)
             {
                 if (string.Equals(directoryInfo.Name, "PublicAPI", StringComparison.OrdinalIgnoreCase))
                 {
@@ -107,9 +107,9 @@ namespace App.MultiLingual
             return null;
         }
 
-        internal static string FindRootFromBin(string A_0)
+        internal static string FindRootFromBin(string executablePath)
         {
-            if (string.IsNullOrEmpty(A_0))
+            if (string.IsNullOrEmpty(executablePath))
             {
                 return null;
             }
@@ -117,7 +117,7 @@ namespace App.MultiLingual
             {
                 // Only a file directly inside a "Bin" folder counts; for a file at root\Bin\x.exe
                 // the result is root.
-                string text = Path.GetDirectoryName(NormalizePath(A_0));
+                string text = Path.GetDirectoryName(NormalizePath(executablePath));
                 if (text == null || !string.Equals(Path.GetFileName(text), "Bin", StringComparison.OrdinalIgnoreCase))
                 {
                     return null;
@@ -141,9 +141,9 @@ namespace App.MultiLingual
             return new Version(0, 0);
         }
 
-        internal static string FormatVersionLabel(string A_0)
+        internal static string FormatVersionLabel(string apiName)
         {
-            Version version = ParseVersion(A_0);
+            Version version = ParseVersion(apiName);
             // Minor 0 is left out of the label, so 17.0 reads "V17" and 17.1 reads "V17.1".
             if (version.Minor <= 0)
             {
@@ -152,20 +152,20 @@ namespace App.MultiLingual
             return $"V{version.Major}.{version.Minor}";
         }
 
-        private static bool VersionsMatch(Version A_0, Version A_1)
+        private static bool VersionsMatch(Version left, Version right)
         {
-            if (A_0.Major == A_1.Major)
+            if (left.Major == right.Major)
             {
                 // A negative minor counts as zero, so a Version built from major only (minor -1)
                 // matches the same major with minor 0.
-                return Math.Max(0, A_0.Minor) == Math.Max(0, A_1.Minor);
+                return Math.Max(0, left.Minor) == Math.Max(0, right.Minor);
             }
             return false;
         }
 
-        private static string NormalizePath(string A_0)
+        private static string NormalizePath(string path)
         {
-            string text = A_0.Replace('/', '\\');
+            string text = path.Replace('/', '\\');
             try
             {
                 // When the path cannot be resolved, the slash-converted text is kept as it stands.
@@ -181,5 +181,5 @@ namespace App.MultiLingual
     }
 
     /// <summary>One group of API installations under one install root.</summary>
-    internal sealed record dg<TRoot, TVersion, TApis>(TRoot Root, TVersion Version, TApis Apis);
+    internal sealed record ApiInstallationGroup<TRoot, TVersion, TApis>(TRoot Root, TVersion Version, TApis Apis);
 }
