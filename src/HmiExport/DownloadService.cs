@@ -37,7 +37,7 @@ namespace HmiExport
                 string error;
                 // The reinitialization mode is parsed before anything else, so a bad mode is
                 // reported even when no project or device is given.
-                bool parsed = DownloadOptions2.TryParseReinitialization(reinitMode, out keepMode, out error);
+                bool parsed = ReinitializationOptions.TryParseReinitialization(reinitMode, out keepMode, out error);
                 if (!parsed)
                 {
                     return new
@@ -367,7 +367,7 @@ namespace HmiExport
                 return new
                 {
                     applied = true,
-                    keepMode = DownloadOptions2.FormatReinitialization(keepMode),
+                    keepMode = ReinitializationOptions.FormatReinitialization(keepMode),
                     dataBlockToBeInitialized = dataBlockToBeInitialized,
                     reasons = string.Join("\n", reasons)
                 };
@@ -391,7 +391,7 @@ namespace HmiExport
                 {
                     // This prompt offers no way to keep values, so the mode is normalized before
                     // recording, and the only selection made is to stop the PLC and reinitialize.
-                    ReinitOption keepMode = DownloadOptions2.NormalizeReinitialization(reinitMode);
+                    ReinitOption keepMode = ReinitializationOptions.NormalizeReinitialization(reinitMode);
                     RecordReinitialization(config, isReinitialize: false, keepMode);
                     EnsureReinitializationAllowed(config, keepMode);
                     dataBlockReinit.CurrentSelection = DataBlockReinitializationSelections.StopPlcAndReinitialize;
@@ -481,7 +481,7 @@ namespace HmiExport
             {
                 // Combines this prompt's mode with any earlier one, so several reinitialization
                 // prompts in one download produce a single applied mode.
-                appliedMode = DownloadOptions2.ResolveReinitialization(appliedMode, mode);
+                appliedMode = ReinitializationOptions.ResolveReinitialization(appliedMode, mode);
                 // Once any prompt offered reinitialization, the flag stays set for the rest of the
                 // session.
                 dataBlockToBeInitialized |= isReinitialize;

@@ -60,11 +60,11 @@ namespace TiaOpennessWrapper.Tests
         [Fact]
         public void ReinitializationAnswersParseLenientlyAndEmptyMeansNoAction()
         {
-            Assert.True(DownloadOptions2.TryParseReinitialization(" KeepActualValues ", out var keep, out _));
+            Assert.True(ReinitializationOptions.TryParseReinitialization(" KeepActualValues ", out var keep, out _));
             Assert.Equal(ReinitOption.keepActualValues, keep);
-            Assert.True(DownloadOptions2.TryParseReinitialization(null, out var empty, out _));
+            Assert.True(ReinitializationOptions.TryParseReinitialization(null, out var empty, out _));
             Assert.Equal(ReinitOption.noAction, empty);
-            Assert.False(DownloadOptions2.TryParseReinitialization("always", out var bad, out var error));
+            Assert.False(ReinitializationOptions.TryParseReinitialization("always", out var bad, out var error));
             Assert.Equal(ReinitOption.noAction, bad);
             Assert.Equal("Invalid dataBlockReinitialization 'always'. Expected: noAction | reinitialize | keepActualValues", error);
         }
@@ -72,11 +72,11 @@ namespace TiaOpennessWrapper.Tests
         [Fact]
         public void ReinitializationOptionsCombineWithNoActionWinning()
         {
-            Assert.Equal(ReinitOption.keepActualValues, DownloadOptions2.ResolveReinitialization(null, ReinitOption.keepActualValues));
-            Assert.Equal(ReinitOption.noAction, DownloadOptions2.ResolveReinitialization(ReinitOption.reinitialize, ReinitOption.noAction));
-            Assert.Equal(ReinitOption.reinitialize, DownloadOptions2.ResolveReinitialization(ReinitOption.keepActualValues, ReinitOption.reinitialize));
-            Assert.Equal(ReinitOption.noAction, DownloadOptions2.NormalizeReinitialization(ReinitOption.keepActualValues));
-            Assert.Equal("noAction", DownloadOptions2.FormatReinitialization(ReinitOption.Pending));
+            Assert.Equal(ReinitOption.keepActualValues, ReinitializationOptions.ResolveReinitialization(null, ReinitOption.keepActualValues));
+            Assert.Equal(ReinitOption.noAction, ReinitializationOptions.ResolveReinitialization(ReinitOption.reinitialize, ReinitOption.noAction));
+            Assert.Equal(ReinitOption.reinitialize, ReinitializationOptions.ResolveReinitialization(ReinitOption.keepActualValues, ReinitOption.reinitialize));
+            Assert.Equal(ReinitOption.noAction, ReinitializationOptions.NormalizeReinitialization(ReinitOption.keepActualValues));
+            Assert.Equal("noAction", ReinitializationOptions.FormatReinitialization(ReinitOption.Pending));
         }
     }
 }

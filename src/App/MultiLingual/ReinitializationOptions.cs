@@ -11,7 +11,7 @@ namespace App.MultiLingual
     /// <summary>
     /// Maps the dataBlockReinitialization API value onto the data-block reinitialization option.
     /// </summary>
-    internal static class DownloadOptions2
+    internal static class ReinitializationOptions
     {
         #region Constants
 
