@@ -45,7 +45,7 @@ namespace App.MultiLingual
 
         public override string ToString()
         {
-            return string.Format("{0}: API {1} in {2}", (object)this.GetApiName(), (object)this.GetVersion(), (object)this.GetDirectory());
+            return string.Format("{0}: API {1} in {2}", this.GetApiName(), this.GetVersion(), this.GetDirectory());
         }
     }
     internal static class ApiInstallationSelector

@@ -9,7 +9,7 @@ namespace App.MultiLingual
         internal static MultiLingualGraphicComposition GetMultiLingualGraphics(Project project)
         {
             // Returns null when the project offers no graphics provider service.
-            return ((ProjectBase)project).GetService<GraphicsProvider>()?.Graphics;
+            return project.GetService<GraphicsProvider>()?.Graphics;
         }
     }
 }

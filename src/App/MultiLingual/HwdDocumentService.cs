@@ -44,7 +44,7 @@ namespace App.MultiLingual
                 }
                 // GetService returns null when this TIA Portal installation has no HWD provider,
                 // so that case is reported instead of throwing.
-                HwdProvider service = ((ProjectBase)project).GetService<HwdProvider>();
+                HwdProvider service = project.GetService<HwdProvider>();
                 if (service == null)
                 {
                     return new
@@ -174,7 +174,7 @@ namespace App.MultiLingual
                         messages = list
                     };
                 }
-                HwdProvider service = ((ProjectBase)project).GetService<HwdProvider>();
+                HwdProvider service = project.GetService<HwdProvider>();
                 if (service == null)
                 {
                     return new
@@ -205,7 +205,7 @@ namespace App.MultiLingual
                     // The device count is taken before the import because the result does not
                     // report how many devices were created. For example, 3 devices before and 5
                     // after gives 2 created devices.
-                    int count = ((ProjectBase)project).Devices.Count;
+                    int count = project.Devices.Count;
                     // The base name passed here must match the staged file names, or the import
                     // will not find the document.
                     HwdDocumentImportResult result = service.ImportFromDocuments(new DirectoryInfo(text), fileNameWithoutExtension, HwdImportDocumentOptions.None);
@@ -228,7 +228,7 @@ namespace App.MultiLingual
                     {
                         list.Add(ExportMessage.Warning(fileName, "HWD", item3, null, documentPath));
                     }
-                    int num = ((ProjectBase)project).Devices.Count - count;
+                    int num = project.Devices.Count - count;
                     list.Add(ExportMessage.Success(fileName, "HWD", documentPath, string.Format("Hardware created from {0}: {1} device(s)", fileName, num)));
                     return new
                     {

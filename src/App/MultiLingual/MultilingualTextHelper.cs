@@ -20,7 +20,7 @@ namespace App.MultiLingual
                     {
                         // Each entry pairs the language object with its culture name, for example
                         // "en-US"; the list keeps the order of the project's active languages.
-                        return ((ProjectBase)proj).LanguageSettings.ActiveLanguages.Select(l => new KeyValuePair<Language, string>(l, l.Culture.Name)).ToList();
+                        return proj.LanguageSettings.ActiveLanguages.Select(l => new KeyValuePair<Language, string>(l, l.Culture.Name)).ToList();
                     }
                 }
             }

@@ -612,7 +612,7 @@ namespace App.MultiLingual
                     path.Insert(0, group.Name);
                 else if (parent is DeviceSystemGroup)
                     break;
-                parent = ((IEngineeringInstance)parent).Parent;
+                parent = parent.Parent;
             }
             return path;
         }

@@ -44,7 +44,7 @@ namespace App.MultiLingual
             {
                 // Null counts as 0, so no cycle text is added. Values are read as microseconds:
                 // 100000 gives ", cycle 100 ms".
-                num = Convert.ToInt64(cyclicTime ?? ((object)0), (IFormatProvider)CultureInfo.InvariantCulture);
+                num = Convert.ToInt64(cyclicTime ?? 0, CultureInfo.InvariantCulture);
             }
             catch (Exception ex) when (ex is FormatException || ex is InvalidCastException || ex is OverflowException)
             {
@@ -56,7 +56,7 @@ namespace App.MultiLingual
             {
                 return "";
             }
-            return ", cycle " + ((double)num / 1000.0).ToString("0.###", (IFormatProvider)CultureInfo.InvariantCulture) + " ms";
+            return ", cycle " + (num / 1000.0).ToString("0.###", CultureInfo.InvariantCulture) + " ms";
         }
 
         private static readonly Regex ObHeaderPattern = new Regex("^[ \\t]*ORGANIZATION_BLOCK[ \\t]+\"", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.CultureInvariant);

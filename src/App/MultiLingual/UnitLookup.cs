@@ -253,7 +253,7 @@ namespace App.MultiLingual
             {
                 // Only a public, parameterless Delete is accepted, so overloads taking arguments
                 // are never chosen.
-                MethodInfo method = unit.UnitObject.GetType().GetMethod("Delete", BindingFlags.Instance | BindingFlags.Public, (Binder)null, Type.EmptyTypes, (ParameterModifier[])null);
+                MethodInfo method = unit.UnitObject.GetType().GetMethod("Delete", BindingFlags.Instance | BindingFlags.Public, null, Type.EmptyTypes, null);
                 if (method == null)
                 {
                     return "Delete() is not available on the unit object";
