@@ -78,7 +78,7 @@ namespace App.MultiLingual
                     Directory.CreateDirectory(saveDirectory);
                     // The document and its lock file share the base name. A file TIA Portal did
                     // not write is skipped, so a missing lock file is not an error.
-                    var array = new string[2] { documentName + ".yml", documentName + ".tia.lock.json" };
+                    var array = new string[2] { documentName + HwdDocumentExtension, documentName + LockFileSuffix };
                     int num = 0;
                     foreach (string text2 in array)
                     {
@@ -98,7 +98,7 @@ namespace App.MultiLingual
                     }
                     // This checks the target folder, not the temp folder. A document left there by
                     // an earlier export also passes, even when nothing was copied this time.
-                    string text4 = Path.Combine(saveDirectory, documentName + ".yml");
+                    string text4 = Path.Combine(saveDirectory, documentName + HwdDocumentExtension);
                     if (!File.Exists(text4))
                     {
                         return new
@@ -112,7 +112,7 @@ namespace App.MultiLingual
                     // Skipped modules are returned separately in skippedModules.
                     foreach (string item3 in item)
                     {
-                        list.Add(ExportMessage.Warning(documentName + ".yml", "HWD", item3, null, text4));
+                        list.Add(ExportMessage.Warning(documentName + HwdDocumentExtension, "HWD", item3, null, text4));
                     }
                     // hasWarnings is also true when modules were skipped, even if TIA reported
                     // Success.
@@ -197,10 +197,10 @@ namespace App.MultiLingual
                     File.Copy(documentPath, Path.Combine(text, fileName));
                     // The lock file is looked up by the document's base name in the document's own
                     // folder. For "Plant.yml" that is "Plant.tia.lock.json".
-                    string text2 = Path.Combine(Path.GetDirectoryName(documentPath)!, fileNameWithoutExtension + ".tia.lock.json");
+                    string text2 = Path.Combine(Path.GetDirectoryName(documentPath)!, fileNameWithoutExtension + LockFileSuffix);
                     if (File.Exists(text2))
                     {
-                        File.Copy(text2, Path.Combine(text, fileNameWithoutExtension + ".tia.lock.json"));
+                        File.Copy(text2, Path.Combine(text, fileNameWithoutExtension + LockFileSuffix));
                     }
                     // The device count is taken before the import because the result does not
                     // report how many devices were created. For example, 3 devices before and 5

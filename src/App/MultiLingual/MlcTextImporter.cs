@@ -498,7 +498,7 @@ namespace App.MultiLingual
             List<TextEntry> list = ParseInlineEntries(document, out culture);
             // The document's own culture comes before the caller's default, and "en-US" is the
             // last fallback.
-            string text = culture ?? defaultCulture ?? "en-US";
+            string text = culture ?? defaultCulture ?? DefaultCulture;
             List<string> list2 = new List<string>();
             Dictionary<string, TextEntry> dictionary = new Dictionary<string, TextEntry>(StringComparer.Ordinal);
             foreach (TextEntry item in list)
@@ -534,7 +534,7 @@ namespace App.MultiLingual
                     TextEntry entry = dictionary[item2];
                     if (entry.InlineText == null)
                     {
-                        result.Errors.Add(string.Format("{0} ({1}, line {2}) has no text: the {3} file with the texts is missing", item2, entry.TextKey, entry.LineNumber, ".s7res"));
+                        result.Errors.Add(string.Format("{0} ({1}, line {2}) has no text: the {3} file with the texts is missing", item2, entry.TextKey, entry.LineNumber, ResourceFileExtension));
                     }
                     else
                     {
@@ -549,9 +549,9 @@ namespace App.MultiLingual
                     return result;
                 }
 
-                result.Text = JoinLines(new string[1] { "MultiLingualTexts:" }.Concat(list3), "\n");
+                result.Text = JoinLines(new string[1] { MultiLingualTextsKey }.Concat(list3), "\n");
                 result.IsGenerated = true;
-                result.Notes.Add(string.Format("No {0} file next to the document: made one from its {1} inline text(s) ({2})", ".s7res", list2.Count, text));
+                result.Notes.Add(string.Format("No {0} file next to the document: made one from its {1} inline text(s) ({2})", ResourceFileExtension, list2.Count, text));
                 return result;
             }
 
@@ -579,7 +579,7 @@ namespace App.MultiLingual
                 {
                     if (!HaveSameLines(value, item3))
                     {
-                        result.Errors.Add(string.Format("{0} is in the {1} file more than once with different texts (lines {2} and {3}) - keep one of them", item3.Id, ".s7res", value.LineNumber, item3.LineNumber));
+                        result.Errors.Add(string.Format("{0} is in the {1} file more than once with different texts (lines {2} and {3}) - keep one of them", item3.Id, ResourceFileExtension, value.LineNumber, item3.LineNumber));
                     }
                     else
                     {
@@ -605,7 +605,7 @@ namespace App.MultiLingual
                 TextEntry entry2 = dictionary[item4];
                 if (entry2.InlineText == null)
                 {
-                    result.Errors.Add(string.Format("{0} ({1}, line {2}) has no entry in the {3} file and no text in the document - ", item4, entry2.TextKey, entry2.LineNumber, ".s7res") + "add its entry with the text to the .s7res file, or remove the ID from the document");
+                    result.Errors.Add(string.Format("{0} ({1}, line {2}) has no entry in the {3} file and no text in the document - ", item4, entry2.TextKey, entry2.LineNumber, ResourceFileExtension) + "add its entry with the text to the .s7res file, or remove the ID from the document");
                     continue;
                 }
 
@@ -626,7 +626,7 @@ namespace App.MultiLingual
             {
                 result.Text = null;
                 result.IsGenerated = true;
-                result.Notes.Add(string.Format("The document uses no MLC IDs: its {0} file ({1} entries, probably from an earlier export) is not imported", ".s7res", list4.Count));
+                result.Notes.Add(string.Format("The document uses no MLC IDs: its {0} file ({1} entries, probably from an earlier export) is not imported", ResourceFileExtension, list4.Count));
                 return result;
             }
 
@@ -638,7 +638,7 @@ namespace App.MultiLingual
                 return result;
             }
 
-            List<string> list10 = new List<string> { "MultiLingualTexts:" };
+            List<string> list10 = new List<string> { MultiLingualTextsKey };
             // Kept entries are written back verbatim in file order, and texts taken from the
             // document go after them.
             foreach (ResourceEntry item5 in list5)
@@ -657,7 +657,7 @@ namespace App.MultiLingual
 
             if (list6.Count > 0)
             {
-                result.Notes.Add(string.Format("Left out {0} {1} entr{2} no text of the document uses: {3}", list6.Count, ".s7res", (list6.Count == 1) ? "y" : "ies", string.Join(", ", list6.Distinct())));
+                result.Notes.Add(string.Format("Left out {0} {1} entr{2} no text of the document uses: {3}", list6.Count, ResourceFileExtension, (list6.Count == 1) ? "y" : "ies", string.Join(", ", list6.Distinct())));
             }
 
             if (list7.Count > 0)

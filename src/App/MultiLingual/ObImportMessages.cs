@@ -10,7 +10,7 @@ namespace App.MultiLingual
 
         internal static bool IsProgramCycleOb(string type, int num)
         {
-            if (string.Equals(type, "ProgramCycle", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(type, CycleObName, StringComparison.OrdinalIgnoreCase))
             {
                 // Only OB 1 of this type counts; other numbers of the same type return false.
                 return num == 1;

@@ -10,7 +10,7 @@ namespace App.MultiLingual
         {
             // The result is always at least 1, even for zero items, and at most 4 whatever the
             // caller passes.
-            return Math.Max(1, Math.Min(Math.Min(itemCount, 4), maxParallelism));
+            return Math.Max(1, Math.Min(Math.Min(itemCount, MaxParallelism), maxParallelism));
         }
     }
 }

@@ -235,7 +235,7 @@ namespace App.MultiLingual
             Dictionary<String, String> props = ReadJsonProperties(fileName, "format", "screen");
             // The format must match exactly and case-sensitively, otherwise the file is not a
             // screen.
-            if (!props.TryGetValue("format", out String? format) || format != "pelsaro.wincc-unified.screen")
+            if (!props.TryGetValue("format", out String? format) || format != ScreenFile.FormatIdentifier)
             {
                 return null;
             }
@@ -253,8 +253,8 @@ namespace App.MultiLingual
         {
             Dictionary<String, String> props = ReadJsonProperties(fileName, "format", "kind", "name");
             // All three properties must be present and exact; an empty name also gives null.
-            return props.TryGetValue("format", out String? format) && format == "pelsaro.wincc-unified.objects"
-                   && props.TryGetValue("kind", out String? kind) && kind == "TagTable" && props.TryGetValue("name", out String? name)
+            return props.TryGetValue("format", out String? format) && format == ObjectFiles.ObjectsFormat
+                   && props.TryGetValue("kind", out String? kind) && kind == ObjectFiles.TagTableKind && props.TryGetValue("name", out String? name)
                    && name.Length > 0 ? name : null;
         }
 

@@ -26,7 +26,7 @@ internal static class UnitPath
 
         // Only the first /Units/ segment counts; a later one in the same path is treated as an
         // ordinary group below the unit.
-        int index = path.IndexOf("/Units/", StringComparison.Ordinal);
+        int index = path.IndexOf(UnitsSegment, StringComparison.Ordinal);
         if (index < 0)
             return null;
 
@@ -41,7 +41,7 @@ internal static class UnitPath
             if (prefix.EndsWith(folder, System.StringComparison.Ordinal) || prefix.IndexOf(folder + "/", System.StringComparison.Ordinal) >= 0)
                 return null;
 
-        int start = index + "/Units/".Length;
+        int start = index + UnitsSegment.Length;
         // "/Units/" at the very end of the path names no unit.
         if (start >= path.Length)
             return null;
@@ -61,7 +61,7 @@ internal static class UnitPath
         string? unitId = GetUnitId(path);
         if (unitId is null)
             return false;
-        string unitFolder = "/Units/" + unitId + "/";
+        string unitFolder = UnitsSegment + unitId + "/";
         // The unit id is already known, so the unit folder is searched again to locate where the
         // remainder starts.
         int index = path!.IndexOf(unitFolder, System.StringComparison.Ordinal);
