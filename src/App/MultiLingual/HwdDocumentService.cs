@@ -31,7 +31,7 @@ namespace App.MultiLingual
             {
                 // ExportAsDocuments works against a file system path, so the export is
                 // written into a plain directory and then copied into the target folder.
-                List<ExportMessage> list = new List<ExportMessage>();
+                List<ExportMessage> messages = new List<ExportMessage>();
                 Project? project = _project();
                 if (project == null)
                 {
@@ -39,7 +39,7 @@ namespace App.MultiLingual
                     {
                         success = false,
                         error = "No project selected",
-                        messages = list
+                        messages = messages
                     };
                 }
                 // GetService returns null when this TIA Portal installation has no HWD provider,
@@ -51,19 +51,17 @@ namespace App.MultiLingual
                     {
                         success = false,
                         error = "This TIA Portal offers no HWD export (HwdProvider)",
-                        messages = list
+                        messages = messages
                     };
                 }
                 // Each export gets its own GUID-named temp folder, so parallel runs never share
                 // files. The finally block deletes it whatever the outcome.
-                string text = Path.Combine(Path.GetTempPath(), $"TiaHwd_{Guid.NewGuid():N}");
-                Directory.CreateDirectory(text);
+                string tempDirectory = Path.Combine(Path.GetTempPath(), $"TiaHwd_{Guid.NewGuid():N}");
+                Directory.CreateDirectory(tempDirectory);
                 try
                 {
-                    HwdDocumentExportResult result = service.ExportAsDocuments(new DirectoryInfo(text), documentName);
-                    (List<string> messages, List<string> list2) valueTuple = DeviceLogParser.ExtractIssueLines(result.Messages.Select((HwdDocumentResultMessage message) => message.Message));
-                    List<string> item = valueTuple.messages;
-                    List<string> item2 = valueTuple.Item2;
+                    HwdDocumentExportResult result = service.ExportAsDocuments(new DirectoryInfo(tempDirectory), documentName);
+                    (List<string> issues, List<string> skippedModules) = DeviceLogParser.ExtractIssueLines(result.Messages.Select((HwdDocumentResultMessage message) => message.Message));
                     // Only Cancelled stops the export. HasWarnings still copies the files and is
                     // reported through hasWarnings.
                     if (result.State == HwdDocumentResultState.Cancelled)
@@ -71,60 +69,60 @@ namespace App.MultiLingual
                         return new
                         {
                             success = false,
-                            error = "TIA Portal could not export the hardware: " + string.Join(" ", item),
-                            messages = list
+                            error = "TIA Portal could not export the hardware: " + string.Join(" ", issues),
+                            messages = messages
                         };
                     }
                     Directory.CreateDirectory(saveDirectory);
                     // The document and its lock file share the base name. A file TIA Portal did
                     // not write is skipped, so a missing lock file is not an error.
-                    var array = new string[2] { documentName + HwdDocumentExtension, documentName + LockFileSuffix };
-                    int num = 0;
-                    foreach (string text2 in array)
+                    var fileNames = new string[2] { documentName + HwdDocumentExtension, documentName + LockFileSuffix };
+                    int lockFilesSaved = 0;
+                    foreach (string fileName in fileNames)
                     {
-                        string text3 = Path.Combine(text, text2);
-                        if (File.Exists(text3))
+                        string exportedPath = Path.Combine(tempDirectory, fileName);
+                        if (File.Exists(exportedPath))
                         {
-                            string destFileName = Path.Combine(saveDirectory, text2);
+                            string destFileName = Path.Combine(saveDirectory, fileName);
                             // Only rewrite a file when its content really differs.
-                            if (!File.Exists(destFileName) || !File.ReadAllBytes(destFileName).SequenceEqual(File.ReadAllBytes(text3)))
+                            if (!File.Exists(destFileName) || !File.ReadAllBytes(destFileName).SequenceEqual(File.ReadAllBytes(exportedPath)))
                             {
-                                File.Copy(text3, destFileName, overwrite: true);
-                                // num counts only the lock file, so hardwareLockSaved is false when
+                                File.Copy(exportedPath, destFileName, overwrite: true);
+                                // lockFilesSaved counts only the lock file, so hardwareLockSaved is false when
                                 // TIA Portal wrote none or it is identical to the one in saveDirectory.
-                                if (text2 == array[1]) num++;
+                                if (fileName == fileNames[1]) lockFilesSaved++;
                             }
                         }
                     }
                     // This checks the target folder, not the temp folder. A document left there by
                     // an earlier export also passes, even when nothing was copied this time.
-                    string text4 = Path.Combine(saveDirectory, documentName + HwdDocumentExtension);
-                    if (!File.Exists(text4))
+                    string savedPath = Path.Combine(saveDirectory, documentName + HwdDocumentExtension);
+                    if (!File.Exists(savedPath))
                     {
                         return new
                         {
                             success = false,
                             error = "TIA Portal wrote no HWD document",
-                            messages = list
+                            messages = messages
                         };
                     }
                     // Each formatted TIA message becomes a warning tied to the saved document.
                     // Skipped modules are returned separately in skippedModules.
-                    foreach (string item3 in item)
+                    foreach (string issue in issues)
                     {
-                        list.Add(ExportMessage.Warning(documentName + HwdDocumentExtension, "HWD", item3, null, text4));
+                        messages.Add(ExportMessage.Warning(documentName + HwdDocumentExtension, "HWD", issue, null, savedPath));
                     }
                     // hasWarnings is also true when modules were skipped, even if TIA reported
                     // Success.
                     return new
                     {
                         success = true,
-                        savedPath = text4,
-                        hardwareLockSaved = (num > 0),
-                        deviceCount = DeviceLogParser.CountDevices(File.ReadAllText(text4)),
-                        skippedModules = item2,
-                        hasWarnings = (result.State == HwdDocumentResultState.HasWarnings || item2.Count > 0),
-                        messages = list
+                        savedPath = savedPath,
+                        hardwareLockSaved = (lockFilesSaved > 0),
+                        deviceCount = DeviceLogParser.CountDevices(File.ReadAllText(savedPath)),
+                        skippedModules = skippedModules,
+                        hasWarnings = (result.State == HwdDocumentResultState.HasWarnings || skippedModules.Count > 0),
+                        messages = messages
                     };
                 }
                 catch (Exception ex)
@@ -133,7 +131,7 @@ namespace App.MultiLingual
                     {
                         success = false,
                         error = ExceptionFormatter.Format(ex),
-                        messages = list
+                        messages = messages
                     };
                 }
                 finally
@@ -142,7 +140,7 @@ namespace App.MultiLingual
                     // ignored.
                     try
                     {
-                        Directory.Delete(text, recursive: true);
+                        Directory.Delete(tempDirectory, recursive: true);
                     }
                     catch (Exception _)
                     {
@@ -154,7 +152,7 @@ namespace App.MultiLingual
         {
             return Task.Run<object?>(() =>
             {
-                List<ExportMessage> list = new List<ExportMessage>();
+                List<ExportMessage> messages = new List<ExportMessage>();
                 Project? project = _project();
                 if (project == null)
                 {
@@ -162,7 +160,7 @@ namespace App.MultiLingual
                     {
                         success = false,
                         error = "No project selected",
-                        messages = list
+                        messages = messages
                     };
                 }
                 if (!File.Exists(documentPath))
@@ -171,7 +169,7 @@ namespace App.MultiLingual
                     {
                         success = false,
                         error = "File not found: " + documentPath,
-                        messages = list
+                        messages = messages
                     };
                 }
                 HwdProvider service = project.GetService<HwdProvider>();
@@ -181,7 +179,7 @@ namespace App.MultiLingual
                     {
                         success = false,
                         error = "This TIA Portal offers no HWD import (HwdProvider)",
-                        messages = list
+                        messages = messages
                     };
                 }
                 // ImportFromDocuments reads a whole directory, so the document is
@@ -190,17 +188,17 @@ namespace App.MultiLingual
                 string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(documentPath);
                 // The folder is created inside the try, so a failure to create it is reported as
                 // an import error and still reaches the cleanup.
-                string text = Path.Combine(Path.GetTempPath(), $"TiaHwdImport_{Guid.NewGuid():N}");
+                string stagingDirectory = Path.Combine(Path.GetTempPath(), $"TiaHwdImport_{Guid.NewGuid():N}");
                 try
                 {
-                    Directory.CreateDirectory(text);
-                    File.Copy(documentPath, Path.Combine(text, fileName));
+                    Directory.CreateDirectory(stagingDirectory);
+                    File.Copy(documentPath, Path.Combine(stagingDirectory, fileName));
                     // The lock file is looked up by the document's base name in the document's own
                     // folder. For "Plant.yml" that is "Plant.tia.lock.json".
-                    string text2 = Path.Combine(Path.GetDirectoryName(documentPath)!, fileNameWithoutExtension + LockFileSuffix);
-                    if (File.Exists(text2))
+                    string lockFilePath = Path.Combine(Path.GetDirectoryName(documentPath)!, fileNameWithoutExtension + LockFileSuffix);
+                    if (File.Exists(lockFilePath))
                     {
-                        File.Copy(text2, Path.Combine(text, fileNameWithoutExtension + LockFileSuffix));
+                        File.Copy(lockFilePath, Path.Combine(stagingDirectory, fileNameWithoutExtension + LockFileSuffix));
                     }
                     // The device count is taken before the import because the result does not
                     // report how many devices were created. For example, 3 devices before and 5
@@ -208,48 +206,47 @@ namespace App.MultiLingual
                     int count = project.Devices.Count;
                     // The base name passed here must match the staged file names, or the import
                     // will not find the document.
-                    HwdDocumentImportResult result = service.ImportFromDocuments(new DirectoryInfo(text), fileNameWithoutExtension, HwdImportDocumentOptions.None);
-                    (List<string> messages, List<string> list2) valueTuple = DeviceLogParser.ExtractIssueLines(result.Messages.Select((HwdDocumentResultMessage message) => message.Message));
-                    List<string> item = valueTuple.messages;
+                    HwdDocumentImportResult result = service.ImportFromDocuments(new DirectoryInfo(stagingDirectory), fileNameWithoutExtension, HwdImportDocumentOptions.None);
+                    (List<string> issues, _) = DeviceLogParser.ExtractIssueLines(result.Messages.Select((HwdDocumentResultMessage message) => message.Message));
                     if (result.State == HwdDocumentResultState.Cancelled)
                     {
                         // A cancelled import can come back without any messages, so a fixed text
                         // keeps the error from being empty.
-                        string text3 = ((item.Count > 0) ? string.Join(" ", item) : "TIA Portal refused the HWD document");
-                        list.Add(ExportMessage.Error(fileName, "HWD", text3, null, documentPath));
+                        string error = ((issues.Count > 0) ? string.Join(" ", issues) : "TIA Portal refused the HWD document");
+                        messages.Add(ExportMessage.Error(fileName, "HWD", error, null, documentPath));
                         return new
                         {
                             success = false,
-                            error = text3,
-                            messages = list
+                            error = error,
+                            messages = messages
                         };
                     }
-                    foreach (string item3 in item)
+                    foreach (string issue in issues)
                     {
-                        list.Add(ExportMessage.Warning(fileName, "HWD", item3, null, documentPath));
+                        messages.Add(ExportMessage.Warning(fileName, "HWD", issue, null, documentPath));
                     }
-                    int num = project.Devices.Count - count;
-                    list.Add(ExportMessage.Success(fileName, "HWD", documentPath, string.Format("Hardware created from {0}: {1} device(s)", fileName, num)));
+                    int createdDevices = project.Devices.Count - count;
+                    messages.Add(ExportMessage.Success(fileName, "HWD", documentPath, string.Format("Hardware created from {0}: {1} device(s)", fileName, createdDevices)));
                     return new
                     {
                         success = true,
                         path = documentPath,
-                        createdDevices = num,
+                        createdDevices = createdDevices,
                         hasWarnings = (result.State != HwdDocumentResultState.Success),
-                        messages = list
+                        messages = messages
                     };
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
                     // Unlike a failed export, a failed import also adds an error entry to
                     // messages, so callers that only read messages still see it.
-                    string message = ExceptionFormatter.Format(ex2);
-                    list.Add(ExportMessage.Error(fileName, "HWD", "Failed to import the HWD document", message, documentPath));
+                    string message = ExceptionFormatter.Format(ex);
+                    messages.Add(ExportMessage.Error(fileName, "HWD", "Failed to import the HWD document", message, documentPath));
                     return new
                     {
                         success = false,
                         error = message,
-                        messages = list
+                        messages = messages
                     };
                 }
                 finally
@@ -258,7 +255,7 @@ namespace App.MultiLingual
                     {
                         // As with export, cleanup errors are swallowed so they cannot mask the
                         // import result.
-                        Directory.Delete(text, recursive: true);
+                        Directory.Delete(stagingDirectory, recursive: true);
                     }
                     catch (Exception _)
                     {
