@@ -233,138 +233,133 @@ namespace App.MultiLingual
         internal static List<TextEntry> ParseInlineEntries(string document, out string culture)
         {
             culture = null;
-            List<TextEntry> list = new List<TextEntry>();
-            string[] array = SplitLines(document);
-            for (int i = 0; i < array.Length; i++)
+            List<TextEntry> entries = new List<TextEntry>();
+            string[] lines = SplitLines(document);
+            for (int i = 0; i < lines.Length; i++)
             {
                 // The BOM is stripped after Trim so a TITLE or '{' on the first line of a file
                 // read with its byte order mark still matches.
-                string text = array[i].Trim().TrimStart('\ufeff');
-                Match match = TitlePattern.Match(text);
+                string line = lines[i].Trim().TrimStart('\ufeff');
+                Match match = TitlePattern.Match(line);
                 if (match.Success)
                 {
-                    list.Add(new TextEntry(match.Groups[1].Value, "TITLE", null, i + 1));
+                    entries.Add(new TextEntry(match.Groups[1].Value, "TITLE", null, i + 1));
                     continue;
                 }
 
-                if (!text.StartsWith("{", StringComparison.Ordinal))
+                if (!line.StartsWith("{", StringComparison.Ordinal))
                 {
                     continue;
                 }
 
-                List<(string attribute, string value, int declarationLine)> list2 = new List<(string, string, int)>();
-                bool flag = text.EndsWith("}", StringComparison.Ordinal);
-                int num = i;
-                if (flag)
+                List<(string attribute, string value, int declarationLine)> assignments = new List<(string, string, int)>();
+                bool singleLine = line.EndsWith("}", StringComparison.Ordinal);
+                int lastLine = i;
+                if (singleLine)
                 {
-                    // Single-line block: the outer braces are cut off and num stays at i, unless
+                    // Single-line block: the outer braces are cut off and lastLine stays at i, unless
                     // an S7_CommentBegin value moves it down to its end line.
-                    ParseAttributeAssignments(text.Substring(1, text.Length - 2), i + 1, list2, array, ref num);
+                    ParseAttributeAssignments(line.Substring(1, line.Length - 2), i + 1, assignments, lines, ref lastLine);
                 }
                 else
                 {
                     // Multi-line block: each line up to a line that is only '}' is parsed, and a
                     // comment block inside may skip j ahead past the lines it took.
-                    for (int j = i + 1; j < array.Length; j++)
+                    for (int j = i + 1; j < lines.Length; j++)
                     {
-                        string value = array[j].Trim();
-                        if (value == "}")
+                        string blockLine = lines[j].Trim();
+                        if (blockLine == "}")
                         {
-                            num = j;
+                            lastLine = j;
                             break;
                         }
 
                         int declarationStart = j;
-                        ParseAttributeAssignments(value, j + 1, list2, array, ref declarationStart);
+                        ParseAttributeAssignments(blockLine, j + 1, assignments, lines, ref declarationStart);
                         j = declarationStart;
-                        // num follows the last line read, so a block with no closing '}' ends the
+                        // lastLine follows the last line read, so a block with no closing '}' ends the
                         // scan at the document's last line.
-                        num = j;
+                        lastLine = j;
                     }
                 }
 
                 // When an attribute is assigned twice in a block, the first value wins for the
                 // culture and the inline-text lookup, while every assignment still yields its own
                 // TextEntry below.
-                Dictionary<string, string> dictionary = new Dictionary<string, string>(StringComparer.Ordinal);
-                foreach (var item in list2)
+                Dictionary<string, string> firstValues = new Dictionary<string, string>(StringComparer.Ordinal);
+                foreach (var assignment in assignments)
                 {
-                    string item2 = item.attribute;
-                    string item3 = item.value;
-                    if (!dictionary.ContainsKey(item2))
+                    if (!firstValues.ContainsKey(assignment.attribute))
                     {
-                        dictionary[item2] = item3;
+                        firstValues[assignment.attribute] = assignment.value;
                     }
                 }
 
                 // Only the first block with a non-empty S7_Culture sets the culture; later blocks
                 // never override it.
-                if (culture == null && dictionary.TryGetValue("S7_Culture", out var value2) && value2.Length > 0)
+                if (culture == null && firstValues.TryGetValue("S7_Culture", out var cultureValue) && cultureValue.Length > 0)
                 {
-                    culture = value2;
+                    culture = cultureValue;
                 }
 
-                foreach (var item4 in list2)
+                foreach (var assignment in assignments)
                 {
-                    string item5 = item4.attribute;
-                    string item6 = item4.value;
-                    int item7 = item4.declarationLine;
                     // Any attribute whose value looks like an MLC ID is taken, not only
                     // S7_TitleMLC and S7_MLC; others get a null inline text because they have no
                     // text attribute in the map.
-                    if (MlcIdPattern.IsMatch(item6))
+                    if (MlcIdPattern.IsMatch(assignment.value))
                     {
-                        string value3;
-                        string inlineText = (TextAttributeByIdAttribute.TryGetValue(item5, out var value4) && dictionary.TryGetValue(value4, out value3)) ? value3 : null;
-                        list.Add(new TextEntry(item6, item5, inlineText, item7));
+                        string textValue;
+                        string inlineText = (TextAttributeByIdAttribute.TryGetValue(assignment.attribute, out var textAttribute) && firstValues.TryGetValue(textAttribute, out textValue)) ? textValue : null;
+                        entries.Add(new TextEntry(assignment.value, assignment.attribute, inlineText, assignment.declarationLine));
                     }
                 }
 
                 // The outer loop resumes after the block's last line, so lines inside a block are
                 // never looked at again as TITLE or block starts.
-                i = num;
+                i = lastLine;
             }
 
-            return list;
+            return entries;
         }
 
         /// <summary>Adds the <c>name := value</c> assignments of one line to the list.
         /// An <c>S7_CommentBegin</c> value takes the following lines up to
-        /// <c>S7_CommentEnd</c> and moves <paramref name="num"/> to the last line read.</summary>
-        private static void ParseAttributeAssignments(string body, int declarationLine, List<(string attribute, string value, int declarationLine)> list2, string[] array, ref int num)
+        /// <c>S7_CommentEnd</c> and moves <paramref name="lastLine"/> to the last line read.</summary>
+        private static void ParseAttributeAssignments(string body, int declarationLine, List<(string attribute, string value, int declarationLine)> assignments, string[] lines, ref int lastLine)
         {
-            foreach (Match item in AttributeAssignmentPattern.Matches(body))
+            foreach (Match match in AttributeAssignmentPattern.Matches(body))
             {
-                string value2 = item.Groups[1].Value;
+                string attribute = match.Groups[1].Value;
                 string value;
                 // S7_CommentBegin takes everything after this line up to S7_CommentEnd and ends
                 // the parsing of this line, so assignments after it on the same line are dropped.
-                if (item.Groups[4].Success)
+                if (match.Groups[4].Success)
                 {
-                    List<string> list3 = new List<string>();
-                    int num2;
-                    for (num2 = num + 1; num2 < array.Length; num2++)
+                    List<string> commentLines = new List<string>();
+                    int commentEnd;
+                    for (commentEnd = lastLine + 1; commentEnd < lines.Length; commentEnd++)
                     {
-                        string text = array[num2].Trim();
-                        if (text == "S7_CommentEnd;" || text == "S7_CommentEnd")
+                        string line = lines[commentEnd].Trim();
+                        if (line == "S7_CommentEnd;" || line == "S7_CommentEnd")
                         {
                             break;
                         }
 
                         // Comment lines are kept untrimmed, so their indentation becomes part of
                         // the text.
-                        list3.Add(array[num2]);
+                        commentLines.Add(lines[commentEnd]);
                     }
 
-                    // If S7_CommentEnd never comes, num2 is array.Length and is clamped to the
+                    // If S7_CommentEnd never comes, commentEnd is lines.Length and is clamped to the
                     // last line index, so callers still see a valid line.
-                    num = Math.Min(num2, array.Length - 1);
-                    list2.Add((value2, string.Join("\n", list3), declarationLine));
+                    lastLine = Math.Min(commentEnd, lines.Length - 1);
+                    assignments.Add((attribute, string.Join("\n", commentLines), declarationLine));
                     return;
                 }
 
-                value = (item.Groups[2].Success ? UnescapeMlcText(item.Groups[2].Value) : (item.Groups[3].Success ? UnescapeMlcText(item.Groups[3].Value) : item.Groups[5].Value));
-                list2.Add((value2, value, declarationLine));
+                value = (match.Groups[2].Success ? UnescapeMlcText(match.Groups[2].Value) : (match.Groups[3].Success ? UnescapeMlcText(match.Groups[3].Value) : match.Groups[5].Value));
+                assignments.Add((attribute, value, declarationLine));
             }
         }
 
@@ -391,10 +386,10 @@ namespace App.MultiLingual
                     continue;
                 }
 
-                char c2 = quotedValue[i + 1];
+                char next = quotedValue[i + 1];
                 // Letter escapes match in either case, so $l and $L are both a newline.
-                char c3 = char.ToUpperInvariant(c2);
-                switch (c3)
+                char escape = char.ToUpperInvariant(next);
+                switch (escape)
                 {
                     case '"':
                         stringBuilder.Append('"');
@@ -430,7 +425,7 @@ namespace App.MultiLingual
                 // Two hex digits give one char, e.g. $41 gives 'A' and $0A gives '\n'; a single
                 // hex digit or anything else keeps the '$', and the next char is copied on the
                 // next pass.
-                if (i + 2 < quotedValue.Length && IsHexDigit(c2) && IsHexDigit(quotedValue[i + 2]))
+                if (i + 2 < quotedValue.Length && IsHexDigit(next) && IsHexDigit(quotedValue[i + 2]))
                 {
                     stringBuilder.Append((char)Convert.ToInt32(quotedValue.Substring(i + 1, 2), 16));
                     i += 2;
@@ -448,45 +443,45 @@ namespace App.MultiLingual
         /// file, keeping each entry's property lines verbatim.</summary>
         internal static List<ResourceEntry> ParseResourceEntries(string s7res)
         {
-            List<ResourceEntry> list = new List<ResourceEntry>();
-            string[] array = SplitLines(s7res);
-            string text = null;
-            string text2 = "";
-            int num = 0;
-            int num2 = 0;
-            List<string> list2 = new List<string>();
-            for (int i = 0; i < array.Length; i++)
+            List<ResourceEntry> entries = new List<ResourceEntry>();
+            string[] lines = SplitLines(s7res);
+            string id = null;
+            string idLine = "";
+            int idLineNumber = 0;
+            int indent = 0;
+            List<string> properties = new List<string>();
+            for (int i = 0; i < lines.Length; i++)
             {
-                Match match = EntryIdPattern.Match(array[i]);
+                Match match = EntryIdPattern.Match(lines[i]);
                 // A deeper-indented "- id:" line inside an entry belongs to that entry; only a
                 // line indented no more than the current entry head starts a new one.
-                if (match.Success && (text == null || match.Groups[1].Value.Length <= num2))
+                if (match.Success && (id == null || match.Groups[1].Value.Length <= indent))
                 {
-                    if (text != null)
+                    if (id != null)
                     {
-                        list.Add(new ResourceEntry(text, text2, TrimTrailingBlankLines(list2), num));
+                        entries.Add(new ResourceEntry(id, idLine, TrimTrailingBlankLines(properties), idLineNumber));
                     }
 
                     // Group 2 must match on both sides of the id, so 'MLC_1' and "MLC_1" give
                     // MLC_1 while a mismatched quote stays part of the id.
-                    text = match.Groups[3].Value.Trim();
-                    text2 = array[i];
-                    num = i + 1;
-                    num2 = match.Groups[1].Value.Length;
-                    list2 = new List<string>();
+                    id = match.Groups[3].Value.Trim();
+                    idLine = lines[i];
+                    idLineNumber = i + 1;
+                    indent = match.Groups[1].Value.Length;
+                    properties = new List<string>();
                 }
-                else if (text != null)
+                else if (id != null)
                 {
-                    list2.Add(array[i]);
+                    properties.Add(lines[i]);
                 }
             }
 
-            if (text != null)
+            if (id != null)
             {
-                list.Add(new ResourceEntry(text, text2, TrimTrailingBlankLines(list2), num));
+                entries.Add(new ResourceEntry(id, idLine, TrimTrailingBlankLines(properties), idLineNumber));
             }
 
-            return list;
+            return entries;
         }
 
         /// <summary>Builds the <c>.s7res</c> text to import with a document from the
@@ -495,50 +490,50 @@ namespace App.MultiLingual
         {
             ImportResult result = new ImportResult();
             string culture;
-            List<TextEntry> list = ParseInlineEntries(document, out culture);
+            List<TextEntry> entries = ParseInlineEntries(document, out culture);
             // The document's own culture comes before the caller's default, and "en-US" is the
             // last fallback.
-            string text = culture ?? defaultCulture ?? DefaultCulture;
-            List<string> list2 = new List<string>();
-            Dictionary<string, TextEntry> dictionary = new Dictionary<string, TextEntry>(StringComparer.Ordinal);
-            foreach (TextEntry item in list)
+            string effectiveCulture = culture ?? defaultCulture ?? DefaultCulture;
+            List<string> usedIds = new List<string>();
+            Dictionary<string, TextEntry> entryById = new Dictionary<string, TextEntry>(StringComparer.Ordinal);
+            foreach (TextEntry entry in entries)
             {
-                // For an ID used several times the first use keeps its place in list2, but the
+                // For an ID used several times the first use keeps its place in usedIds, but the
                 // first use that has an inline text provides the text and the line for
                 // diagnostics.
-                if (dictionary.ContainsKey(item.Id))
+                if (entryById.ContainsKey(entry.Id))
                 {
-                    if (dictionary[item.Id].InlineText == null && item.InlineText != null)
+                    if (entryById[entry.Id].InlineText == null && entry.InlineText != null)
                     {
-                        dictionary[item.Id] = item;
+                        entryById[entry.Id] = entry;
                     }
 
                     continue;
                 }
 
-                dictionary[item.Id] = item;
-                list2.Add(item.Id);
+                entryById[entry.Id] = entry;
+                usedIds.Add(entry.Id);
             }
 
             if (s7res == null)
             {
                 // With no .s7res and no MLC IDs the result has neither text nor IsGenerated set.
-                if (list2.Count == 0)
+                if (usedIds.Count == 0)
                 {
                     return result;
                 }
 
-                List<string> list3 = new List<string>();
-                foreach (string item2 in list2)
+                List<string> generatedLines = new List<string>();
+                foreach (string id in usedIds)
                 {
-                    TextEntry entry = dictionary[item2];
+                    TextEntry entry = entryById[id];
                     if (entry.InlineText == null)
                     {
-                        result.Errors.Add(string.Format("{0} ({1}, line {2}) has no text: the {3} file with the texts is missing", item2, entry.TextKey, entry.LineNumber, ResourceFileExtension));
+                        result.Errors.Add(string.Format("{0} ({1}, line {2}) has no text: the {3} file with the texts is missing", id, entry.TextKey, entry.LineNumber, ResourceFileExtension));
                     }
                     else
                     {
-                        list3.AddRange(FormatYamlEntry(item2, text, entry.InlineText));
+                        generatedLines.AddRange(FormatYamlEntry(id, effectiveCulture, entry.InlineText));
                     }
                 }
 
@@ -549,68 +544,68 @@ namespace App.MultiLingual
                     return result;
                 }
 
-                result.Text = JoinLines(new string[1] { MultiLingualTextsKey }.Concat(list3), "\n");
+                result.Text = JoinLines(new string[1] { MultiLingualTextsKey }.Concat(generatedLines), "\n");
                 result.IsGenerated = true;
-                result.Notes.Add(string.Format("No {0} file next to the document: made one from its {1} inline text(s) ({2})", ResourceFileExtension, list2.Count, text));
+                result.Notes.Add(string.Format("No {0} file next to the document: made one from its {1} inline text(s) ({2})", ResourceFileExtension, usedIds.Count, effectiveCulture));
                 return result;
             }
 
             // The rebuilt file keeps the line endings of the existing file, judged only by whether
             // any "\r\n" appears.
             string newline = (s7res.Contains("\r\n") ? "\r\n" : "\n");
-            List<ResourceEntry> list4 = ParseResourceEntries(s7res);
-            List<ResourceEntry> list5 = new List<ResourceEntry>();
-            Dictionary<string, ResourceEntry> dictionary2 = new Dictionary<string, ResourceEntry>(StringComparer.Ordinal);
-            List<string> list6 = new List<string>();
-            List<string> list7 = new List<string>();
-            foreach (ResourceEntry item3 in list4)
+            List<ResourceEntry> resourceEntries = ParseResourceEntries(s7res);
+            List<ResourceEntry> keptEntries = new List<ResourceEntry>();
+            Dictionary<string, ResourceEntry> keptById = new Dictionary<string, ResourceEntry>(StringComparer.Ordinal);
+            List<string> unusedIds = new List<string>();
+            List<string> repeatedIds = new List<string>();
+            foreach (ResourceEntry resourceEntry in resourceEntries)
             {
                 // Entries whose ID the document does not use are dropped from the output and
                 // listed in a note.
-                if (!dictionary.ContainsKey(item3.Id))
+                if (!entryById.ContainsKey(resourceEntry.Id))
                 {
-                    list6.Add(item3.Id);
+                    unusedIds.Add(resourceEntry.Id);
                     continue;
                 }
 
                 // A repeated ID with the same lines (trailing whitespace aside) is dropped with a
                 // note; with different lines it is an error and the repeats are not written.
-                if (dictionary2.TryGetValue(item3.Id, out var value))
+                if (keptById.TryGetValue(resourceEntry.Id, out var kept))
                 {
-                    if (!HaveSameLines(value, item3))
+                    if (!HaveSameLines(kept, resourceEntry))
                     {
-                        result.Errors.Add(string.Format("{0} is in the {1} file more than once with different texts (lines {2} and {3}) - keep one of them", item3.Id, ResourceFileExtension, value.LineNumber, item3.LineNumber));
+                        result.Errors.Add(string.Format("{0} is in the {1} file more than once with different texts (lines {2} and {3}) - keep one of them", resourceEntry.Id, ResourceFileExtension, kept.LineNumber, resourceEntry.LineNumber));
                     }
                     else
                     {
-                        list7.Add(item3.Id);
+                        repeatedIds.Add(resourceEntry.Id);
                     }
 
                     continue;
                 }
 
-                list5.Add(item3);
-                dictionary2[item3.Id] = item3;
+                keptEntries.Add(resourceEntry);
+                keptById[resourceEntry.Id] = resourceEntry;
             }
 
-            List<string> list8 = new List<string>();
-            List<string> list9 = new List<string>();
-            foreach (string item4 in list2)
+            List<string> addedIds = new List<string>();
+            List<string> addedLines = new List<string>();
+            foreach (string id in usedIds)
             {
-                if (dictionary2.ContainsKey(item4))
+                if (keptById.ContainsKey(id))
                 {
                     continue;
                 }
 
-                TextEntry entry2 = dictionary[item4];
-                if (entry2.InlineText == null)
+                TextEntry entry = entryById[id];
+                if (entry.InlineText == null)
                 {
-                    result.Errors.Add(string.Format("{0} ({1}, line {2}) has no entry in the {3} file and no text in the document - ", item4, entry2.TextKey, entry2.LineNumber, ResourceFileExtension) + "add its entry with the text to the .s7res file, or remove the ID from the document");
+                    result.Errors.Add(string.Format("{0} ({1}, line {2}) has no entry in the {3} file and no text in the document - ", id, entry.TextKey, entry.LineNumber, ResourceFileExtension) + "add its entry with the text to the .s7res file, or remove the ID from the document");
                     continue;
                 }
 
-                list9.AddRange(FormatYamlEntry(item4, text, entry2.InlineText));
-                list8.Add(item4);
+                addedLines.AddRange(FormatYamlEntry(id, effectiveCulture, entry.InlineText));
+                addedIds.Add(id);
             }
 
             // Errors stop everything, so conflicting duplicates and missing texts never produce a
@@ -622,47 +617,47 @@ namespace App.MultiLingual
 
             // A document without MLC IDs gets a null text with IsGenerated true, which tells
             // callers the existing file is not to be imported.
-            if (list2.Count == 0)
+            if (usedIds.Count == 0)
             {
                 result.Text = null;
                 result.IsGenerated = true;
-                result.Notes.Add(string.Format("The document uses no MLC IDs: its {0} file ({1} entries, probably from an earlier export) is not imported", ResourceFileExtension, list4.Count));
+                result.Notes.Add(string.Format("The document uses no MLC IDs: its {0} file ({1} entries, probably from an earlier export) is not imported", ResourceFileExtension, resourceEntries.Count));
                 return result;
             }
 
             // Nothing to add or leave out: the existing text is returned as it is, without
             // IsGenerated, so untouched files stay byte-for-byte the same.
-            if (list8.Count == 0 && list6.Count == 0 && list7.Count == 0)
+            if (addedIds.Count == 0 && unusedIds.Count == 0 && repeatedIds.Count == 0)
             {
                 result.Text = s7res;
                 return result;
             }
 
-            List<string> list10 = new List<string> { MultiLingualTextsKey };
+            List<string> outputLines = new List<string> { MultiLingualTextsKey };
             // Kept entries are written back verbatim in file order, and texts taken from the
             // document go after them.
-            foreach (ResourceEntry item5 in list5)
+            foreach (ResourceEntry keptEntry in keptEntries)
             {
-                list10.Add(item5.SourceLine);
-                list10.AddRange(item5.Lines);
+                outputLines.Add(keptEntry.SourceLine);
+                outputLines.AddRange(keptEntry.Lines);
             }
 
-            list10.AddRange(list9);
-            result.Text = JoinLines(list10, newline);
+            outputLines.AddRange(addedLines);
+            result.Text = JoinLines(outputLines, newline);
             result.IsGenerated = true;
-            if (list8.Count > 0)
+            if (addedIds.Count > 0)
             {
-                result.Notes.Add("Added the text(s) of " + string.Join(", ", list8) + " from the document - TIA Portal needs an entry for every MLC ID");
+                result.Notes.Add("Added the text(s) of " + string.Join(", ", addedIds) + " from the document - TIA Portal needs an entry for every MLC ID");
             }
 
-            if (list6.Count > 0)
+            if (unusedIds.Count > 0)
             {
-                result.Notes.Add(string.Format("Left out {0} {1} entr{2} no text of the document uses: {3}", list6.Count, ResourceFileExtension, (list6.Count == 1) ? "y" : "ies", string.Join(", ", list6.Distinct())));
+                result.Notes.Add(string.Format("Left out {0} {1} entr{2} no text of the document uses: {3}", unusedIds.Count, ResourceFileExtension, (unusedIds.Count == 1) ? "y" : "ies", string.Join(", ", unusedIds.Distinct())));
             }
 
-            if (list7.Count > 0)
+            if (repeatedIds.Count > 0)
             {
-                result.Notes.Add("Left out repeated .s7res entries: " + string.Join(", ", list7.Distinct()));
+                result.Notes.Add("Left out repeated .s7res entries: " + string.Join(", ", repeatedIds.Distinct()));
             }
 
             return result;
@@ -671,32 +666,32 @@ namespace App.MultiLingual
         /// <summary>One MLC identifier entry as a YAML list item, with the text as a
         /// plain scalar when that preserves it, quoted otherwise, and as a literal
         /// block scalar for multi-line texts.</summary>
-        internal static List<string> FormatYamlEntry(string id, string textAttribute, string text)
+        internal static List<string> FormatYamlEntry(string id, string culture, string text)
         {
-            List<string> list = new List<string> { "  - id: " + id };
-            string text2 = text.Replace("\r\n", "\n").Replace('\r', '\n');
-            if (text2.IndexOf('\n') >= 0)
+            List<string> lines = new List<string> { "  - id: " + id };
+            string normalized = text.Replace("\r\n", "\n").Replace('\r', '\n');
+            if (normalized.IndexOf('\n') >= 0)
             {
                 // "|2-" gives an explicit indentation of 2 over the 4-space key, matching the
                 // 6-space lines below, and strips the final newline; the explicit indicator keeps
                 // a first line that starts with spaces from being read as the indentation.
-                list.Add("    " + textAttribute + ": |2-");
+                lines.Add("    " + culture + ": |2-");
                 // Trailing newlines are removed before splitting and "|2-" strips the last one, so
                 // e.g. "a\nb\n" reads back as "a\nb".
-                string[] array = text2.TrimEnd('\n').Split('\n');
-                foreach (string text3 in array)
+                string[] textLines = normalized.TrimEnd('\n').Split('\n');
+                foreach (string textLine in textLines)
                 {
                     // Empty lines are written without indentation so no trailing whitespace
                     // appears inside the block.
-                    list.Add((text3.Length == 0) ? "" : ("      " + text3));
+                    lines.Add((textLine.Length == 0) ? "" : ("      " + textLine));
                 }
             }
             else
             {
-                list.Add("    " + textAttribute + ": " + QuoteYamlScalar(text2));
+                lines.Add("    " + culture + ": " + QuoteYamlScalar(normalized));
             }
 
-            return list;
+            return lines;
         }
 
         private static string QuoteYamlScalar(string s)
@@ -734,15 +729,15 @@ namespace App.MultiLingual
 
         private static IReadOnlyList<string> TrimTrailingBlankLines(List<string> lines)
         {
-            int num = lines.Count;
-            while (num > 0 && lines[num - 1].Trim().Length == 0)
+            int count = lines.Count;
+            while (count > 0 && lines[count - 1].Trim().Length == 0)
             {
-                num--;
+                count--;
             }
 
             // Blank lines between the entries are not part of either entry, so HaveSameLines and
             // the rewrite ignore them.
-            return lines.Take(num).ToList();
+            return lines.Take(count).ToList();
         }
 
         private static string[] SplitLines(string text)
