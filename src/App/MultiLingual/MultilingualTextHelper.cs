@@ -49,9 +49,9 @@ namespace App.MultiLingual
             }
             else
             {
-                foreach (MultilingualTextItem item2 in mlt.Items)
+                foreach (MultilingualTextItem item in mlt.Items)
                 {
-                    yield return new KeyValuePair<string, KeyValuePair<string, MultilingualTextItem>>(item2.Language.Culture.Name, new KeyValuePair<string, MultilingualTextItem>(item2.Text, item2));
+                    yield return new KeyValuePair<string, KeyValuePair<string, MultilingualTextItem>>(item.Language.Culture.Name, new KeyValuePair<string, MultilingualTextItem>(item.Text, item));
                 }
             }
         }

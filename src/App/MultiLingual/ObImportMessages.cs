@@ -8,12 +8,12 @@ namespace App.MultiLingual
     {
         internal const string CycleObName = "ProgramCycle";
 
-        internal static bool IsProgramCycleOb(string type, int num)
+        internal static bool IsProgramCycleOb(string type, int obNumber)
         {
             if (string.Equals(type, CycleObName, StringComparison.OrdinalIgnoreCase))
             {
                 // Only OB 1 of this type counts; other numbers of the same type return false.
-                return num == 1;
+                return obNumber == 1;
             }
             return false;
         }
@@ -27,10 +27,10 @@ namespace App.MultiLingual
             }
             return false;
         }
-        internal static string BuildNotImportedMessage(string obName, string tiaType, string secondaryType, int num, object cyclicTime)
+        internal static string BuildNotImportedMessage(string obName, string tiaType, string secondaryType, int obNumber, object cyclicTime)
         {
-            string text = (string.IsNullOrEmpty(secondaryType) ? "an OB" : ("a " + secondaryType + " OB"));
-            return string.Format("{0} was not imported: '{1}' is {2} (OB{3}{4}) in TIA Portal, and a ", obName, tiaType, text, num, FormatCycleTime(cyclicTime)) + "SIMATIC SD document (.s7dcl) carries no OB type, number or cycle time - TIA Portal would turn it into a program cycle OB 1. The OB in TIA Portal is unchanged. Import it again from TIA Portal (OBs are written as SimaticML XML), change that .xml file and export it to TIA Portal.";
+            string obKind = (string.IsNullOrEmpty(secondaryType) ? "an OB" : ("a " + secondaryType + " OB"));
+            return string.Format("{0} was not imported: '{1}' is {2} (OB{3}{4}) in TIA Portal, and a ", obName, tiaType, obKind, obNumber, FormatCycleTime(cyclicTime)) + "SIMATIC SD document (.s7dcl) carries no OB type, number or cycle time - TIA Portal would turn it into a program cycle OB 1. The OB in TIA Portal is unchanged. Import it again from TIA Portal (OBs are written as SimaticML XML), change that .xml file and export it to TIA Portal.";
         }
         internal static string BuildProgramCycleWarning(string obName, string tiaType)
         {
@@ -39,12 +39,12 @@ namespace App.MultiLingual
 
         private static string FormatCycleTime(object cyclicTime)
         {
-            long num;
+            long microseconds;
             try
             {
                 // Null counts as 0, so no cycle text is added. Values are read as microseconds:
                 // 100000 gives ", cycle 100 ms".
-                num = Convert.ToInt64(cyclicTime ?? 0, CultureInfo.InvariantCulture);
+                microseconds = Convert.ToInt64(cyclicTime ?? 0, CultureInfo.InvariantCulture);
             }
             catch (Exception ex) when (ex is FormatException || ex is InvalidCastException || ex is OverflowException)
             {
@@ -52,11 +52,11 @@ namespace App.MultiLingual
                 // cycle part and does not fail the message.
                 return "";
             }
-            if (num <= 0)
+            if (microseconds <= 0)
             {
                 return "";
             }
-            return ", cycle " + (num / 1000.0).ToString("0.###", CultureInfo.InvariantCulture) + " ms";
+            return ", cycle " + (microseconds / 1000.0).ToString("0.###", CultureInfo.InvariantCulture) + " ms";
         }
 
         private static readonly Regex ObHeaderPattern = new Regex("^[ \\t]*ORGANIZATION_BLOCK[ \\t]+\"", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.CultureInvariant);

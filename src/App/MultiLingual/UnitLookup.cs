@@ -165,9 +165,9 @@ namespace App.MultiLingual
             {
                 yield return new UnitEntry(item, UnitKind.Standard);
             }
-            foreach (object item2 in EnumerateProperty(group, "SafetyUnits"))
+            foreach (object item in EnumerateProperty(group, "SafetyUnits"))
             {
-                yield return new UnitEntry(item2, UnitKind.Safety);
+                yield return new UnitEntry(item, UnitKind.Safety);
             }
         }
 
@@ -211,26 +211,26 @@ namespace App.MultiLingual
             {
                 return unitEntry;
             }
-            object obj = TryGetUnitGroup(plcSoftware);
-            if (obj == null)
+            object unitGroup = TryGetUnitGroup(plcSoftware);
+            if (unitGroup == null)
             {
                 return null;
             }
             // A null kind creates a standard unit, since GetValueOrDefault() yields Standard (0).
-            string str = (kind.GetValueOrDefault() == UnitKind.Safety ? "SafetyUnits" : "Units");
-            object obj2 = GetPropertyValue<object>(obj, str);
-            if (obj2 == null)
+            string subgroupName = (kind.GetValueOrDefault() == UnitKind.Safety ? "SafetyUnits" : "Units");
+            object subgroup = GetPropertyValue<object>(unitGroup, subgroupName);
+            if (subgroup == null)
             {
                 return null;
             }
-            MethodInfo method = obj2.GetType().GetMethod("Create", new Type[1] { typeof(string) });
+            MethodInfo method = subgroup.GetType().GetMethod("Create", new Type[1] { typeof(string) });
             if (method == null)
             {
                 return null;
             }
             try
             {
-                object unitObject = method.Invoke(obj2, new object[1] { unitName });
+                object unitObject = method.Invoke(subgroup, new object[1] { unitName });
                 // The kind stored on the entry matches the subgroup chosen above, so a null kind
                 // is recorded as Standard.
                 return (unitObject != null) ? new UnitEntry(unitObject, kind.GetValueOrDefault()) : null;
@@ -267,9 +267,9 @@ namespace App.MultiLingual
             {
                 return ex.InnerException.Message;
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                return ex2.Message;
+                return ex.Message;
             }
         }
 
@@ -279,7 +279,7 @@ namespace App.MultiLingual
         /// </summary>
         public static bool SetUnitAttributes(PlcSoftware plcSoftware, string unitName, UnitKind? kind, string author = null, string comment = null, string namespacePreset = null)
         {
-            bool flag = false;
+            bool anySet = false;
             UnitEntry unitEntry = FindUnit(plcSoftware, unitName, kind);
             if (unitEntry == null)
             {
@@ -291,10 +291,10 @@ namespace App.MultiLingual
             }
             // Each attribute is attempted independently; the result is true if at least one was
             // set, so a partial update still reports success.
-            flag |= TrySetAttribute(engineeringObject, "Author", author);
-            flag |= TrySetAttribute(engineeringObject, "Comment", comment);
-            flag |= TrySetAttribute(engineeringObject, "NamespacePreset", namespacePreset);
-            return flag;
+            anySet |= TrySetAttribute(engineeringObject, "Author", author);
+            anySet |= TrySetAttribute(engineeringObject, "Comment", comment);
+            anySet |= TrySetAttribute(engineeringObject, "NamespacePreset", namespacePreset);
+            return anySet;
         }
 
         private static bool TrySetAttribute(IEngineeringObject engineeringObject, string attributeName, object value)
@@ -343,10 +343,10 @@ namespace App.MultiLingual
                     }).FirstOrDefault(t => t != null);
                     if (type != null)
                     {
-                        object obj = methodInfo.MakeGenericMethod(type).Invoke(plcSoftware, null);
-                        if (obj != null)
+                        object provider = methodInfo.MakeGenericMethod(type).Invoke(plcSoftware, null);
+                        if (provider != null)
                         {
-                            object unitGroup = type.GetProperty("UnitGroup", BindingFlags.Instance | BindingFlags.Public)?.GetValue(obj);
+                            object unitGroup = type.GetProperty("UnitGroup", BindingFlags.Instance | BindingFlags.Public)?.GetValue(provider);
                             if (unitGroup != null)
                             {
                                 return unitGroup;
@@ -441,8 +441,8 @@ namespace App.MultiLingual
                 {
                     return null;
                 }
-                object obj = engineeringObject.GetAttribute(attributeName);
-                return (obj is string text) ? text : ((obj != null) ? obj.ToString() : null);
+                object value = engineeringObject.GetAttribute(attributeName);
+                return (value is string text) ? text : ((value != null) ? value.ToString() : null);
             }
             catch
             {
