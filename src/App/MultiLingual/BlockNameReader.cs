@@ -26,7 +26,7 @@ public static class BlockNameReader
     /// The lazy .*? stops at the first closing *), so each comment is removed on its own rather
     /// than everything from the first opener to the last closer.
     /// </summary>
-    private static readonly Regex DuiContentAsRegex = new(
+    private static readonly Regex BlockCommentRegex = new(
         """(?s)\(\*.*?\*\)""",
         RegexOptions.Compiled | RegexOptions.Singleline);
 
@@ -42,7 +42,7 @@ public static class BlockNameReader
 
         // Comments must go first, because Match returns the earliest hit and a commented-out head
         // above the real one would win.
-        var withoutBlockComments = DuiContentAsRegex.Replace(sclText, string.Empty);
+        var withoutBlockComments = BlockCommentRegex.Replace(sclText, string.Empty);
 
         var match = BlockHeaderRegex.Match(withoutBlockComments);
         if (!match.Success)
