@@ -49,7 +49,7 @@ namespace FunctionChartExport
                                  ?? Path.GetFileNameWithoutExtension(importPath);
                 var (existing, existingGroup) = FindTechnologicalObject(taoGroup, tagName);
 
-                if (ExistenceRules.IsOverwriteAllowed(existing != null, options.Overwrite))
+                if (ExistenceRules.IsKept(existing != null, options.Overwrite))
                 {
                     messages.Add(ExportMessage.Info(fileName, "TechnologyObject", ExistenceRules.BuildExistsMessage("Technology object", tagName)));
                     return new { Success = true, Skipped = true, FilePath = importPath, Messages = messages };

@@ -68,7 +68,7 @@ namespace FunctionChartExport
 
                 // When this returns true, the file is skipped and reported as already existing,
                 // and nothing is compared or generated.
-                if (ExistenceRules.IsOverwriteAllowed(existing != null, importOptions.HasForceUpdate()))
+                if (ExistenceRules.IsKept(existing != null, importOptions.HasForceUpdate()))
                 {
                     messages.Add(ExportMessage.Info(displayName, "UDT Source", ExistenceRules.BuildExistsMessage("Data type", typeName)));
                     return new { success = true, skipped = true, importedFile = sourceFilePath, messages = messages };

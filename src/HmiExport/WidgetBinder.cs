@@ -431,7 +431,7 @@ namespace HmiExport
                 // writable there.
                 bool readOnly = !(identity.GetParameters()
                         .FirstOrDefault(parameter => parameter.Name == propertyName)
-                        ?.IsFlagged ?? false)
+                        ?.IsTwoWay ?? false)
                     && !file.IsOutput(propertyName);
 
                 // Looked up under the property's own name, the same name a new TagDynamization is
@@ -441,7 +441,7 @@ namespace HmiExport
                 {
                     // When the caller asks to keep bindings (op.IsVisible), any existing
                     // dynamization is left alone and only counted, whatever kind it is.
-                    if (ExistenceRules.IsOverwriteAllowed(true, !op.IsVisible))
+                    if (ExistenceRules.IsKept(true, !op.IsVisible))
                     {
                         bindingsKept++;
                         continue;
@@ -561,7 +561,7 @@ namespace HmiExport
             bool wasCreated = (tag == null);
             // An existing tag is kept untouched and counted as reused when bindings are to be
             // kept. A new tag is never subject to this rule.
-            if (!wasCreated && ExistenceRules.IsOverwriteAllowed(true, !keepBinding))
+            if (!wasCreated && ExistenceRules.IsKept(true, !keepBinding))
             {
                 counts.Reused++;
                 return true;

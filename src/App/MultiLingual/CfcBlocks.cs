@@ -28,10 +28,10 @@ namespace App.MultiLingual
         /// <summary>
         /// Compares the whole string with "CFC" or "FCP", ignoring case. Null gives false.
         /// </summary>
-        internal static bool IsCfcLanguageName(string fileName)
+        internal static bool IsCfcLanguageName(string languageName)
         {
-            return string.Equals(fileName, "CFC", StringComparison.OrdinalIgnoreCase)
-                || string.Equals(fileName, "FCP", StringComparison.OrdinalIgnoreCase);
+            return string.Equals(languageName, "CFC", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(languageName, "FCP", StringComparison.OrdinalIgnoreCase);
         }
     }
 }

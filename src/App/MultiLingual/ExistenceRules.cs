@@ -18,7 +18,7 @@ namespace App.MultiLingual
         /// Order matters: a missing item is Created whatever the flags say, and an identical item
         /// counts as Unchanged only when overwriting is on.
         /// </summary>
-        internal static ExportCounts BuildExistsMessage(bool exists, bool overwriteExisting, bool identical)
+        internal static ExportCounts DecideOutcome(bool exists, bool overwriteExisting, bool identical)
         {
             if (!exists)
             {
@@ -39,11 +39,10 @@ namespace App.MultiLingual
         }
 
 
-        internal static bool IsOverwriteAllowed(bool exists, bool overwriteExisting)
+        internal static bool IsKept(bool exists, bool overwriteExisting)
         {
-            // Returns true when the item exists and overwriting is off, which is the Kept case,
-            // despite the method's name.
-            return BuildExistsMessage(exists, overwriteExisting, false) == ExportCounts.Kept;
+            // Returns true when the item exists and overwriting is off, which is the Kept case.
+            return DecideOutcome(exists, overwriteExisting, false) == ExportCounts.Kept;
         }
 
 

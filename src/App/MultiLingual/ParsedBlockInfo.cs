@@ -1,23 +1,23 @@
 namespace App.MultiLingual;
 
 /// <summary>
-/// Name, path and flag of a block read from a source file.
+/// Name, type and two-way flag of a widget parameter read from its SVG file.
 /// </summary>
 internal sealed class ParsedBlockInfo
 {
     /// <summary>
     /// Values are stored as given, with no null or empty checks.
     /// </summary>
-    internal ParsedBlockInfo(string name, string path, bool isFlagged)
+    internal ParsedBlockInfo(string name, string type, bool isTwoWay)
     {
         Name = name;
-        Path = path;
-        IsFlagged = isFlagged;
+        Type = type;
+        IsTwoWay = isTwoWay;
     }
 
     internal string Name { get; }
 
-    internal string Path { get; }
+    internal string Type { get; }
 
-    internal bool IsFlagged { get; }
+    internal bool IsTwoWay { get; }
 }
