@@ -40,7 +40,7 @@ namespace App.MultiLingual
             // V21.1\bin" matches and "Portal V21.1x" does not. The minor may also be written with
             // "_", as in "V21_1".
             Match source = PathVersion.Match(path);
-            return source.Success ? Parse(source.Groups[1].Value, source.Groups[2].Value) : null;
+            return source.Success ? FormatVersion(source.Groups[1].Value, source.Groups[2].Value) : null;
         }
 
         /// <summary>The TIA Portal version an export header names, or null.</summary>
@@ -54,7 +54,7 @@ namespace App.MultiLingual
             // This pattern is case-sensitive except for the optional "V", and only the first
             // header in the text is read.
             Match header = ExportVersion.Match(fileText);
-            return header.Success ? Parse(header.Groups[1].Value, header.Groups[2].Value) : null;
+            return header.Success ? FormatVersion(header.Groups[1].Value, header.Groups[2].Value) : null;
         }
 
         /// <summary>-1 / 0 / 1 - older / the same release / newer; 0 when either version is unreadable.</summary>
@@ -174,7 +174,7 @@ namespace App.MultiLingual
         }
 
         /// <summary>"21" and "1" -> "V21.1"; a missing or zero minor is left out.</summary>
-        private static string Parse(string major, string minor)
+        private static string FormatVersion(string major, string minor)
         {
             // Minor "0" is dropped, so "21" and "0" give "V21", the same form as a version without
             // a minor.
