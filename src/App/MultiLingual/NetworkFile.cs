@@ -1149,11 +1149,11 @@ namespace App.MultiLingual
                 }
 
                 // The unlink steps for the blocked ports are added before this link step.
-                PlanStep link2 = new PlanStep();
-                link2.Operation = OperationKind.Link;
-                link2.DeviceName = link.FirstDevice;
-                link2.Link = link;
-                plan.Steps.Add(link2);
+                PlanStep linkStep = new PlanStep();
+                linkStep.Operation = OperationKind.Link;
+                linkStep.DeviceName = link.FirstDevice;
+                linkStep.Link = link;
+                plan.Steps.Add(linkStep);
             }
 
             if (blueprint.RemoveOtherLinks)
