@@ -171,7 +171,7 @@ namespace App.MultiLingual
             // table T give R\HMI Tags\A\B\T.json, with each part sanitized.
             List<string> parts = new List<string> { root, HmiTagsFolder };
             parts.AddRange(groupPath.Select(ScreenFile.SanitizeFileName));
-            parts.Add(ScreenFile.SanitizeFileName(tableName) + ".json");
+            parts.Add(ScreenFile.SanitizeFileName(tableName) + ScreenFile.JsonFileExtension);
             return Path.Combine(parts.ToArray());
         }
 

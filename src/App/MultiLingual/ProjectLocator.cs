@@ -29,8 +29,8 @@ namespace App.MultiLingual
 
         internal static readonly String[] KnownScreenNames =
         {
-            ScreensFolderName, "Screen management", "Scripts", "HMI Tags", "Connections", "Alarms", "Logs", "Cycles",
-            "Text and graphic lists"
+            ScreensFolderName, ExportFormat.ScreenFolderName, "Scripts", ObjectFiles.HmiTagsFolder, "Connections", "Alarms", "Logs", "Cycles",
+            TextLibraryFiles.TextAndGraphicListsFolder
         };
 
         #endregion
