@@ -79,10 +79,9 @@ namespace App.MultiLingual
                 // overall. The list is non-empty here, so First cannot throw.
                 group = preferred ?? all.OrderByDescending(candidate => candidate.Version).First();
             }
-            ApiInstallationGroup<string, Version, List<ApiInstallation>> selectedGroup = group;
             // Inside the chosen group, prefer the entry with the requested version, else the
             // group's newest entry.
-            return selectedGroup.Apis.FirstOrDefault(api => VersionsMatch(api.GetVersion(), requestedVersion)) ?? selectedGroup.Apis.OrderByDescending(api => api.GetVersion()).First();
+            return group.Apis.FirstOrDefault(api => VersionsMatch(api.GetVersion(), requestedVersion)) ?? group.Apis.OrderByDescending(api => api.GetVersion()).First();
         }
 
         internal static string FindPublicApiRoot(string directory)

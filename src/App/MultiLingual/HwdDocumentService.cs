@@ -142,7 +142,7 @@ namespace App.MultiLingual
                     {
                         Directory.Delete(tempDirectory, recursive: true);
                     }
-                    catch (Exception _)
+                    catch (Exception)
                     {
                     }
                 }
@@ -257,7 +257,7 @@ namespace App.MultiLingual
                         // import result.
                         Directory.Delete(stagingDirectory, recursive: true);
                     }
-                    catch (Exception _)
+                    catch (Exception)
                     {
                     }
                 }

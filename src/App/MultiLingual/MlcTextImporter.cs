@@ -718,7 +718,7 @@ namespace App.MultiLingual
 
             for (int i = 0; i < entry.Lines.Count; i++)
             {
-                if (!string.Equals(entry.Lines[i].TrimEnd(Array.Empty<char>()), other.Lines[i].TrimEnd(Array.Empty<char>()), StringComparison.Ordinal))
+                if (!string.Equals(entry.Lines[i].TrimEnd(), other.Lines[i].TrimEnd(), StringComparison.Ordinal))
                 {
                     return false;
                 }
