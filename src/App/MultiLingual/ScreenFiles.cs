@@ -85,7 +85,7 @@ namespace App.MultiLingual
         internal static int CountScreenItems(string yaml, out int groupCount)
         {
             groupCount = 0;
-            int screenCount = 0;
+            int itemCount = 0;
             // The stack holds (indent, key) pairs for the open mapping keys that have no inline
             // value; the top entry is the parent of the current node.
             List<KeyValuePair<int, string>> stack = new List<KeyValuePair<int, string>>();
@@ -132,7 +132,7 @@ namespace App.MultiLingual
                     // shallower still counts as one screen item, never as a group.
                     if (itemsRootIndent != null && indent <= itemsRootIndent)
                     {
-                        screenCount++;
+                        itemCount++;
                         itemsRootIndent = null;
                     }
                     string parent = stack.Count > 0 ? stack[stack.Count - 1].Value : "";
@@ -150,7 +150,7 @@ namespace App.MultiLingual
                         }
                         else
                         {
-                            screenCount++;
+                            itemCount++;
                         }
                         // This closes the item so that nested ObjectType keys, such as those of
                         // child items, are not counted again for it.
@@ -170,9 +170,9 @@ namespace App.MultiLingual
             // screen item.
             if (itemsRootIndent != null)
             {
-                screenCount++;
+                itemCount++;
             }
-            return screenCount;
+            return itemCount;
         }
 
         /// <summary>Whether two key/text dictionaries hold the same keys (ignoring case) with the same texts, line
