@@ -20,7 +20,7 @@ namespace App.MultiLingual
                     {
                         // Each entry pairs the language object with its culture name, for example
                         // "en-US"; the list keeps the order of the project's active languages.
-                        return ((ProjectBase)proj).LanguageSettings.ActiveLanguages.Select(l => new KeyValuePair<Language, string>(l, l.Culture.Name)).ToList();
+                        return proj.LanguageSettings.ActiveLanguages.Select(l => new KeyValuePair<Language, string>(l, l.Culture.Name)).ToList();
                     }
                 }
             }
@@ -49,9 +49,9 @@ namespace App.MultiLingual
             }
             else
             {
-                foreach (MultilingualTextItem item2 in mlt.Items)
+                foreach (MultilingualTextItem item in mlt.Items)
                 {
-                    yield return new KeyValuePair<string, KeyValuePair<string, MultilingualTextItem>>(item2.Language.Culture.Name, new KeyValuePair<string, MultilingualTextItem>(item2.Text, item2));
+                    yield return new KeyValuePair<string, KeyValuePair<string, MultilingualTextItem>>(item.Language.Culture.Name, new KeyValuePair<string, MultilingualTextItem>(item.Text, item));
                 }
             }
         }
