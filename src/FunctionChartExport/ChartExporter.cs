@@ -5,7 +5,7 @@ using System.Xml.Linq;
 namespace FunctionChartExport
 {
     /// <summary>Reads and builds chart documents: the charts of a document and one document per chart.</summary>
-    internal static class ChartExporter
+    internal static partial class ChartExporter
     {
         /// <summary>The top-level charts: FunctionChartsFolder/ObjectList/Resource/ObjectList/Charts/ObjectList/Program.</summary>
         internal static IEnumerable<XElement> SelectProgramElements(XDocument document) =>

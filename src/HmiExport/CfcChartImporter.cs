@@ -243,7 +243,7 @@ namespace HmiExport
                 string round = Path.Combine(directory, "import-" + attempt);
                 Directory.CreateDirectory(round);
                 string dataXml = Path.Combine(round, "Data.xml");
-                ChartXmlWriter.Write(ChartExporter2.BuildFromCharts(attempts, Environment.UserName, DateTime.Now, sequenceBefore), dataXml);
+                ChartXmlWriter.Write(FunctionChartExport.ChartExporter.BuildFromCharts(attempts, Environment.UserName, DateTime.Now, sequenceBefore), dataXml);
                 string zipFile = Path.Combine(round, "charts.xml.zip");
                 ChartExporter.PackDataXml(dataXml, zipFile);
 

@@ -11,7 +11,7 @@ namespace FunctionChartExport
     /// types and tasks are deduplicated, programs and run sequences are collected and the IDs are
     /// renumbered.
     /// </summary>
-    static class ChartExporter2
+    static partial class ChartExporter
     {
         /// <summary>Merges the chart files into one document (shared elements deduplicated,
         /// references redirected to the kept elements, run order honoured) and renumbers the IDs.</summary>
