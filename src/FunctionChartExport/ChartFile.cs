@@ -190,7 +190,7 @@ namespace FunctionChartExport
             XDocument xDocument;
             try
             {
-                using (System.Xml.XmlReader xmlReader = System.Xml.XmlReader.Create(path, ChartXmlWriter.A()))
+                using (System.Xml.XmlReader xmlReader = System.Xml.XmlReader.Create(path, ChartXmlWriter.ReaderSettings()))
                 {
                     // SetLineInfo is required. Without it LineOf would find no line info and every
                     // message would report line 0.
@@ -214,7 +214,7 @@ namespace FunctionChartExport
             XElement xElement = xDocument.Root;
             if ((xElement == null) || (xElement.Name != ChartXmlWriter.A("Document")) || (xElement.Element(ChartXmlWriter.A("FunctionChartsFolder")) == null))
             {
-                file.AddError("Not a CFC chart file: the root must be <Document xmlns=\"" + ChartXmlWriter.efv.NamespaceName + "\"> with a <FunctionChartsFolder> (the exchange format of TIA Portal).", xElement);
+                file.AddError("Not a CFC chart file: the root must be <Document xmlns=\"" + ChartXmlWriter.Namespace.NamespaceName + "\"> with a <FunctionChartsFolder> (the exchange format of TIA Portal).", xElement);
                 return file;
             }
             // Document is set only once the root is known to be a chart document. A file that
@@ -274,9 +274,9 @@ namespace FunctionChartExport
                     // them in top-down order.
                     list.Reverse();
                     // The stored folder path is split on '/', empty segments dropped, each part
-                    // trimmed and passed through ChartXmlWriter.D so it compares with the folder
+                    // trimmed and passed through ChartXmlWriter.ToFileName so it compares with the folder
                     // names taken from disk; the comparison ignores case.
-                    List<string> list2 = Enumerable.ToList<string>(Enumerable.Select<string, string>((folderPath ?? "").Split(new char[]{'/'}, StringSplitOptions.RemoveEmptyEntries), s => ChartXmlWriter.D(s.Trim())));
+                    List<string> list2 = Enumerable.ToList<string>(Enumerable.Select<string, string>((folderPath ?? "").Split(new char[]{'/'}, StringSplitOptions.RemoveEmptyEntries), s => ChartXmlWriter.ToFileName(s.Trim())));
                     if (Enumerable.SequenceEqual<string>(list2, list, StringComparer.OrdinalIgnoreCase))
                     {
                         // When the disk folders already match, the stored folder path is returned

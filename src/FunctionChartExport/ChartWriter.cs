@@ -21,8 +21,8 @@ namespace FunctionChartExport
             var result = new WriteResult(new List<ChartFileEntry>(), new List<string>(), new List<string>(), new List<string>());
             foreach (ChartContext chart in charts)
             {
-                string folder = Path.Combine(new[] { dir }.Concat(chart.GetPath().Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Select(s => ChartXmlWriter.D(s.Trim()))).ToArray());
-                string path = Path.Combine(folder, ChartXmlWriter.D(chart.GetName()) + ".cfc.xml");
+                string folder = Path.Combine(new[] { dir }.Concat(chart.GetPath().Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Select(s => ChartXmlWriter.ToFileName(s.Trim()))).ToArray());
+                string path = Path.Combine(folder, ChartXmlWriter.ToFileName(chart.GetName()) + ".cfc.xml");
                 string text = chart.GetDocument().ToString();
                 bool unchanged = File.Exists(path) && File.ReadAllText(path) == text;
                 if (!unchanged)

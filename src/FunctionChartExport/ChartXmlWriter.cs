@@ -8,16 +8,16 @@ namespace FunctionChartExport
     internal static class ChartXmlWriter
     {
         /// <summary>The namespace of every element of a chart document.</summary>
-        internal static readonly XNamespace efv = "urn:simaticml:cfc";
+        internal static readonly XNamespace Namespace = "urn:simaticml:cfc";
 
         /// <summary>An element name of the chart document.</summary>
-        internal static XName A(string name) => efv + name;
+        internal static XName A(string name) => Namespace + name;
 
         /// <summary>The settings chart files are read with.</summary>
-        internal static XmlReaderSettings A() => new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
+        internal static XmlReaderSettings ReaderSettings() => new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
 
         /// <summary>A FolderPath segment as a folder (or file) name on disk: characters a file name cannot hold become '_'.</summary>
-        internal static string D(string segment) =>
+        internal static string ToFileName(string segment) =>
             new string(segment.Select(c => c < ' ' || "<>:\"/\\|?*".IndexOf(c) >= 0 ? '_' : c).ToArray()).TrimEnd('.', ' ');
 
         internal static void Write(XDocument document, string path) => document.Save(path);

@@ -207,9 +207,9 @@ internal static class ExchangeFormatValidator
     {
         string name = element.Name.LocalName;
         // The namespace is compared exactly, so an element without a namespace fails here as well.
-        if (element.Name.Namespace != ChartXmlWriter.efv)
+        if (element.Name.Namespace != ChartXmlWriter.Namespace)
         {
-            report($"<{element.Name.LocalName}> is not in the SimaticML namespace ({ChartXmlWriter.efv.NamespaceName}) - TIA Portal ignores it.", element);
+            report($"<{element.Name.LocalName}> is not in the SimaticML namespace ({ChartXmlWriter.Namespace.NamespaceName}) - TIA Portal ignores it.", element);
             // Returning here also leaves out the nesting and attribute checks for this element.
             return; // the whole subtree lives in a foreign namespace - no child rules apply
         }
@@ -239,7 +239,7 @@ internal static class ExchangeFormatValidator
             // all; an entry in a foreign namespace is reported even if its local name is allowed.
             if (AttributeListRules.TryGetValue(owner, out string[]? allowedEntries))
                 foreach (XElement xmlSequenceNode in element.Elements())
-                    if (xmlSequenceNode.Name.Namespace != ChartXmlWriter.efv || Array.IndexOf(allowedEntries, xmlSequenceNode.Name.LocalName) < 0)
+                    if (xmlSequenceNode.Name.Namespace != ChartXmlWriter.Namespace || Array.IndexOf(allowedEntries, xmlSequenceNode.Name.LocalName) < 0)
                         report($"<{xmlSequenceNode.Name.LocalName}> in the AttributeList of <{owner}> is not in the CFC exchange format ({string.Join(", ", allowedEntries)}) - TIA Portal ignores it.", xmlSequenceNode);
             // Entries are leaf values, so they are never walked as elements, even when they have
             // children.
