@@ -137,25 +137,25 @@ namespace FunctionChartExport
         /// <summary>Resolves file/folder inputs into the list of .cfc.xml files (folders recurse).</summary>
         internal static List<string> ExpandPaths(IEnumerable<string> paths)
         {
-            List<string> list = new List<string>();
+            List<string> files = new List<string>();
             // Blank inputs are skipped. Inputs that are neither an existing folder nor an existing
             // file are dropped without any message.
-            foreach (string text in Enumerable.Where<string>(paths, p => !string.IsNullOrWhiteSpace(p)))
+            foreach (string path in Enumerable.Where<string>(paths, p => !string.IsNullOrWhiteSpace(p)))
             {
-                if (Directory.Exists(text))
+                if (Directory.Exists(path))
                 {
                     // Within each folder the files are sorted ignoring case, so the load order
                     // does not depend on the order the file system returns them in.
-                    list.AddRange(Enumerable.OrderBy<string, string>(Directory.EnumerateFiles(text, "*.cfc.xml", SearchOption.AllDirectories), p => p, StringComparer.OrdinalIgnoreCase));
+                    files.AddRange(Enumerable.OrderBy<string, string>(Directory.EnumerateFiles(path, "*.cfc.xml", SearchOption.AllDirectories), p => p, StringComparer.OrdinalIgnoreCase));
                 }
-                else if (File.Exists(text))
+                else if (File.Exists(path))
                 {
-                    list.Add(text);
+                    files.Add(path);
                 }
             }
             // Paths are made absolute and then deduplicated, ignoring case, so a file named both
             // directly and through its folder is listed once, at its first position.
-            return Enumerable.ToList<string>(Enumerable.Distinct<string>(Enumerable.Select<string, string>(list, Path.GetFullPath), StringComparer.OrdinalIgnoreCase));
+            return Enumerable.ToList<string>(Enumerable.Distinct<string>(Enumerable.Select<string, string>(files, Path.GetFullPath), StringComparer.OrdinalIgnoreCase));
         }
 
         /// <summary>Reads the chart files, validates each loaded one and runs the checks across all files.</summary>
@@ -187,14 +187,14 @@ namespace FunctionChartExport
         internal static ChartFile LoadChart(string path)
         {
             ChartFile file = new ChartFile(Path.GetFullPath(path));
-            XDocument xDocument;
+            XDocument document;
             try
             {
-                using (System.Xml.XmlReader xmlReader = System.Xml.XmlReader.Create(path, ChartXmlWriter.ReaderSettings()))
+                using (System.Xml.XmlReader reader = System.Xml.XmlReader.Create(path, ChartXmlWriter.ReaderSettings()))
                 {
                     // SetLineInfo is required. Without it LineOf would find no line info and every
                     // message would report line 0.
-                    xDocument = XDocument.Load(xmlReader, LoadOptions.SetLineInfo);
+                    document = XDocument.Load(reader, LoadOptions.SetLineInfo);
                 }
             }
             catch (XmlException ex)
@@ -204,55 +204,55 @@ namespace FunctionChartExport
                 file.GetMessages().Add(new ChartMessage("error", DescribeXmlError(ex), ex.LineNumber));
                 return file;
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
                 // Any other failure, for example a missing file or a denied access, leaves the
                 // file with one error and no document.
-                file.AddError("The file cannot be read: " + ex2.Message, null);
+                file.AddError("The file cannot be read: " + ex.Message, null);
                 return file;
             }
-            XElement xElement = xDocument.Root;
-            if ((xElement == null) || (xElement.Name != ChartXmlWriter.A("Document")) || (xElement.Element(ChartXmlWriter.A("FunctionChartsFolder")) == null))
+            XElement root = document.Root;
+            if ((root == null) || (root.Name != ChartXmlWriter.A("Document")) || (root.Element(ChartXmlWriter.A("FunctionChartsFolder")) == null))
             {
-                file.AddError("Not a CFC chart file: the root must be <Document xmlns=\"" + ChartXmlWriter.Namespace.NamespaceName + "\"> with a <FunctionChartsFolder> (the exchange format of TIA Portal).", xElement);
+                file.AddError("Not a CFC chart file: the root must be <Document xmlns=\"" + ChartXmlWriter.Namespace.NamespaceName + "\"> with a <FunctionChartsFolder> (the exchange format of TIA Portal).", root);
                 return file;
             }
             // Document is set only once the root is known to be a chart document. A file that
             // fails earlier keeps Document null, which makes HasErrors true and keeps it out of
             // validation.
-            file.Document = xDocument;
-            List<XElement> list = Enumerable.ToList<XElement>(ChartExporter.SelectProgramElements(xDocument));
-            if (list.Count != 1)
+            file.Document = document;
+            List<XElement> programs = Enumerable.ToList<XElement>(ChartExporter.SelectProgramElements(document));
+            if (programs.Count != 1)
             {
                 // The message points at the second chart when there are several, otherwise at the
                 // root, so its line number names the spot to look at.
-                file.AddError((list.Count == 0) ? "The file holds no chart (FunctionChartsFolder/ObjectList/Resource/ObjectList/Charts/ObjectList/Program)." : string.Format("The file holds {0} top-level charts - one chart per file.", list.Count), Enumerable.FirstOrDefault<XElement>(Enumerable.Skip<XElement>(list, 1)) ?? xElement);
+                file.AddError((programs.Count == 0) ? "The file holds no chart (FunctionChartsFolder/ObjectList/Resource/ObjectList/Charts/ObjectList/Program)." : string.Format("The file holds {0} top-level charts - one chart per file.", programs.Count), Enumerable.FirstOrDefault<XElement>(Enumerable.Skip<XElement>(programs, 1)) ?? root);
                 return file;
             }
-            XElement xElement2 = list[0];
+            XElement program = programs[0];
             // A missing Name attribute is treated like an empty one. Both are trimmed and reported
             // as an error, yet the document is still kept.
-            file.SetChartName(((string)xElement2.Attribute("Name") ?? "").Trim());
+            file.SetChartName(((string)program.Attribute("Name") ?? "").Trim());
             if (file.GetChartName().Length == 0)
             {
-                file.AddError("The chart has no Name.", xElement2);
+                file.AddError("The chart has no Name.", program);
             }
-            string text = (string)xElement2.Attribute("Type");
+            string type = (string)program.Attribute("Type");
             // A chart with no Type attribute is accepted. Only an explicit value other than "Cfc"
             // is rejected.
-            if ((text != null) && (text != "Cfc"))
+            if ((type != null) && (type != "Cfc"))
             {
-                file.AddError("The chart has Type=\"" + text + "\" - only CFC charts (Type=\"Cfc\") are supported.", xElement2);
+                file.AddError("The chart has Type=\"" + type + "\" - only CFC charts (Type=\"Cfc\") are supported.", program);
             }
             bool moved;
-            string text2 = ResolveChartGroup(file.GetFullPath(), ChartExporter.GetFolderPath(xElement2), out moved);
+            string text2 = ResolveChartGroup(file.GetFullPath(), ChartExporter.GetFolderPath(program), out moved);
             file.SetChartGroup(text2);
             // Rewriting FolderPath in the loaded document means anything that later reads this
             // document sees the group taken from the folders.
             if (moved)
             {
-                SetFolderPath(xElement2, file.GetChartGroup());
-                file.AddInfo("The file lies in the chart group \"" + file.GetChartGroup() + "\" - the chart goes there.", xElement2);
+                SetFolderPath(program, file.GetChartGroup());
+                file.AddInfo("The file lies in the chart group \"" + file.GetChartGroup() + "\" - the chart goes there.", program);
             }
             return file;
         }
@@ -261,23 +261,23 @@ namespace FunctionChartExport
         internal static string ResolveChartGroup(string filePath, string folderPath, out bool moved)
         {
             moved = false;
-            string text = Path.GetDirectoryName(Path.GetFullPath(filePath));
-            List<string> list = new List<string>();
+            string directory = Path.GetDirectoryName(Path.GetFullPath(filePath));
+            List<string> folders = new List<string>();
             // Walks up one directory per step and stops at the root, where GetDirectoryName
             // returns null. Only the nearest folder named Charts counts.
-            for (; !string.IsNullOrEmpty(text); text = Path.GetDirectoryName(text))
+            for (; !string.IsNullOrEmpty(directory); directory = Path.GetDirectoryName(directory))
             {
-                string fileName = Path.GetFileName(text);
+                string fileName = Path.GetFileName(directory);
                 if (string.Equals(fileName, "Charts", StringComparison.OrdinalIgnoreCase))
                 {
                     // The folder names were gathered from the file upward, so reversing them puts
                     // them in top-down order.
-                    list.Reverse();
+                    folders.Reverse();
                     // The stored folder path is split on '/', empty segments dropped, each part
                     // trimmed and passed through ChartXmlWriter.ToFileName so it compares with the folder
                     // names taken from disk; the comparison ignores case.
-                    List<string> list2 = Enumerable.ToList<string>(Enumerable.Select<string, string>((folderPath ?? "").Split(new char[]{'/'}, StringSplitOptions.RemoveEmptyEntries), s => ChartXmlWriter.ToFileName(s.Trim())));
-                    if (Enumerable.SequenceEqual<string>(list2, list, StringComparer.OrdinalIgnoreCase))
+                    List<string> storedFolders = Enumerable.ToList<string>(Enumerable.Select<string, string>((folderPath ?? "").Split(new char[]{'/'}, StringSplitOptions.RemoveEmptyEntries), s => ChartXmlWriter.ToFileName(s.Trim())));
+                    if (Enumerable.SequenceEqual<string>(storedFolders, folders, StringComparer.OrdinalIgnoreCase))
                     {
                         // When the disk folders already match, the stored folder path is returned
                         // unchanged, keeping its original spelling, so moved stays false and
@@ -288,9 +288,9 @@ namespace FunctionChartExport
                     // The disk folders win. For example, a file at
                     // C:\x\Charts\Plant\Line1\a.cfc.xml whose chart says "Plant" yields
                     // "Plant/Line1" with moved set.
-                    return string.Join("/", list);
+                    return string.Join("/", folders);
                 }
-                list.Add(fileName);
+                folders.Add(fileName);
             }
             // With no Charts folder anywhere on the path, the stored folder path is kept as it is,
             // and null becomes "".
@@ -300,19 +300,19 @@ namespace FunctionChartExport
         /// <summary>Writes the folder path into the export document.</summary>
         internal static void SetFolderPath(XElement chart, string folderPath)
         {
-            XElement xElement = chart.Element(ChartXmlWriter.A("AttributeList"));
-            if (xElement == null)
+            XElement attributes = chart.Element(ChartXmlWriter.A("AttributeList"));
+            if (attributes == null)
             {
-                xElement = new XElement(ChartXmlWriter.A("AttributeList"));
-                chart.AddFirst(xElement);
+                attributes = new XElement(ChartXmlWriter.A("AttributeList"));
+                chart.AddFirst(attributes);
             }
-            XElement xElement2 = xElement.Element(ChartXmlWriter.A("FolderPath"));
-            if (xElement2 == null)
+            XElement folderPathElement = attributes.Element(ChartXmlWriter.A("FolderPath"));
+            if (folderPathElement == null)
             {
-                xElement.Add(new XElement(ChartXmlWriter.A("FolderPath"), folderPath));
+                attributes.Add(new XElement(ChartXmlWriter.A("FolderPath"), folderPath));
                 return;
             }
-            xElement2.Value = folderPath;
+            folderPathElement.Value = folderPath;
         }
     }
 
