@@ -25,7 +25,7 @@ namespace FunctionChartExport
             // TargetIDs may carry a leading '#'; it is stripped so they compare equal to the plain
             // ID attributes of the Blocktypes entries.
             var targetIds = new HashSet<string>(
-                chart.Descendants(ChartXmlWriter.A("TypeObject"))
+                chart.Descendants(ChartXmlWriter.Name("TypeObject"))
                     .Select(t => ((string)t.Attribute("TargetID") ?? "").TrimStart('#')),
                 StringComparer.Ordinal);
 
@@ -39,7 +39,7 @@ namespace FunctionChartExport
                     continue;
                 // Entries with an InstructionCategory attribute are skipped, so they are never
                 // reported as needing a block type update.
-                if (element.Element(ChartXmlWriter.A("AttributeList"))?.Element(ChartXmlWriter.A("InstructionCategory")) != null)
+                if (element.Element(ChartXmlWriter.Name("AttributeList"))?.Element(ChartXmlWriter.Name("InstructionCategory")) != null)
                     continue;
                 var key = (string)element.Attribute("Name") ?? "";
                 // An entry without a name is dropped, and seen.Add keeps only the first entry of a
@@ -223,14 +223,14 @@ namespace FunctionChartExport
             var root = document.Root;
             // Any missing level of the path gives an empty sequence instead of null, so a document
             // without Blocktypes simply yields no block types.
-            return root?.Element(ChartXmlWriter.A("FunctionChartsFolder"))?
-                .Element(ChartXmlWriter.A("ObjectList"))?
-                .Element(ChartXmlWriter.A("Resource"))?
-                .Element(ChartXmlWriter.A("ObjectList"))?
-                .Element(ChartXmlWriter.A("Blocktypes"))?
-                .Element(ChartXmlWriter.A("ObjectList"))?
-                .Elements().Where(e => e.Name == ChartXmlWriter.A("Function")
-                                    || e.Name == ChartXmlWriter.A("FunctionBlock")) ?? Enumerable.Empty<XElement>();
+            return root?.Element(ChartXmlWriter.Name("FunctionChartsFolder"))?
+                .Element(ChartXmlWriter.Name("ObjectList"))?
+                .Element(ChartXmlWriter.Name("Resource"))?
+                .Element(ChartXmlWriter.Name("ObjectList"))?
+                .Element(ChartXmlWriter.Name("Blocktypes"))?
+                .Element(ChartXmlWriter.Name("ObjectList"))?
+                .Elements().Where(e => e.Name == ChartXmlWriter.Name("Function")
+                                    || e.Name == ChartXmlWriter.Name("FunctionBlock")) ?? Enumerable.Empty<XElement>();
         }
 
         /// <summary>Diagnostic wording of a type update: 'type update', 'Typaktualisierung', 'typ-update'.</summary>

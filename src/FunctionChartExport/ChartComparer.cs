@@ -26,9 +26,9 @@ namespace FunctionChartExport
                 .ToDictionary(group => group.Key, group => group.First(), System.StringComparer.Ordinal);
             var name = (System.String)root.Attribute("Name") ?? "";
             AddProgram(output, memberIds, root, ObjectPath.JoinPath(new[] { name }));
-            var runStatement = source.Root.Element(ChartXmlWriter.A("FunctionChartsFolder"))?.Element(ChartXmlWriter.A("ObjectList"))?.Element(ChartXmlWriter.A("Resource"))?.Element(ChartXmlWriter.A("ObjectList"))?
-                .Element(ChartXmlWriter.A("RunSequence"))?.Element(ChartXmlWriter.A("ObjectList"))?.Elements(ChartXmlWriter.A("Statement")).FirstOrDefault(statement => (System.String)statement.Attribute("Name") == name);
-            var task = ResolveTarget(memberIds, runStatement?.Element(ChartXmlWriter.A("LinkList"))?.Element(ChartXmlWriter.A("AssociatedTask")));
+            var runStatement = source.Root.Element(ChartXmlWriter.Name("FunctionChartsFolder"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Element(ChartXmlWriter.Name("Resource"))?.Element(ChartXmlWriter.Name("ObjectList"))?
+                .Element(ChartXmlWriter.Name("RunSequence"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("Statement")).FirstOrDefault(statement => (System.String)statement.Attribute("Name") == name);
+            var task = ResolveTarget(memberIds, runStatement?.Element(ChartXmlWriter.Name("LinkList"))?.Element(ChartXmlWriter.Name("AssociatedTask")));
             // The task key uses the same path as the program itself, so it is reported as "chart
             // X: task".
             if (task != null) output[ObjectPath.JoinPath(new[] { name }) + "|task"] = (System.String)task.Attribute("Name") ?? "";
@@ -49,12 +49,12 @@ namespace FunctionChartExport
             if (e == null) yield break;
             foreach (var attr in e.Elements())
             {
-                if (attr.Name == ChartXmlWriter.A("Attribute"))
+                if (attr.Name == ChartXmlWriter.Name("Attribute"))
                 {
                     var key = (System.String)attr.Attribute("Name") ?? "Attribute";
                     // Blank language values are skipped, so an empty translation and an absent one
                     // look the same.
-                    foreach (var value in attr.Elements(ChartXmlWriter.A("Value")).Where(value => value.Value.Trim().Length > 0))
+                    foreach (var value in attr.Elements(ChartXmlWriter.Name("Value")).Where(value => value.Value.Trim().Length > 0))
                         yield return (key + "[" + (System.String)value.Attribute("Lang") + "]", value.Value.Trim());
                 }
                 else if (!attr.HasElements)
@@ -68,37 +68,37 @@ namespace FunctionChartExport
 
         private static void AddProgram(System.Collections.Generic.Dictionary<System.String, System.String> output, System.Collections.Generic.Dictionary<System.String, System.Xml.Linq.XElement> memberIds, System.Xml.Linq.XElement program, System.String path)
         {
-            foreach (var (k, v) in ReadAttributes(program.Element(ChartXmlWriter.A("AttributeList"))))
+            foreach (var (k, v) in ReadAttributes(program.Element(ChartXmlWriter.Name("AttributeList"))))
             {
                 output[path + "|attr|" + k] = v;
             }
-            var objectList = program.Element(ChartXmlWriter.A("ObjectList"));
+            var objectList = program.Element(ChartXmlWriter.Name("ObjectList"));
             if (objectList == null) return;
-            foreach (var partition in objectList.Element(ChartXmlWriter.A("Partitions"))?.Element(ChartXmlWriter.A("ObjectList"))?.Elements(ChartXmlWriter.A("CfcPartition")) ?? System.Linq.Enumerable.Empty<System.Xml.Linq.XElement>())
+            foreach (var partition in objectList.Element(ChartXmlWriter.Name("Partitions"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("CfcPartition")) ?? System.Linq.Enumerable.Empty<System.Xml.Linq.XElement>())
                 output[path + "|partition|" + (System.String)partition.Attribute("Name")] = "";
-            foreach (var var in objectList.Element(ChartXmlWriter.A("VarDeclaration"))?.Element(ChartXmlWriter.A("ObjectList"))?.Elements(ChartXmlWriter.A("VariableRoot")) ?? System.Linq.Enumerable.Empty<System.Xml.Linq.XElement>())
+            foreach (var var in objectList.Element(ChartXmlWriter.Name("VarDeclaration"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("VariableRoot")) ?? System.Linq.Enumerable.Empty<System.Xml.Linq.XElement>())
             {
                 var name = (System.String)var.Attribute("Name") ?? "";
-                var type = ResolveTarget(memberIds, var.Element(ChartXmlWriter.A("LinkList"))?.Element(ChartXmlWriter.A("TypeObject")));
+                var type = ResolveTarget(memberIds, var.Element(ChartXmlWriter.Name("LinkList"))?.Element(ChartXmlWriter.Name("TypeObject")));
                 var prefix = path + "|block|" + name;
                 output[prefix] = type == null ? "?" : type.Name.LocalName + " " + (System.String)type.Attribute("Name");
-                foreach (var (k, v) in ReadAttributes(var.Element(ChartXmlWriter.A("AttributeList"))))
+                foreach (var (k, v) in ReadAttributes(var.Element(ChartXmlWriter.Name("AttributeList"))))
                 {
                     output[prefix + "|attr|" + k] = v;
                 }
-                foreach (var attr in var.Element(ChartXmlWriter.A("ObjectList"))?.Elements() ?? System.Linq.Enumerable.Empty<System.Xml.Linq.XElement>())
+                foreach (var attr in var.Element(ChartXmlWriter.Name("ObjectList"))?.Elements() ?? System.Linq.Enumerable.Empty<System.Xml.Linq.XElement>())
                 {
                     // Pins are keyed by the block prefix, while connection endpoints use the
                     // slash/dot block path, so both sides of a connection name the same pin.
-                    if (attr.Name == ChartXmlWriter.A("VariableMember")) AddPin(output, attr, prefix, path + "/" + ObjectPath.QuoteIfNeeded(name) + ".", "");
+                    if (attr.Name == ChartXmlWriter.Name("VariableMember")) AddPin(output, attr, prefix, path + "/" + ObjectPath.QuoteIfNeeded(name) + ".", "");
                     else AddElement(output, memberIds, attr, prefix + "|x|");
                 }
             }
-            foreach (var ioDeclaration in objectList.Elements(ChartXmlWriter.A("IOVarDeclaration")).Where(element => (System.String)element.Attribute("Type") == "Program"))
+            foreach (var ioDeclaration in objectList.Elements(ChartXmlWriter.Name("IOVarDeclaration")).Where(element => (System.String)element.Attribute("Type") == "Program"))
             {
-                foreach (var ioVariable in ioDeclaration.Element(ChartXmlWriter.A("ObjectList"))?.Elements(ChartXmlWriter.A("IOVariable")) ?? System.Linq.Enumerable.Empty<System.Xml.Linq.XElement>())
+                foreach (var ioVariable in ioDeclaration.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("IOVariable")) ?? System.Linq.Enumerable.Empty<System.Xml.Linq.XElement>())
                 {
-                    foreach (var (k, v) in ReadAttributes(ioVariable.Element(ChartXmlWriter.A("AttributeList"))))
+                    foreach (var (k, v) in ReadAttributes(ioVariable.Element(ChartXmlWriter.Name("AttributeList"))))
                     {
                         output[path + "|interface|" + (System.String)ioVariable.Attribute("Name") + "|" + k] = v;
                     }
@@ -109,9 +109,9 @@ namespace FunctionChartExport
             }
             // Identical texts at the same cell are distinguished by occurrence number.
             var textOccurrences = new System.Collections.Generic.Dictionary<System.String, System.Int32>(System.StringComparer.Ordinal);
-            foreach (var text in objectList.Element(ChartXmlWriter.A("TextBlocks"))?.Element(ChartXmlWriter.A("ObjectList"))?.Elements(ChartXmlWriter.A("TextBlock")) ?? System.Linq.Enumerable.Empty<System.Xml.Linq.XElement>())
+            foreach (var text in objectList.Element(ChartXmlWriter.Name("TextBlocks"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("TextBlock")) ?? System.Linq.Enumerable.Empty<System.Xml.Linq.XElement>())
             {
-                var attrs = ReadAttributes(text.Element(ChartXmlWriter.A("AttributeList"))).ToDictionary(pair => pair.Item1, pair => pair.Item2, System.StringComparer.Ordinal);
+                var attrs = ReadAttributes(text.Element(ChartXmlWriter.Name("AttributeList"))).ToDictionary(pair => pair.Item1, pair => pair.Item2, System.StringComparer.Ordinal);
                 attrs.TryGetValue("Partition", out var layoutPartition);
                 attrs.TryGetValue("LocationX", out var layoutX);
                 attrs.TryGetValue("LocationY", out var layoutY);
@@ -125,11 +125,11 @@ namespace FunctionChartExport
                 textOccurrences[cell] = textOccurrences.TryGetValue(cell, out var count) ? count + 1 : 1;
                 output[cell + (textOccurrences[cell] > 1 ? "#" + textOccurrences[cell] : "")] = layout;
             }
-            var sequence = objectList.Element(ChartXmlWriter.A("Sequence"))?.Element(ChartXmlWriter.A("ObjectList"))?.Elements().Select(element => (System.String)element.Attribute("Name") ?? "");
+            var sequence = objectList.Element(ChartXmlWriter.Name("Sequence"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements().Select(element => (System.String)element.Attribute("Name") ?? "");
             // The run order is one comma-joined string, so any reordering is reported as a single
             // difference.
             if (sequence != null) output[path + "|sequence"] = System.String.Join(", ", sequence);
-            foreach (var child in objectList.Element(ChartXmlWriter.A("NestedPrograms"))?.Element(ChartXmlWriter.A("ObjectList"))?.Elements(ChartXmlWriter.A("Program")) ?? System.Linq.Enumerable.Empty<System.Xml.Linq.XElement>())
+            foreach (var child in objectList.Element(ChartXmlWriter.Name("NestedPrograms"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("Program")) ?? System.Linq.Enumerable.Empty<System.Xml.Linq.XElement>())
             {
                 var childPath = path + "/" + ObjectPath.QuoteIfNeeded((System.String)child.Attribute("Name") ?? "");
                 // The nested marker is stored under the parent path, so an added or removed child
@@ -146,20 +146,20 @@ namespace FunctionChartExport
             // A pin without a connection is still present and visible in the exported XML; storing its
             // presence is what catches optional pins appearing or disappearing.
             output[pin] = "";
-            foreach (var (k, v) in ReadAttributes(variable.Element(ChartXmlWriter.A("AttributeList"))))
+            foreach (var (k, v) in ReadAttributes(variable.Element(ChartXmlWriter.Name("AttributeList"))))
             {
                 output[pin + "|" + k] = v;
             }
             var inBlock = block + ioVar;
-            foreach (var element in variable.Element(ChartXmlWriter.A("ObjectList"))?.Elements() ?? System.Linq.Enumerable.Empty<System.Xml.Linq.XElement>())
+            foreach (var element in variable.Element(ChartXmlWriter.Name("ObjectList"))?.Elements() ?? System.Linq.Enumerable.Empty<System.Xml.Linq.XElement>())
             {
                 // Nested members are added to the same block, with their names joined by ".", for
                 // example "In.Sub".
-                if (element.Name == ChartXmlWriter.A("VariableMember")) AddPin(output, element, blockPrefix, block, ioVar + ".");
+                if (element.Name == ChartXmlWriter.Name("VariableMember")) AddPin(output, element, blockPrefix, block, ioVar + ".");
                 else
                 {
-                    var attrs = ReadAttributes(element.Element(ChartXmlWriter.A("AttributeList"))).ToDictionary(pair => pair.Item1, pair => pair.Item2, System.StringComparer.Ordinal);
-                    if (element.Name == ChartXmlWriter.A("InputAssignment"))
+                    var attrs = ReadAttributes(element.Element(ChartXmlWriter.Name("AttributeList"))).ToDictionary(pair => pair.Item1, pair => pair.Item2, System.StringComparer.Ordinal);
+                    if (element.Name == ChartXmlWriter.Name("InputAssignment"))
                     {
                         attrs.TryGetValue("Source", out var source);
                         attrs.TryGetValue("Negation", out var negation);
@@ -168,7 +168,7 @@ namespace FunctionChartExport
                         // matches an export that writes False.
                         output["conn|" + inBlock + "<-" + ObjectPath.Normalize(source)] = (negation ?? "False") + ";" + connectionType;
                     }
-                    else if (element.Name == ChartXmlWriter.A("OutputAssignment"))
+                    else if (element.Name == ChartXmlWriter.Name("OutputAssignment"))
                     {
                         attrs.TryGetValue("Sink", out var sink);
                         var key = "conn|" + ObjectPath.Normalize(sink) + "<-" + inBlock;
@@ -183,17 +183,17 @@ namespace FunctionChartExport
 
         private static void AddInterfaceConnections(System.Collections.Generic.Dictionary<System.String, System.String> output, System.Xml.Linq.XElement interfaceVar, System.String path)
         {
-            foreach (var element in interfaceVar.Element(ChartXmlWriter.A("ObjectList"))?.Elements() ?? System.Linq.Enumerable.Empty<System.Xml.Linq.XElement>())
+            foreach (var element in interfaceVar.Element(ChartXmlWriter.Name("ObjectList"))?.Elements() ?? System.Linq.Enumerable.Empty<System.Xml.Linq.XElement>())
             {
-                var attrs = ReadAttributes(element.Element(ChartXmlWriter.A("AttributeList"))).ToDictionary(pair => pair.Item1, pair => pair.Item2, System.StringComparer.Ordinal);
-                if (element.Name == ChartXmlWriter.A("InputAssignment"))
+                var attrs = ReadAttributes(element.Element(ChartXmlWriter.Name("AttributeList"))).ToDictionary(pair => pair.Item1, pair => pair.Item2, System.StringComparer.Ordinal);
+                if (element.Name == ChartXmlWriter.Name("InputAssignment"))
                 {
                     attrs.TryGetValue("Source", out var source);
                     attrs.TryGetValue("Negation", out var negation);
                     attrs.TryGetValue("ConnectionType", out var connectionType);
                     output["conn|" + path + "<-" + ObjectPath.Normalize(source)] = (negation ?? "False") + ";" + connectionType;
                 }
-                else if (element.Name == ChartXmlWriter.A("OutputAssignment"))
+                else if (element.Name == ChartXmlWriter.Name("OutputAssignment"))
                 {
                     attrs.TryGetValue("Sink", out var sink);
                     var key = "conn|" + ObjectPath.Normalize(sink) + "<-" + path;

@@ -92,19 +92,19 @@ namespace FunctionChartExport
                     if (targetId != null) targetId.Value = "#" + prefix + targetId.Value.TrimStart('#');
                 }
 
-                var functionChartsFolder = copy.Root.Element(ChartXmlWriter.A("FunctionChartsFolder"))?.Element(ChartXmlWriter.A("ObjectList"));
-                var resource = functionChartsFolder?.Element(ChartXmlWriter.A("Resource"))?.Element(ChartXmlWriter.A("ObjectList"));
+                var functionChartsFolder = copy.Root.Element(ChartXmlWriter.Name("FunctionChartsFolder"))?.Element(ChartXmlWriter.Name("ObjectList"));
+                var resource = functionChartsFolder?.Element(ChartXmlWriter.Name("Resource"))?.Element(ChartXmlWriter.Name("ObjectList"));
                 var newIdByOriginal = new Dictionary<string, string>(StringComparer.Ordinal);
 
-                MergeShared(Items(functionChartsFolder?.Element(ChartXmlWriter.A("UsedAlarmClasses"))), alarmClasses, file, newIdByOriginal);
-                MergeShared(Items(resource?.Element(ChartXmlWriter.A("Blocktypes"))), blockTypes, file, newIdByOriginal);
-                MergeShared(Items(resource?.Element(ChartXmlWriter.A("Tasks"))), tasks, file, newIdByOriginal);
+                MergeShared(Items(functionChartsFolder?.Element(ChartXmlWriter.Name("UsedAlarmClasses"))), alarmClasses, file, newIdByOriginal);
+                MergeShared(Items(resource?.Element(ChartXmlWriter.Name("Blocktypes"))), blockTypes, file, newIdByOriginal);
+                MergeShared(Items(resource?.Element(ChartXmlWriter.Name("Tasks"))), tasks, file, newIdByOriginal);
 
                 // First throws if a file has no program element.
                 var program = ChartExporter.SelectProgramElements(copy).First();
                 // Only the run sequence named after this file's chart is taken; others in the file
                 // are dropped.
-                var runSequence = Items(resource?.Element(ChartXmlWriter.A("RunSequence"))).FirstOrDefault(e => (string)e.Attribute("Name") == file.GetChartName());
+                var runSequence = Items(resource?.Element(ChartXmlWriter.Name("RunSequence"))).FirstOrDefault(e => (string)e.Attribute("Name") == file.GetChartName());
                 // The program and its run sequence are retargeted to the kept shared elements too;
                 // shared elements were retargeted as they were merged.
                 foreach (var did in program.DescendantsAndSelf().Concat(runSequence?.DescendantsAndSelf() ?? Enumerable.Empty<XElement>()))
@@ -125,7 +125,7 @@ namespace FunctionChartExport
 
             var template = new ChartTemplate
             {
-                ChartElement = new XElement(ChartXmlWriter.A("DocumentInfo"),
+                ChartElement = new XElement(ChartXmlWriter.Name("DocumentInfo"),
                     new XAttribute("FormatVersion", "1.0"),
                     new XAttribute("Tool", "AI"),
                     new XAttribute("UserName", userName),
@@ -149,7 +149,7 @@ namespace FunctionChartExport
         {
             var template = new ChartTemplate
             {
-                ChartElement = new XElement(ChartXmlWriter.A("DocumentInfo"),
+                ChartElement = new XElement(ChartXmlWriter.Name("DocumentInfo"),
                     new XAttribute("FormatVersion", "1.0"),
                     new XAttribute("Tool", "AI"),
                     new XAttribute("UserName", userName),
@@ -163,7 +163,7 @@ namespace FunctionChartExport
         }
 
         /// <summary>Elements of a shared folder, tolerating missing/incomplete folders.</summary>
-        static IEnumerable<XElement> Items(XElement folder) => folder?.Element(ChartXmlWriter.A("ObjectList"))?.Elements() ?? Enumerable.Empty<XElement>();
+        static IEnumerable<XElement> Items(XElement folder) => folder?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements() ?? Enumerable.Empty<XElement>();
 
         /// <summary>Canonical form of an element for the dedup check: ignores ID values.</summary>
         static string Canonical(XElement element)

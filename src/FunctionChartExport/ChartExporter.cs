@@ -9,10 +9,10 @@ namespace FunctionChartExport
     {
         /// <summary>The top-level charts: FunctionChartsFolder/ObjectList/Resource/ObjectList/Charts/ObjectList/Program.</summary>
         internal static IEnumerable<XElement> SelectProgramElements(XDocument document) =>
-            Resource(document)?.Element(ChartXmlWriter.A("Charts"))?.Element(ChartXmlWriter.A("ObjectList"))?.Elements(ChartXmlWriter.A("Program")) ?? Enumerable.Empty<XElement>();
+            Resource(document)?.Element(ChartXmlWriter.Name("Charts"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("Program")) ?? Enumerable.Empty<XElement>();
 
         internal static string GetFolderPath(XElement program) =>
-            (string)program.Element(ChartXmlWriter.A("AttributeList"))?.Element(ChartXmlWriter.A("FolderPath")) ?? "";
+            (string)program.Element(ChartXmlWriter.Name("AttributeList"))?.Element(ChartXmlWriter.Name("FolderPath")) ?? "";
 
         internal static XDocument ReadChartFolder(string path) => XDocument.Load(path);
 
@@ -26,11 +26,11 @@ namespace FunctionChartExport
             IEnumerable<XElement> blockTypes, IEnumerable<XElement> tasks, IEnumerable<XElement> programs, IEnumerable<XElement> runSequences)
         {
             XElement Folder(string name, IEnumerable<XElement> items) =>
-                new XElement(ChartXmlWriter.A(name), new XAttribute("Type", "IntermediateFolder"), new XAttribute("ID", "0"), new XElement(ChartXmlWriter.A("ObjectList"), items));
-            return new XDocument(new XElement(ChartXmlWriter.A("Document"), template.ChartElement,
-                new XElement(ChartXmlWriter.A("FunctionChartsFolder"), new XAttribute("SelectedObjects", string.Join(";", chartNames)), new XAttribute("ID", "0"),
-                    new XElement(ChartXmlWriter.A("ObjectList"), Folder("UsedAlarmClasses", alarmClasses),
-                        new XElement(ChartXmlWriter.A("Resource"), new XAttribute("ID", "0"), new XElement(ChartXmlWriter.A("ObjectList"),
+                new XElement(ChartXmlWriter.Name(name), new XAttribute("Type", "IntermediateFolder"), new XAttribute("ID", "0"), new XElement(ChartXmlWriter.Name("ObjectList"), items));
+            return new XDocument(new XElement(ChartXmlWriter.Name("Document"), template.ChartElement,
+                new XElement(ChartXmlWriter.Name("FunctionChartsFolder"), new XAttribute("SelectedObjects", string.Join(";", chartNames)), new XAttribute("ID", "0"),
+                    new XElement(ChartXmlWriter.Name("ObjectList"), Folder("UsedAlarmClasses", alarmClasses),
+                        new XElement(ChartXmlWriter.Name("Resource"), new XAttribute("ID", "0"), new XElement(ChartXmlWriter.Name("ObjectList"),
                             Folder("Blocktypes", blockTypes), Folder("Tasks", tasks), Folder("Charts", programs), Folder("RunSequence", runSequences)))))));
         }
 
@@ -41,14 +41,14 @@ namespace FunctionChartExport
         internal static IEnumerable<ChartContext> CreateChartEntries(XDocument document, string label)
         {
             XElement resource = Resource(document);
-            List<XElement> Shared(XElement list, string name) => list?.Element(ChartXmlWriter.A(name))?.Element(ChartXmlWriter.A("ObjectList"))?.Elements().ToList() ?? new List<XElement>();
-            var alarmClasses = Shared(document.Root?.Element(ChartXmlWriter.A("FunctionChartsFolder"))?.Element(ChartXmlWriter.A("ObjectList")), "UsedAlarmClasses");
+            List<XElement> Shared(XElement list, string name) => list?.Element(ChartXmlWriter.Name(name))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements().ToList() ?? new List<XElement>();
+            var alarmClasses = Shared(document.Root?.Element(ChartXmlWriter.Name("FunctionChartsFolder"))?.Element(ChartXmlWriter.Name("ObjectList")), "UsedAlarmClasses");
             foreach (XElement program in SelectProgramElements(document))
             {
                 string name = (string)program.Attribute("Name") ?? "";
                 var statements = Shared(resource, "RunSequence").Where(s => (string)s.Attribute("Name") == name).ToList();
                 var blockTypes = Referenced(Shared(resource, "Blocktypes"), program);
-                var template = new ChartTemplate { ChartElement = document.Root?.Element(ChartXmlWriter.A("DocumentInfo")) };
+                var template = new ChartTemplate { ChartElement = document.Root?.Element(ChartXmlWriter.Name("DocumentInfo")) };
                 XDocument chart = BuildChartDocument(template, new[] { name }, Referenced(alarmClasses, blockTypes.Prepend(program).ToArray()),
                     blockTypes, Referenced(Shared(resource, "Tasks"), statements.ToArray()), new[] { program }, statements);
                 var context = new ChartContext(name, GetFolderPath(program), chart);
@@ -58,7 +58,7 @@ namespace FunctionChartExport
         }
 
         static XElement Resource(XDocument document) =>
-            document.Root?.Element(ChartXmlWriter.A("FunctionChartsFolder"))?.Element(ChartXmlWriter.A("ObjectList"))?.Element(ChartXmlWriter.A("Resource"))?.Element(ChartXmlWriter.A("ObjectList"));
+            document.Root?.Element(ChartXmlWriter.Name("FunctionChartsFolder"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Element(ChartXmlWriter.Name("Resource"))?.Element(ChartXmlWriter.Name("ObjectList"));
 
         /// <summary>The elements whose ID one of <paramref name="from"/> refers to.</summary>
         static List<XElement> Referenced(List<XElement> elements, params XElement[] from)

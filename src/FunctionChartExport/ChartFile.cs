@@ -212,7 +212,7 @@ namespace FunctionChartExport
                 return file;
             }
             XElement root = document.Root;
-            if ((root == null) || (root.Name != ChartXmlWriter.A("Document")) || (root.Element(ChartXmlWriter.A("FunctionChartsFolder")) == null))
+            if ((root == null) || (root.Name != ChartXmlWriter.Name("Document")) || (root.Element(ChartXmlWriter.Name("FunctionChartsFolder")) == null))
             {
                 file.AddError("Not a CFC chart file: the root must be <Document xmlns=\"" + ChartXmlWriter.Namespace.NamespaceName + "\"> with a <FunctionChartsFolder> (the exchange format of TIA Portal).", root);
                 return file;
@@ -300,16 +300,16 @@ namespace FunctionChartExport
         /// <summary>Writes the folder path into the export document.</summary>
         internal static void SetFolderPath(XElement chart, string folderPath)
         {
-            XElement attributes = chart.Element(ChartXmlWriter.A("AttributeList"));
+            XElement attributes = chart.Element(ChartXmlWriter.Name("AttributeList"));
             if (attributes == null)
             {
-                attributes = new XElement(ChartXmlWriter.A("AttributeList"));
+                attributes = new XElement(ChartXmlWriter.Name("AttributeList"));
                 chart.AddFirst(attributes);
             }
-            XElement folderPathElement = attributes.Element(ChartXmlWriter.A("FolderPath"));
+            XElement folderPathElement = attributes.Element(ChartXmlWriter.Name("FolderPath"));
             if (folderPathElement == null)
             {
-                attributes.Add(new XElement(ChartXmlWriter.A("FolderPath"), folderPath));
+                attributes.Add(new XElement(ChartXmlWriter.Name("FolderPath"), folderPath));
                 return;
             }
             folderPathElement.Value = folderPath;

@@ -103,8 +103,8 @@ namespace FunctionChartExport
             // when its parent's ProgramInclusion is pointed at that Sequence's first entry.
             foreach (var node in byName.Values.OrderByDescending(n => ObjectPath.CountSeparators(n.ChartPath)))
             {
-                var csv = node.ChartElement.Element(ChartXmlWriter.A("ObjectList"));
-                List<XElement> vars = csv.Element(ChartXmlWriter.A("VarDeclaration"))?.Element(ChartXmlWriter.A("ObjectList"))?.Elements(ChartXmlWriter.A("VariableRoot")).ToList();
+                var csv = node.ChartElement.Element(ChartXmlWriter.Name("ObjectList"));
+                List<XElement> vars = csv.Element(ChartXmlWriter.Name("VarDeclaration"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("VariableRoot")).ToList();
                 vars = vars ?? new List<XElement>();
                 CheckSequence(node, csv, vars, nextId[node.ChartFile]);
             }
@@ -127,12 +127,12 @@ namespace FunctionChartExport
             // The chart itself comes first, then each nested chart depth-first, with its name
             // quoted into the path where needed.
             yield return (chart, path);
-            XElement programs = chart.Element(ChartXmlWriter.A("ObjectList"))?.Element(ChartXmlWriter.A("NestedPrograms"))?.Element(ChartXmlWriter.A("ObjectList"));
+            XElement programs = chart.Element(ChartXmlWriter.Name("ObjectList"))?.Element(ChartXmlWriter.Name("NestedPrograms"))?.Element(ChartXmlWriter.Name("ObjectList"));
             if (programs == null)
             {
                 yield break;
             }
-            foreach (XElement program in programs.Elements(ChartXmlWriter.A("Program")))
+            foreach (XElement program in programs.Elements(ChartXmlWriter.Name("Program")))
             {
                 foreach (var nested in EnumerateCharts(program, path + "/" + ObjectPath.QuoteIfNeeded((string)program.Attribute("Name") ?? "")))
                 {
@@ -147,12 +147,12 @@ namespace FunctionChartExport
             var types = new Dictionary<string, BlockType>(StringComparer.Ordinal);
             // A file without a Blocktypes list gives no types, so every block in it is reported as
             // having no block type.
-            XElement list = document.Root?.Element(ChartXmlWriter.A("FunctionChartsFolder"))?.Element(ChartXmlWriter.A("ObjectList"))?.Element(ChartXmlWriter.A("Resource"))?.Element(ChartXmlWriter.A("ObjectList"))?.Element(ChartXmlWriter.A("Blocktypes"))?.Element(ChartXmlWriter.A("ObjectList"));
+            XElement list = document.Root?.Element(ChartXmlWriter.Name("FunctionChartsFolder"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Element(ChartXmlWriter.Name("Resource"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Element(ChartXmlWriter.Name("Blocktypes"))?.Element(ChartXmlWriter.Name("ObjectList"));
             if (list == null)
             {
                 return types;
             }
-            foreach (XElement block in list.Elements().Where(e => e.Name == ChartXmlWriter.A("Function") || e.Name == ChartXmlWriter.A("FunctionBlock")))
+            foreach (XElement block in list.Elements().Where(e => e.Name == ChartXmlWriter.Name("Function") || e.Name == ChartXmlWriter.Name("FunctionBlock")))
             {
                 string id = (string)block.Attribute("ID");
                 // Block types without an ID cannot be linked by a TypeObject, so they are skipped.
@@ -162,9 +162,9 @@ namespace FunctionChartExport
                     {
                         Kind = block.Name.LocalName,
                         DisplayName = (string)block.Attribute("Name") ?? "",
-                        HasInstructionCategory = block.Element(ChartXmlWriter.A("AttributeList"))?.Element(ChartXmlWriter.A("InstructionCategory")) != null,
+                        HasInstructionCategory = block.Element(ChartXmlWriter.Name("AttributeList"))?.Element(ChartXmlWriter.Name("InstructionCategory")) != null,
                     };
-                    var io = block.Element(ChartXmlWriter.A("ObjectList"))?.Element(ChartXmlWriter.A("IOVarDeclaration"))?.Element(ChartXmlWriter.A("ObjectList"));
+                    var io = block.Element(ChartXmlWriter.Name("ObjectList"))?.Element(ChartXmlWriter.Name("IOVarDeclaration"))?.Element(ChartXmlWriter.Name("ObjectList"));
                     ReadPins(io, head.Pins);
                     types[id] = head;
                 }
@@ -179,15 +179,15 @@ namespace FunctionChartExport
             {
                 return;
             }
-            foreach (XElement pin in objectList.Elements(ChartXmlWriter.A("IOVariable")))
+            foreach (XElement pin in objectList.Elements(ChartXmlWriter.Name("IOVariable")))
             {
                 var head = new PinDefinition
                 {
                     Name = (string)pin.Attribute("Name") ?? "",
-                    SectionType = (string)pin.Element(ChartXmlWriter.A("AttributeList"))?.Element(ChartXmlWriter.A("SectionType")) ?? "",
-                    DataType = (string)pin.Element(ChartXmlWriter.A("AttributeList"))?.Element(ChartXmlWriter.A("DataType")) ?? "",
+                    SectionType = (string)pin.Element(ChartXmlWriter.Name("AttributeList"))?.Element(ChartXmlWriter.Name("SectionType")) ?? "",
+                    DataType = (string)pin.Element(ChartXmlWriter.Name("AttributeList"))?.Element(ChartXmlWriter.Name("DataType")) ?? "",
                 };
-                ReadPins(pin.Element(ChartXmlWriter.A("ObjectList")), head.Members);
+                ReadPins(pin.Element(ChartXmlWriter.Name("ObjectList")), head.Members);
                 // A later pin with the same name replaces the earlier one.
                 into[head.Name] = head;
             }
@@ -196,14 +196,14 @@ namespace FunctionChartExport
         private static void CheckChart(ChartContext chart, IdGenerator ids)
         {
             ChartFile file = chart.ChartFile;
-            XElement objectList = chart.ChartElement.Element(ChartXmlWriter.A("ObjectList"));
+            XElement objectList = chart.ChartElement.Element(ChartXmlWriter.Name("ObjectList"));
             if (objectList == null)
             {
-                objectList = new XElement(ChartXmlWriter.A("ObjectList"));
+                objectList = new XElement(ChartXmlWriter.Name("ObjectList"));
                 chart.ChartElement.Add(objectList);
             }
             string path = chart.ChartPath.TrimStart('/');
-            var vars = objectList.Element(ChartXmlWriter.A("VarDeclaration"))?.Element(ChartXmlWriter.A("ObjectList"))?.Elements(ChartXmlWriter.A("VariableRoot")).ToList() ?? new List<XElement>();
+            var vars = objectList.Element(ChartXmlWriter.Name("VarDeclaration"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("VariableRoot")).ToList() ?? new List<XElement>();
             foreach (XElement block in vars)
             {
                 string name = (string)block.Attribute("Name") ?? "";
@@ -227,11 +227,11 @@ namespace FunctionChartExport
                 CheckBlockPins(chart, block, name, type);
             }
 
-            XElement partitions = objectList.Element(ChartXmlWriter.A("Partitions"));
-            List<string> partition = partitions?.Element(ChartXmlWriter.A("ObjectList"))?.Elements(ChartXmlWriter.A("CfcPartition")).Select(p => (string)p.Attribute("Name") ?? "").ToList() ?? new List<string>();
+            XElement partitions = objectList.Element(ChartXmlWriter.Name("Partitions"));
+            List<string> partition = partitions?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("CfcPartition")).Select(p => (string)p.Attribute("Name") ?? "").ToList() ?? new List<string>();
             var known = new HashSet<string>(partition, StringComparer.Ordinal);
-            IEnumerable<XElement> labels = objectList.Element(ChartXmlWriter.A("TextBlocks"))?.Element(ChartXmlWriter.A("ObjectList"))?.Elements(ChartXmlWriter.A("TextBlock")) ?? Enumerable.Empty<XElement>();
-            List<XElement> programs = objectList.Element(ChartXmlWriter.A("NestedPrograms"))?.Element(ChartXmlWriter.A("ObjectList"))?.Elements(ChartXmlWriter.A("Program")).ToList() ?? new List<XElement>();
+            IEnumerable<XElement> labels = objectList.Element(ChartXmlWriter.Name("TextBlocks"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("TextBlock")) ?? Enumerable.Empty<XElement>();
+            List<XElement> programs = objectList.Element(ChartXmlWriter.Name("NestedPrograms"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("Program")).ToList() ?? new List<XElement>();
             // Missing partitions and positions are filled with the chart's first declared
             // partition, or "A" when it declares none.
             PlaceNestedCharts(chart, programs, partition.FirstOrDefault() ?? "A");
@@ -239,14 +239,14 @@ namespace FunctionChartExport
             // Partition names used by blocks, texts or nested charts but not declared, each listed
             // once in order of first use.
             List<string> missing = vars.Concat(labels).Concat(programs)
-                .Select(e => ((string)e.Element(ChartXmlWriter.A("AttributeList"))?.Element(ChartXmlWriter.A("Partition")) ?? "").Trim())
+                .Select(e => ((string)e.Element(ChartXmlWriter.Name("AttributeList"))?.Element(ChartXmlWriter.Name("Partition")) ?? "").Trim())
                 .Where(p => p.Length > 0).Distinct(StringComparer.Ordinal)
                 .ToList().Where(p => !known.Contains(p)).ToList();
             if (partitions == null || missing.Count > 0)
             {
                 if (partitions == null)
                 {
-                    partitions = new XElement(ChartXmlWriter.A("Partitions"), new XAttribute("Type", "IntermediateFolder"), new XAttribute("ID", ids.NextId()));
+                    partitions = new XElement(ChartXmlWriter.Name("Partitions"), new XAttribute("Type", "IntermediateFolder"), new XAttribute("ID", ids.NextId()));
                     InsertSection(objectList, partitions);
                     // A newly created Partitions section always declares at least partition "A",
                     // which the filled-in objects above use when no partition was declared.
@@ -255,15 +255,15 @@ namespace FunctionChartExport
                         missing.Add("A");
                     }
                 }
-                XElement pool = partitions.Element(ChartXmlWriter.A("ObjectList"));
+                XElement pool = partitions.Element(ChartXmlWriter.Name("ObjectList"));
                 if (pool == null)
                 {
-                    pool = new XElement(ChartXmlWriter.A("ObjectList"));
+                    pool = new XElement(ChartXmlWriter.Name("ObjectList"));
                     partitions.Add(pool);
                 }
                 foreach (string name in missing)
                 {
-                    pool.Add(new XElement(ChartXmlWriter.A("CfcPartition"), new XAttribute("Name", name), new XAttribute("ID", ids.NextId())));
+                    pool.Add(new XElement(ChartXmlWriter.Name("CfcPartition"), new XAttribute("Name", name), new XAttribute("ID", ids.NextId())));
                 }
                 file.AddWarning("Chart " + path + ": declared the partition(s) " + string.Join(", ", missing) + " - a block on a partition the chart does not declare makes TIA Portal cancel the whole import.", partitions);
             }
@@ -273,7 +273,7 @@ namespace FunctionChartExport
             CheckSheetBounds(chart, vars.Concat(programs).ToList(), labels.ToList());
 
             // Every chart gets a program interface with an EN input when it has none yet.
-            if (objectList.Elements(ChartXmlWriter.A("IOVarDeclaration")).All(d => (string)d.Attribute("Type") != "Program"))
+            if (objectList.Elements(ChartXmlWriter.Name("IOVarDeclaration")).All(d => (string)d.Attribute("Type") != "Program"))
             {
                 InsertSection(objectList, CreateEnableDeclaration(ids));
             }
@@ -288,16 +288,16 @@ namespace FunctionChartExport
             XElement firstBlock = null;
             foreach (XElement block in objects.Concat(texts))
             {
-                XElement placement = block.Element(ChartXmlWriter.A("AttributeList"));
-                if (string.IsNullOrWhiteSpace((string)placement?.Element(ChartXmlWriter.A("Partition"))))
+                XElement placement = block.Element(ChartXmlWriter.Name("AttributeList"));
+                if (string.IsNullOrWhiteSpace((string)placement?.Element(ChartXmlWriter.Name("Partition"))))
                 {
                     if (placement == null)
                     {
-                        placement = new XElement(ChartXmlWriter.A("AttributeList"));
+                        placement = new XElement(ChartXmlWriter.Name("AttributeList"));
                         block.AddFirst(placement);
                     }
                     SetAttributeElement(placement, "Partition", run);
-                    used.Add(block.Name == ChartXmlWriter.A("TextBlock") ? "a text" : (string)block.Attribute("Name") ?? "a block");
+                    used.Add(block.Name == ChartXmlWriter.Name("TextBlock") ? "a text" : (string)block.Attribute("Name") ?? "a block");
                     firstBlock = firstBlock ?? block;
                 }
             }
@@ -314,25 +314,25 @@ namespace FunctionChartExport
         {
             foreach (XElement program in programs)
             {
-                XElement placement = program.Element(ChartXmlWriter.A("AttributeList"));
+                XElement placement = program.Element(ChartXmlWriter.Name("AttributeList"));
                 if (placement == null)
                 {
-                    placement = new XElement(ChartXmlWriter.A("AttributeList"));
+                    placement = new XElement(ChartXmlWriter.Name("AttributeList"));
                     program.AddFirst(placement);
                 }
                 string name = (string)program.Attribute("Name") ?? "";
                 var took = new List<string>();
-                if (string.IsNullOrWhiteSpace((string)placement.Element(ChartXmlWriter.A("Partition"))))
+                if (string.IsNullOrWhiteSpace((string)placement.Element(ChartXmlWriter.Name("Partition"))))
                 {
                     SetAttributeElement(placement, "Partition", run);
                     took.Add("partition " + run);
                 }
-                if (placement.Element(ChartXmlWriter.A("LocationX")) == null)
+                if (placement.Element(ChartXmlWriter.Name("LocationX")) == null)
                 {
                     SetAttributeElement(placement, "LocationX", "40");
                     took.Add("x 40");
                 }
-                if (placement.Element(ChartXmlWriter.A("LocationY")) == null)
+                if (placement.Element(ChartXmlWriter.Name("LocationY")) == null)
                 {
                     SetAttributeElement(placement, "LocationY", "50");
                     took.Add("y 50");
@@ -346,13 +346,13 @@ namespace FunctionChartExport
 
         private static void SetAttributeElement(XElement attributes, string tag, string value)
         {
-            XElement existing = attributes.Element(ChartXmlWriter.A(tag));
+            XElement existing = attributes.Element(ChartXmlWriter.Name(tag));
             if (existing != null)
             {
                 existing.Value = value;
                 return;
             }
-            var created = new XElement(ChartXmlWriter.A(tag), value);
+            var created = new XElement(ChartXmlWriter.Name(tag), value);
             // Keeps the AttributeList in ordinal order of the tag names: the new element goes
             // before the first later tag, and "Attribute" elements are never used as the anchor.
             XElement next = attributes.Elements().FirstOrDefault(e => string.CompareOrdinal(e.Name.LocalName, tag) > 0 && e.Name.LocalName != "Attribute");
@@ -382,22 +382,22 @@ namespace FunctionChartExport
         /// </summary>
         private static void CheckSheetBounds(ChartContext chart, List<XElement> blocks, List<XElement> texts)
         {
-            XElement attributes = chart.ChartElement.Element(ChartXmlWriter.A("AttributeList"));
+            XElement attributes = chart.ChartElement.Element(ChartXmlWriter.Name("AttributeList"));
 
             int ReadInt(string tag, int fallback)
             {
                 int value;
-                if (!int.TryParse((string)attributes?.Element(ChartXmlWriter.A(tag)), NumberStyles.Integer, CultureInfo.InvariantCulture, out value))
+                if (!int.TryParse((string)attributes?.Element(ChartXmlWriter.Name(tag)), NumberStyles.Integer, CultureInfo.InvariantCulture, out value))
                 {
                     return fallback;
                 }
                 return value;
             }
 
-            string pageSize = ((string)attributes?.Element(ChartXmlWriter.A("PageSize")) ?? "A4").Trim();
+            string pageSize = ((string)attributes?.Element(ChartXmlWriter.Name("PageSize")) ?? "A4").Trim();
             // The margin is 24 unless MarginMode is "WithoutMargins", in which case x may start at
             // 0.
-            int margin = ((string)attributes?.Element(ChartXmlWriter.A("MarginMode")) ?? "WithMargins") != "WithoutMargins" ? ReadInt("MarginSize", 24) : 0;
+            int margin = ((string)attributes?.Element(ChartXmlWriter.Name("MarginMode")) ?? "WithMargins") != "WithoutMargins" ? ReadInt("MarginSize", 24) : 0;
             int rows = Math.Max(1, ReadInt("Rows", 1));
             // Each sheet row is 100 units high, e.g. Rows 6 allows y from 0 to 599.
             int height = rows * 100;
@@ -405,18 +405,18 @@ namespace FunctionChartExport
             var outside = new List<string>();
             foreach (XElement item in blocks.Concat(texts))
             {
-                XElement list = item.Element(ChartXmlWriter.A("AttributeList"));
+                XElement list = item.Element(ChartXmlWriter.Name("AttributeList"));
                 int x;
                 int y;
                 // Objects with a missing or unreadable position are not reported.
-                if (!int.TryParse((string)list?.Element(ChartXmlWriter.A("LocationX")), out x) || !int.TryParse((string)list?.Element(ChartXmlWriter.A("LocationY")), out y))
+                if (!int.TryParse((string)list?.Element(ChartXmlWriter.Name("LocationX")), out x) || !int.TryParse((string)list?.Element(ChartXmlWriter.Name("LocationY")), out y))
                 {
                     continue;
                 }
-                bool isText = item.Name == ChartXmlWriter.A("TextBlock");
+                bool isText = item.Name == ChartXmlWriter.Name("TextBlock");
                 int width;
                 // Only texts have a width; for blocks the right edge is x itself.
-                int right = isText && int.TryParse((string)list?.Element(ChartXmlWriter.A("SizeWidth")), out width) ? x + width : x;
+                int right = isText && int.TryParse((string)list?.Element(ChartXmlWriter.Name("SizeWidth")), out width) ? x + width : x;
                 if (x >= margin && y >= 0 && y < height && (!maxX.HasValue || right <= maxX.Value))
                 {
                     continue;
@@ -434,14 +434,14 @@ namespace FunctionChartExport
                 + string.Format("outside the sheets - TIA Portal shows them red. The chart is {0} with {1} sheet(s) per partition: x from {2}", pageSize, rows, margin)
                 + (maxX.HasValue ? string.Format(" to {0}", maxX.Value) : "")
                 + string.Format(", y from 0 to {0}", height - 1)
-                + (attributes?.Element(ChartXmlWriter.A("PageSize")) == null ? " (TIA Portal's defaults for a new chart; for more room set PageSize A3 and Rows 6 - x 30 to 181, y 0 to 599)" : "")
+                + (attributes?.Element(ChartXmlWriter.Name("PageSize")) == null ? " (TIA Portal's defaults for a new chart; for more room set PageSize A3 and Rows 6 - x 30 to 181, y 0 to 599)" : "")
                 + ".", chart.ChartElement);
         }
 
         private static BlockType GetBlockType(ChartContext chart, XElement variable)
         {
             // The TargetID may carry a leading "#"; the type is looked up without it.
-            string target = (string)variable.Element(ChartXmlWriter.A("LinkList"))?.Element(ChartXmlWriter.A("TypeObject"))?.Attribute("TargetID");
+            string target = (string)variable.Element(ChartXmlWriter.Name("LinkList"))?.Element(ChartXmlWriter.Name("TypeObject"))?.Attribute("TargetID");
             if (target == null)
             {
                 return null;
@@ -460,7 +460,7 @@ namespace FunctionChartExport
         /// </summary>
         private static void CheckBlockPins(ChartContext chart, XElement block, string label, BlockType type)
         {
-            List<XElement> members = block.Element(ChartXmlWriter.A("ObjectList"))?.Elements(ChartXmlWriter.A("VariableMember")).ToList() ?? new List<XElement>();
+            List<XElement> members = block.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("VariableMember")).ToList() ?? new List<XElement>();
             int cardinality = 0;
             foreach (XElement member in members)
             {
@@ -480,8 +480,8 @@ namespace FunctionChartExport
             }
             if (cardinality > 0)
             {
-                XElement attributes = block.Element(ChartXmlWriter.A("AttributeList"));
-                XElement current = attributes?.Element(ChartXmlWriter.A("Cardinality"));
+                XElement attributes = block.Element(ChartXmlWriter.Name("AttributeList"));
+                XElement current = attributes?.Element(ChartXmlWriter.Name("Cardinality"));
                 int declared;
                 // An existing Cardinality that is higher is kept; it is only set when missing,
                 // unreadable or too low.
@@ -489,12 +489,12 @@ namespace FunctionChartExport
                 {
                     if (attributes == null)
                     {
-                        attributes = new XElement(ChartXmlWriter.A("AttributeList"));
+                        attributes = new XElement(ChartXmlWriter.Name("AttributeList"));
                         block.AddFirst(attributes);
                     }
                     if (current == null)
                     {
-                        attributes.AddFirst(new XElement(ChartXmlWriter.A("Cardinality"), cardinality.ToString(CultureInfo.InvariantCulture)));
+                        attributes.AddFirst(new XElement(ChartXmlWriter.Name("Cardinality"), cardinality.ToString(CultureInfo.InvariantCulture)));
                     }
                     else
                     {
@@ -549,7 +549,7 @@ namespace FunctionChartExport
 
         private static void CheckMembers(ChartContext chart, string name, string label, XElement target, PinDefinition type)
         {
-            IEnumerable<XElement> members = target.Element(ChartXmlWriter.A("ObjectList"))?.Elements(ChartXmlWriter.A("VariableMember")) ?? Enumerable.Empty<XElement>();
+            IEnumerable<XElement> members = target.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("VariableMember")) ?? Enumerable.Empty<XElement>();
             foreach (XElement member in members)
             {
                 string segment = (string)member.Attribute("Name") ?? "";
@@ -565,7 +565,7 @@ namespace FunctionChartExport
 
         private static void CheckValue(ChartContext chart, string label, string pin, XElement member, PinDefinition sub)
         {
-            XElement value = member.Element(ChartXmlWriter.A("AttributeList"))?.Element(ChartXmlWriter.A("Value"));
+            XElement value = member.Element(ChartXmlWriter.Name("AttributeList"))?.Element(ChartXmlWriter.Name("Value"));
             // Values are checked only where the pin declares a data type.
             if (value == null || sub.DataType.Length == 0)
             {
@@ -583,10 +583,10 @@ namespace FunctionChartExport
         /// </summary>
         private static XElement CreateEnableDeclaration(IdGenerator ids)
         {
-            return new XElement(ChartXmlWriter.A("IOVarDeclaration"), new XAttribute("Type", "Program"), new XAttribute("ID", ids.NextId()),
-                new XElement(ChartXmlWriter.A("ObjectList"), new XElement(ChartXmlWriter.A("IOVariable"), new XAttribute("Name", "EN"), new XAttribute("Type", "Program"), new XAttribute("ID", ids.NextId()),
-                    new XElement(ChartXmlWriter.A("AttributeList"), new XElement(ChartXmlWriter.A("Assignable"), "True"), new XElement(ChartXmlWriter.A("DataType"), "Bool"), new XElement(ChartXmlWriter.A("ForTest"), "False"),
-                        new XElement(ChartXmlWriter.A("Invisible"), "False"), new XElement(ChartXmlWriter.A("Parameterizable"), "True"), new XElement(ChartXmlWriter.A("SectionType"), "VarInput"), new XElement(ChartXmlWriter.A("Value"), "1")))));
+            return new XElement(ChartXmlWriter.Name("IOVarDeclaration"), new XAttribute("Type", "Program"), new XAttribute("ID", ids.NextId()),
+                new XElement(ChartXmlWriter.Name("ObjectList"), new XElement(ChartXmlWriter.Name("IOVariable"), new XAttribute("Name", "EN"), new XAttribute("Type", "Program"), new XAttribute("ID", ids.NextId()),
+                    new XElement(ChartXmlWriter.Name("AttributeList"), new XElement(ChartXmlWriter.Name("Assignable"), "True"), new XElement(ChartXmlWriter.Name("DataType"), "Bool"), new XElement(ChartXmlWriter.Name("ForTest"), "False"),
+                        new XElement(ChartXmlWriter.Name("Invisible"), "False"), new XElement(ChartXmlWriter.Name("Parameterizable"), "True"), new XElement(ChartXmlWriter.Name("SectionType"), "VarInput"), new XElement(ChartXmlWriter.Name("Value"), "1")))));
         }
 
         /// <summary>
@@ -596,9 +596,9 @@ namespace FunctionChartExport
         private static void CheckSequence(ChartContext chart, XElement objectList, List<XElement> vars, IdGenerator ids)
         {
             string path = chart.ChartPath.TrimStart('/');
-            XElement sequence = objectList.Element(ChartXmlWriter.A("Sequence"));
+            XElement sequence = objectList.Element(ChartXmlWriter.Name("Sequence"));
             var charts = vars.Where(v => !string.IsNullOrEmpty((string)v.Attribute("Name"))).ToList();
-            List<XElement> programs = objectList.Element(ChartXmlWriter.A("NestedPrograms"))?.Element(ChartXmlWriter.A("ObjectList"))?.Elements(ChartXmlWriter.A("Program")).Where(p => !string.IsNullOrEmpty((string)p.Attribute("Name"))).ToList();
+            List<XElement> programs = objectList.Element(ChartXmlWriter.Name("NestedPrograms"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("Program")).Where(p => !string.IsNullOrEmpty((string)p.Attribute("Name"))).ToList();
             programs = programs ?? new List<XElement>();
             List<XElement> runnable = charts.Concat(programs).ToList();
             if (sequence == null)
@@ -608,8 +608,8 @@ namespace FunctionChartExport
                 {
                     return;
                 }
-                sequence = new XElement(ChartXmlWriter.A("Sequence"), new XAttribute("Type", "IntermediateFolder"), new XAttribute("ID", ids.NextId()));
-                var pool = new XElement(ChartXmlWriter.A("ObjectList"));
+                sequence = new XElement(ChartXmlWriter.Name("Sequence"), new XAttribute("Type", "IntermediateFolder"), new XAttribute("ID", ids.NextId()));
+                var pool = new XElement(ChartXmlWriter.Name("ObjectList"));
                 foreach (XElement block in OrderByDataFlow(chart, runnable))
                 {
                     pool.Add(CreateSequenceEntry(chart, block, ids));
@@ -619,12 +619,12 @@ namespace FunctionChartExport
                 chart.ChartFile.AddInfo("Chart " + path + ": no run order (Sequence) - built in data-flow order.", chart.ChartElement);
                 return;
             }
-            List<XElement> run = sequence.Element(ChartXmlWriter.A("ObjectList"))?.Elements().ToList() ?? new List<XElement>();
+            List<XElement> run = sequence.Element(ChartXmlWriter.Name("ObjectList"))?.Elements().ToList() ?? new List<XElement>();
             var listed = new HashSet<string>(StringComparer.Ordinal);
             foreach (XElement entry in run)
             {
                 string name = (string)entry.Attribute("Name") ?? "";
-                if (entry.Name == ChartXmlWriter.A("ProgramInclusion"))
+                if (entry.Name == ChartXmlWriter.Name("ProgramInclusion"))
                 {
                     // A ProgramInclusion must name a nested chart; a block of the same name does
                     // not count.
@@ -653,10 +653,10 @@ namespace FunctionChartExport
             var missing = runnable.Where(b => !listed.Contains((string)b.Attribute("Name"))).ToList();
             if (missing.Count > 0)
             {
-                XElement pool = sequence.Element(ChartXmlWriter.A("ObjectList"));
+                XElement pool = sequence.Element(ChartXmlWriter.Name("ObjectList"));
                 if (pool == null)
                 {
-                    pool = new XElement(ChartXmlWriter.A("ObjectList"));
+                    pool = new XElement(ChartXmlWriter.Name("ObjectList"));
                     sequence.Add(pool);
                 }
                 foreach (XElement block in missing)
@@ -674,15 +674,15 @@ namespace FunctionChartExport
         private static XElement CreateSequenceEntry(ChartContext chart, XElement block, IdGenerator ids)
         {
             string name = (string)block.Attribute("Name");
-            if (block.Name == ChartXmlWriter.A("Program"))
+            if (block.Name == ChartXmlWriter.Name("Program"))
             {
-                var include = new XElement(ChartXmlWriter.A("ProgramInclusion"), new XAttribute("Name", name), new XAttribute("ID", ids.NextId()));
+                var include = new XElement(ChartXmlWriter.Name("ProgramInclusion"), new XAttribute("Name", name), new XAttribute("ID", ids.NextId()));
                 LinkProgramInclusion(include, block, ids);
                 return include;
             }
             // A block whose type is unknown or a Function gets an FcInvocation; only FunctionBlock
             // types get an FbInvocation.
-            return new XElement(ChartXmlWriter.A(GetBlockType(chart, block)?.Kind == "FunctionBlock" ? "FbInvocation" : "FcInvocation"), new XAttribute("Name", name), new XAttribute("ID", ids.NextId()));
+            return new XElement(ChartXmlWriter.Name(GetBlockType(chart, block)?.Kind == "FunctionBlock" ? "FbInvocation" : "FcInvocation"), new XAttribute("Name", name), new XAttribute("ID", ids.NextId()));
         }
 
         /// <summary>
@@ -691,9 +691,9 @@ namespace FunctionChartExport
         /// </summary>
         private static void LinkProgramInclusion(XElement include, XElement program, IdGenerator ids)
         {
-            XElement target = program.Element(ChartXmlWriter.A("ObjectList"))?.Element(ChartXmlWriter.A("Sequence"))?.Element(ChartXmlWriter.A("ObjectList"))?.Elements().FirstOrDefault();
-            XElement link = include.Element(ChartXmlWriter.A("LinkList"));
-            XElement place = link?.Element(ChartXmlWriter.A("InsertPosition"));
+            XElement target = program.Element(ChartXmlWriter.Name("ObjectList"))?.Element(ChartXmlWriter.Name("Sequence"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements().FirstOrDefault();
+            XElement link = include.Element(ChartXmlWriter.Name("LinkList"));
+            XElement place = link?.Element(ChartXmlWriter.Name("InsertPosition"));
             // A nested chart without run order entries gives nothing to point at, so a stale
             // InsertPosition is removed.
             if (target == null)
@@ -721,12 +721,12 @@ namespace FunctionChartExport
             }
             if (link == null)
             {
-                link = new XElement(ChartXmlWriter.A("LinkList"));
+                link = new XElement(ChartXmlWriter.Name("LinkList"));
                 include.Add(link);
             }
             if (place == null)
             {
-                link.Add(new XElement(ChartXmlWriter.A("InsertPosition"), new XAttribute("TargetID", "#" + id)));
+                link.Add(new XElement(ChartXmlWriter.Name("InsertPosition"), new XAttribute("TargetID", "#" + id)));
             }
             else
             {
@@ -738,7 +738,7 @@ namespace FunctionChartExport
         {
             // Blocks and nested charts of one name (two blocks of one name are reported in
             // CheckChart) share one entry here.
-            Dictionary<string, bool> isProgram = blocks.GroupBy(GetNameAttribute, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.Any(b => b.Name == ChartXmlWriter.A("Program")), StringComparer.Ordinal);
+            Dictionary<string, bool> isProgram = blocks.GroupBy(GetNameAttribute, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.Any(b => b.Name == ChartXmlWriter.Name("Program")), StringComparer.Ordinal);
             Dictionary<string, HashSet<string>> dependencies = isProgram.Keys.ToDictionary(name => name, name => new HashSet<string>(StringComparer.Ordinal), StringComparer.Ordinal);
 
             // Returns the block or nested chart of this chart that a connection source comes from,
@@ -772,7 +772,7 @@ namespace FunctionChartExport
 
             foreach (XElement block in blocks)
             {
-                foreach (string source in block.Descendants(ChartXmlWriter.A("InputAssignment")).Select(a => (string)a.Element(ChartXmlWriter.A("AttributeList"))?.Element(ChartXmlWriter.A("Source")) ?? ""))
+                foreach (string source in block.Descendants(ChartXmlWriter.Name("InputAssignment")).Select(a => (string)a.Element(ChartXmlWriter.Name("AttributeList"))?.Element(ChartXmlWriter.Name("Source")) ?? ""))
                 {
                     string feeds = ResolveDependencyName(source.Trim());
                     if (feeds != null && feeds != GetNameAttribute(block))
@@ -831,14 +831,14 @@ namespace FunctionChartExport
             }
             foreach ((XElement end, string endPath) in blockEnds.Concat(interfaceEnds).ToList())
             {
-                XElement assignments = end.Element(ChartXmlWriter.A("ObjectList"));
+                XElement assignments = end.Element(ChartXmlWriter.Name("ObjectList"));
                 if (assignments == null)
                 {
                     continue;
                 }
-                foreach (XElement input in assignments.Elements(ChartXmlWriter.A("InputAssignment")).ToList())
+                foreach (XElement input in assignments.Elements(ChartXmlWriter.Name("InputAssignment")).ToList())
                 {
-                    string source = ((string)input.Element(ChartXmlWriter.A("AttributeList"))?.Element(ChartXmlWriter.A("Source")) ?? "").Trim();
+                    string source = ((string)input.Element(ChartXmlWriter.Name("AttributeList"))?.Element(ChartXmlWriter.Name("Source")) ?? "").Trim();
                     ChartContext targetChart;
                     XElement target = ResolveConnectionEnd(chart, source, charts, input, ids, out targetChart);
                     // The check against an existing OutputAssignment keeps a second run from
@@ -849,14 +849,14 @@ namespace FunctionChartExport
                         written[targetChart.ChartFile]++;
                     }
                 }
-                foreach (XElement output in assignments.Elements(ChartXmlWriter.A("OutputAssignment")).ToList())
+                foreach (XElement output in assignments.Elements(ChartXmlWriter.Name("OutputAssignment")).ToList())
                 {
-                    string sink = ((string)output.Element(ChartXmlWriter.A("AttributeList"))?.Element(ChartXmlWriter.A("Sink")) ?? "").Trim();
+                    string sink = ((string)output.Element(ChartXmlWriter.Name("AttributeList"))?.Element(ChartXmlWriter.Name("Sink")) ?? "").Trim();
                     ChartContext targetChart;
                     XElement target = ResolveConnectionEnd(chart, sink, charts, output, ids, out targetChart);
                     if (target != null && targetChart != null)
                     {
-                        List<XElement> inputs = target.Element(ChartXmlWriter.A("ObjectList"))?.Elements(ChartXmlWriter.A("InputAssignment")).ToList() ?? new List<XElement>();
+                        List<XElement> inputs = target.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("InputAssignment")).ToList() ?? new List<XElement>();
                         // An input takes only one connection. If a different source is already
                         // there, this is reported and nothing is added rather than adding a second
                         // input.
@@ -879,15 +879,15 @@ namespace FunctionChartExport
 
         private static IEnumerable<XElement> GetInterfacePins(XElement chart)
         {
-            return chart.Element(ChartXmlWriter.A("ObjectList"))?.Elements(ChartXmlWriter.A("IOVarDeclaration"))
+            return chart.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("IOVarDeclaration"))
                 .Where(d => (string)d.Attribute("Type") == "Program")
-                .SelectMany(d => d.Element(ChartXmlWriter.A("ObjectList"))?.Elements(ChartXmlWriter.A("IOVariable")) ?? Enumerable.Empty<XElement>())
+                .SelectMany(d => d.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("IOVariable")) ?? Enumerable.Empty<XElement>())
                 ?? Enumerable.Empty<XElement>();
         }
 
         private static string GetSource(XElement assignment)
         {
-            return ((string)assignment.Element(ChartXmlWriter.A("AttributeList"))?.Element(ChartXmlWriter.A("Source")) ?? "").Trim();
+            return ((string)assignment.Element(ChartXmlWriter.Name("AttributeList"))?.Element(ChartXmlWriter.Name("Source")) ?? "").Trim();
         }
 
         private static IEnumerable<(XElement, string)> EnumerateMembers(XElement block)
@@ -907,7 +907,7 @@ namespace FunctionChartExport
             {
                 return null;
             }
-            bool isSymbolic = (string)assignment.Element(ChartXmlWriter.A("AttributeList"))?.Element(ChartXmlWriter.A("ConnectionType")) == "SymbolicReference";
+            bool isSymbolic = (string)assignment.Element(ChartXmlWriter.Name("AttributeList"))?.Element(ChartXmlWriter.Name("ConnectionType")) == "SymbolicReference";
 
             void Report(string message)
             {
@@ -985,19 +985,19 @@ namespace FunctionChartExport
                     return null;
                 }
                 string segment = parts[step];
-                XElement members = current.Element(ChartXmlWriter.A("ObjectList"));
-                XElement member = members?.Elements(ChartXmlWriter.A("VariableMember")).FirstOrDefault(m => (string)m.Attribute("Name") == segment);
+                XElement members = current.Element(ChartXmlWriter.Name("ObjectList"));
+                XElement member = members?.Elements(ChartXmlWriter.Name("VariableMember")).FirstOrDefault(m => (string)m.Attribute("Name") == segment);
                 if (member == null)
                 {
                     if (members == null)
                     {
-                        members = new XElement(ChartXmlWriter.A("ObjectList"));
+                        members = new XElement(ChartXmlWriter.Name("ObjectList"));
                         current.Add(members);
                     }
-                    member = new XElement(ChartXmlWriter.A("VariableMember"), new XAttribute("Name", segment), new XAttribute("ID", ids[node.ChartFile].NextId()));
+                    member = new XElement(ChartXmlWriter.Name("VariableMember"), new XAttribute("Name", segment), new XAttribute("ID", ids[node.ChartFile].NextId()));
                     // New members go before the first non-member element, so members stay ahead of
                     // the assignments in the ObjectList.
-                    XElement firstOther = members.Elements().FirstOrDefault(e => e.Name != ChartXmlWriter.A("VariableMember"));
+                    XElement firstOther = members.Elements().FirstOrDefault(e => e.Name != ChartXmlWriter.Name("VariableMember"));
                     if (firstOther != null)
                     {
                         firstOther.AddBeforeSelf(member);
@@ -1014,30 +1014,30 @@ namespace FunctionChartExport
 
         private static bool HasAssignment(XElement target, string kind, string attribute, string value)
         {
-            XElement list = target.Element(ChartXmlWriter.A("ObjectList"));
+            XElement list = target.Element(ChartXmlWriter.Name("ObjectList"));
             if (list == null)
             {
                 return false;
             }
-            return list.Elements(ChartXmlWriter.A(kind)).Any(a => ObjectPath.Normalize((string)a.Element(ChartXmlWriter.A("AttributeList"))?.Element(ChartXmlWriter.A(attribute))) == ObjectPath.Normalize(value));
+            return list.Elements(ChartXmlWriter.Name(kind)).Any(a => ObjectPath.Normalize((string)a.Element(ChartXmlWriter.Name("AttributeList"))?.Element(ChartXmlWriter.Name(attribute))) == ObjectPath.Normalize(value));
         }
 
         private static void AddAssignment(XElement target, string kind, string attribute, string value, IdGenerator ids)
         {
-            XElement list = target.Element(ChartXmlWriter.A("ObjectList"));
+            XElement list = target.Element(ChartXmlWriter.Name("ObjectList"));
             if (list == null)
             {
-                list = new XElement(ChartXmlWriter.A("ObjectList"));
+                list = new XElement(ChartXmlWriter.Name("ObjectList"));
                 target.Add(list);
             }
-            var attributes = new XElement(ChartXmlWriter.A("AttributeList"));
+            var attributes = new XElement(ChartXmlWriter.Name("AttributeList"));
             if (kind == "InputAssignment")
             {
                 // A new input assignment is written with Negation False ahead of its Source.
-                attributes.Add(new XElement(ChartXmlWriter.A("Negation"), "False"));
+                attributes.Add(new XElement(ChartXmlWriter.Name("Negation"), "False"));
             }
-            attributes.Add(new XElement(ChartXmlWriter.A(attribute), value));
-            list.Add(new XElement(ChartXmlWriter.A(kind), new XAttribute("ID", ids.NextId()), attributes));
+            attributes.Add(new XElement(ChartXmlWriter.Name(attribute), value));
+            list.Add(new XElement(ChartXmlWriter.Name(kind), new XAttribute("ID", ids.NextId()), attributes));
         }
 
         /// <summary>
@@ -1046,19 +1046,19 @@ namespace FunctionChartExport
         /// </summary>
         private static void CheckRunSequence(ChartFile file, IdGenerator ids)
         {
-            XElement resource = file.Document.Root.Element(ChartXmlWriter.A("FunctionChartsFolder"))?.Element(ChartXmlWriter.A("ObjectList"))?.Element(ChartXmlWriter.A("Resource"))?.Element(ChartXmlWriter.A("ObjectList"));
+            XElement resource = file.Document.Root.Element(ChartXmlWriter.Name("FunctionChartsFolder"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Element(ChartXmlWriter.Name("Resource"))?.Element(ChartXmlWriter.Name("ObjectList"));
             // Only the first Statement named after the chart is checked.
-            XElement statement = resource?.Element(ChartXmlWriter.A("RunSequence"))?.Element(ChartXmlWriter.A("ObjectList"))?.Elements(ChartXmlWriter.A("Statement")).FirstOrDefault(s => (string)s.Attribute("Name") == file.GetChartName());
+            XElement statement = resource?.Element(ChartXmlWriter.Name("RunSequence"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("Statement")).FirstOrDefault(s => (string)s.Attribute("Name") == file.GetChartName());
             if (statement == null)
             {
                 file.AddInfo("Chart " + file.GetChartName() + ": no run sequence entry (RunSequence/Statement) - TIA Portal puts the chart into its default task.", null);
                 return;
             }
             var knownIds = new HashSet<string>(file.Document.Root.DescendantsAndSelf().Select(e => (string)e.Attribute("ID")).Where(v => v != null), StringComparer.Ordinal);
-            XElement link = statement.Element(ChartXmlWriter.A("LinkList"));
-            XElement task = link?.Element(ChartXmlWriter.A("AssociatedTask"));
+            XElement link = statement.Element(ChartXmlWriter.Name("LinkList"));
+            XElement task = link?.Element(ChartXmlWriter.Name("AssociatedTask"));
             string taskId = ((string)task?.Attribute("TargetID") ?? "").TrimStart('#');
-            List<XElement> tasks = resource.Element(ChartXmlWriter.A("Tasks"))?.Element(ChartXmlWriter.A("ObjectList"))?.Elements(ChartXmlWriter.A("Task")).ToList() ?? new List<XElement>();
+            List<XElement> tasks = resource.Element(ChartXmlWriter.Name("Tasks"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("Task")).ToList() ?? new List<XElement>();
             // A missing AssociatedTask counts the same as one whose ID matches no Task of the
             // file.
             if (task == null || tasks.All(t => (string)t.Attribute("ID") != taskId))
@@ -1066,9 +1066,9 @@ namespace FunctionChartExport
                 file.AddError("Chart " + file.GetChartName() + ": the run sequence entry must name a task of the file (LinkList/AssociatedTask -> Tasks/Task).", statement);
                 return;
             }
-            XElement position = link.Element(ChartXmlWriter.A("InsertPosition"));
+            XElement position = link.Element(ChartXmlWriter.Name("InsertPosition"));
             string positionId = ((string)position?.Attribute("TargetID") ?? "").TrimStart('#');
-            List<XElement> entries = file.Chart.Element(ChartXmlWriter.A("ObjectList"))?.Element(ChartXmlWriter.A("Sequence"))?.Element(ChartXmlWriter.A("ObjectList"))?.Elements().ToList() ?? new List<XElement>();
+            List<XElement> entries = file.Chart.Element(ChartXmlWriter.Name("ObjectList"))?.Element(ChartXmlWriter.Name("Sequence"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements().ToList() ?? new List<XElement>();
             // With an empty run order there is nothing to insert before, so an existing
             // InsertPosition is dropped.
             if (entries.Count == 0)
@@ -1089,7 +1089,7 @@ namespace FunctionChartExport
                 }
                 if (position == null)
                 {
-                    link.Add(new XElement(ChartXmlWriter.A("InsertPosition"), new XAttribute("TargetID", "#" + id)));
+                    link.Add(new XElement(ChartXmlWriter.Name("InsertPosition"), new XAttribute("TargetID", "#" + id)));
                     return;
                 }
                 position.SetAttributeValue("TargetID", "#" + id);
@@ -1127,8 +1127,8 @@ namespace FunctionChartExport
                 }
                 // Block names must be unique in the chart, since ToDictionary throws on a
                 // duplicate.
-                Dictionary<string, XElement> blocks = chart.Element(ChartXmlWriter.A("ObjectList"))?.Element(ChartXmlWriter.A("VarDeclaration"))?.Element(ChartXmlWriter.A("ObjectList"))?.Elements(ChartXmlWriter.A("VariableRoot")).ToDictionary(b => (string)b.Attribute("Name") ?? "", StringComparer.Ordinal) ?? new Dictionary<string, XElement>(StringComparer.Ordinal);
-                foreach (XElement exportedBlock in exportedChart.Element(ChartXmlWriter.A("ObjectList"))?.Element(ChartXmlWriter.A("VarDeclaration"))?.Element(ChartXmlWriter.A("ObjectList"))?.Elements(ChartXmlWriter.A("VariableRoot")) ?? Enumerable.Empty<XElement>())
+                Dictionary<string, XElement> blocks = chart.Element(ChartXmlWriter.Name("ObjectList"))?.Element(ChartXmlWriter.Name("VarDeclaration"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("VariableRoot")).ToDictionary(b => (string)b.Attribute("Name") ?? "", StringComparer.Ordinal) ?? new Dictionary<string, XElement>(StringComparer.Ordinal);
+                foreach (XElement exportedBlock in exportedChart.Element(ChartXmlWriter.Name("ObjectList"))?.Element(ChartXmlWriter.Name("VarDeclaration"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("VariableRoot")) ?? Enumerable.Empty<XElement>())
                 {
                     XElement block;
                     if (!blocks.TryGetValue((string)exportedBlock.Attribute("Name") ?? "", out block))
@@ -1137,9 +1137,9 @@ namespace FunctionChartExport
                     }
                     foreach ((XElement member, string memberPath) in EnumerateMembers(exportedBlock).ToList())
                     {
-                        foreach (XElement output in member.Element(ChartXmlWriter.A("ObjectList"))?.Elements(ChartXmlWriter.A("OutputAssignment")) ?? Enumerable.Empty<XElement>())
+                        foreach (XElement output in member.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("OutputAssignment")) ?? Enumerable.Empty<XElement>())
                         {
-                            string sink = ((string)output.Element(ChartXmlWriter.A("AttributeList"))?.Element(ChartXmlWriter.A("Sink")) ?? "").Trim();
+                            string sink = ((string)output.Element(ChartXmlWriter.Name("AttributeList"))?.Element(ChartXmlWriter.Name("Sink")) ?? "").Trim();
                             ObjectPath sinkPath;
                             if (ObjectPath.TryParse(sink, out sinkPath))
                             {
@@ -1178,13 +1178,13 @@ namespace FunctionChartExport
         /// </summary>
         private static void RestoreRunSequence(ChartFile file, XDocument info, IdGenerator ids)
         {
-            XElement resource = file.Document.Root.Element(ChartXmlWriter.A("FunctionChartsFolder"))?.Element(ChartXmlWriter.A("ObjectList"))?.Element(ChartXmlWriter.A("Resource"))?.Element(ChartXmlWriter.A("ObjectList"));
+            XElement resource = file.Document.Root.Element(ChartXmlWriter.Name("FunctionChartsFolder"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Element(ChartXmlWriter.Name("Resource"))?.Element(ChartXmlWriter.Name("ObjectList"));
             if (resource == null)
             {
                 return;
             }
-            XElement sequence = resource.Element(ChartXmlWriter.A("RunSequence"));
-            if (sequence?.Element(ChartXmlWriter.A("ObjectList"))?.Elements(ChartXmlWriter.A("Statement")).Any(s => (string)s.Attribute("Name") == file.GetChartName()) == true)
+            XElement sequence = resource.Element(ChartXmlWriter.Name("RunSequence"));
+            if (sequence?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("Statement")).Any(s => (string)s.Attribute("Name") == file.GetChartName()) == true)
             {
                 return;
             }
@@ -1194,11 +1194,11 @@ namespace FunctionChartExport
             {
                 return;
             }
-            XElement tasks = resource.Element(ChartXmlWriter.A("Tasks"));
+            XElement tasks = resource.Element(ChartXmlWriter.Name("Tasks"));
             if (tasks == null)
             {
-                tasks = new XElement(ChartXmlWriter.A("Tasks"), new XAttribute("Type", "IntermediateFolder"), new XAttribute("ID", ids.NextId()));
-                XElement chartsFolder = resource.Element(ChartXmlWriter.A("Charts"));
+                tasks = new XElement(ChartXmlWriter.Name("Tasks"), new XAttribute("Type", "IntermediateFolder"), new XAttribute("ID", ids.NextId()));
+                XElement chartsFolder = resource.Element(ChartXmlWriter.Name("Charts"));
                 if (chartsFolder != null)
                 {
                     chartsFolder.AddBeforeSelf(tasks);
@@ -1208,38 +1208,38 @@ namespace FunctionChartExport
                     resource.Add(tasks);
                 }
             }
-            XElement pool = tasks.Element(ChartXmlWriter.A("ObjectList"));
+            XElement pool = tasks.Element(ChartXmlWriter.Name("ObjectList"));
             if (pool == null)
             {
-                pool = new XElement(ChartXmlWriter.A("ObjectList"));
+                pool = new XElement(ChartXmlWriter.Name("ObjectList"));
                 tasks.Add(pool);
             }
-            XElement task = pool.Elements(ChartXmlWriter.A("Task")).FirstOrDefault(t => (string)t.Attribute("Name") == taskName);
+            XElement task = pool.Elements(ChartXmlWriter.Name("Task")).FirstOrDefault(t => (string)t.Attribute("Name") == taskName);
             if (task == null)
             {
-                task = new XElement(ChartXmlWriter.A("Task"), new XAttribute("Name", taskName), new XAttribute("ID", ids.NextId()));
+                task = new XElement(ChartXmlWriter.Name("Task"), new XAttribute("Name", taskName), new XAttribute("ID", ids.NextId()));
                 pool.Add(task);
             }
             if (sequence == null)
             {
-                sequence = new XElement(ChartXmlWriter.A("RunSequence"), new XAttribute("Type", "IntermediateFolder"), new XAttribute("ID", ids.NextId()));
+                sequence = new XElement(ChartXmlWriter.Name("RunSequence"), new XAttribute("Type", "IntermediateFolder"), new XAttribute("ID", ids.NextId()));
                 resource.Add(sequence);
             }
-            XElement run = sequence.Element(ChartXmlWriter.A("ObjectList"));
+            XElement run = sequence.Element(ChartXmlWriter.Name("ObjectList"));
             if (run == null)
             {
-                run = new XElement(ChartXmlWriter.A("ObjectList"));
+                run = new XElement(ChartXmlWriter.Name("ObjectList"));
                 sequence.Add(run);
             }
-            var link = new XElement(ChartXmlWriter.A("LinkList"), new XElement(ChartXmlWriter.A("AssociatedTask"), new XAttribute("TargetID", "#" + (string)task.Attribute("ID"))));
-            XElement source = file.Chart.Element(ChartXmlWriter.A("ObjectList"))?.Element(ChartXmlWriter.A("Sequence"))?.Element(ChartXmlWriter.A("ObjectList"))?.Elements().FirstOrDefault();
+            var link = new XElement(ChartXmlWriter.Name("LinkList"), new XElement(ChartXmlWriter.Name("AssociatedTask"), new XAttribute("TargetID", "#" + (string)task.Attribute("ID"))));
+            XElement source = file.Chart.Element(ChartXmlWriter.Name("ObjectList"))?.Element(ChartXmlWriter.Name("Sequence"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements().FirstOrDefault();
             // An InsertPosition is written only when the first run order entry already has an ID.
             // No ID is given out for it here.
             if (source?.Attribute("ID") != null)
             {
-                link.Add(new XElement(ChartXmlWriter.A("InsertPosition"), new XAttribute("TargetID", "#" + (string)source.Attribute("ID"))));
+                link.Add(new XElement(ChartXmlWriter.Name("InsertPosition"), new XAttribute("TargetID", "#" + (string)source.Attribute("ID"))));
             }
-            run.Add(new XElement(ChartXmlWriter.A("Statement"), new XAttribute("Name", file.GetChartName()), new XAttribute("Type", "Cfc"), new XAttribute("ID", ids.NextId()), link));
+            run.Add(new XElement(ChartXmlWriter.Name("Statement"), new XAttribute("Name", file.GetChartName()), new XAttribute("Type", "Cfc"), new XAttribute("ID", ids.NextId()), link));
             file.AddInfo("Chart " + file.GetChartName() + ": no run sequence entry in the file - kept its task " + taskName + " from TIA Portal.", null);
         }
 
@@ -1251,19 +1251,19 @@ namespace FunctionChartExport
             XElement at = root;
             foreach (string segment in path)
             {
-                XElement pool = at.Element(ChartXmlWriter.A("ObjectList"));
-                XElement member = pool?.Elements(ChartXmlWriter.A("VariableMember")).FirstOrDefault(m => (string)m.Attribute("Name") == segment);
+                XElement pool = at.Element(ChartXmlWriter.Name("ObjectList"));
+                XElement member = pool?.Elements(ChartXmlWriter.Name("VariableMember")).FirstOrDefault(m => (string)m.Attribute("Name") == segment);
                 if (member == null & make)
                 {
                     if (pool == null)
                     {
-                        pool = new XElement(ChartXmlWriter.A("ObjectList"));
+                        pool = new XElement(ChartXmlWriter.Name("ObjectList"));
                         at.Add(pool);
                     }
-                    member = new XElement(ChartXmlWriter.A("VariableMember"), new XAttribute("Name", segment), new XAttribute("ID", ids.NextId()));
+                    member = new XElement(ChartXmlWriter.Name("VariableMember"), new XAttribute("Name", segment), new XAttribute("ID", ids.NextId()));
                     // New members go before the first element that is not a VariableMember, so all
                     // members stay ahead of the assignments.
-                    XElement offset = pool.Elements().FirstOrDefault(e => e.Name != ChartXmlWriter.A("VariableMember"));
+                    XElement offset = pool.Elements().FirstOrDefault(e => e.Name != ChartXmlWriter.Name("VariableMember"));
                     if (offset != null)
                     {
                         offset.AddBeforeSelf(member);
@@ -1308,7 +1308,7 @@ namespace FunctionChartExport
         internal static IEnumerable<(XElement, string)> EnumerateVariablePaths(XElement element, string prefix)
         {
             // Member paths join names with ".", e.g. pin OUT with member x gives "OUT.x".
-            foreach (XElement member in element.Element(ChartXmlWriter.A("ObjectList"))?.Elements(ChartXmlWriter.A("VariableMember")) ?? Enumerable.Empty<XElement>())
+            foreach (XElement member in element.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("VariableMember")) ?? Enumerable.Empty<XElement>())
             {
                 string path = prefix + (string)member.Attribute("Name");
                 yield return (member, path);

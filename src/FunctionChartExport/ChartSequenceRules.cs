@@ -36,18 +36,18 @@ namespace FunctionChartExport
 
         /// <summary>The task reference of the run sequence entry in a chart document, for the line of a message.</summary>
         internal static XElement FindTaskElement(XDocument document) =>
-            document?.Root?.Descendants(ChartXmlWriter.A("Statement")).Elements(ChartXmlWriter.A("LinkList")).Elements(ChartXmlWriter.A("AssociatedTask")).FirstOrDefault();
+            document?.Root?.Descendants(ChartXmlWriter.Name("Statement")).Elements(ChartXmlWriter.Name("LinkList")).Elements(ChartXmlWriter.Name("AssociatedTask")).FirstOrDefault();
 
         /// <summary>The task of every chart with a run sequence entry, by chart name.</summary>
         internal static Dictionary<string, string> ReadProperties(XDocument document)
         {
             var tasks = new Dictionary<string, string>(StringComparer.Ordinal);
-            foreach (XElement task in document.Descendants(ChartXmlWriter.A("Task")))
+            foreach (XElement task in document.Descendants(ChartXmlWriter.Name("Task")))
                 tasks.TryAdd((string)task.Attribute("ID") ?? "", (string)task.Attribute("Name") ?? "");
             var result = new Dictionary<string, string>(StringComparer.Ordinal);
-            foreach (XElement statement in document.Descendants(ChartXmlWriter.A("Statement")))
+            foreach (XElement statement in document.Descendants(ChartXmlWriter.Name("Statement")))
             {
-                string target = ((string)statement.Element(ChartXmlWriter.A("LinkList"))?.Element(ChartXmlWriter.A("AssociatedTask"))?.Attribute("TargetID") ?? "").TrimStart('#');
+                string target = ((string)statement.Element(ChartXmlWriter.Name("LinkList"))?.Element(ChartXmlWriter.Name("AssociatedTask"))?.Attribute("TargetID") ?? "").TrimStart('#');
                 if (tasks.TryGetValue(target, out string name))
                     result.TryAdd((string)statement.Attribute("Name") ?? "", name);
             }

@@ -32,8 +32,8 @@ namespace FunctionChartExport
                 }
                 (unchanged ? result.UnchangedFiles : result.WrittenFiles).Add(path);
                 result.Files.Add(new ChartFileEntry(chart.GetName(), chart.GetPath(), path, unchanged ? "unchanged" : "written",
-                    chart.GetDocument().Descendants(ChartXmlWriter.A("Program")).Count() - 1,
-                    chart.GetDocument().Descendants(ChartXmlWriter.A("VariableRoot")).Count(), chart.GetNotes()));
+                    chart.GetDocument().Descendants(ChartXmlWriter.Name("Program")).Count() - 1,
+                    chart.GetDocument().Descendants(ChartXmlWriter.Name("VariableRoot")).Count(), chart.GetNotes()));
             }
             if (complete && Directory.Exists(dir))
                 result.StaleFiles.AddRange(Directory.EnumerateFiles(dir, "*.cfc.xml", SearchOption.AllDirectories)

@@ -11,7 +11,7 @@ namespace FunctionChartExport
         internal static readonly XNamespace Namespace = "urn:simaticml:cfc";
 
         /// <summary>An element name of the chart document.</summary>
-        internal static XName A(string name) => Namespace + name;
+        internal static XName Name(string name) => Namespace + name;
 
         /// <summary>The settings chart files are read with.</summary>
         internal static XmlReaderSettings ReaderSettings() => new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
