@@ -174,27 +174,27 @@ internal static class ExchangeFormatValidator
         // The whole tree is collected first, so a TargetID can point to an element that comes
         // later in the file; elements in a foreign namespace or a misplaced subtree still count
         // here.
-        foreach (XElement xmlSequenceNode in root.DescendantsAndSelf())
+        foreach (XElement element in root.DescendantsAndSelf())
         {
             // Only the first element with a given ID is kept, and each further duplicate is
             // reported as an error against the element that repeats it.
-            string? id = (string?)xmlSequenceNode.Attribute("ID");
+            string? id = (string?)element.Attribute("ID");
             if (id == null) continue;
-            if (ids.ContainsKey(id)) chartFile.AddError($"The ID \"{id}\" is used twice in the file - every ID must be unique (references point to it).", xmlSequenceNode);
-            else ids[id] = xmlSequenceNode;
+            if (ids.ContainsKey(id)) chartFile.AddError($"The ID \"{id}\" is used twice in the file - every ID must be unique (references point to it).", element);
+            else ids[id] = element;
         }
-        foreach (XElement cfcObjectTokenNode in root.Descendants())
+        foreach (XElement element in root.Descendants())
         {
             // A missing TargetID and one of only spaces both become empty and are skipped, so only
             // non-blank references are resolved.
-            string targetId = ((string?)cfcObjectTokenNode.Attribute("TargetID") ?? "").Trim();
+            string targetId = ((string?)element.Attribute("TargetID") ?? "").Trim();
             // One leading '#' or several are removed before the lookup, so both "#12" and "12"
             // resolve to the ID "12".
             if (targetId.Length == 0 || ids.ContainsKey(targetId.TrimStart('#'))) continue;
             /* an InsertPosition that points to nothing is only a warning: the export points it to the first entry of the run order. */
-            if (cfcObjectTokenNode.Name.LocalName == "InsertPosition")
-                chartFile.AddWarning($"InsertPosition TargetID=\"{targetId}\" points to no ID of the file - the export points it to the first entry of the run order.", cfcObjectTokenNode);
-            else chartFile.AddError($"<{cfcObjectTokenNode.Name.LocalName} TargetID=\"{targetId}\"> points to no ID of the file (a reference is TargetID=\"#<ID>\").", cfcObjectTokenNode);
+            if (element.Name.LocalName == "InsertPosition")
+                chartFile.AddWarning($"InsertPosition TargetID=\"{targetId}\" points to no ID of the file - the export points it to the first entry of the run order.", element);
+            else chartFile.AddError($"<{element.Name.LocalName} TargetID=\"{targetId}\"> points to no ID of the file (a reference is TargetID=\"#<ID>\").", element);
         }
 
         // Structural findings are written only after all ID errors, and always as warnings, with
@@ -225,7 +225,7 @@ internal static class ExchangeFormatValidator
 
         /* attributes of <b>known</b> CFC elements: only the allowed ones; elements without a rule are not checked. */
         if (ElementAttributeRules.TryGetValue(name, out string[]? allowedAttributes))
-            foreach (XAttribute attribute in element.Attributes().Where(static (XAttribute xmlSequenceNode) => !xmlSequenceNode.IsNamespaceDeclaration))
+            foreach (XAttribute attribute in element.Attributes().Where(static (XAttribute a) => !a.IsNamespaceDeclaration))
                 if (Array.IndexOf(allowedAttributes, attribute.Name.LocalName) < 0)
                     report($"The attribute {attribute.Name.LocalName}=\"...\" of <{name}> is not in the CFC exchange format ({(allowedAttributes.Length != 0 ? string.Join(", ", allowedAttributes) : "none")}).", attribute);
 
@@ -238,19 +238,19 @@ internal static class ExchangeFormatValidator
             // When the owner has no entry in AttributeListRules, its entries are not checked at
             // all; an entry in a foreign namespace is reported even if its local name is allowed.
             if (AttributeListRules.TryGetValue(owner, out string[]? allowedEntries))
-                foreach (XElement xmlSequenceNode in element.Elements())
-                    if (xmlSequenceNode.Name.Namespace != ChartXmlWriter.Namespace || Array.IndexOf(allowedEntries, xmlSequenceNode.Name.LocalName) < 0)
-                        report($"<{xmlSequenceNode.Name.LocalName}> in the AttributeList of <{owner}> is not in the CFC exchange format ({string.Join(", ", allowedEntries)}) - TIA Portal ignores it.", xmlSequenceNode);
+                foreach (XElement entry in element.Elements())
+                    if (entry.Name.Namespace != ChartXmlWriter.Namespace || Array.IndexOf(allowedEntries, entry.Name.LocalName) < 0)
+                        report($"<{entry.Name.LocalName}> in the AttributeList of <{owner}> is not in the CFC exchange format ({string.Join(", ", allowedEntries)}) - TIA Portal ignores it.", entry);
             // Entries are leaf values, so they are never walked as elements, even when they have
             // children.
             return;
         }
 
         /* children: ObjectList/LinkList get their parent element; everything else recurses with its own name. */
-        string? text = name == "ObjectList" || name == "LinkList" ? (parentKey ?? "").Split('/')[0] + "/" + name : name;
+        string? childKey = name == "ObjectList" || name == "LinkList" ? (parentKey ?? "").Split('/')[0] + "/" + name : name;
         // Example: an ObjectList below the key "Program" passes down "Program/ObjectList"; a
         // LinkList nested in an ObjectList keyed "Program/ObjectList" would get
         // "Program/LinkList".
-        foreach (XElement item2 in element.Elements()) ValidateElement(item2, text, report);
+        foreach (XElement child in element.Elements()) ValidateElement(child, childKey, report);
     }
 }
