@@ -21,36 +21,36 @@ internal static class IdRenumberer
     /// </summary>
     internal static (IReadOnlyList<string> Dangling, int NextFreeId) RenumberIds(XElement root, int firstId = 1)
     {
-        Dictionary<string, string> old = new Dictionary<string, string>();
-        int num = firstId;
-        foreach (XElement sv in root.DescendantsAndSelf())
+        Dictionary<string, string> newIdByOld = new Dictionary<string, string>();
+        int nextId = firstId;
+        foreach (XElement element in root.DescendantsAndSelf())
         {
-            XAttribute? xAttribute = sv.Attribute("ID");
-            if (xAttribute == null) continue;
+            XAttribute? id = element.Attribute("ID");
+            if (id == null) continue;
             // Every ID attribute takes a number, duplicates included, so the numbers stay
             // consecutive in document order.
-            string value2 = (num++).ToString(CultureInfo.InvariantCulture);
+            string newId = (nextId++).ToString(CultureInfo.InvariantCulture);
             // A duplicated old ID maps to the first new number, so its references follow the first
             // element that carried it.
-            if (!old.ContainsKey(xAttribute.Value)) old[xAttribute.Value] = value2;
-            xAttribute.Value = value2;
+            if (!newIdByOld.ContainsKey(id.Value)) newIdByOld[id.Value] = newId;
+            id.Value = newId;
         }
 
         List<string> dangling = [];
         foreach (XElement element in root.DescendantsAndSelf())
         {
-            XAttribute? xAttribute2 = element.Attribute("TargetID");
-            if (xAttribute2 == null) continue;
+            XAttribute? targetId = element.Attribute("TargetID");
+            if (targetId == null) continue;
             // Only one leading '#' is removed; every rewritten reference gets exactly one '#'
             // back.
-            string key = (xAttribute2.Value.StartsWith("#") ? xAttribute2.Value.Substring(1) : xAttribute2.Value);
-            if (old.TryGetValue(key, out var value2)) xAttribute2.Value = "#" + value2;
-            else dangling.Add(xAttribute2.Value);
+            string key = (targetId.Value.StartsWith("#") ? targetId.Value.Substring(1) : targetId.Value);
+            if (newIdByOld.TryGetValue(key, out var newId)) targetId.Value = "#" + newId;
+            else dangling.Add(targetId.Value);
         }
 
         // Dangling references keep their old text, so they can point to an ID that now belongs to
         // a different element.
-        return (dangling, num);
+        return (dangling, nextId);
     }
 
     /// <summary>
@@ -59,7 +59,7 @@ internal static class IdRenumberer
     /// </summary>
     internal static HashSet<string> CollectTargetIds(XElement root)
         => new HashSet<string>(root.DescendantsAndSelf()
-            .Select(static (XElement sv) => sv.Attribute("TargetID")?.Value)
-            .Where(static (string? sv) => sv != null)
-            .Select<string, string>(static (string sv) => sv.StartsWith("#") ? sv.Substring(1) : sv));
+            .Select(static (XElement element) => element.Attribute("TargetID")?.Value)
+            .Where(static (string? id) => id != null)
+            .Select<string, string>(static (string id) => id.StartsWith("#") ? id.Substring(1) : id));
 }
