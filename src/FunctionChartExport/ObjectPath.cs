@@ -49,15 +49,15 @@ internal sealed class ObjectPath
     internal static int CountSeparators(string path)
     {
         int result = 0;
-        bool flag = false;
+        bool quoted = false;
         // A null path counts as zero separators; an unmatched quote turns off counting for the
         // rest of the string.
         string text = path ?? "";
         for (int i = 0; i < text.Length; i++)
         {
             char c = text![i];
-            if (c == '"') flag = !flag;
-            else if (c == '/' && !flag) result++;
+            if (c == '"') quoted = !quoted;
+            else if (c == '/' && !quoted) result++;
         }
         return result;
     }
@@ -69,7 +69,7 @@ internal sealed class ObjectPath
     internal string Format() => this.ContainerPath() + "/" + QuoteIfNeeded(this.ObjectName()) + "." + string.Join(".", this.PropertyNames());
 
     /// <summary>Brings a path into its canonical form; anything that does not parse stays as given, trimmed.</summary>
-    internal static string Normalize(string? text) => TryParse(text, out ObjectPath as1) ? as1.Format() : (text ?? "").Trim();
+    internal static string Normalize(string? text) => TryParse(text, out ObjectPath parsed) ? parsed.Format() : (text ?? "").Trim();
 
     /// <summary>Parses a name into its components; <c>false</c> for anything that is not this syntax.</summary>
     internal static bool TryParse(string? text, out ObjectPath path)
@@ -78,43 +78,43 @@ internal sealed class ObjectPath
         // A path must start with '/' after trimming, otherwise parsing fails.
         string trimmed = (text ?? "").Trim();
         if (!trimmed.StartsWith("/", StringComparison.Ordinal)) return false;
-        List<string> list = [];
+        List<string> folders = [];
         StringBuilder currentSegment = new StringBuilder();
         bool quoted = false;
         bool wasQuoted = false;
-        List<(string Segment, bool WasQuoted)> list2 = [];
+        List<(string Segment, bool WasQuoted)> components = [];
         // Parsing starts after the leading '/'; quote marks are toggles and are not kept in the
         // folder names.
         for (int i = 1; i < trimmed.Length; i++)
         {
-            char c2 = trimmed[i];
-            if (c2 == '"')
+            char c = trimmed[i];
+            if (c == '"')
             {
                 quoted = !quoted;
                 wasQuoted = true;
             }
-            else if (c2 == '/' && !quoted)
+            else if (c == '/' && !quoted)
             {
-                list2.Add((currentSegment.ToString(), wasQuoted));
+                components.Add((currentSegment.ToString(), wasQuoted));
                 currentSegment.Clear();
                 wasQuoted = false;
             }
-            else currentSegment.Append(c2);
+            else currentSegment.Append(c);
         }
         // An unbalanced quote makes the whole path invalid.
         if (quoted) return false;
-        list2.Add((currentSegment.ToString(), wasQuoted));
+        components.Add((currentSegment.ToString(), wasQuoted));
         // At least one folder is required, and no folder may be empty, so "//x/a.b" and "/a.b" are
         // rejected; the last component may still be empty at this point.
-        if (list2.Count < 2 || list2.Take(list2.Count - 1).Any(static ((string Segment, bool WasQuoted) r) => r.Segment.Length == 0)) return false;
-        list.AddRange(list2.Take(list2.Count - 1).Select(static ((string Segment, bool WasQuoted) r) => r.Segment));
+        if (components.Count < 2 || components.Take(components.Count - 1).Any(static ((string Segment, bool WasQuoted) r) => r.Segment.Length == 0)) return false;
+        folders.AddRange(components.Take(components.Count - 1).Select(static ((string Segment, bool WasQuoted) r) => r.Segment));
         // The last component is split again from the raw text so that quotes still guard the dots;
         // example: "/F/\"a.b\".c" gives the name "a.b" and the property "c".
-        List<string> list3 = SplitUnquoted(LastSegment(trimmed), '.');
+        List<string> parts = SplitUnquoted(LastSegment(trimmed), '.');
         // An object name with no dotted part, or any empty dotted part, is rejected, so "/F/a" and
         // "/F/a..b" fail.
-        if (list3.Count < 2 || list3.Any(static (string sv) => sv.Length == 0)) return false;
-        path = new ObjectPath(list, list3[0], list3.Skip(1).ToList());
+        if (parts.Count < 2 || parts.Any(static (string part) => part.Length == 0)) return false;
+        path = new ObjectPath(folders, parts[0], parts.Skip(1).ToList());
         return true;
     }
 
@@ -137,13 +137,13 @@ internal sealed class ObjectPath
     {
         List<string> list = [];
         StringBuilder stringBuilder = new StringBuilder();
-        bool flag = false;
+        bool quoted = false;
         string text = value;
         for (int i = 0; i < text.Length; i++)
         {
             char c = text[i];
-            if (c == '"') flag = !flag;
-            else if (c == separator && !flag)
+            if (c == '"') quoted = !quoted;
+            else if (c == separator && !quoted)
             {
                 list.Add(stringBuilder!.ToString());
                 stringBuilder.Clear();
