@@ -36,11 +36,11 @@ namespace FunctionChartExport
         }
 
         // Resolves a TargetID reference ("#id") to the element that carries that ID.
-        private static System.Xml.Linq.XElement ResolveTarget(System.Collections.Generic.Dictionary<System.String, System.Xml.Linq.XElement> memberIds, System.Xml.Linq.XElement typeObject)
+        private static System.Xml.Linq.XElement ResolveTarget(System.Collections.Generic.Dictionary<System.String, System.Xml.Linq.XElement> memberIds, System.Xml.Linq.XElement reference)
         {
             // A missing or empty TargetID leaves an empty id, which resolves to null instead of
             // matching any key.
-            var id = ((System.String)typeObject?.Attribute("TargetID") ?? "").TrimStart('#');
+            var id = ((System.String)reference?.Attribute("TargetID") ?? "").TrimStart('#');
             return id.Length > 0 && memberIds.TryGetValue(id, out var member) ? member : null;
         }
 
@@ -76,17 +76,17 @@ namespace FunctionChartExport
             if (objectList == null) return;
             foreach (var partition in objectList.Element(ChartXmlWriter.Name("Partitions"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("CfcPartition")) ?? System.Linq.Enumerable.Empty<System.Xml.Linq.XElement>())
                 output[path + "|partition|" + (System.String)partition.Attribute("Name")] = "";
-            foreach (var var in objectList.Element(ChartXmlWriter.Name("VarDeclaration"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("VariableRoot")) ?? System.Linq.Enumerable.Empty<System.Xml.Linq.XElement>())
+            foreach (var block in objectList.Element(ChartXmlWriter.Name("VarDeclaration"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("VariableRoot")) ?? System.Linq.Enumerable.Empty<System.Xml.Linq.XElement>())
             {
-                var name = (System.String)var.Attribute("Name") ?? "";
-                var type = ResolveTarget(memberIds, var.Element(ChartXmlWriter.Name("LinkList"))?.Element(ChartXmlWriter.Name("TypeObject")));
+                var name = (System.String)block.Attribute("Name") ?? "";
+                var type = ResolveTarget(memberIds, block.Element(ChartXmlWriter.Name("LinkList"))?.Element(ChartXmlWriter.Name("TypeObject")));
                 var prefix = path + "|block|" + name;
                 output[prefix] = type == null ? "?" : type.Name.LocalName + " " + (System.String)type.Attribute("Name");
-                foreach (var (k, v) in ReadAttributes(var.Element(ChartXmlWriter.Name("AttributeList"))))
+                foreach (var (k, v) in ReadAttributes(block.Element(ChartXmlWriter.Name("AttributeList"))))
                 {
                     output[prefix + "|attr|" + k] = v;
                 }
-                foreach (var attr in var.Element(ChartXmlWriter.Name("ObjectList"))?.Elements() ?? System.Linq.Enumerable.Empty<System.Xml.Linq.XElement>())
+                foreach (var attr in block.Element(ChartXmlWriter.Name("ObjectList"))?.Elements() ?? System.Linq.Enumerable.Empty<System.Xml.Linq.XElement>())
                 {
                     // Pins are keyed by the block prefix, while connection endpoints use the
                     // slash/dot block path, so both sides of a connection name the same pin.
@@ -204,24 +204,24 @@ namespace FunctionChartExport
             }
         }
 
-        private static void AddElement(System.Collections.Generic.Dictionary<System.String, System.String> output, System.Collections.Generic.Dictionary<System.String, System.Xml.Linq.XElement> memberIds, System.Xml.Linq.XElement les, System.String me)
+        private static void AddElement(System.Collections.Generic.Dictionary<System.String, System.String> output, System.Collections.Generic.Dictionary<System.String, System.Xml.Linq.XElement> memberIds, System.Xml.Linq.XElement element, System.String prefix)
         {
-            var name = (System.String)les.Attribute("Name") ?? (System.String)les.Attribute("Lang");
-            var item = me + les.Name.LocalName + (name != null ? "[" + name + "]" : "");
-            var targetAttribute = les.Attribute("TargetID");
+            var name = (System.String)element.Attribute("Name") ?? (System.String)element.Attribute("Lang");
+            var item = prefix + element.Name.LocalName + (name != null ? "[" + name + "]" : "");
+            var targetAttribute = element.Attribute("TargetID");
             if (targetAttribute != null)
             {
-                var member = ResolveTarget(memberIds, les);
+                var member = ResolveTarget(memberIds, element);
                 // When the ID cannot be resolved, the raw TargetID is kept as the value so that a
                 // comparison still sees the reference.
                 output[item] = member == null ? targetAttribute.Value : member.Name.LocalName + " " + (System.String)member.Attribute("Name");
             }
-            var children = les.Elements().ToList();
+            var children = element.Elements().ToList();
             if (children.Count == 0)
             {
                 // For a leaf with a TargetID, the resolved target is already stored, and its inner
                 // text does not replace it.
-                if (targetAttribute == null) output[item] = les.Value.Trim();
+                if (targetAttribute == null) output[item] = element.Value.Trim();
                 return;
             }
             var seen = new System.Collections.Generic.Dictionary<System.String, System.Int32>(System.StringComparer.Ordinal);
