@@ -122,7 +122,7 @@ namespace FunctionChartExport
 
         /// <summary>The block names used by the given charts that are not among
         /// <paramref name="knownNames"/>, each name once.</summary>
-        internal static List<string> FindAffectedChartFiles(
+        internal static List<string> FindNewBlockTypes(
             IReadOnlyDictionary<ChartFile, IReadOnlyList<string>> references, IEnumerable<ChartFile> files, ISet<string> knownNames)
         {
             // Names are taken in the order of files, then of each chart's list; Distinct keeps the

@@ -364,7 +364,7 @@ namespace FunctionChartExport
             attributes.Add(created);
         }
 
-        internal static int? GetPageHeight(string pageSize)
+        internal static int? GetPageWidth(string pageSize)
         {
             switch (pageSize.ToUpperInvariant())
             {
@@ -401,7 +401,7 @@ namespace FunctionChartExport
             int rows = Math.Max(1, ReadInt("Rows", 1));
             // Each sheet row is 100 units high, e.g. Rows 6 allows y from 0 to 599.
             int height = rows * 100;
-            int? maxX = GetPageHeight(pageSize) - margin;
+            int? maxX = GetPageWidth(pageSize) - margin;
             var outside = new List<string>();
             foreach (XElement item in blocks.Concat(texts))
             {

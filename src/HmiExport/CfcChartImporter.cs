@@ -74,7 +74,7 @@ namespace HmiExport
             }
 
             List<ChartFile> orderedFiles = ChartFiles.LoadAll(files);
-            Dictionary<ChartFile, int> chartOrder = orderedFiles.ToDictionary(file => file, file => ElementChecks.CountElements(file));
+            Dictionary<ChartFile, int> chartOrder = orderedFiles.ToDictionary(file => file, file => ElementChecks.CountErrors(file));
             Dictionary<ChartFile, IReadOnlyList<string>> usedBlocksByChart = BlockTypeUpdates.CollectChangedUsages(orderedFiles, changedBlocks);
             // the blocks of the charts that use no changed block are checked (and compiled) right away
             ISet<string> usedBlockNames = AddChangedBlockProblems(
@@ -85,10 +85,10 @@ namespace HmiExport
                 FolderPath = file.GetChartGroup(),
                 FilePath = file.GetFullPath()
             });
-            // pendingCharts holds the files IsExportable rejects; the rest never get a status here
+            // pendingCharts holds the files IsRejected passes; the rest never get a status here
             // and are only reported through their file messages in Finish.
             List<ChartFile> pendingCharts = orderedFiles
-                .Where(file => !ElementChecks.IsExportable(file, sendLog, chartOrder[file])).ToList();
+                .Where(file => !ElementChecks.IsRejected(file, sendLog, chartOrder[file])).ToList();
 
             // A fresh folder per call keeps concurrent imports from sharing Data.xml or the zip;
             // the finally block removes it on every path, including the early returns.
@@ -190,7 +190,7 @@ namespace HmiExport
                     // After the changed blocks are compiled, charts that got an error from that
                     // check or now need a block type update leave the import list, while their
                     // status stays as set above; Finish turns it into the final outcome.
-                    toImport.RemoveAll(file => ElementChecks.IsExportable(file, sendLog, chartOrder[file])
+                    toImport.RemoveAll(file => ElementChecks.IsRejected(file, sendLog, chartOrder[file])
                         || BlockTypeUpdates.ApplyNeedsUpdateIssue(file, usedBlockNames));
                 }
 
@@ -205,8 +205,8 @@ namespace HmiExport
                 {
                     // NewBlockTypes covers only charts that went to the import and did not fail.
                     IEnumerable<ChartFile> importedNow = toImport.Where(file =>
-                        !ElementChecks.IsExportable(file, sendLog, chartOrder[file]) && chartInfos[file].Status != "failed");
-                    result.NewBlockTypes = BlockTypeUpdates.FindAffectedChartFiles(usedBlocksByChart, importedNow, otherTypesInDevice);
+                        !ElementChecks.IsRejected(file, sendLog, chartOrder[file]) && chartInfos[file].Status != "failed");
+                    result.NewBlockTypes = BlockTypeUpdates.FindNewBlockTypes(usedBlocksByChart, importedNow, otherTypesInDevice);
                 }
                 result.Success = true;
                 return Finish(result, chartInfos, stopwatch, sendLog
@@ -616,7 +616,7 @@ namespace HmiExport
                 info.FolderPath = file.GetChartGroup();
                 // The status is settled from the one set during the import, the file's errors and
                 // whether the file went to the import.
-                info.Status = ElementChecks.NormalizeName(info.Status, file.HasErrors(), sent != null && sent.Contains(file));
+                info.Status = ElementChecks.NormalizeStatus(info.Status, file.HasErrors(), sent != null && sent.Contains(file));
                 // File messages go before the TIA Portal issues, so checks of the file come first
                 // in the report.
                 info.Issues.InsertRange(0, file.GetMessages().Select(message => new CfcChartIssueInfo
