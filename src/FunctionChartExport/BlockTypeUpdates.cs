@@ -220,10 +220,9 @@ namespace FunctionChartExport
         /// <summary>The Function / FunctionBlock entries of the Blocktypes list of a chart document.</summary>
         private static IEnumerable<XElement> GetBlocktypeElements(XDocument document)
         {
-            var root = document.Root;
             // Any missing level of the path gives an empty sequence instead of null, so a document
             // without Blocktypes simply yields no block types.
-            return root?.Element(ChartXmlWriter.Name("FunctionChartsFolder"))?
+            return document.Root?.Element(ChartXmlWriter.Name("FunctionChartsFolder"))?
                 .Element(ChartXmlWriter.Name("ObjectList"))?
                 .Element(ChartXmlWriter.Name("Resource"))?
                 .Element(ChartXmlWriter.Name("ObjectList"))?

@@ -245,8 +245,7 @@ namespace FunctionChartExport
                 file.AddError("The chart has Type=\"" + type + "\" - only CFC charts (Type=\"Cfc\") are supported.", program);
             }
             bool moved;
-            string text2 = ResolveChartGroup(file.GetFullPath(), ChartExporter.GetFolderPath(program), out moved);
-            file.SetChartGroup(text2);
+            file.SetChartGroup(ResolveChartGroup(file.GetFullPath(), ChartExporter.GetFolderPath(program), out moved));
             // Rewriting FolderPath in the loaded document means anything that later reads this
             // document sees the group taken from the folders.
             if (moved)

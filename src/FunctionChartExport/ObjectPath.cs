@@ -138,10 +138,9 @@ internal sealed class ObjectPath
         List<string> list = [];
         StringBuilder stringBuilder = new StringBuilder();
         bool quoted = false;
-        string text = value;
-        for (int i = 0; i < text.Length; i++)
+        for (int i = 0; i < value.Length; i++)
         {
-            char c = text[i];
+            char c = value[i];
             if (c == '"') quoted = !quoted;
             else if (c == separator && !quoted)
             {
