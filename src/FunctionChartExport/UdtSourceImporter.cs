@@ -119,7 +119,7 @@ namespace FunctionChartExport
                 }
                 
                 // A subtree's own external source group takes precedence over the PLC's.
-                var sourceComposition = ((PlcExternalSourceGroup)(importOptions.GetSubtreePlcExternalSourceGroup() ?? plc.ExternalSourceGroup)).ExternalSources;
+                var sourceComposition = (importOptions.GetSubtreePlcExternalSourceGroup() ?? plc.ExternalSourceGroup).ExternalSources;
                 // Any source with the same base name is removed first so the new one can be
                 // created under that name.
                 var existing_source = sourceComposition.Find(fileBaseName);
