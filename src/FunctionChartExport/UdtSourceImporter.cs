@@ -122,12 +122,12 @@ namespace FunctionChartExport
                 var sourceComposition = (importOptions.GetSubtreePlcExternalSourceGroup() ?? plc.ExternalSourceGroup).ExternalSources;
                 // Any source with the same base name is removed first so the new one can be
                 // created under that name.
-                var existing_source = sourceComposition.Find(fileBaseName);
+                var existingSource = sourceComposition.Find(fileBaseName);
 
                 // Delete existing source if it exists
-                if (existing_source != null)
+                if (existingSource != null)
                 {
-                    existing_source.Delete();
+                    existingSource.Delete();
                 }
 
                 var createdSource = sourceComposition.CreateFromFile(fileBaseName, sourceFilePath);
