@@ -37,21 +37,21 @@ namespace FunctionChartExport
             {
                 var fileInfo = new FileInfo(importPath);
 
-                var taoGroup = plcSoftware.TechnologicalObjectGroup;
-                if (taoGroup == null)
+                var technologyGroup = plcSoftware.TechnologicalObjectGroup;
+                if (technologyGroup == null)
                 {
                     const string errMsg = "Technology objects group not found in PLC software";
                     messages.Add(ExportMessage.Error(fileName, "TechnologyObject", errMsg, null, importPath));
                     return new { Success = false, Error = errMsg, FilePath = importPath, Messages = messages };
                 }
 
-                string tagName = BlockNameIndex.ReadXmlElementName(importPath, "SW.TechnologicalObjects.")
+                string objectName = BlockNameIndex.ReadXmlElementName(importPath, "SW.TechnologicalObjects.")
                                  ?? Path.GetFileNameWithoutExtension(importPath);
-                var (existing, existingGroup) = FindTechnologicalObject(taoGroup, tagName);
+                var (existing, existingGroup) = FindTechnologicalObject(technologyGroup, objectName);
 
                 if (ExistenceRules.IsOverwriteAllowed(existing != null, options.Overwrite))
                 {
-                    messages.Add(ExportMessage.Info(fileName, "TechnologyObject", ExistenceRules.BuildExistsMessage("Technology object", tagName)));
+                    messages.Add(ExportMessage.Info(fileName, "TechnologyObject", ExistenceRules.BuildExistsMessage("Technology object", objectName)));
                     return new { Success = true, Skipped = true, FilePath = importPath, Messages = messages };
                 }
 
@@ -65,16 +65,16 @@ namespace FunctionChartExport
                         if (FileComparer.IsEquivalent(importPath, snapshot, null))
                         {
                             messages.Add(ExportMessage.Info(fileName, "TechnologyObject",
-                                $"Technology object '{tagName}' is identical - skipped"));
+                                $"Technology object '{objectName}' is identical - skipped"));
                             return new { Success = true, Skipped = true, FilePath = importPath, Messages = messages };
                         }
                         messages.Add(ExportMessage.Info(fileName, "TechnologyObject",
-                            $"Technology object '{tagName}' differs - it will be replaced"));
+                            $"Technology object '{objectName}' differs - it will be replaced"));
                     }
                     catch (Exception ex)
                     {
                         messages.Add(ExportMessage.Warning(fileName, "TechnologyObject",
-                            $"Technology object '{tagName}' exists but comparison failed ({ex.Message}) - skipping", null, null));
+                            $"Technology object '{objectName}' exists but comparison failed ({ex.Message}) - skipping", null, null));
                         return new { Success = true, Skipped = true, FilePath = importPath, Messages = messages };
                     }
                     finally
@@ -85,7 +85,7 @@ namespace FunctionChartExport
 
                 // An existing object is replaced in the group it was found in;
                 // otherwise the group is taken from the import path.
-                var destinationGroup = existingGroup ?? GetOrCreateGroupFromPath(taoGroup, importPath);
+                var destinationGroup = existingGroup ?? GetOrCreateGroupFromPath(technologyGroup, importPath);
 
                 var importOptions = options.Overwrite ? Siemens.Engineering.ImportOptions.Override : Siemens.Engineering.ImportOptions.None;
                 try
@@ -97,7 +97,7 @@ namespace FunctionChartExport
                     // TIA's own reason tells the user why the file was rejected.
                     string exDetail = ExceptionFormatter.Format(ex);
                     string errMsg = $"TIA Portal rejected {fileName}: {CompileMessageFormatter.FormatMessage(exDetail)} - nothing was imported"
-                        + (existing != null ? $", technology object '{tagName}' in TIA Portal is unchanged" : "");
+                        + (existing != null ? $", technology object '{objectName}' in TIA Portal is unchanged" : "");
                     messages.Add(ExportMessage.Error(fileName, "TechnologyObject", errMsg, exDetail, importPath));
                     return new { Success = false, Error = errMsg, FilePath = importPath, Messages = messages };
                 }
@@ -124,7 +124,7 @@ namespace FunctionChartExport
         /// Finds a technology object by name recursively across the group and all subgroups.
         /// Returns the object and the group it lives in, or null values when absent.
         /// </summary>
-        private static (TechnologicalInstanceDB object_, TechnologicalInstanceDBGroup group) FindTechnologicalObject(
+        private static (TechnologicalInstanceDB technologyObject, TechnologicalInstanceDBGroup group) FindTechnologicalObject(
             TechnologicalInstanceDBGroup group, string name)
         {
             var existing = group.TechnologicalObjects
@@ -134,7 +134,7 @@ namespace FunctionChartExport
             foreach (var subGroup in group.Groups)
             {
                 var result = FindTechnologicalObject(subGroup, name);
-                if (result.object_ != null) return result;
+                if (result.technologyObject != null) return result;
             }
 
             return (null, null);
