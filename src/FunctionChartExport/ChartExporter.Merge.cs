@@ -107,9 +107,9 @@ namespace FunctionChartExport
                 var runSequence = Items(resource?.Element(ChartXmlWriter.Name("RunSequence"))).FirstOrDefault(e => (string)e.Attribute("Name") == file.GetChartName());
                 // The program and its run sequence are retargeted to the kept shared elements too;
                 // shared elements were retargeted as they were merged.
-                foreach (var did in program.DescendantsAndSelf().Concat(runSequence?.DescendantsAndSelf() ?? Enumerable.Empty<XElement>()))
+                foreach (var element in program.DescendantsAndSelf().Concat(runSequence?.DescendantsAndSelf() ?? Enumerable.Empty<XElement>()))
                 {
-                    var targetId = did.Attribute("TargetID");
+                    var targetId = element.Attribute("TargetID");
                     if (targetId != null && newIdByOriginal.TryGetValue(targetId.Value.TrimStart('#'), out var remapped))
                         targetId.Value = "#" + remapped;
                 }
