@@ -282,7 +282,7 @@ namespace FunctionChartExport
         /// <summary>
         /// Puts every block and text without a partition onto the given partition.
         /// </summary>
-        private static void PlaceOnPartition(ChartContext node, IEnumerable<XElement> objects, IEnumerable<XElement> texts, string run)
+        private static void PlaceOnPartition(ChartContext node, IEnumerable<XElement> objects, IEnumerable<XElement> texts, string partition)
         {
             var used = new List<string>();
             XElement firstBlock = null;
@@ -296,21 +296,21 @@ namespace FunctionChartExport
                         placement = new XElement(ChartXmlWriter.Name("AttributeList"));
                         block.AddFirst(placement);
                     }
-                    SetAttributeElement(placement, "Partition", run);
+                    SetAttributeElement(placement, "Partition", partition);
                     used.Add(block.Name == ChartXmlWriter.Name("TextBlock") ? "a text" : (string)block.Attribute("Name") ?? "a block");
                     firstBlock = firstBlock ?? block;
                 }
             }
             if (used.Count > 0)
             {
-                node.ChartFile.AddWarning("Chart " + node.ChartPath.TrimStart('/') + ": " + BlockTypeUpdates.JoinNames(used) + " had no partition - put on partition " + run + " (without one TIA Portal cancels the whole import).", firstBlock);
+                node.ChartFile.AddWarning("Chart " + node.ChartPath.TrimStart('/') + ": " + BlockTypeUpdates.JoinNames(used) + " had no partition - put on partition " + partition + " (without one TIA Portal cancels the whole import).", firstBlock);
             }
         }
 
         /// <summary>
         /// Gives every nested chart a partition and a position where it has none.
         /// </summary>
-        private static void PlaceNestedCharts(ChartContext node, List<XElement> programs, string run)
+        private static void PlaceNestedCharts(ChartContext node, List<XElement> programs, string partition)
         {
             foreach (XElement program in programs)
             {
@@ -324,8 +324,8 @@ namespace FunctionChartExport
                 var took = new List<string>();
                 if (string.IsNullOrWhiteSpace((string)placement.Element(ChartXmlWriter.Name("Partition"))))
                 {
-                    SetAttributeElement(placement, "Partition", run);
-                    took.Add("partition " + run);
+                    SetAttributeElement(placement, "Partition", partition);
+                    took.Add("partition " + partition);
                 }
                 if (placement.Element(ChartXmlWriter.Name("LocationX")) == null)
                 {
@@ -597,10 +597,10 @@ namespace FunctionChartExport
         {
             string path = chart.ChartPath.TrimStart('/');
             XElement sequence = objectList.Element(ChartXmlWriter.Name("Sequence"));
-            var charts = vars.Where(v => !string.IsNullOrEmpty((string)v.Attribute("Name"))).ToList();
+            var blocks = vars.Where(v => !string.IsNullOrEmpty((string)v.Attribute("Name"))).ToList();
             List<XElement> programs = objectList.Element(ChartXmlWriter.Name("NestedPrograms"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("Program")).Where(p => !string.IsNullOrEmpty((string)p.Attribute("Name"))).ToList();
             programs = programs ?? new List<XElement>();
-            List<XElement> runnable = charts.Concat(programs).ToList();
+            List<XElement> runnable = blocks.Concat(programs).ToList();
             if (sequence == null)
             {
                 // With nothing runnable, no empty Sequence is created.
@@ -628,14 +628,14 @@ namespace FunctionChartExport
                 {
                     // A ProgramInclusion must name a nested chart; a block of the same name does
                     // not count.
-                    XElement variable = programs.FirstOrDefault(p => (string)p.Attribute("Name") == name);
-                    if (variable == null)
+                    XElement program = programs.FirstOrDefault(p => (string)p.Attribute("Name") == name);
+                    if (program == null)
                     {
                         chart.ChartFile.AddError("Chart " + path + ": the run order (Sequence) includes " + name + ", which is not a nested chart of the chart.", entry);
                     }
                     else
                     {
-                        LinkProgramInclusion(entry, variable, ids);
+                        LinkProgramInclusion(entry, program, ids);
                     }
                 }
                 else if (!chart.BlockElements.ContainsKey(name))
@@ -1263,10 +1263,10 @@ namespace FunctionChartExport
                     member = new XElement(ChartXmlWriter.Name("VariableMember"), new XAttribute("Name", segment), new XAttribute("ID", ids.NextId()));
                     // New members go before the first element that is not a VariableMember, so all
                     // members stay ahead of the assignments.
-                    XElement offset = pool.Elements().FirstOrDefault(e => e.Name != ChartXmlWriter.Name("VariableMember"));
-                    if (offset != null)
+                    XElement firstOther = pool.Elements().FirstOrDefault(e => e.Name != ChartXmlWriter.Name("VariableMember"));
+                    if (firstOther != null)
                     {
-                        offset.AddBeforeSelf(member);
+                        firstOther.AddBeforeSelf(member);
                     }
                     else
                     {
