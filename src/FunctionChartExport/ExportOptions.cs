@@ -67,9 +67,9 @@ namespace FunctionChartExport {
 			// MemberwiseClone copies every field, including IsDirty and the string references, so
 			// the copy starts with the same flag values as this instance. All fields are bools or
 			// strings, so later changes to the copy never reach the original.
-			ExportOptions tmp = (ExportOptions)MemberwiseClone();
-			tmp.Format = format;
-			return tmp;
+			ExportOptions copy = (ExportOptions)MemberwiseClone();
+			copy.Format = format;
+			return copy;
 		}
 	}
 }
