@@ -15,7 +15,7 @@ internal static class ZipPackageComparer
 {
     private const string CorePropertiesFolder = "package/services/metadata/core-properties/";
 
-    internal static PackageReplaceResult CompareFiles(string candidatePath, string targetPath)
+    internal static PackageReplaceResult ReplaceIfChanged(string candidatePath, string targetPath)
     {
         // There is nothing to compare against, so the candidate is moved into place directly.
         if (!File.Exists(targetPath))
