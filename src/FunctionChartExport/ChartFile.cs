@@ -119,10 +119,10 @@ namespace FunctionChartExport
         }
         internal static int LineOf(XObject node)
         {
-            IXmlLineInfo xmlLineInfo = node as IXmlLineInfo;
+            IXmlLineInfo lineInfo = node as IXmlLineInfo;
             // Nodes without line info, and a null node, give 0, which ToString leaves out of the
             // message.
-            return ((xmlLineInfo == null) || (!xmlLineInfo.HasLineInfo())) ? 0 : xmlLineInfo.LineNumber;
+            return ((lineInfo == null) || (!lineInfo.HasLineInfo())) ? 0 : lineInfo.LineNumber;
         }
 
         private readonly string fullPath;

@@ -103,10 +103,10 @@ namespace FunctionChartExport
             // when its parent's ProgramInclusion is pointed at that Sequence's first entry.
             foreach (var node in byName.Values.OrderByDescending(n => ObjectPath.CountSeparators(n.ChartPath)))
             {
-                var csv = node.ChartElement.Element(ChartXmlWriter.Name("ObjectList"));
-                List<XElement> vars = csv.Element(ChartXmlWriter.Name("VarDeclaration"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("VariableRoot")).ToList();
+                var objectList = node.ChartElement.Element(ChartXmlWriter.Name("ObjectList"));
+                List<XElement> vars = objectList.Element(ChartXmlWriter.Name("VarDeclaration"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("VariableRoot")).ToList();
                 vars = vars ?? new List<XElement>();
-                CheckSequence(node, csv, vars, nextId[node.ChartFile]);
+                CheckSequence(node, objectList, vars, nextId[node.ChartFile]);
             }
 
             foreach (KeyValuePair<ChartFile, int> entry in repointed.Where(e => e.Value > 0))
@@ -158,15 +158,15 @@ namespace FunctionChartExport
                 // Block types without an ID cannot be linked by a TypeObject, so they are skipped.
                 if (id != null)
                 {
-                    var head = new BlockType
+                    var type = new BlockType
                     {
                         Kind = block.Name.LocalName,
                         DisplayName = (string)block.Attribute("Name") ?? "",
                         HasInstructionCategory = block.Element(ChartXmlWriter.Name("AttributeList"))?.Element(ChartXmlWriter.Name("InstructionCategory")) != null,
                     };
                     var io = block.Element(ChartXmlWriter.Name("ObjectList"))?.Element(ChartXmlWriter.Name("IOVarDeclaration"))?.Element(ChartXmlWriter.Name("ObjectList"));
-                    ReadPins(io, head.Pins);
-                    types[id] = head;
+                    ReadPins(io, type.Pins);
+                    types[id] = type;
                 }
             }
 
@@ -181,15 +181,15 @@ namespace FunctionChartExport
             }
             foreach (XElement pin in objectList.Elements(ChartXmlWriter.Name("IOVariable")))
             {
-                var head = new PinDefinition
+                var definition = new PinDefinition
                 {
                     Name = (string)pin.Attribute("Name") ?? "",
                     SectionType = (string)pin.Element(ChartXmlWriter.Name("AttributeList"))?.Element(ChartXmlWriter.Name("SectionType")) ?? "",
                     DataType = (string)pin.Element(ChartXmlWriter.Name("AttributeList"))?.Element(ChartXmlWriter.Name("DataType")) ?? "",
                 };
-                ReadPins(pin.Element(ChartXmlWriter.Name("ObjectList")), head.Members);
+                ReadPins(pin.Element(ChartXmlWriter.Name("ObjectList")), definition.Members);
                 // A later pin with the same name replaces the earlier one.
-                into[head.Name] = head;
+                into[definition.Name] = definition;
             }
         }
 
