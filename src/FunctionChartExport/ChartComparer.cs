@@ -20,15 +20,15 @@ namespace FunctionChartExport
             if (root == null) return output;
             // When several elements share an ID, only the first in document order is used for
             // references.
-            var memberIds = source.Root.DescendantsAndSelf()
+            var elementsById = source.Root.DescendantsAndSelf()
                 .Where(element => element.Attribute("ID") != null)
                 .GroupBy(element => (System.String)element.Attribute("ID"), System.StringComparer.Ordinal)
                 .ToDictionary(group => group.Key, group => group.First(), System.StringComparer.Ordinal);
             var name = (System.String)root.Attribute("Name") ?? "";
-            AddProgram(output, memberIds, root, ObjectPath.JoinPath(new[] { name }));
+            AddProgram(output, elementsById, root, ObjectPath.JoinPath(new[] { name }));
             var runStatement = source.Root.Element(ChartXmlWriter.Name("FunctionChartsFolder"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Element(ChartXmlWriter.Name("Resource"))?.Element(ChartXmlWriter.Name("ObjectList"))?
                 .Element(ChartXmlWriter.Name("RunSequence"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("Statement")).FirstOrDefault(statement => (System.String)statement.Attribute("Name") == name);
-            var task = ResolveTarget(memberIds, runStatement?.Element(ChartXmlWriter.Name("LinkList"))?.Element(ChartXmlWriter.Name("AssociatedTask")));
+            var task = ResolveTarget(elementsById, runStatement?.Element(ChartXmlWriter.Name("LinkList"))?.Element(ChartXmlWriter.Name("AssociatedTask")));
             // The task key uses the same path as the program itself, so it is reported as "chart
             // X: task".
             if (task != null) output[ObjectPath.JoinPath(new[] { name }) + "|task"] = (System.String)task.Attribute("Name") ?? "";
@@ -36,12 +36,12 @@ namespace FunctionChartExport
         }
 
         // Resolves a TargetID reference ("#id") to the element that carries that ID.
-        private static System.Xml.Linq.XElement ResolveTarget(System.Collections.Generic.Dictionary<System.String, System.Xml.Linq.XElement> memberIds, System.Xml.Linq.XElement reference)
+        private static System.Xml.Linq.XElement ResolveTarget(System.Collections.Generic.Dictionary<System.String, System.Xml.Linq.XElement> elementsById, System.Xml.Linq.XElement reference)
         {
             // A missing or empty TargetID leaves an empty id, which resolves to null instead of
             // matching any key.
             var id = ((System.String)reference?.Attribute("TargetID") ?? "").TrimStart('#');
-            return id.Length > 0 && memberIds.TryGetValue(id, out var member) ? member : null;
+            return id.Length > 0 && elementsById.TryGetValue(id, out var member) ? member : null;
         }
 
         private static System.Collections.Generic.IEnumerable<(System.String, System.String)> ReadAttributes(System.Xml.Linq.XElement e)
@@ -66,7 +66,7 @@ namespace FunctionChartExport
             }
         }
 
-        private static void AddProgram(System.Collections.Generic.Dictionary<System.String, System.String> output, System.Collections.Generic.Dictionary<System.String, System.Xml.Linq.XElement> memberIds, System.Xml.Linq.XElement program, System.String path)
+        private static void AddProgram(System.Collections.Generic.Dictionary<System.String, System.String> output, System.Collections.Generic.Dictionary<System.String, System.Xml.Linq.XElement> elementsById, System.Xml.Linq.XElement program, System.String path)
         {
             foreach (var (k, v) in ReadAttributes(program.Element(ChartXmlWriter.Name("AttributeList"))))
             {
@@ -79,7 +79,7 @@ namespace FunctionChartExport
             foreach (var block in objectList.Element(ChartXmlWriter.Name("VarDeclaration"))?.Element(ChartXmlWriter.Name("ObjectList"))?.Elements(ChartXmlWriter.Name("VariableRoot")) ?? System.Linq.Enumerable.Empty<System.Xml.Linq.XElement>())
             {
                 var name = (System.String)block.Attribute("Name") ?? "";
-                var type = ResolveTarget(memberIds, block.Element(ChartXmlWriter.Name("LinkList"))?.Element(ChartXmlWriter.Name("TypeObject")));
+                var type = ResolveTarget(elementsById, block.Element(ChartXmlWriter.Name("LinkList"))?.Element(ChartXmlWriter.Name("TypeObject")));
                 var prefix = path + "|block|" + name;
                 output[prefix] = type == null ? "?" : type.Name.LocalName + " " + (System.String)type.Attribute("Name");
                 foreach (var (k, v) in ReadAttributes(block.Element(ChartXmlWriter.Name("AttributeList"))))
@@ -91,7 +91,7 @@ namespace FunctionChartExport
                     // Pins are keyed by the block prefix, while connection endpoints use the
                     // slash/dot block path, so both sides of a connection name the same pin.
                     if (attr.Name == ChartXmlWriter.Name("VariableMember")) AddPin(output, attr, prefix, path + "/" + ObjectPath.QuoteIfNeeded(name) + ".", "");
-                    else AddElement(output, memberIds, attr, prefix + "|x|");
+                    else AddElement(output, elementsById, attr, prefix + "|x|");
                 }
             }
             foreach (var ioDeclaration in objectList.Elements(ChartXmlWriter.Name("IOVarDeclaration")).Where(element => (System.String)element.Attribute("Type") == "Program"))
@@ -135,7 +135,7 @@ namespace FunctionChartExport
                 // The nested marker is stored under the parent path, so an added or removed child
                 // chart is reported once, in addition to its own entries.
                 output[path + "|nested|" + (System.String)child.Attribute("Name")] = "";
-                AddProgram(output, memberIds, child, childPath);
+                AddProgram(output, elementsById, child, childPath);
             }
         }
 
@@ -204,14 +204,14 @@ namespace FunctionChartExport
             }
         }
 
-        private static void AddElement(System.Collections.Generic.Dictionary<System.String, System.String> output, System.Collections.Generic.Dictionary<System.String, System.Xml.Linq.XElement> memberIds, System.Xml.Linq.XElement element, System.String prefix)
+        private static void AddElement(System.Collections.Generic.Dictionary<System.String, System.String> output, System.Collections.Generic.Dictionary<System.String, System.Xml.Linq.XElement> elementsById, System.Xml.Linq.XElement element, System.String prefix)
         {
             var name = (System.String)element.Attribute("Name") ?? (System.String)element.Attribute("Lang");
             var item = prefix + element.Name.LocalName + (name != null ? "[" + name + "]" : "");
             var targetAttribute = element.Attribute("TargetID");
             if (targetAttribute != null)
             {
-                var member = ResolveTarget(memberIds, element);
+                var member = ResolveTarget(elementsById, element);
                 // When the ID cannot be resolved, the raw TargetID is kept as the value so that a
                 // comparison still sees the reference.
                 output[item] = member == null ? targetAttribute.Value : member.Name.LocalName + " " + (System.String)member.Attribute("Name");
@@ -235,9 +235,9 @@ namespace FunctionChartExport
                     // Repeated unnamed children get their occurrence number in the path ("/2:",
                     // "/3:"), so a second sibling does not overwrite the first. The first
                     // occurrence keeps the plain path.
-                    if (seen[child.Name.LocalName] > 1) { AddElement(output, memberIds, child, item + "/" + seen[child.Name.LocalName] + ":"); continue; }
+                    if (seen[child.Name.LocalName] > 1) { AddElement(output, elementsById, child, item + "/" + seen[child.Name.LocalName] + ":"); continue; }
                 }
-                AddElement(output, memberIds, child, item + "/");
+                AddElement(output, elementsById, child, item + "/");
             }
         }
 
