@@ -38,23 +38,23 @@ namespace FunctionChartExport
 
             // checkPlc runs after loading but before the per-chart results are built, so errors it
             // adds to a chart show up in its status and issues below.
-            var decodedCharts = ChartFiles.LoadAll(files);
+            var charts = ChartFiles.LoadAll(files);
             // With a checkPlc the note is not reported; the callback decides what to say about the
             // PLC.
             if (checkPlc != null)
-                checkPlc(decodedCharts, result);
+                checkPlc(charts, result);
             else if (note != null)
                 result.Messages.Add(ExportMessage.Info("CFC", CfcChartLabel, note));
 
-            foreach (var fc in decodedCharts)
+            foreach (var file in charts)
             {
                 var info = new CfcChartImportInfo
                 {
-                    Name = fc.GetChartName().Length > 0 ? fc.GetChartName() : Path.GetFileName(fc.GetFullPath()),
-                    FolderPath = fc.GetChartGroup(),
-                    FilePath = fc.GetFullPath(),
-                    Status = fc.HasErrors() ? "invalid" : "valid",
-                    Issues = fc.GetMessages().Select(i => new CfcChartIssueInfo
+                    Name = file.GetChartName().Length > 0 ? file.GetChartName() : Path.GetFileName(file.GetFullPath()),
+                    FolderPath = file.GetChartGroup(),
+                    FilePath = file.GetFullPath(),
+                    Status = file.HasErrors() ? "invalid" : "valid",
+                    Issues = file.GetMessages().Select(i => new CfcChartIssueInfo
                     {
                         Severity = i.GetSeverity(),
                         Message = i.GetText(),
@@ -69,8 +69,8 @@ namespace FunctionChartExport
                     var message = (issue.Line > 0 ? $"line {issue.Line}: " : "") + issue.Message;
                     // Any severity other than "error" or "info" is reported as a warning.
                     result.Messages.Add(issue.Severity == "error"
-                        ? ExportMessage.Error(info.Name, CfcChartLabel, message, null, fc.GetFullPath())
-                        : ExportMessage.Warning(info.Name, CfcChartLabel, message, null, fc.GetFullPath()));
+                        ? ExportMessage.Error(info.Name, CfcChartLabel, message, null, file.GetFullPath())
+                        : ExportMessage.Warning(info.Name, CfcChartLabel, message, null, file.GetFullPath()));
                 }
             }
 
