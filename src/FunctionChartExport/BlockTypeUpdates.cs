@@ -97,9 +97,9 @@ namespace FunctionChartExport
             // Names from all documents go into one set; a name used by any program element of any
             // document is included.
             foreach (var document in documents)
-                foreach (var root in ChartExporter.SelectProgramElements(document))
-                    foreach (var key in FindUsedBlockTypes(document, root))
-                        result.Add(key.Key);
+                foreach (var program in ChartExporter.SelectProgramElements(document))
+                    foreach (var blockType in FindUsedBlockTypes(document, program))
+                        result.Add(blockType.Key);
             return result;
         }
 
@@ -108,9 +108,9 @@ namespace FunctionChartExport
         internal static bool ApplyPendingMessage(ChartFile file, IReadOnlyDictionary<ChartFile, IReadOnlyList<string>> pending, ISet<string> blockTypes)
         {
             // A chart without pending names is left unmarked and reports false.
-            if (!pending.TryGetValue(file, out var descriptions))
+            if (!pending.TryGetValue(file, out var names))
                 return false;
-            var usedKeys = descriptions
+            var usedKeys = names
                 .Where(blockTypes.Contains)
                 .ToList();
             // Pending names outside blockTypes add no error, so the chart stays exported.
