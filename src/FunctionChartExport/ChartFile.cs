@@ -161,15 +161,15 @@ namespace FunctionChartExport
         /// <summary>Reads the chart files, validates each loaded one and runs the checks across all files.</summary>
         internal static List<ChartFile> LoadAll(IEnumerable<string> paths)
         {
-            List<ChartFile> list = Enumerable.ToList<ChartFile>(Enumerable.Select<string, ChartFile>(paths, LoadChart));
+            List<ChartFile> files = Enumerable.ToList<ChartFile>(Enumerable.Select<string, ChartFile>(paths, LoadChart));
             // Only loaded files are validated. ImportCharts then receives every file, including
             // ones that failed to load.
-            foreach (ChartFile item in Enumerable.Where<ChartFile>(list, file => file.Document != null))
+            foreach (ChartFile item in Enumerable.Where<ChartFile>(files, file => file.Document != null))
             {
                 ExchangeFormatValidator.Validate(item);
             }
-            ChartFileImporter.ImportCharts(list);
-            return list;
+            ChartFileImporter.ImportCharts(files);
+            return files;
         }
 
         /// <summary>The message for a file that does not parse as XML - naming the malformed spot.</summary>
