@@ -25,7 +25,7 @@ namespace FunctionChartExport
             // TargetIDs may carry a leading '#'; it is stripped so they compare equal to the plain
             // ID attributes of the Blocktypes entries.
             var targetIds = new HashSet<string>(
-                chart.Descendants(ChartXmlWriter.A("TypeObject"))
+                chart.Descendants(ChartXmlWriter.Name("TypeObject"))
                     .Select(t => ((string)t.Attribute("TargetID") ?? "").TrimStart('#')),
                 StringComparer.Ordinal);
 
@@ -39,7 +39,7 @@ namespace FunctionChartExport
                     continue;
                 // Entries with an InstructionCategory attribute are skipped, so they are never
                 // reported as needing a block type update.
-                if (element.Element(ChartXmlWriter.A("AttributeList"))?.Element(ChartXmlWriter.A("InstructionCategory")) != null)
+                if (element.Element(ChartXmlWriter.Name("AttributeList"))?.Element(ChartXmlWriter.Name("InstructionCategory")) != null)
                     continue;
                 var key = (string)element.Attribute("Name") ?? "";
                 // An entry without a name is dropped, and seen.Add keeps only the first entry of a
@@ -97,9 +97,9 @@ namespace FunctionChartExport
             // Names from all documents go into one set; a name used by any program element of any
             // document is included.
             foreach (var document in documents)
-                foreach (var root in ChartExporter.SelectProgramElements(document))
-                    foreach (var key in FindUsedBlockTypes(document, root))
-                        result.Add(key.Key);
+                foreach (var program in ChartExporter.SelectProgramElements(document))
+                    foreach (var blockType in FindUsedBlockTypes(document, program))
+                        result.Add(blockType.Key);
             return result;
         }
 
@@ -108,9 +108,9 @@ namespace FunctionChartExport
         internal static bool ApplyPendingMessage(ChartFile file, IReadOnlyDictionary<ChartFile, IReadOnlyList<string>> pending, ISet<string> blockTypes)
         {
             // A chart without pending names is left unmarked and reports false.
-            if (!pending.TryGetValue(file, out var descriptions))
+            if (!pending.TryGetValue(file, out var names))
                 return false;
-            var usedKeys = descriptions
+            var usedKeys = names
                 .Where(blockTypes.Contains)
                 .ToList();
             // Pending names outside blockTypes add no error, so the chart stays exported.
@@ -122,7 +122,7 @@ namespace FunctionChartExport
 
         /// <summary>The block names used by the given charts that are not among
         /// <paramref name="knownNames"/>, each name once.</summary>
-        internal static List<string> FindAffectedChartFiles(
+        internal static List<string> FindNewBlockTypes(
             IReadOnlyDictionary<ChartFile, IReadOnlyList<string>> references, IEnumerable<ChartFile> files, ISet<string> knownNames)
         {
             // Names are taken in the order of files, then of each chart's list; Distinct keeps the
@@ -220,17 +220,16 @@ namespace FunctionChartExport
         /// <summary>The Function / FunctionBlock entries of the Blocktypes list of a chart document.</summary>
         private static IEnumerable<XElement> GetBlocktypeElements(XDocument document)
         {
-            var root = document.Root;
             // Any missing level of the path gives an empty sequence instead of null, so a document
             // without Blocktypes simply yields no block types.
-            return root?.Element(ChartXmlWriter.A("FunctionChartsFolder"))?
-                .Element(ChartXmlWriter.A("ObjectList"))?
-                .Element(ChartXmlWriter.A("Resource"))?
-                .Element(ChartXmlWriter.A("ObjectList"))?
-                .Element(ChartXmlWriter.A("Blocktypes"))?
-                .Element(ChartXmlWriter.A("ObjectList"))?
-                .Elements().Where(e => e.Name == ChartXmlWriter.A("Function")
-                                    || e.Name == ChartXmlWriter.A("FunctionBlock")) ?? Enumerable.Empty<XElement>();
+            return document.Root?.Element(ChartXmlWriter.Name("FunctionChartsFolder"))?
+                .Element(ChartXmlWriter.Name("ObjectList"))?
+                .Element(ChartXmlWriter.Name("Resource"))?
+                .Element(ChartXmlWriter.Name("ObjectList"))?
+                .Element(ChartXmlWriter.Name("Blocktypes"))?
+                .Element(ChartXmlWriter.Name("ObjectList"))?
+                .Elements().Where(e => e.Name == ChartXmlWriter.Name("Function")
+                                    || e.Name == ChartXmlWriter.Name("FunctionBlock")) ?? Enumerable.Empty<XElement>();
         }
 
         /// <summary>Diagnostic wording of a type update: 'type update', 'Typaktualisierung', 'typ-update'.</summary>
