@@ -273,8 +273,7 @@ namespace HmiExport
             string text = value ?? string.Empty;
             for (int i = 0; i < text.Length; i++)
             {
-                char character = text[i];
-                secureString.AppendChar(character);
+                secureString.AppendChar(text[i]);
             }
             secureString.MakeReadOnly();
             return secureString;
@@ -346,11 +345,9 @@ namespace HmiExport
 
             internal bool ReinitNotAllowed()
             {
-                ReinitOption? applied = appliedMode;
-                ReinitOption notAllowed = ReinitOption.NotAllowed;
                 // True only once a reinitialization prompt has been recorded with the NotAllowed
                 // mode.
-                return applied.GetValueOrDefault() == notAllowed && applied.HasValue;
+                return appliedMode.GetValueOrDefault() == ReinitOption.NotAllowed && appliedMode.HasValue;
             }
 
             internal object BuildResult()

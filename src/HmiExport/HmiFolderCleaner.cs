@@ -739,8 +739,7 @@ namespace HmiExport
                     object isDefault = engineeringObject.GetAttribute("IsDefault");
                     if (isDefault is bool)
                     {
-                        bool defaultValue = (bool)isDefault;
-                        return defaultValue;
+                        return (bool)isDefault;
                     }
                 }
             }

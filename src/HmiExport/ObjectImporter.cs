@@ -548,20 +548,19 @@ namespace HmiExport
                     // is then imported twice, and no node creates a new one.
                     found = ((existing.Count > 0) ? matcher.Find(dictionary) : null);
                 }
-                IEngineeringObject engineeringObject2 = found;
-                if (engineeringObject2 != null)
+                if (found != null)
                 {
-                    matched.Add(engineeringObject2);
-                    this.Import(engineeringObject2, dictionary, text, null, deleteMissing);
+                    matched.Add(found);
+                    this.Import(found, dictionary, text, null, deleteMissing);
                 }
                 else
                 {
-                    engineeringObject2 = this.CreateChild(engineeringComposition, creation, dictionary, text);
-                    if (engineeringObject2 != null)
+                    found = this.CreateChild(engineeringComposition, creation, dictionary, text);
+                    if (found != null)
                     {
                         // A freshly created child has no children of its own that could be absent
                         // from the file, so deleteMissing is passed as false.
-                        this.Import(engineeringObject2, dictionary, text, null, false);
+                        this.Import(found, dictionary, text, null, false);
                     }
                 }
             }
@@ -623,13 +622,12 @@ namespace HmiExport
             // An exact type match is preferred over a creation info whose type is a base of the
             // wanted type.
             EngineeringCreationInfo engineeringCreationInfo = ((creation != null) ? creation.FirstOrDefault((EngineeringCreationInfo _) => _.Type == type) : null) ?? ((creation != null) ? creation.FirstOrDefault((EngineeringCreationInfo _) => _.Type.IsAssignableFrom(type)) : null);
-            EngineeringCreationInfo engineeringCreationInfo2 = engineeringCreationInfo;
             List<KeyValuePair<string, object>> list = new List<KeyValuePair<string, object>>();
             try
             {
-                if (engineeringCreationInfo2 != null)
+                if (engineeringCreationInfo != null)
                 {
-                    using (IEnumerator<EngineeringCreationParameterInfo> enumerator = engineeringCreationInfo2.ParameterInfos.GetEnumerator())
+                    using (IEnumerator<EngineeringCreationParameterInfo> enumerator = engineeringCreationInfo.ParameterInfos.GetEnumerator())
                     {
                         while (enumerator.MoveNext())
                         {
@@ -675,7 +673,7 @@ namespace HmiExport
             {
                 // The failure message lists the expected parameters, and mandatory ones are marked
                 // with "!".
-                string text3 = (engineeringCreationInfo2 == null) ? " (no creation info for this type)" : (" (expects " + string.Join(", ", engineeringCreationInfo2.ParameterInfos.Select((EngineeringCreationParameterInfo _) => _.Name + (_.IsMandatory ? "!" : ""))) + ")");
+                string text3 = (engineeringCreationInfo == null) ? " (no creation info for this type)" : (" (expects " + string.Join(", ", engineeringCreationInfo.ParameterInfos.Select((EngineeringCreationParameterInfo _) => _.Name + (_.IsMandatory ? "!" : ""))) + ")");
                 this.AddFailure(path, "create " + type.Name, ex.Message + text3);
             }
             return null;

@@ -71,8 +71,8 @@ namespace HmiExport
                     // A missing or unparsable _unit.json gives null here. That ends up in the
                     // "Missing or invalid 'name'" result below.
                     JObject metadata = ReadUnitMetadata(unitFolder);
-                    string name = metadata?.GetValue("name")?.ToString();
-                    if (string.IsNullOrWhiteSpace(name))
+                    string unitName = metadata?.GetValue("name")?.ToString();
+                    if (string.IsNullOrWhiteSpace(unitName))
                     {
                         return (object)new
                         {
@@ -81,7 +81,6 @@ namespace HmiExport
                             messages = messages
                         };
                     }
-                    string unitName = name;
                     string kind = metadata?.GetValue("kind")?.ToString();
                     UnitLookup.UnitKind? unitKind = UnitLookup.ParseKind(kind);
                     string author = metadata?.GetValue("author")?.ToString();

@@ -44,12 +44,11 @@ namespace HmiExport
                 {
                     // A non-null error payload means the project, the device or its PLC software
                     // could not be resolved. In that case the payload is the whole result.
-                    var (resolvedSoftware, errorPayload) = ResolvePlcSoftware(currentProject, deviceName);
+                    var (plcSoftware, errorPayload) = ResolvePlcSoftware(currentProject, deviceName);
                     if (errorPayload != null)
                     {
                         return errorPayload;
                     }
-                    var plcSoftware = resolvedSoftware;
 
                     var technologyObjectGroup = plcSoftware.TechnologicalObjectGroup;
                     // A PLC without a technology object group is reported as a success with zero
