@@ -124,7 +124,7 @@ namespace HmiExport
                 // The block type names are collected only when some chart uses a changed block;
                 // otherwise an empty set keeps the later lookups cheap and false.
                 ISet<string> otherTypesInDevice = usedBlocksByChart.Count > 0
-                    ? BlockTypeUpdates.CollectBlockTypeNames(sent.Values) : (ISet<string>)new HashSet<string>(StringComparer.Ordinal);
+                    ? BlockTypeUpdates.CollectBlockTypeNames(sent.Values) : new HashSet<string>(StringComparer.Ordinal);
 
                 List<ChartFile> toImport = new List<ChartFile>();
                 List<ChartFile> chartsWithChangedBlocks = new List<ChartFile>();

@@ -275,7 +275,7 @@ namespace HmiExport
         /// </summary>
         private static string MakeFolder(string rootFolder, string typeName)
         {
-            return Path.Combine(Enumerable.Concat((IEnumerable<string>)new string[] { rootFolder }, ExportFormat.GetObjectType(typeName).FolderSegments).ToArray());
+            return Path.Combine(Enumerable.Concat(new string[] { rootFolder }, ExportFormat.GetObjectType(typeName).FolderSegments).ToArray());
         }
 
         /// <summary>

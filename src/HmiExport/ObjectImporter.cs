@@ -255,7 +255,7 @@ namespace HmiExport
             Dictionary<string, object> result = new Dictionary<string, object>(StringComparer.Ordinal);
             // Types listed in KnownDefects get no attribute read at all. Later comparisons then
             // fall back to reading single attributes.
-            if (OpennessDefects.IsDefectiveBlockType(((object)target).GetType().Name))
+            if (OpennessDefects.IsDefectiveBlockType(target.GetType().Name))
             {
                 return result;
             }
@@ -298,7 +298,7 @@ namespace HmiExport
             // A property of the .NET type is preferred only for names that are not engineering
             // attributes. Otherwise GetAttribute is tried first, and the property is used only as
             // a fallback when that throws. If neither exists, the original exception is rethrown.
-            PropertyInfo propertyInfo = infos.ContainsKey(name) ? null : EngineeringObjectReader.GetReadableProperties(((object)target).GetType()).FirstOrDefault((PropertyInfo _) => _.Name == name);
+            PropertyInfo propertyInfo = infos.ContainsKey(name) ? null : EngineeringObjectReader.GetReadableProperties(target.GetType()).FirstOrDefault((PropertyInfo _) => _.Name == name);
             if (propertyInfo != null)
             {
                 return propertyInfo.GetValue(target);
@@ -309,7 +309,7 @@ namespace HmiExport
             }
             catch (Exception)
             {
-                propertyInfo = EngineeringObjectReader.GetReadableProperties(((object)target).GetType()).FirstOrDefault((PropertyInfo _) => _.Name == name);
+                propertyInfo = EngineeringObjectReader.GetReadableProperties(target.GetType()).FirstOrDefault((PropertyInfo _) => _.Name == name);
                 if (propertyInfo == null)
                 {
                     throw;
@@ -382,7 +382,7 @@ namespace HmiExport
                 this.ImportText(target, name, (IDictionary<string, object>)json, path, infos);
                 return;
             }
-            if (OpennessDefects.IsSkippedProperty(((object)target).GetType().Name, name))
+            if (OpennessDefects.IsSkippedProperty(target.GetType().Name, name))
             {
                 this.AddIssue(path + "." + name, name, "not written - TIA Portal V21 closes itself when Openness reads this value (a TIA Portal defect)");
                 return;
@@ -432,7 +432,7 @@ namespace HmiExport
             object obj4;
             try
             {
-                obj4 = ScreenFile.ConvertToType(json, ObjectImporter.GetTargetType(((object)target).GetType(), name, obj2));
+                obj4 = ScreenFile.ConvertToType(json, ObjectImporter.GetTargetType(target.GetType(), name, obj2));
             }
             catch (Exception ex)
             {

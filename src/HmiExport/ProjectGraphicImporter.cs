@@ -48,7 +48,7 @@ namespace HmiExport
                         }
                         // Only the top folder is searched, and files are sorted case-insensitively
                         // by full path so the import order is stable.
-                        list = System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderBy(Directory.GetFiles(sourcePath, "*.xml", SearchOption.TopDirectoryOnly), (System.Func<string, string>)delegate(string path)
+                        list = System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderBy(Directory.GetFiles(sourcePath, "*.xml", SearchOption.TopDirectoryOnly), delegate(string path)
                         {
                             return path;
                         }, System.StringComparer.OrdinalIgnoreCase));

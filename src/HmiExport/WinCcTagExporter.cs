@@ -140,13 +140,13 @@ namespace HmiExport
 
             // Owners are tried from most specific to least, and the first one that offers the
             // service wins and is reported as serviceOwner.
-            var owners = new List<(string, object)> { ("PlcSoftware", (object)plc) };
+            var owners = new List<(string, object)> { ("PlcSoftware", plc) };
             foreach (DeviceItem cpu in FindCpuItems(device))
             {
-                owners.Add(("DeviceItem " + cpu.Name, (object)cpu));
+                owners.Add(("DeviceItem " + cpu.Name, cpu));
             }
-            owners.Add(("Device", (object)device));
-            owners.Add(("Project", (object)project));
+            owners.Add(("Device", device));
+            owners.Add(("Project", project));
 
             object service = null;
             string serviceOwner = "";
