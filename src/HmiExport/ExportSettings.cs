@@ -14,7 +14,7 @@ namespace HmiExport
     /// </summary>
     public class ExportSettings
     {
-        /// <summary>Totals: firstPart written, secondPart failed, thirdPart kept unchanged.</summary>
+        /// <summary>Totals: succeeded counts the files written, failed the failures, skipped the files kept unchanged.</summary>
         public void ExportTypeFiles(PlcSoftware plc, PlcTypeGroup group, string dir, List<ExportMessage> messages, ValueTotals totals, string format)
         {
             bool source = string.Equals(format, "udt", System.StringComparison.OrdinalIgnoreCase);
@@ -22,9 +22,9 @@ namespace HmiExport
             {
                 bool? written = BlockImportService.ExportFile(type.Name, Path.Combine(dir, BlockNameIndex.SanitizeFileName(type.Name) + (source ? ".udt" : ".xml")), true, "UDT",
                     file => { if (source) plc.ExternalSourceGroup.GenerateSource(new List<IGenerateSource> { type }, file, GenerateOptions.None); else type.Export(file, Siemens.Engineering.ExportOptions.WithDefaults); }, messages);
-                if (written == true) totals.firstPart++;
-                else if (written == false) totals.thirdPart++;
-                else totals.secondPart++;
+                if (written == true) totals.succeeded++;
+                else if (written == false) totals.skipped++;
+                else totals.failed++;
             }
             foreach (PlcTypeUserGroup sub in group.Groups)
             {

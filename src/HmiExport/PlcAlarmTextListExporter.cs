@@ -94,9 +94,9 @@ namespace HmiExport
                     {
                         Success = true,
                         Total = stats.Sum(),
-                        Successful = stats.firstPart,
-                        Errors = stats.secondPart,
-                        Unchanged = stats.thirdPart,
+                        Successful = stats.succeeded,
+                        Errors = stats.failed,
+                        Unchanged = stats.skipped,
                         Messages = exportMessages
                     };
                 }
@@ -142,7 +142,7 @@ namespace HmiExport
                 // left files behind. Its messages become the details of the error.
                 if (exportResult != null && exportResult.State == DocumentResultState.Error)
                 {
-                    stats.secondPart++;
+                    stats.failed++;
                     exportMessages.Add(ExportMessage.Error(
                         textList.Name, "PlcAlarmTextList", "TIA Portal could not export the text list",
                         string.Join(Environment.NewLine, warnings), exportedFilePath));
@@ -153,7 +153,7 @@ namespace HmiExport
                 var writtenFiles = Directory.GetFiles(tempDir);
                 if (writtenFiles.Length == 0)
                 {
-                    stats.secondPart++;
+                    stats.failed++;
                     exportMessages.Add(ExportMessage.Error(
                         textList.Name, "PlcAlarmTextList", "TIA Portal wrote no document for the text list",
                         null, exportedFilePath));
@@ -182,12 +182,12 @@ namespace HmiExport
                 // it counts as unchanged.
                 if (wroteChanges)
                 {
-                    stats.firstPart++;
+                    stats.succeeded++;
                     exportMessages.Add(ExportMessage.Success(textList.Name, "PlcAlarmTextList", exportedFilePath, "Exported (text list document)"));
                 }
                 else
                 {
-                    stats.thirdPart++;
+                    stats.skipped++;
                     exportMessages.Add(ExportMessage.Info(textList.Name, "PlcAlarmTextList", "No changes"));
                 }
 
@@ -199,7 +199,7 @@ namespace HmiExport
             }
             catch (Exception ex)
             {
-                stats.secondPart++;
+                stats.failed++;
                 exportMessages.Add(ExportMessage.Error(textList.Name, "PlcAlarmTextList", "Could not export the text list", ex.Message, exportedFilePath));
             }
             finally

@@ -65,7 +65,7 @@ namespace HmiExport
                     // Success when nothing failed, or when at least one file imported; for example
                     // 3 imported and 1 failed still succeeds, with the message "1 of 4 graphic(s)
                     // not imported". Skipped files never cause failure.
-                    return new ImportSummary<bool, string, int, int, int, int, System.Collections.Generic.List<TiaOpennessWrapper.Models.ExportMessage>>(totals.secondPart == 0 || totals.firstPart > 0, (totals.secondPart > 0) ? $"{totals.secondPart} of {list.Count} graphic(s) not imported" : null, totals.Sum(), totals.firstPart, totals.secondPart, totals.thirdPart, messages);
+                    return new ImportSummary<bool, string, int, int, int, int, System.Collections.Generic.List<TiaOpennessWrapper.Models.ExportMessage>>(totals.failed == 0 || totals.succeeded > 0, (totals.failed > 0) ? $"{totals.failed} of {list.Count} graphic(s) not imported" : null, totals.Sum(), totals.succeeded, totals.failed, totals.skipped, messages);
                 }
                 catch (Exception ex2)
                 {
@@ -76,8 +76,8 @@ namespace HmiExport
         }
 
         /// <summary>
-        /// Handles a single file and adds it to exactly one counter: firstPart on import,
-        /// secondPart on failure, thirdPart on skip.
+        /// Handles a single file and adds it to exactly one counter: succeeded on import,
+        /// failed on failure, skipped on skip.
         /// </summary>
         private static void Import(MultiLingualGraphicComposition composition, string file, bool replace, List<TiaOpennessWrapper.Models.ExportMessage> messages, ValueTotals counters)
         {
@@ -91,7 +91,7 @@ namespace HmiExport
                 // than counted as failed.
                 if (graphicName == null)
                 {
-                    counters.thirdPart++;
+                    counters.skipped++;
                     messages.Add(TiaOpennessWrapper.Models.ExportMessage.Info(id, "ProjectGraphic", "Skipped: " + Path.GetFileName(file) + " is not an exported project graphic"));
                     return;
                 }
@@ -100,17 +100,17 @@ namespace HmiExport
                 // Override lets the import overwrite them.
                 if (!replace && composition.Find(graphicName) != null)
                 {
-                    counters.thirdPart++;
+                    counters.skipped++;
                     messages.Add(TiaOpennessWrapper.Models.ExportMessage.Info(id, "ProjectGraphic", "Skipped: the project has a graphic of this name"));
                     return;
                 }
                 composition.Import(new FileInfo(file), replace ? global::Siemens.Engineering.ImportOptions.Override : global::Siemens.Engineering.ImportOptions.None);
-                counters.firstPart++;
+                counters.succeeded++;
                 messages.Add(TiaOpennessWrapper.Models.ExportMessage.Success(id, "ProjectGraphic", file, "Imported into TIA Portal"));
             }
             catch (Exception ex)
             {
-                counters.secondPart++;
+                counters.failed++;
                 messages.Add(TiaOpennessWrapper.Models.ExportMessage.Error(id, "ProjectGraphic", ex.Message, ex.ToString(), file));
             }
         }

@@ -59,9 +59,9 @@ namespace HmiExport
                     {
                         Success = true,
                         Total = totals.Sum(),
-                        Successful = totals.firstPart,
-                        Errors = totals.secondPart,
-                        Unchanged = totals.thirdPart,
+                        Successful = totals.succeeded,
+                        Errors = totals.failed,
+                        Unchanged = totals.skipped,
                         Messages = exportMessages
                     };
                 }
@@ -110,7 +110,7 @@ namespace HmiExport
             // content is never compared.
             if (!overwrite && File.Exists(exportedFilePath))
             {
-                totals.thirdPart++;
+                totals.skipped++;
                 exportMessages.Add(ExportMessage.Info(name, "ProjectGraphic", "Skipped: " + fileName + ".xml exists"));
                 return;
             }
@@ -125,16 +125,16 @@ namespace HmiExport
                 // replaced when its bytes differ.
                 var changed = ExportUtilities.CopyExportIfChanged(tempDir, exportPath, fileName);
 
-                // Both changed and unchanged graphics count as successful here. thirdPart counts
+                // Both changed and unchanged graphics count as successful here. skipped counts
                 // only skipped files.
-                totals.firstPart++;
+                totals.succeeded++;
                 exportMessages.Add(changed
                     ? ExportMessage.Success(name, "ProjectGraphic", exportedFilePath, "Exported to " + fileName + ".xml")
                     : ExportMessage.Info(name, "ProjectGraphic", "No changes: " + fileName + ".xml"));
             }
             catch (Exception ex)
             {
-                totals.secondPart++;
+                totals.failed++;
                 exportMessages.Add(ExportMessage.Error(name, "ProjectGraphic", ex.Message, ex.ToString(), exportedFilePath));
             }
             finally

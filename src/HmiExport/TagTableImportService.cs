@@ -21,9 +21,9 @@ namespace HmiExport
             {
                 string path = Path.Combine(dir, BlockNameIndex.SanitizeFileName(table.Name) + ".xml");
                 bool? written = BlockImportService.ExportFile(table.Name, path, true, "TagTable", file => table.Export(file, Siemens.Engineering.ExportOptions.WithDefaults), messages);
-                if (written == true) totals.firstPart++;
-                else if (written == false) totals.thirdPart++;
-                else totals.secondPart++;
+                if (written == true) totals.succeeded++;
+                else if (written == false) totals.skipped++;
+                else totals.failed++;
                 if (generateXlsx && (written == true || written == false && !File.Exists(Path.ChangeExtension(path, ".xlsx"))))
                 {
                     using var book = new XLWorkbook();

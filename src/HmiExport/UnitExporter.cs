@@ -273,13 +273,13 @@ namespace HmiExport
                 var res = new ValueTotals();
                 try
                 {
-                    // Totals come back through the ValueTotals object: firstPart is success,
-                    // secondPart failure, thirdPart skipped. They are added only if the call
+                    // Totals come back through the ValueTotals object: succeeded, failed
+                    // and skipped. They are added only if the call
                     // returns normally, so partial counts from a throwing call are lost.
                     _udtImport.ExportTypeFiles(context, typeGroup, typeDir, messages, res, options.UdtExportFormat);
-                    exported += res.firstPart;
-                    faults += res.secondPart;
-                    skipped += res.thirdPart;
+                    exported += res.succeeded;
+                    faults += res.failed;
+                    skipped += res.skipped;
                 }
                 catch (Exception ex)
                 {
@@ -300,9 +300,9 @@ namespace HmiExport
                     // The same ValueTotals contract as the data-type export; a fresh instance per
                     // category keeps counts from leaking between categories.
                     _tagTableImport.ExportTagTables(tagGroup, tagDir, messages, res, options.GenerateXlsx);
-                    exported += res.firstPart;
-                    faults += res.secondPart;
-                    skipped += res.thirdPart;
+                    exported += res.succeeded;
+                    faults += res.failed;
+                    skipped += res.skipped;
                 }
                 catch (Exception ex)
                 {

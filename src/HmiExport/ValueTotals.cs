@@ -2,18 +2,18 @@ namespace HmiExport
 {
     public class ValueTotals
     {
-        public int firstPart;
+        public int succeeded;
 
-        public int secondPart;
+        public int failed;
 
-        public int thirdPart;
+        public int skipped;
 
         /// <summary>
         /// Adds the three parts as int, with no overflow check.
         /// </summary>
         public int Sum()
         {
-            return firstPart + secondPart + thirdPart;
+            return succeeded + failed + skipped;
         }
     }
 }
