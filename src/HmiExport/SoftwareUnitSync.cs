@@ -419,7 +419,7 @@ namespace HmiExport
             // Blocks on the async import. This runs inside Task.Run already, so no UI context is
             // captured. SkipUnchanged leaves files that have not changed alone, and StopOnError
             // false lets the rest of the folder continue after one failure.
-            object result = _xmlExportToTia.ImportFolderAsync(project, deviceName, unitName, kind, partFolder, new ExportOptions2
+            object result = _xmlExportToTia.ImportFolderAsync(project, deviceName, unitName, kind, partFolder, new FolderImportOptions
             {
                 Verbose = verbose,
                 Recursive = true,

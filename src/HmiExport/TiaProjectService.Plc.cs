@@ -19,7 +19,7 @@ namespace HmiExport
         /// <summary>A file or a folder; below a folder, subfolders name the user groups.</summary>
         public Task<object> ImportXmlToTiaAsync(string deviceName, string path, bool recursive, bool overwrite)
         {
-            var options = new ExportOptions2 { Verbose = true, Recursive = recursive, SkipUnchanged = true, Overwrite = overwrite, SourceFolder = Directory.Exists(path) ? path : null };
+            var options = new FolderImportOptions { Verbose = true, Recursive = recursive, SkipUnchanged = true, Overwrite = overwrite, SourceFolder = Directory.Exists(path) ? path : null };
             return new XmlExportToTia(this).ImportFolderAsync(Project, deviceName, null, null, path, options);
         }
 

@@ -15,7 +15,7 @@ using TiaOpennessWrapper.Models;
 namespace HmiExport
 {
     /// <summary>How <see cref="XmlExportToTia"/> imports a folder.</summary>
-    public class ExportOptions2
+    public class FolderImportOptions
     {
         public bool Verbose { get; set; }
         public bool Recursive { get; set; }
@@ -45,7 +45,7 @@ namespace HmiExport
         /// <paramref name="folder"/> may also name a single file. Without Verbose only warnings,
         /// errors and successes are reported. Blocks, data types and tag tables go into the software unit (unitName, kind) when it is found.
         /// </summary>
-        public Task<object> ImportFolderAsync(Project project, string deviceName, string unitName, string kind, string folder, ExportOptions2 options)
+        public Task<object> ImportFolderAsync(Project project, string deviceName, string unitName, string kind, string folder, FolderImportOptions options)
         {
             return Task.Run<object>(() =>
             {
