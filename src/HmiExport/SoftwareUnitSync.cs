@@ -335,7 +335,7 @@ namespace HmiExport
             });
         }
 
-        public async Task<object> ExportUnitAsync(Project currentProject, string deviceName, string unitFolder, bool dryRun = false)
+        public async Task<object> DeleteOrphanedUnitItemsAsync(Project currentProject, string deviceName, string unitFolder, bool dryRun = false)
         {
             return await Task.Run(delegate
             {

@@ -41,10 +41,10 @@ namespace HmiExport
             return SoftwareUnitSync().DeleteOrphanedUnitsAsync(Project, deviceName, localUnitFolders, dryRun);
         }
 
-        /// <summary>The unit's objects that have no file in the unit folder (SoftwareUnitSync.ExportUnitAsync).</summary>
+        /// <summary>The unit's objects that have no file in the unit folder (SoftwareUnitSync.DeleteOrphanedUnitItemsAsync).</summary>
         public Task<object> DeleteOrphanedUnitItemsAsync(string deviceName, string unitFolder, bool dryRun)
         {
-            return SoftwareUnitSync().ExportUnitAsync(Project, deviceName, unitFolder, dryRun);
+            return SoftwareUnitSync().DeleteOrphanedUnitItemsAsync(Project, deviceName, unitFolder, dryRun);
         }
     }
 }
