@@ -92,8 +92,8 @@ namespace HmiExport
                             willDelete = previewOnly,
                             orphans = plan.OrderedPlannedDeletions.Select(d => d.Description).ToList(),
                             count = 0,
-                            keptOrphans = plan.ScreenPaths,
-                            warnings = plan.TagPaths
+                            keptOrphans = plan.KeptOrphans,
+                            warnings = plan.Warnings
                         };
                     }
 
@@ -117,7 +117,7 @@ namespace HmiExport
                     {
                         // A failed transaction setup does not stop deletion; the fallback is
                         // reported in the warnings.
-                        plan.TagPaths.Add("No undoable transaction (" + exception.Message + ") - deleted one by one");
+                        plan.Warnings.Add("No undoable transaction (" + exception.Message + ") - deleted one by one");
                     }
 
                     try
@@ -154,8 +154,8 @@ namespace HmiExport
                         willDelete = false,
                         deleted = deleted,
                         count = deleted.Count,
-                        keptOrphans = plan.ScreenPaths,
-                        warnings = plan.TagPaths,
+                        keptOrphans = plan.KeptOrphans,
+                        warnings = plan.Warnings,
                         deleteErrors = deleteErrors
                     };
                 }
@@ -412,7 +412,7 @@ namespace HmiExport
                     {
                         // Kept orphans are reported instead of deleted and mark the folder as not
                         // fully planned, so their folders stay too.
-                        plan.ScreenPaths.Add(kind.Label + " " + JoinPath(path, entry.Name) + " - " + keepReason);
+                        plan.KeptOrphans.Add(kind.Label + " " + JoinPath(path, entry.Name) + " - " + keepReason);
                         allPlanned = false;
                     }
                     else
@@ -481,7 +481,7 @@ namespace HmiExport
             // deletion of every object of that type.
             if (namesInFolder.Count == 0)
             {
-                plan.TagPaths.Add(objectType + ": " + path + " holds none of them - nothing deleted");
+                plan.Warnings.Add(objectType + ": " + path + " holds none of them - nothing deleted");
                 return null;
             }
 
@@ -987,22 +987,22 @@ namespace HmiExport
         private sealed class DeletionPlan
         {
             private readonly List<PlannedDeletion> _deletions = new List<PlannedDeletion>();
-            private readonly List<string> _screenPaths = new List<string>();
-            private readonly List<string> _tagPaths = new List<string>();
+            private readonly List<string> _keptOrphans = new List<string>();
+            private readonly List<string> _warnings = new List<string>();
 
-            internal List<string> ScreenPaths
+            internal List<string> KeptOrphans
             {
                 get
                 {
-                    return _screenPaths;
+                    return _keptOrphans;
                 }
             }
 
-            internal List<string> TagPaths
+            internal List<string> Warnings
             {
                 get
                 {
-                    return _tagPaths;
+                    return _warnings;
                 }
             }
 
