@@ -102,14 +102,14 @@ namespace HmiExport {
 				}
 				if (enumerable != null) {
 					List<object> list = new List<object>();
-					int num = 0;
+					int index = 0;
 					foreach (object item in enumerable) {
 						if (item is IEngineeringObject child) {
 							// The index counts every item, including ones that are not engineering
 							// objects, so paths keep the item's position within the composition.
-							list.Add(this.ReadObject(child, string.Format("{0}/{1}[{2}]", path, comp, num), depth + 1, null));
+							list.Add(this.ReadObject(child, string.Format("{0}/{1}[{2}]", path, comp, index), depth + 1, null));
 						}
-						num++;
+						index++;
 					}
 					compositions[comp] = list;
 				}
@@ -125,19 +125,19 @@ namespace HmiExport {
 			// The two bulk GetAttributes calls are tried only when nothing must be skipped; if
 			// either fails, both lists are dropped and every attribute is read on its own.
 			if (notRead.Count == 0) {
-				List<KeyValuePair<string, object>> list = null;
-				List<KeyValuePair<string, object>> list2 = null;
+				List<KeyValuePair<string, object>> readWriteAttributes = null;
+				List<KeyValuePair<string, object>> readOnlyAttributes = null;
 				try {
-					list = engineeringObject.GetAttributes(AttributeAccessOptions.ReadWrite).ToList();
-					list2 = engineeringObject.GetAttributes(AttributeAccessOptions.ReadOnly).ToList();
+					readWriteAttributes = engineeringObject.GetAttributes(AttributeAccessOptions.ReadWrite).ToList();
+					readOnlyAttributes = engineeringObject.GetAttributes(AttributeAccessOptions.ReadOnly).ToList();
 				} catch (Exception exception) {
 					RethrowIfFatal(exception, path, engineeringObject);
-					list2 = null;
-					list = null;
+					readOnlyAttributes = null;
+					readWriteAttributes = null;
 				}
-				if (list != null && list2 != null) {
-					this.ReadAttributePairs(engineeringObject, list, writable, path, depth);
-					this.ReadAttributePairs(engineeringObject, list2, readOnly, path, depth);
+				if (readWriteAttributes != null && readOnlyAttributes != null) {
+					this.ReadAttributePairs(engineeringObject, readWriteAttributes, writable, path, depth);
+					this.ReadAttributePairs(engineeringObject, readOnlyAttributes, readOnly, path, depth);
 					return;
 				}
 			}
@@ -215,44 +215,44 @@ namespace HmiExport {
 			if (plan.AttributeNames.Count == 0) {
 				return true;
 			}
-			IList<object> list;
+			IList<object> values;
 			try {
-				list = engineeringObject.GetAttributes(plan.AttributeNames);
+				values = engineeringObject.GetAttributes(plan.AttributeNames);
 			} catch (Exception exception) {
 				RethrowIfFatal(exception, path, engineeringObject);
 				return false;
 			}
 			// A short or missing result cannot be matched to names by position, so the caller
 			// falls back to the per-attribute read path instead.
-			if (list == null || list.Count != plan.AttributeNames.Count) {
+			if (values == null || values.Count != plan.AttributeNames.Count) {
 				return false;
 			}
 			string typeName = engineeringObject.GetType().Name;
 			for (int i = 0; i < plan.AttributeNames.Count; i++) {
-				string text = plan.AttributeNames[i];
-				object obj = list[i];
+				string name = plan.AttributeNames[i];
+				object value = values[i];
 				AttributeReadCount++;
 				// Values that come back only as contract placeholders are read again one by one;
 				// FailedReadCount counts those still unresolved after that retry, and the
 				// placeholder is converted as it stands.
-				if (IsEngineeringContract(obj))
+				if (IsEngineeringContract(value))
 				{
 					FallbackReadCount++;
 					try
 					{
-						obj = engineeringObject.GetAttribute(text);
+						value = engineeringObject.GetAttribute(name);
 					}
 					catch (Exception ex)
 					{
-						RethrowIfFatal(ex, path + "." + text, engineeringObject);
-						this.AddDiagnostic(path + "." + text + ": " + ex.Message);
+						RethrowIfFatal(ex, path + "." + name, engineeringObject);
+						this.AddDiagnostic(path + "." + name + ": " + ex.Message);
 					}
-					if (IsEngineeringContract(obj))
+					if (IsEngineeringContract(value))
 					{
 						FailedReadCount++;
 					}
 				}
-				(plan.AttributeSet.Contains(text) ? writable : readOnly)[text] = this.ConvertValue(obj, path + "." + text, depth, typeName);
+				(plan.AttributeSet.Contains(name) ? writable : readOnly)[name] = this.ConvertValue(value, path + "." + name, depth, typeName);
 			}
 			return true;
 		}
@@ -338,13 +338,13 @@ namespace HmiExport {
 				// type's namespace are kept, along with MultilingualText; collections are
 				// excluded.
 				string namespacePrefix = type.Namespace ?? "";
-				PropertyInfo[] array = type.GetProperties(BindingFlags.Instance | BindingFlags.Public)
+				PropertyInfo[] properties = type.GetProperties(BindingFlags.Instance | BindingFlags.Public)
 					.Where((PropertyInfo p) => p.Name != "Parent" && p.GetIndexParameters().Length == 0 && p.CanRead)
 					.Where((PropertyInfo p) => p.PropertyType == typeof(MultilingualText) || (typeof(IEngineeringObject).IsAssignableFrom(p.PropertyType) && !typeof(IEnumerable).IsAssignableFrom(p.PropertyType) && (p.PropertyType.Namespace ?? "").StartsWith(namespacePrefix, StringComparison.Ordinal)))
 					.OrderBy((PropertyInfo p) => p.Name, StringComparer.Ordinal)
 					.ToArray();
-				PropertyCache[type] = array;
-				return array;
+				PropertyCache[type] = properties;
+				return properties;
 			}
 		}
 
@@ -422,11 +422,11 @@ namespace HmiExport {
 				}
 				values = TryGetAttributes(engineeringObject, "CenterX", "CenterY", "Radius") ?? TryGetAttributes(engineeringObject, "CenterX", "CenterY", "RadiusX", "RadiusY");
 				if (values != null) {
-					double num = ToDouble(values[2]);
+					double radiusX = ToDouble(values[2]);
 					// A circle uses one radius for both axes; for example, CenterX 50, CenterY 40
 					// and Radius 10 give a box at 40, 30 with size 20 by 20.
-					double num2 = ((values.Count > 3) ? ToDouble(values[3]) : num);
-					list.Add(new ScreenFile.ScreenItemBounds(item.Name, ToDouble(values[0]) - num, ToDouble(values[1]) - num2, num * 2.0, num2 * 2.0));
+					double radiusY = ((values.Count > 3) ? ToDouble(values[3]) : radiusX);
+					list.Add(new ScreenFile.ScreenItemBounds(item.Name, ToDouble(values[0]) - radiusX, ToDouble(values[1]) - radiusY, radiusX * 2.0, radiusY * 2.0));
 				}
 			}
 			// 0.6 is passed as the threshold that GetNamesWithinBounds applies to each item's
