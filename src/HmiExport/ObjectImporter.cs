@@ -155,20 +155,20 @@ namespace HmiExport
             Dictionary<string, object> current = ObjectImporter.ReadCurrentAttributes(target);
             IDictionary<string, object> writable = ScreenFile.GetChildNode(node, "rw");
             IDictionary<string, object> readOnly = ScreenFile.GetChildNode(node, "ro");
-            bool flag = false;
+            bool wroteFirst = false;
             // These attributes go first because writing them can change which other attributes
             // exist or what values they hold. The current values are therefore read again
             // afterwards, before any comparison is made.
-            foreach (string text in ObjectImporter.writtenFirst)
+            foreach (string name in ObjectImporter.writtenFirst)
             {
-                object obj;
-                if (writable != null && writable.TryGetValue(text, out obj) && (skip == null || !skip.Contains(text)))
+                object value;
+                if (writable != null && writable.TryGetValue(name, out value) && (skip == null || !skip.Contains(name)))
                 {
-                    this.WriteAttribute(target, infos, current, text, obj, path);
-                    flag = true;
+                    this.WriteAttribute(target, infos, current, name, value, path);
+                    wroteFirst = true;
                 }
             }
-            if (flag)
+            if (wroteFirst)
             {
                 current = ObjectImporter.ReadCurrentAttributes(target);
             }
@@ -200,18 +200,18 @@ namespace HmiExport
             // content can change.
             if (readOnly != null)
             {
-                using (IEnumerator<KeyValuePair<string, object>> enumerator2 = readOnly.GetEnumerator())
+                using (IEnumerator<KeyValuePair<string, object>> enumerator = readOnly.GetEnumerator())
                 {
-                    while (enumerator2.MoveNext())
+                    while (enumerator.MoveNext())
                     {
-                        KeyValuePair<string, object> pair2 = enumerator2.Current;
-                        if (ScreenFile.IsTypedNode(pair2.Value))
+                        KeyValuePair<string, object> pair = enumerator.Current;
+                        if (ScreenFile.IsTypedNode(pair.Value))
                         {
-                            this.ImportPart(target, pair2.Key, (IDictionary<string, object>)pair2.Value, path, infos, deleteMissing);
+                            this.ImportPart(target, pair.Key, (IDictionary<string, object>)pair.Value, path, infos, deleteMissing);
                         }
-                        else if (ScreenFile.IsMultiLanguageNode(pair2.Value))
+                        else if (ScreenFile.IsMultiLanguageNode(pair.Value))
                         {
-                            this.ImportText(target, pair2.Key, (IDictionary<string, object>)pair2.Value, path, infos);
+                            this.ImportText(target, pair.Key, (IDictionary<string, object>)pair.Value, path, infos);
                         }
                     }
                 }
@@ -223,17 +223,17 @@ namespace HmiExport
             {
                 return;
             }
-            foreach (KeyValuePair<string, object> pair3 in compositions)
+            foreach (KeyValuePair<string, object> composition in compositions)
             {
-                this.ImportComposition(target, pair3.Key, pair3.Value as IEnumerable, path, deleteMissing);
+                this.ImportComposition(target, composition.Key, composition.Value as IEnumerable, path, deleteMissing);
             }
             // Importing the Points composition can move or resize the shape. When the file has
             // points, the bounds are written again afterwards against freshly read values, so the
             // file's Left, Top, Width and Height win.
             if (writable != null && compositions.ContainsKey("Points"))
             {
-                Dictionary<string, object> current2 = ObjectImporter.ReadCurrentAttributes(target);
-                foreach (string text2 in new string[]
+                Dictionary<string, object> refreshed = ObjectImporter.ReadCurrentAttributes(target);
+                foreach (string name in new string[]
                 {
                     "Left",
                     "Top",
@@ -241,10 +241,10 @@ namespace HmiExport
                     "Height"
                 })
                 {
-                    object obj2;
-                    if (writable.TryGetValue(text2, out obj2))
+                    object value;
+                    if (writable.TryGetValue(name, out value))
                     {
-                        this.WriteAttribute(target, infos, current2, text2, obj2, path);
+                        this.WriteAttribute(target, infos, refreshed, name, value, path);
                     }
                 }
             }
@@ -274,23 +274,23 @@ namespace HmiExport
 
         private void ImportPart(IEngineeringObject target, string name, IDictionary<string, object> node, string path, Dictionary<string, EngineeringAttributeInfo> infos, bool deleteMissing)
         {
-            object obj;
+            object member;
             try
             {
-                obj = ObjectImporter.GetMember(target, name, infos);
+                member = ObjectImporter.GetMember(target, name, infos);
             }
             catch (Exception ex)
             {
                 this.AddFailure(path + "." + name, "part", ex.Message);
                 return;
             }
-            IEngineeringObject engineeringObject = obj as IEngineeringObject;
+            IEngineeringObject engineeringObject = member as IEngineeringObject;
             if (engineeringObject != null)
             {
                 this.Import(engineeringObject, node, path + "." + name, null, deleteMissing);
                 return;
             }
-            this.AddIssue(path + "." + name, "part", (obj == null) ? "the target has no such part" : ("the target value is " + obj.GetType().Name));
+            this.AddIssue(path + "." + name, "part", (member == null) ? "the target has no such part" : ("the target value is " + member.GetType().Name));
         }
 
         private static object GetMember(IEngineeringObject target, string name, Dictionary<string, EngineeringAttributeInfo> infos)
@@ -322,8 +322,8 @@ namespace HmiExport
         {
             try
             {
-                IDictionary<string, object> dictionary = textNode["$mlt"] as IDictionary<string, object>;
-                if (dictionary == null)
+                IDictionary<string, object> texts = textNode["$mlt"] as IDictionary<string, object>;
+                if (texts == null)
                 {
                     return;
                 }
@@ -345,10 +345,10 @@ namespace HmiExport
                     while (enumerator.MoveNext())
                     {
                         KeyValuePair<string, KeyValuePair<string, MultilingualTextItem>> pair = enumerator.Current;
-                        object obj;
-                        if (dictionary.TryGetValue(pair.Key, out obj))
+                        object value;
+                        if (texts.TryGetValue(pair.Key, out value))
                         {
-                            string text = obj as string;
+                            string text = value as string;
                             if (text != null)
                             {
                                 string html = ScreenFile.WrapAsHtmlBody(text);
@@ -398,41 +398,41 @@ namespace HmiExport
             {
                 return;
             }
-            IDictionary<string, object> dictionary = json as IDictionary<string, object>;
-            object obj;
+            IDictionary<string, object> node = json as IDictionary<string, object>;
+            object clrType;
             // Values exported as engineering contract objects cannot be turned back into a value,
             // so they count as unchanged.
-            if (dictionary != null && dictionary.TryGetValue("$clr", out obj) && (Convert.ToString(obj, CultureInfo.InvariantCulture) ?? "").StartsWith("Siemens.Engineering.Contract", StringComparison.Ordinal))
+            if (node != null && node.TryGetValue("$clr", out clrType) && (Convert.ToString(clrType, CultureInfo.InvariantCulture) ?? "").StartsWith("Siemens.Engineering.Contract", StringComparison.Ordinal))
             {
                 this.SetAttributesUnchanged(this.GetAttributesUnchanged() + 1);
                 return;
             }
-            object obj2;
+            object currentValue;
             // A contract value in the snapshot cannot be compared, so the attribute is read again
             // on its own. A read failure leaves null, and the value is then written.
-            if (!current.TryGetValue(name, out obj2) || EngineeringObjectReader.IsEngineeringContract(obj2))
+            if (!current.TryGetValue(name, out currentValue) || EngineeringObjectReader.IsEngineeringContract(currentValue))
             {
                 try
                 {
-                    obj2 = target.GetAttribute(name);
+                    currentValue = target.GetAttribute(name);
                 }
                 catch (Exception)
                 {
-                    obj2 = null;
+                    currentValue = null;
                 }
             }
-            object obj3;
+            object plainValue;
             // Writing happens only when the current value cannot be made plain or differs from the
             // file. Equal values count as unchanged.
-            if (ScreenFile.ToPlainValueDeep(obj2, out obj3) && ScreenFile.JsonValuesEqual(obj3, json))
+            if (ScreenFile.ToPlainValueDeep(currentValue, out plainValue) && ScreenFile.JsonValuesEqual(plainValue, json))
             {
                 this.SetAttributesUnchanged(this.GetAttributesUnchanged() + 1);
                 return;
             }
-            object obj4;
+            object converted;
             try
             {
-                obj4 = ScreenFile.ConvertToType(json, ObjectImporter.GetTargetType(target.GetType(), name, obj2));
+                converted = ScreenFile.ConvertToType(json, ObjectImporter.GetTargetType(target.GetType(), name, currentValue));
             }
             catch (Exception ex)
             {
@@ -443,22 +443,22 @@ namespace HmiExport
             }
             try
             {
-                target.SetAttribute(name, obj4);
+                target.SetAttribute(name, converted);
                 this.SetAttributesWritten(this.GetAttributesWritten() + 1);
             }
             catch (Exception ex2)
             {
-                object obj5;
+                object valueAfterFailure;
                 try
                 {
-                    obj5 = target.GetAttribute(name);
+                    valueAfterFailure = target.GetAttribute(name);
                 }
                 catch (Exception)
                 {
-                    obj5 = null;
+                    valueAfterFailure = null;
                 }
-                object obj6;
-                if (ScreenFile.ToPlainValueDeep(obj5, out obj6) && ScreenFile.JsonValuesEqual(obj6, json))
+                object plainValueAfterFailure;
+                if (ScreenFile.ToPlainValueDeep(valueAfterFailure, out plainValueAfterFailure) && ScreenFile.JsonValuesEqual(plainValueAfterFailure, json))
                 {
                     this.SetAttributesUnchanged(this.GetAttributesUnchanged() + 1);
                     return;
@@ -518,25 +518,25 @@ namespace HmiExport
             List<IEngineeringObject> existing = new List<IEngineeringObject>();
             // Only existing items that are engineering objects take part in matching, position and
             // deletion.
-            foreach (object obj in (IEnumerable)engineeringComposition)
+            foreach (object item in (IEnumerable)engineeringComposition)
             {
-                IEngineeringObject engineeringObject = obj as IEngineeringObject;
+                IEngineeringObject engineeringObject = item as IEngineeringObject;
                 if (engineeringObject != null)
                 {
                     existing.Add(engineeringObject);
                 }
             }
-            List<IDictionary<string, object>> list = children.Cast<object>().OfType<IDictionary<string, object>>().ToList<IDictionary<string, object>>();
+            List<IDictionary<string, object>> nodes = children.Cast<object>().OfType<IDictionary<string, object>>().ToList<IDictionary<string, object>>();
             // A list is positional only when it is non-empty and none of its nodes carries a type.
             // A single typed node switches the whole list to identity matching. An empty list is
             // never positional, so it deletes nothing by position.
-            bool positional = list.Count > 0 && list.All((IDictionary<string, object> _) => !ScreenFile.IsTypedNode(_));
+            bool positional = nodes.Count > 0 && nodes.All((IDictionary<string, object> _) => !ScreenFile.IsTypedNode(_));
             ObjectImporter.ChildMatcher matcher = new ObjectImporter.ChildMatcher(existing);
             List<IEngineeringObject> matched = new List<IEngineeringObject>();
-            for (int i = 0; i < list.Count; i++)
+            for (int i = 0; i < nodes.Count; i++)
             {
-                IDictionary<string, object> dictionary = list[i];
-                string text = string.Format("{0}/{1}[{2}]", path, name, i);
+                IDictionary<string, object> node = nodes[i];
+                string childPath = string.Format("{0}/{1}[{2}]", path, name, i);
                 IEngineeringObject found;
                 if (positional)
                 {
@@ -546,21 +546,21 @@ namespace HmiExport
                 {
                     // Identity matching can find the same existing child for two nodes. That child
                     // is then imported twice, and no node creates a new one.
-                    found = ((existing.Count > 0) ? matcher.Find(dictionary) : null);
+                    found = ((existing.Count > 0) ? matcher.Find(node) : null);
                 }
                 if (found != null)
                 {
                     matched.Add(found);
-                    this.Import(found, dictionary, text, null, deleteMissing);
+                    this.Import(found, node, childPath, null, deleteMissing);
                 }
                 else
                 {
-                    found = this.CreateChild(engineeringComposition, creation, dictionary, text);
+                    found = this.CreateChild(engineeringComposition, creation, node, childPath);
                     if (found != null)
                     {
                         // A freshly created child has no children of its own that could be absent
                         // from the file, so deleteMissing is passed as false.
-                        this.Import(found, dictionary, text, null, false);
+                        this.Import(found, node, childPath, null, false);
                     }
                 }
             }
@@ -595,7 +595,7 @@ namespace HmiExport
                 // existing child past the file's count is surplus and is deleted, starting from
                 // the last. This runs even when deleteMissing is false. Example: 5 existing and 3
                 // in the file deletes indices 4 and then 3.
-                for (int k = existing.Count - 1; k >= list.Count; k--)
+                for (int k = existing.Count - 1; k >= nodes.Count; k--)
                 {
                     try
                     {
@@ -612,17 +612,17 @@ namespace HmiExport
 
         private IEngineeringObject CreateChild(IEngineeringComposition composition, IList<EngineeringCreationInfo> creation, IDictionary<string, object> child, string path)
         {
-            string text = ScreenFile.GetTypeName(child) ?? "";
+            string typeName = ScreenFile.GetTypeName(child) ?? "";
             Type type;
-            if (!ObjectImporter.knownTypes.Value.TryGetValue(text, out type))
+            if (!ObjectImporter.knownTypes.Value.TryGetValue(typeName, out type))
             {
-                this.AddIssue(path, "type", "unknown type " + text);
+                this.AddIssue(path, "type", "unknown type " + typeName);
                 return null;
             }
             // An exact type match is preferred over a creation info whose type is a base of the
             // wanted type.
             EngineeringCreationInfo engineeringCreationInfo = ((creation != null) ? creation.FirstOrDefault((EngineeringCreationInfo _) => _.Type == type) : null) ?? ((creation != null) ? creation.FirstOrDefault((EngineeringCreationInfo _) => _.Type.IsAssignableFrom(type)) : null);
-            List<KeyValuePair<string, object>> list = new List<KeyValuePair<string, object>>();
+            List<KeyValuePair<string, object>> parameters = new List<KeyValuePair<string, object>>();
             try
             {
                 if (engineeringCreationInfo != null)
@@ -632,11 +632,11 @@ namespace HmiExport
                         while (enumerator.MoveNext())
                         {
                             EngineeringCreationParameterInfo engineeringCreationParameterInfo = enumerator.Current;
-                            object obj = ScreenFile.GetProperty(child, engineeringCreationParameterInfo.Name);
+                            object value = ScreenFile.GetProperty(child, engineeringCreationParameterInfo.Name);
                             // Missing or nested values cannot be passed as creation parameters.
                             // Optional ones are left out, and a missing mandatory one stops
                             // creation with an issue.
-                            if (obj == null || obj is IDictionary<string, object>)
+                            if (value == null || value is IDictionary<string, object>)
                             {
                                 if (!engineeringCreationParameterInfo.IsMandatory)
                                 {
@@ -647,10 +647,10 @@ namespace HmiExport
                             }
                             else
                             {
-                                object obj2 = ScreenFile.ConvertToType(obj, ObjectImporter.GetTargetType(type, engineeringCreationParameterInfo.Name, null));
-                                if (obj2 != null)
+                                object converted = ScreenFile.ConvertToType(value, ObjectImporter.GetTargetType(type, engineeringCreationParameterInfo.Name, null));
+                                if (converted != null)
                                 {
-                                    list.Add(new KeyValuePair<string, object>(engineeringCreationParameterInfo.Name, obj2));
+                                    parameters.Add(new KeyValuePair<string, object>(engineeringCreationParameterInfo.Name, converted));
                                 }
                             }
                         }
@@ -659,13 +659,13 @@ namespace HmiExport
                 else
                 {
                     // Without creation info, only Name is passed, if the node has it.
-                    string text2 = ScreenFile.GetProperty(child, "Name") as string;
-                    if (text2 != null)
+                    string name = ScreenFile.GetProperty(child, "Name") as string;
+                    if (name != null)
                     {
-                        list.Add(new KeyValuePair<string, object>("Name", text2));
+                        parameters.Add(new KeyValuePair<string, object>("Name", name));
                     }
                 }
-                IEngineeringObject engineeringObject = composition.Create(type, list);
+                IEngineeringObject engineeringObject = composition.Create(type, parameters);
                 this.SetObjectsCreated(this.GetObjectsCreated() + 1);
                 return engineeringObject;
             }
@@ -673,8 +673,8 @@ namespace HmiExport
             {
                 // The failure message lists the expected parameters, and mandatory ones are marked
                 // with "!".
-                string text3 = (engineeringCreationInfo == null) ? " (no creation info for this type)" : (" (expects " + string.Join(", ", engineeringCreationInfo.ParameterInfos.Select((EngineeringCreationParameterInfo _) => _.Name + (_.IsMandatory ? "!" : ""))) + ")");
-                this.AddFailure(path, "create " + type.Name, ex.Message + text3);
+                string expected = (engineeringCreationInfo == null) ? " (no creation info for this type)" : (" (expects " + string.Join(", ", engineeringCreationInfo.ParameterInfos.Select((EngineeringCreationParameterInfo _) => _.Name + (_.IsMandatory ? "!" : ""))) + ")");
+                this.AddFailure(path, "create " + type.Name, ex.Message + expected);
             }
             return null;
         }
@@ -752,27 +752,27 @@ namespace HmiExport
             {
                 // The identity keys that the node actually carries must all resolve to the same
                 // existing child. A node with none of them never matches.
-                List<string> list = (from _ in ScreenFile.ItemIdentityKeys
+                List<string> keys = (from _ in ScreenFile.ItemIdentityKeys
                 where ScreenFile.GetProperty(child, _) != null
                 select _).ToList<string>();
-                if (list.Count == 0)
+                if (keys.Count == 0)
                 {
                     return null;
                 }
                 IEngineeringObject engineeringObject;
-                if (!this.GetIndex(list[0]).TryGetValue(ChildMatcher.ToKey(ScreenFile.GetProperty(child, list[0])), out engineeringObject))
+                if (!this.GetIndex(keys[0]).TryGetValue(ChildMatcher.ToKey(ScreenFile.GetProperty(child, keys[0])), out engineeringObject))
                 {
                     return null;
                 }
-                using (IEnumerator<string> enumerator = list.Skip(1).GetEnumerator())
+                using (IEnumerator<string> enumerator = keys.Skip(1).GetEnumerator())
                 {
                     while (enumerator.MoveNext())
                     {
-                        string text = enumerator.Current;
-                        IEngineeringObject engineeringObject2;
+                        string key = enumerator.Current;
+                        IEngineeringObject other;
                         // A different child found under a later key means the keys disagree, so
                         // there is no match.
-                        if (!this.GetIndex(text).TryGetValue(ChildMatcher.ToKey(ScreenFile.GetProperty(child, text)), out engineeringObject2) || engineeringObject2 != engineeringObject)
+                        if (!this.GetIndex(key).TryGetValue(ChildMatcher.ToKey(ScreenFile.GetProperty(child, key)), out other) || other != engineeringObject)
                         {
                             return null;
                         }
@@ -783,35 +783,35 @@ namespace HmiExport
 
             private Dictionary<string, IEngineeringObject> GetIndex(string attributeName)
             {
-                Dictionary<string, IEngineeringObject> dictionary;
-                if (this.indexes.TryGetValue(attributeName, out dictionary))
+                Dictionary<string, IEngineeringObject> index;
+                if (this.indexes.TryGetValue(attributeName, out index))
                 {
-                    return dictionary;
+                    return index;
                 }
-                dictionary = new Dictionary<string, IEngineeringObject>(StringComparer.Ordinal);
+                index = new Dictionary<string, IEngineeringObject>(StringComparer.Ordinal);
                 foreach (IEngineeringObject engineeringObject in this.children)
                 {
-                    object obj;
+                    object value;
                     try
                     {
-                        obj = engineeringObject.GetAttribute(attributeName);
+                        value = engineeringObject.GetAttribute(attributeName);
                     }
                     catch (Exception)
                     {
                         continue;
                     }
-                    string text = ChildMatcher.ToKey(obj);
+                    string key = ChildMatcher.ToKey(value);
                     // When several children share a value, the first in order is indexed. Children
                     // whose attribute cannot be read are left out.
-                    if (!dictionary.ContainsKey(text))
+                    if (!index.ContainsKey(key))
                     {
-                        dictionary[text] = engineeringObject;
+                        index[key] = engineeringObject;
                     }
                 }
                 // Each index is built once per composition. It holds the state from before any
                 // import or creation in this pass.
-                this.indexes[attributeName] = dictionary;
-                return dictionary;
+                this.indexes[attributeName] = index;
+                return index;
             }
 
             private static string ToKey(object value)
