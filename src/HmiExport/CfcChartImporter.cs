@@ -408,36 +408,36 @@ namespace HmiExport
         {
             // Each block name maps to the kind the first chart used it as and to every chart using
             // it; a chart can be listed more than once, hence Distinct below.
-            Dictionary<string, (string, List<ChartFile>)> folders = new Dictionary<string, (string, List<ChartFile>)>(StringComparer.Ordinal);
+            Dictionary<string, (string, List<ChartFile>)> usedBlocks = new Dictionary<string, (string, List<ChartFile>)>(StringComparer.Ordinal);
             foreach (ChartFile file in addedCharts.Where(chart => chart.Chart != null))
             {
                 foreach ((string name, string kind) in BlockTypeUpdates.FindUsedBlockTypes(file.Document, file.Chart))
                 {
-                    if (!folders.TryGetValue(name, out (string, List<ChartFile>) value))
+                    if (!usedBlocks.TryGetValue(name, out (string, List<ChartFile>) value))
                     {
-                        folders[name] = value = (kind, new List<ChartFile>());
+                        usedBlocks[name] = value = (kind, new List<ChartFile>());
                     }
                     value.Item2.Add(file);
                 }
             }
-            if (folders.Count == 0)
+            if (usedBlocks.Count == 0)
             {
                 return new HashSet<string>(StringComparer.Ordinal);
             }
 
-            Dictionary<string, PlcBlock> dictionary = new Dictionary<string, PlcBlock>(StringComparer.Ordinal);
-            CollectBlocks(plcSoftware.BlockGroup, dictionary);
-            HashSet<string> stringSet = new HashSet<string>(StringComparer.Ordinal);
-            foreach (KeyValuePair<string, (string, List<ChartFile>)> item in folders)
+            Dictionary<string, PlcBlock> blocks = new Dictionary<string, PlcBlock>(StringComparer.Ordinal);
+            CollectBlocks(plcSoftware.BlockGroup, blocks);
+            HashSet<string> namedBlockTypes = new HashSet<string>(StringComparer.Ordinal);
+            foreach (KeyValuePair<string, (string, List<ChartFile>)> item in usedBlocks)
             {
-                string text = null;
-                if (!dictionary.TryGetValue(item.Key, out PlcBlock value))
+                string problem = null;
+                if (!blocks.TryGetValue(item.Key, out PlcBlock value))
                 {
-                    text = "The block " + item.Key + " (" + ((item.Value.Item1 == "FunctionBlock") ? "FB" : "FC") + ") is not in the program of " + plcSoftware.Name + " - export it to TIA Portal first: TIA Portal cancels the import of charts that use a block it does not have.";
+                    problem = "The block " + item.Key + " (" + ((item.Value.Item1 == "FunctionBlock") ? "FB" : "FC") + ") is not in the program of " + plcSoftware.Name + " - export it to TIA Portal first: TIA Portal cancels the import of charts that use a block it does not have.";
                 }
                 else if ((item.Value.Item1 == "FunctionBlock") ? !(value is FB) : !(value is FC))
                 {
-                    text = item.Key + " is " + value.GetType().Name + " in TIA Portal, the chart uses it as " + ((item.Value.Item1 == "FunctionBlock") ? "FB" : "FC") + ".";
+                    problem = item.Key + " is " + value.GetType().Name + " in TIA Portal, the chart uses it as " + ((item.Value.Item1 == "FunctionBlock") ? "FB" : "FC") + ".";
                 }
                 else if (!IsCompiled(value))
                 {
@@ -445,26 +445,26 @@ namespace HmiExport
                     // the check of the chart files (ValidateCfcCharts with a device) calls it so.
                     if (!addIssues)
                     {
-                        foreach (ChartFile item2 in item.Value.Item2.Distinct())
+                        foreach (ChartFile chart in item.Value.Item2.Distinct())
                         {
-                            item2.AddWarning("The block " + item.Key + " is not compiled - the export to TIA Portal compiles it first (TIA Portal imports charts only with compiled blocks).", null);
+                            chart.AddWarning("The block " + item.Key + " is not compiled - the export to TIA Portal compiles it first (TIA Portal imports charts only with compiled blocks).", null);
                         }
                         continue;
                     }
                     bool compiled = CompileBlock(value, out IReadOnlyList<string> messages);
-                    IReadOnlyList<string> stringList = BlockTypeUpdates.CollectBlockTypeNames(messages);
-                    stringSet.UnionWith(stringList);
+                    IReadOnlyList<string> blockTypeNames = BlockTypeUpdates.CollectBlockTypeNames(messages);
+                    namedBlockTypes.UnionWith(blockTypeNames);
                     if (!compiled)
                     {
                         // Block type names in the compile messages give the most specific message;
                         // the outdated types of this export come next, a general hint last.
-                        if (stringList.Count > 0)
+                        if (blockTypeNames.Count > 0)
                         {
-                            text = BlockTypeUpdates.BuildBlockNotCompiledMessage(item.Key, stringList);
+                            problem = BlockTypeUpdates.BuildBlockNotCompiledMessage(item.Key, blockTypeNames);
                         }
                         else if (outdatedTypes != null && outdatedTypes.Count > 0)
                         {
-                            text = $"The block {item.Key} is not compiled and does not compile - TIA Portal imports charts only with compiled blocks. "
+                            problem = $"The block {item.Key} is not compiled and does not compile - TIA Portal imports charts only with compiled blocks. "
                                 + $"This export also wrote {BlockTypeUpdates.JoinNames(outdatedTypes)}, whose block type "
                                 + $"STEP 7 CFC has and which needs the block type update. In TIA Portal: Charts > Chart sequence & extras > tab "
                                 + $"Block types - select the blocks under \"Block types imported in CFC\" - Update block(s) - OK "
@@ -473,20 +473,20 @@ namespace HmiExport
                         }
                         else
                         {
-                            text = "The block " + item.Key + " is not compiled and does not compile - TIA Portal imports charts only with compiled blocks. Compile the program of " + plcSoftware.Name + " and fix its errors; when " + item.Key + " was changed, STEP 7 CFC also needs a block type update. In TIA Portal: Charts > Chart sequence & extras > tab Block types - select the blocks under \"Block types imported in CFC\" - Update block(s) - OK (TIA Portal Openness cannot do this).";
+                            problem = "The block " + item.Key + " is not compiled and does not compile - TIA Portal imports charts only with compiled blocks. Compile the program of " + plcSoftware.Name + " and fix its errors; when " + item.Key + " was changed, STEP 7 CFC also needs a block type update. In TIA Portal: Charts > Chart sequence & extras > tab Block types - select the blocks under \"Block types imported in CFC\" - Update block(s) - OK (TIA Portal Openness cannot do this).";
                         }
                     }
                 }
-                if (text == null)
+                if (problem == null)
                 {
                     continue;
                 }
-                foreach (ChartFile item3 in item.Value.Item2.Distinct())
+                foreach (ChartFile chart in item.Value.Item2.Distinct())
                 {
-                    item3.AddError(text, null);
+                    chart.AddError(problem, null);
                 }
             }
-            return stringSet;
+            return namedBlockTypes;
         }
 
         /// <summary>Indexes the blocks of a block group and its subgroups by name; the first block of a name wins.</summary>
