@@ -48,10 +48,10 @@ internal static class HmiLookup
 		}
 		foreach (DeviceItem item in deviceItem.DeviceItems)
 		{
-			HmiSoftware? software2 = FindHmiSoftware(item);
-			if (software2 != null)
+			HmiSoftware? software = FindHmiSoftware(item);
+			if (software != null)
 			{
-				return software2;
+				return software;
 			}
 		}
 		return null;
@@ -111,21 +111,21 @@ internal static class HmiLookup
 			HmiScreenGroupComposition hmiScreenGroupComposition = ((hmiScreenGroup == null) ? software.ScreenGroups : hmiScreenGroup.Groups);
 			// An exact name match is tried first. Only if that fails is an alias match used, and
 			// the first alias hit in collection order wins.
-			HmiScreenGroup? hmiScreenGroup2 = hmiScreenGroupComposition.Find(current) ?? hmiScreenGroupComposition.FirstOrDefault((HmiScreenGroup g) => ProjectLocator.NamesEqualOrAlias(g.Name, current));
-			if (hmiScreenGroup2 == null)
+			HmiScreenGroup? next = hmiScreenGroupComposition.Find(current) ?? hmiScreenGroupComposition.FirstOrDefault((HmiScreenGroup g) => ProjectLocator.NamesEqualOrAlias(g.Name, current));
+			if (next == null)
 			{
 				// Each missing level is created under the previous one, so a path of N names
 				// always ends at depth N.
-				hmiScreenGroup2 = hmiScreenGroupComposition.Create(current);
+				next = hmiScreenGroupComposition.Create(current);
 				// firstCreated keeps only the highest newly created group. Every later creation on
 				// this path is nested inside it. It stays null when the whole path already
 				// existed.
 				if (firstCreated == null)
 				{
-					firstCreated = hmiScreenGroup2;
+					firstCreated = next;
 				}
 			}
-			hmiScreenGroup = hmiScreenGroup2;
+			hmiScreenGroup = next;
 		}
 		// An empty path returns null, meaning the software root, not a group.
 		return hmiScreenGroup;
@@ -156,12 +156,12 @@ internal static class HmiLookup
 			HmiTagTableGroupComposition hmiTagTableGroupComposition = ((hmiTagTableGroup == null) ? software.TagTableGroups : hmiTagTableGroup.Groups);
 			// Same exact-then-alias lookup as for screen groups. Here no record is kept of which
 			// groups were created.
-			HmiTagTableGroup? hmiTagTableGroup2 = hmiTagTableGroupComposition.Find(current) ?? hmiTagTableGroupComposition.FirstOrDefault((HmiTagTableGroup g) => ProjectLocator.NamesEqualOrAlias(g.Name, current));
-			if (hmiTagTableGroup2 == null)
+			HmiTagTableGroup? next = hmiTagTableGroupComposition.Find(current) ?? hmiTagTableGroupComposition.FirstOrDefault((HmiTagTableGroup g) => ProjectLocator.NamesEqualOrAlias(g.Name, current));
+			if (next == null)
 			{
-				hmiTagTableGroup2 = hmiTagTableGroupComposition.Create(current);
+				next = hmiTagTableGroupComposition.Create(current);
 			}
-			hmiTagTableGroup = hmiTagTableGroup2;
+			hmiTagTableGroup = next;
 		}
 		return hmiTagTableGroup;
 	}
@@ -183,12 +183,12 @@ internal static class HmiLookup
 		{
 			// This list is assigned to groupPath only on success, so a failed search leaves the
 			// empty list.
-			List<string> list = new List<string> { tagTableGroup.Name };
-			HmiTagTable? hmiTagTable2 = FindTagTable(tagTableGroup, tableName, list);
-			if (hmiTagTable2 != null)
+			List<string> path = new List<string> { tagTableGroup.Name };
+			HmiTagTable? found = FindTagTable(tagTableGroup, tableName, path);
+			if (found != null)
 			{
-				groupPath = list;
-				return hmiTagTable2;
+				groupPath = path;
+				return found;
 			}
 		}
 		return null;
@@ -225,10 +225,10 @@ internal static class HmiLookup
 			// popped if that branch fails, so on success the list holds exactly the found table's
 			// group chain.
 			groupPath.Add(item.Name);
-			HmiTagTable? hmiTagTable2 = FindTagTable(item, tableName, groupPath);
-			if (hmiTagTable2 != null)
+			HmiTagTable? found = FindTagTable(item, tableName, groupPath);
+			if (found != null)
 			{
-				return hmiTagTable2;
+				return found;
 			}
 			groupPath.RemoveAt(groupPath.Count - 1);
 		}
