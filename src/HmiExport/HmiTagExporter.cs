@@ -115,7 +115,7 @@ namespace HmiExport
                     return;
                 }
 
-                var tags = new List<string>();
+                var failed = new List<string>();
                 // Each tag is labelled "table/tag" so that read failures can be traced in the
                 // warning details.
                 var rows = this.ReadObjects(table.Tags.ToList(), tag => tableName + "/" + tag.Name,
@@ -126,7 +126,7 @@ namespace HmiExport
                         // Member structures are not read as separate compositions of each tag.
                         reader.SkippedCompositions.Add("Members");
                         return reader;
-                    }, this.options.ReadThreads, tags);
+                    }, this.options.ReadThreads, failed);
 
                 ScreenFile.WriteScreenFile(objectName, ObjectFiles.CreateObjectsEnvelope("TagTable", this.exportPath, TiaVersionProvider.GetVersion(), rows, tableName, path));
                 // The JSON file replaces an older YAML export of the same table, so that file is
@@ -135,7 +135,7 @@ namespace HmiExport
 
                 this.messages.Add(ExportMessage.Success(tableName, "TagTable", objectName,
                     string.Format("Exported to {0} ({1} tags)", objectName, rows.Count)));
-                this.AddReadFailures(tags, tableName, "TagTable", objectName);
+                this.AddReadFailures(failed, tableName, "TagTable", objectName);
                 this.SuccessCount++;
             }
             catch (Exception exception)
@@ -188,11 +188,11 @@ namespace HmiExport
 
                     // Only the collections in ParallelReadCompositions use attribute infos and
                     // several read threads; all others are read on one thread.
-                    var canReadTags = ParallelReadCompositions.Contains(entry.Name);
+                    var readInParallel = ParallelReadCompositions.Contains(entry.Name);
                     var failed = new List<string>();
                     var rows = this.ReadObjects(objects, o => entry.Name + "/" + GetObjectName(o),
-                        () => new EngineeringObjectReader { UseAttributeInfos = canReadTags },
-                        canReadTags ? this.options.ReadThreads : 1, failed);
+                        () => new EngineeringObjectReader { UseAttributeInfos = readInParallel },
+                        readInParallel ? this.options.ReadThreads : 1, failed);
 
                     ScreenFile.WriteScreenFile(objectName, ObjectFiles.CreateObjectsEnvelope(entry.Name, this.exportPath, TiaVersionProvider.GetVersion(), rows, null, null));
 
