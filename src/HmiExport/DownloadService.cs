@@ -223,14 +223,14 @@ namespace HmiExport
         /// </summary>
         private static global::Siemens.Engineering.Connection.IConfiguration FindTargetInterface(ConnectionConfiguration configuration)
         {
-            foreach (ConfigurationMode item in configuration.Modes.Cast<ConfigurationMode>())
+            foreach (ConfigurationMode mode in configuration.Modes.Cast<ConfigurationMode>())
             {
-                foreach (ConfigurationPcInterface item2 in item.PcInterfaces.Cast<ConfigurationPcInterface>())
+                foreach (ConfigurationPcInterface pcInterface in mode.PcInterfaces.Cast<ConfigurationPcInterface>())
                 {
-                    ConfigurationTargetInterface configurationTargetInterface = item2.TargetInterfaces.Cast<ConfigurationTargetInterface>().FirstOrDefault();
+                    ConfigurationTargetInterface configurationTargetInterface = pcInterface.TargetInterfaces.Cast<ConfigurationTargetInterface>().FirstOrDefault();
                     if (configurationTargetInterface != null)
                     {
-                        if (item2.TargetInterfaces.Count > 1)
+                        if (pcInterface.TargetInterfaces.Count > 1)
                         {
                             configuration.ApplyConfiguration(configurationTargetInterface);
                         }

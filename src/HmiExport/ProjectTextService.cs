@@ -284,22 +284,22 @@ namespace HmiExport
                     // Reading the result path may throw, in which case the log summary is loaded
                     // from null and the messages fall back to the imported file path.
                     try { originalFile = result.Path?.FullName; } catch { }
-                    var bind = LogSummary.Load(originalFile);
+                    var log = LogSummary.Load(originalFile);
 
                     if (success)
                     {
                         messages.Add(result.State == ProjectTextResultState.Warning
-                            ? ExportMessage.Warning("ProjectTexts", "ProjectTexts", string.Format("Imported project texts with {0} warning(s)", bind.WarningCount()), null, bind.ViewPath ?? file)
+                            ? ExportMessage.Warning("ProjectTexts", "ProjectTexts", string.Format("Imported project texts with {0} warning(s)", log.WarningCount()), null, log.ViewPath ?? file)
                             : ExportMessage.Success("ProjectTexts", "ProjectTexts", file, "Imported project texts from " + Path.GetFileName(file)));
                     }
                     else
                     {
-                        messages.Add(ExportMessage.Error("ProjectTexts", "ProjectTexts", "Import of project texts failed (state: " + stateText + ")", null, bind.ViewPath ?? file));
+                        messages.Add(ExportMessage.Error("ProjectTexts", "ProjectTexts", "Import of project texts failed (state: " + stateText + ")", null, log.ViewPath ?? file));
                     }
 
                     // Each log entry becomes its own message, after the overall status message,
                     // keeping errors and warnings apart.
-                    foreach (LogSummary.LogMessageGroup line in bind.Entries())
+                    foreach (LogSummary.LogMessageGroup line in log.Entries())
                     {
                         messages.Add(line.IsError()
                             ? ExportMessage.Error("ProjectTexts", "ProjectTexts", line.Summary())
@@ -307,12 +307,12 @@ namespace HmiExport
                     }
                     // Only the first error entry is appended to the error text; further errors
                     // appear only in messages.
-                    string errorText = bind.Entries().FirstOrDefault(m => m.IsError())?.Message();
+                    string errorText = log.Entries().FirstOrDefault(m => m.IsError())?.Message();
 
                     // The result fields possibleSettings, usedSettings and sourceLanguages carry
                     // the log's warning count, error count and entry summaries respectively, so
                     // callers must read them by those meanings and not by their names.
-                    return (object)new { success = success, state = stateText, file = file, originalFile = bind.ViewPath, possibleSettings = bind.WarningCount(), usedSettings = bind.ErrorCount(), sourceLanguages = bind.Entries().Select(m => m.Summary()).ToList(), error = success ? null : "Project texts import finished with state: " + stateText + (errorText != null ? " - " + errorText : ""), messages = messages };
+                    return (object)new { success = success, state = stateText, file = file, originalFile = log.ViewPath, possibleSettings = log.WarningCount(), usedSettings = log.ErrorCount(), sourceLanguages = log.Entries().Select(m => m.Summary()).ToList(), error = success ? null : "Project texts import finished with state: " + stateText + (errorText != null ? " - " + errorText : ""), messages = messages };
                 }
                 catch (Exception ex)
                 {

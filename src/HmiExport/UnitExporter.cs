@@ -226,7 +226,7 @@ namespace HmiExport
         }
 
         private UnitExportResult ExportOneUnit(UnitLookup.UnitEntry unit, string baseOutputPath, TiaExportOptions options,
-            List<ExportMessage> messages, PlcSoftware context)
+            List<ExportMessage> messages, PlcSoftware plc)
         {
             // The unit name becomes one path segment under "Units"; invalid file-name characters
             // are replaced, so two units whose names differ only in those characters share a
@@ -253,7 +253,7 @@ namespace HmiExport
                 {
                     // Counters are passed by ref so the service adds straight into the unit
                     // totals; the order blocks, then types, then tags fixes the order of messages.
-                    _blockImport.ExportBlocks(blockGroup, blockDir, options, messages, ref exported, ref faults, ref skipped, context);
+                    _blockImport.ExportBlocks(blockGroup, blockDir, options, messages, ref exported, ref faults, ref skipped, plc);
                 }
                 catch (Exception ex)
                 {
@@ -276,7 +276,7 @@ namespace HmiExport
                     // Totals come back through the ValueTotals object: succeeded, failed
                     // and skipped. They are added only if the call
                     // returns normally, so partial counts from a throwing call are lost.
-                    _udtImport.ExportTypeFiles(context, typeGroup, typeDir, messages, res, options.UdtExportFormat);
+                    _udtImport.ExportTypeFiles(plc, typeGroup, typeDir, messages, res, options.UdtExportFormat);
                     exported += res.succeeded;
                     faults += res.failed;
                     skipped += res.skipped;

@@ -755,9 +755,9 @@ namespace HmiExport
                 // Items without a software container can throw here, so that case counts as no HMI
                 // software and the search goes on into the children.
                 if (item.GetService<Siemens.Engineering.HW.Features.SoftwareContainer>()
-                    ?.Software is HmiSoftware softwareContainer)
+                    ?.Software is HmiSoftware software)
                 {
-                    return softwareContainer;
+                    return software;
                 }
             }
             catch (EngineeringException)
