@@ -102,13 +102,13 @@ namespace HmiExport
         private void ExportTagTable(HmiTagTable table, List<string> path, string deviceFolder)
         {
             var tableName = table.Name;
-            var objectName = ObjectFiles.BuildObjectsFilePath(deviceFolder, path, tableName);
+            var filePath = ObjectFiles.BuildObjectsFilePath(deviceFolder, path, tableName);
 
             try
             {
                 // Without OverwriteExisting an existing file is left as is, and the table counts
                 // as skipped, not as an error.
-                if (File.Exists(objectName) && !this.options.OverwriteExisting)
+                if (File.Exists(filePath) && !this.options.OverwriteExisting)
                 {
                     this.messages.Add(ExportMessage.Info(tableName, "TagTable", "File already exists - skipped"));
                     this.SkippedCount++;
@@ -128,19 +128,19 @@ namespace HmiExport
                         return reader;
                     }, this.options.ReadThreads, failed);
 
-                ScreenFile.WriteScreenFile(objectName, ObjectFiles.CreateObjectsEnvelope("TagTable", this.exportPath, TiaVersionProvider.GetVersion(), rows, tableName, path));
+                ScreenFile.WriteScreenFile(filePath, ObjectFiles.CreateObjectsEnvelope("TagTable", this.exportPath, TiaVersionProvider.GetVersion(), rows, tableName, path));
                 // The JSON file replaces an older YAML export of the same table, so that file is
                 // deleted once the JSON has been written.
-                this.DeleteObsoleteFile(Path.Combine(Path.GetDirectoryName(objectName), ScreenFile.SanitizeFileName(tableName) + ".hmi.yml"), "replaced by the JSON file, which also holds the PLC tags");
+                this.DeleteObsoleteFile(Path.Combine(Path.GetDirectoryName(filePath), ScreenFile.SanitizeFileName(tableName) + ".hmi.yml"), "replaced by the JSON file, which also holds the PLC tags");
 
-                this.messages.Add(ExportMessage.Success(tableName, "TagTable", objectName,
-                    string.Format("Exported to {0} ({1} tags)", objectName, rows.Count)));
-                this.AddReadFailures(failed, tableName, "TagTable", objectName);
+                this.messages.Add(ExportMessage.Success(tableName, "TagTable", filePath,
+                    string.Format("Exported to {0} ({1} tags)", filePath, rows.Count)));
+                this.AddReadFailures(failed, tableName, "TagTable", filePath);
                 this.SuccessCount++;
             }
             catch (Exception exception)
             {
-                this.messages.Add(ExportMessage.Error(tableName, "TagTable", exception.Message, exception.ToString(), objectName));
+                this.messages.Add(ExportMessage.Error(tableName, "TagTable", exception.Message, exception.ToString(), filePath));
                 this.ErrorCount++;
             }
         }
@@ -149,7 +149,7 @@ namespace HmiExport
         {
             foreach (var entry in ObjectFiles.Catalog.Where(predicate))
             {
-                var objectName = Path.Combine(hmiFolder, entry.RelativePath);
+                var filePath = Path.Combine(hmiFolder, entry.RelativePath);
 
                 try
                 {
@@ -173,13 +173,13 @@ namespace HmiExport
                     // one, and is neither counted nor skipped.
                     if (objects.Count == 0)
                     {
-                        this.DeleteObsoleteFile(objectName, "none of its objects is left in TIA Portal");
+                        this.DeleteObsoleteFile(filePath, "none of its objects is left in TIA Portal");
                         continue;
                     }
 
                     // The existence check follows the empty check, so a stale file is removed even
                     // when overwriting is off.
-                    if (File.Exists(objectName) && !this.options.OverwriteExisting)
+                    if (File.Exists(filePath) && !this.options.OverwriteExisting)
                     {
                         this.messages.Add(ExportMessage.Info(entry.Name, entry.Name, "File already exists - skipped"));
                         this.SkippedCount++;
@@ -194,16 +194,16 @@ namespace HmiExport
                         () => new EngineeringObjectReader { UseAttributeInfos = readInParallel },
                         readInParallel ? this.options.ReadThreads : 1, failed);
 
-                    ScreenFile.WriteScreenFile(objectName, ObjectFiles.CreateObjectsEnvelope(entry.Name, this.exportPath, TiaVersionProvider.GetVersion(), rows, null, null));
+                    ScreenFile.WriteScreenFile(filePath, ObjectFiles.CreateObjectsEnvelope(entry.Name, this.exportPath, TiaVersionProvider.GetVersion(), rows, null, null));
 
-                    this.messages.Add(ExportMessage.Success(entry.Name, entry.Name, objectName,
-                        string.Format("Exported to {0} ({1} objects)", objectName, rows.Count)));
-                    this.AddReadFailures(failed, entry.Name, entry.Name, objectName);
+                    this.messages.Add(ExportMessage.Success(entry.Name, entry.Name, filePath,
+                        string.Format("Exported to {0} ({1} objects)", filePath, rows.Count)));
+                    this.AddReadFailures(failed, entry.Name, entry.Name, filePath);
                     this.SuccessCount++;
                 }
                 catch (Exception exception)
                 {
-                    this.messages.Add(ExportMessage.Error(entry.Name, entry.Name, exception.Message, exception.ToString(), objectName));
+                    this.messages.Add(ExportMessage.Error(entry.Name, entry.Name, exception.Message, exception.ToString(), filePath));
                     this.ErrorCount++;
                 }
             }
@@ -211,11 +211,11 @@ namespace HmiExport
 
         internal void ExportRuntimeSettings(HmiSoftware software, string hmiFolder)
         {
-            var objectName = Path.Combine(hmiFolder, "Runtime settings.json");
+            var filePath = Path.Combine(hmiFolder, "Runtime settings.json");
 
             try
             {
-                if (File.Exists(objectName) && !this.options.OverwriteExisting)
+                if (File.Exists(filePath) && !this.options.OverwriteExisting)
                 {
                     this.messages.Add(ExportMessage.Info("RuntimeSettings", "RuntimeSettings", "File already exists - skipped"));
                     this.SkippedCount++;
@@ -229,15 +229,15 @@ namespace HmiExport
 
                 // Runtime settings are written as a one-row objects envelope with no table name or
                 // path.
-                ScreenFile.WriteScreenFile(objectName, ObjectFiles.CreateObjectsEnvelope("RuntimeSettings", this.exportPath, TiaVersionProvider.GetVersion(), new List<Dictionary<string, object>> { row }, null, null));
+                ScreenFile.WriteScreenFile(filePath, ObjectFiles.CreateObjectsEnvelope("RuntimeSettings", this.exportPath, TiaVersionProvider.GetVersion(), new List<Dictionary<string, object>> { row }, null, null));
 
-                this.messages.Add(ExportMessage.Success("RuntimeSettings", "RuntimeSettings", objectName, "Exported to " + objectName));
-                this.AddReadFailures(reader.Diagnostics, "RuntimeSettings", "RuntimeSettings", objectName);
+                this.messages.Add(ExportMessage.Success("RuntimeSettings", "RuntimeSettings", filePath, "Exported to " + filePath));
+                this.AddReadFailures(reader.Diagnostics, "RuntimeSettings", "RuntimeSettings", filePath);
                 this.SuccessCount++;
             }
             catch (Exception exception)
             {
-                this.messages.Add(ExportMessage.Error("RuntimeSettings", "RuntimeSettings", exception.Message, exception.ToString(), objectName));
+                this.messages.Add(ExportMessage.Error("RuntimeSettings", "RuntimeSettings", exception.Message, exception.ToString(), filePath));
                 this.ErrorCount++;
             }
         }
@@ -256,8 +256,8 @@ namespace HmiExport
 
         private void ExportLists(string fileName, int count, string folder, Func<DirectoryInfo, object> export)
         {
-            var objectName = fileName + ".hmi.yml";
-            var yamlName = Path.Combine(folder, objectName);
+            var yamlFileName = fileName + ".hmi.yml";
+            var yamlName = Path.Combine(folder, yamlFileName);
 
             try
             {
