@@ -191,9 +191,9 @@ namespace HmiExport {
 			}
 			ReadPlan plan = null;
 			try {
-				List<EngineeringAttributeInfo> list = engineeringObject.GetAttributeInfos().Where((EngineeringAttributeInfo info) => info.Name != "Parent" && (info.AccessMode == EngineeringAttributeAccessMode.ReadWrite || info.AccessMode == EngineeringAttributeAccessMode.Read)).ToList();
+				List<EngineeringAttributeInfo> attributeInfos = engineeringObject.GetAttributeInfos().Where((EngineeringAttributeInfo info) => info.Name != "Parent" && (info.AccessMode == EngineeringAttributeAccessMode.ReadWrite || info.AccessMode == EngineeringAttributeAccessMode.Read)).ToList();
 				List<string> compNames = engineeringObject.GetCompositionInfos().Select((EngineeringCompositionInfo info) => info.Name).ToList();
-				plan = new ReadPlan(list.Select((EngineeringAttributeInfo info) => info.Name).ToList(), new HashSet<string>(from info in list
+				plan = new ReadPlan(attributeInfos.Select((EngineeringAttributeInfo info) => info.Name).ToList(), new HashSet<string>(from info in attributeInfos
 					where info.AccessMode == EngineeringAttributeAccessMode.ReadWrite
 					select info.Name, StringComparer.Ordinal), compNames);
 			} catch (Exception exception) {

@@ -284,9 +284,9 @@ namespace HmiExport
         /// </summary>
         private static string MakeDirectory(string path, string dir)
         {
-            string d = Path.Combine(path, ScreenFile.SanitizeFileName(dir));
-            Directory.CreateDirectory(d);
-            return d;
+            string folder = Path.Combine(path, ScreenFile.SanitizeFileName(dir));
+            Directory.CreateDirectory(folder);
+            return folder;
         }
 
         /// <summary>

@@ -81,14 +81,14 @@ namespace HmiExport
 
                     // Collects the file names written or confirmed in this run. The comparison
                     // ignores case so that the left-over check matches Windows file names.
-                    var existingFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                    var exportedFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
                     foreach (var textList in textLists)
                     {
-                        ExportSingleTextList(textList, exportPath, existingFiles, exportMessages, stats);
+                        ExportSingleTextList(textList, exportPath, exportedFiles, exportMessages, stats);
                     }
 
-                    WarnAboutLeftOverFiles(exportPath, existingFiles, exportMessages);
+                    WarnAboutLeftOverFiles(exportPath, exportedFiles, exportMessages);
 
                     return (object)new
                     {
@@ -115,7 +115,7 @@ namespace HmiExport
         private static void ExportSingleTextList(
             PlcAlarmUserTextlist textList,
             string exportPath,
-            HashSet<string> existingFiles,
+            HashSet<string> exportedFiles,
             List<ExportMessage> exportMessages,
             ValueTotals stats)
         {
@@ -166,7 +166,7 @@ namespace HmiExport
                     var targetPath = Path.Combine(exportPath, Path.GetFileName(writtenFile));
                     // Recorded even when the content is unchanged, so the file is not reported as
                     // a left-over.
-                    existingFiles.Add(Path.GetFileName(writtenFile));
+                    exportedFiles.Add(Path.GetFileName(writtenFile));
 
                     // A byte comparison keeps the file untouched, timestamp included, when the
                     // content is the same. For example, an identical 2 KB document is read twice

@@ -35,10 +35,10 @@ namespace HmiExport
                     {
                         return new FailureResult<bool, string, System.Collections.Generic.List<TiaOpennessWrapper.Models.ExportMessage>>(false, "The project graphics of the project are not accessible", messages);
                     }
-                    List<string> list;
+                    List<string> files;
                     if (File.Exists(sourcePath))
                     {
-                        list = new System.Collections.Generic.List<string> { sourcePath };
+                        files = new System.Collections.Generic.List<string> { sourcePath };
                     }
                     else
                     {
@@ -48,29 +48,29 @@ namespace HmiExport
                         }
                         // Only the top folder is searched, and files are sorted case-insensitively
                         // by full path so the import order is stable.
-                        list = System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderBy(Directory.GetFiles(sourcePath, "*.xml", SearchOption.TopDirectoryOnly), delegate(string path)
+                        files = System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderBy(Directory.GetFiles(sourcePath, "*.xml", SearchOption.TopDirectoryOnly), delegate(string path)
                         {
                             return path;
                         }, System.StringComparer.OrdinalIgnoreCase));
                     }
                     // A folder with no XML files counts as a failure, not as an empty success.
-                    if (list.Count == 0)
+                    if (files.Count == 0)
                     {
                         return new FailureResult<bool, string, System.Collections.Generic.List<TiaOpennessWrapper.Models.ExportMessage>>(false, "No graphic files (*.xml) in " + sourcePath, messages);
                     }
-                    foreach (string item in list)
+                    foreach (string item in files)
                     {
                         Import(composition, item, overwrite, messages, totals);
                     }
                     // Success when nothing failed, or when at least one file imported; for example
                     // 3 imported and 1 failed still succeeds, with the message "1 of 4 graphic(s)
                     // not imported". Skipped files never cause failure.
-                    return new ImportSummary<bool, string, int, int, int, int, System.Collections.Generic.List<TiaOpennessWrapper.Models.ExportMessage>>(totals.failed == 0 || totals.succeeded > 0, (totals.failed > 0) ? $"{totals.failed} of {list.Count} graphic(s) not imported" : null, totals.Sum(), totals.succeeded, totals.failed, totals.skipped, messages);
+                    return new ImportSummary<bool, string, int, int, int, int, System.Collections.Generic.List<TiaOpennessWrapper.Models.ExportMessage>>(totals.failed == 0 || totals.succeeded > 0, (totals.failed > 0) ? $"{totals.failed} of {files.Count} graphic(s) not imported" : null, totals.Sum(), totals.succeeded, totals.failed, totals.skipped, messages);
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    messages.Add(TiaOpennessWrapper.Models.ExportMessage.Error("Project graphics", "Operation", ex2.Message, ex2.ToString(), null));
-                    return new FailureResult<bool, string, System.Collections.Generic.List<TiaOpennessWrapper.Models.ExportMessage>>(false, ex2.Message, messages);
+                    messages.Add(TiaOpennessWrapper.Models.ExportMessage.Error("Project graphics", "Operation", ex.Message, ex.ToString(), null));
+                    return new FailureResult<bool, string, System.Collections.Generic.List<TiaOpennessWrapper.Models.ExportMessage>>(false, ex.Message, messages);
                 }
             });
         }
