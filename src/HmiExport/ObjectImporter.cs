@@ -145,7 +145,7 @@ namespace HmiExport
                 // Attribute infos are keyed by name, and the first one wins when a name repeats.
                 // If they cannot be read, the dictionary stays empty, so WriteAttribute reports
                 // every plain attribute as missing.
-                infos = target.GetAttributeInfos().GroupBy((EngineeringAttributeInfo _) => _.Name).ToDictionary((IGrouping<string, EngineeringAttributeInfo> _) => _.Key, (IGrouping<string, EngineeringAttributeInfo> _) => _.First<EngineeringAttributeInfo>(), StringComparer.Ordinal);
+                infos = target.GetAttributeInfos().GroupBy((EngineeringAttributeInfo info) => info.Name).ToDictionary((IGrouping<string, EngineeringAttributeInfo> group) => group.Key, (IGrouping<string, EngineeringAttributeInfo> group) => group.First<EngineeringAttributeInfo>(), StringComparer.Ordinal);
             }
             catch (Exception ex)
             {
@@ -298,7 +298,7 @@ namespace HmiExport
             // A property of the .NET type is preferred only for names that are not engineering
             // attributes. Otherwise GetAttribute is tried first, and the property is used only as
             // a fallback when that throws. If neither exists, the original exception is rethrown.
-            PropertyInfo propertyInfo = infos.ContainsKey(name) ? null : EngineeringObjectReader.GetReadableProperties(target.GetType()).FirstOrDefault((PropertyInfo _) => _.Name == name);
+            PropertyInfo propertyInfo = infos.ContainsKey(name) ? null : EngineeringObjectReader.GetReadableProperties(target.GetType()).FirstOrDefault((PropertyInfo property) => property.Name == name);
             if (propertyInfo != null)
             {
                 return propertyInfo.GetValue(target);
@@ -309,7 +309,7 @@ namespace HmiExport
             }
             catch (Exception)
             {
-                propertyInfo = EngineeringObjectReader.GetReadableProperties(target.GetType()).FirstOrDefault((PropertyInfo _) => _.Name == name);
+                propertyInfo = EngineeringObjectReader.GetReadableProperties(target.GetType()).FirstOrDefault((PropertyInfo property) => property.Name == name);
                 if (propertyInfo == null)
                 {
                     throw;
@@ -530,7 +530,7 @@ namespace HmiExport
             // A list is positional only when it is non-empty and none of its nodes carries a type.
             // A single typed node switches the whole list to identity matching. An empty list is
             // never positional, so it deletes nothing by position.
-            bool positional = nodes.Count > 0 && nodes.All((IDictionary<string, object> _) => !ScreenFile.IsTypedNode(_));
+            bool positional = nodes.Count > 0 && nodes.All((IDictionary<string, object> child) => !ScreenFile.IsTypedNode(child));
             ObjectImporter.ChildMatcher matcher = new ObjectImporter.ChildMatcher(existing);
             List<IEngineeringObject> matched = new List<IEngineeringObject>();
             for (int i = 0; i < nodes.Count; i++)
@@ -575,7 +575,7 @@ namespace HmiExport
                 for (int j = existing.Count - 1; j >= 0; j--)
                 {
                     IEngineeringObject candidate = existing[j];
-                    if (!matched.Any((IEngineeringObject _) => _ == candidate))
+                    if (!matched.Any((IEngineeringObject match) => match == candidate))
                     {
                         try
                         {
@@ -621,7 +621,7 @@ namespace HmiExport
             }
             // An exact type match is preferred over a creation info whose type is a base of the
             // wanted type.
-            EngineeringCreationInfo engineeringCreationInfo = ((creation != null) ? creation.FirstOrDefault((EngineeringCreationInfo _) => _.Type == type) : null) ?? ((creation != null) ? creation.FirstOrDefault((EngineeringCreationInfo _) => _.Type.IsAssignableFrom(type)) : null);
+            EngineeringCreationInfo engineeringCreationInfo = ((creation != null) ? creation.FirstOrDefault((EngineeringCreationInfo info) => info.Type == type) : null) ?? ((creation != null) ? creation.FirstOrDefault((EngineeringCreationInfo info) => info.Type.IsAssignableFrom(type)) : null);
             List<KeyValuePair<string, object>> parameters = new List<KeyValuePair<string, object>>();
             try
             {
@@ -673,7 +673,7 @@ namespace HmiExport
             {
                 // The failure message lists the expected parameters, and mandatory ones are marked
                 // with "!".
-                string expected = (engineeringCreationInfo == null) ? " (no creation info for this type)" : (" (expects " + string.Join(", ", engineeringCreationInfo.ParameterInfos.Select((EngineeringCreationParameterInfo _) => _.Name + (_.IsMandatory ? "!" : ""))) + ")");
+                string expected = (engineeringCreationInfo == null) ? " (no creation info for this type)" : (" (expects " + string.Join(", ", engineeringCreationInfo.ParameterInfos.Select((EngineeringCreationParameterInfo parameter) => parameter.Name + (parameter.IsMandatory ? "!" : ""))) + ")");
                 this.AddFailure(path, "create " + type.Name, ex.Message + expected);
             }
             return null;
@@ -752,9 +752,9 @@ namespace HmiExport
             {
                 // The identity keys that the node actually carries must all resolve to the same
                 // existing child. A node with none of them never matches.
-                List<string> keys = (from _ in ScreenFile.ItemIdentityKeys
-                where ScreenFile.GetProperty(child, _) != null
-                select _).ToList<string>();
+                List<string> keys = (from identityKey in ScreenFile.ItemIdentityKeys
+                where ScreenFile.GetProperty(child, identityKey) != null
+                select identityKey).ToList<string>();
                 if (keys.Count == 0)
                 {
                     return null;
