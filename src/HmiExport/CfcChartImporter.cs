@@ -97,7 +97,7 @@ namespace HmiExport
 
             try
             {
-                Dictionary<string, XDocument> sent = new Dictionary<string, XDocument>(StringComparer.Ordinal);
+                Dictionary<string, XDocument> chartsBefore = new Dictionary<string, XDocument>(StringComparer.Ordinal);
                 IReadOnlyList<string> sequenceBefore = Array.Empty<string>();
                 IReadOnlyDictionary<string, string> tasksBefore = new Dictionary<string, string>(StringComparer.Ordinal);
                 bool checkData = pendingCharts.Count > 0;
@@ -114,7 +114,7 @@ namespace HmiExport
                     foreach (ChartContext chart in before.GetAllItems()
                         .Where(chart => pendingCharts.Any(file => file.GetChartName() == chart.GetName())))
                     {
-                        sent[chart.GetName()] = chart.GetDocument();
+                        chartsBefore[chart.GetName()] = chart.GetDocument();
                     }
                     sequenceBefore = before.GetDistinctNames();
                     tasksBefore = before.MergeProperties();
@@ -124,7 +124,7 @@ namespace HmiExport
                 // The block type names are collected only when some chart uses a changed block;
                 // otherwise an empty set keeps the later lookups cheap and false.
                 ISet<string> otherTypesInDevice = usedBlocksByChart.Count > 0
-                    ? BlockTypeUpdates.CollectBlockTypeNames(sent.Values) : new HashSet<string>(StringComparer.Ordinal);
+                    ? BlockTypeUpdates.CollectBlockTypeNames(chartsBefore.Values) : new HashSet<string>(StringComparer.Ordinal);
 
                 List<ChartFile> toImport = new List<ChartFile>();
                 List<ChartFile> chartsWithChangedBlocks = new List<ChartFile>();
@@ -134,7 +134,7 @@ namespace HmiExport
                     // A chart missing from the export read before the import is new; with
                     // checkData off nothing was read, so every pending chart lands here and gets
                     // the status "imported" instead of "created".
-                    if (!sent.TryGetValue(file.GetChartName(), out XDocument before))
+                    if (!chartsBefore.TryGetValue(file.GetChartName(), out XDocument before))
                     {
                         if (BlockTypeUpdates.ApplyPendingMessage(file, usedBlocksByChart, otherTypesInDevice)
                             || BlockTypeUpdates.ApplyNeedsUpdateIssue(file, usedBlockNames))
@@ -197,7 +197,7 @@ namespace HmiExport
                 Stopwatch importStopwatch = Stopwatch.StartNew();
                 if (toImport.Count > 0)
                 {
-                    ImportCharts(validator, toImport, sent, sequenceBefore, tasksBefore, chartInfos, result, directory);
+                    ImportCharts(validator, toImport, chartsBefore, sequenceBefore, tasksBefore, chartInfos, result, directory);
                 }
                 result.ImportMs = importStopwatch.ElapsedMilliseconds;
 
@@ -230,7 +230,7 @@ namespace HmiExport
         /// compares the result with the files. When TIA Portal dropped the import because of errors in some
         /// charts, the other dropped charts are imported once more in a second round.
         /// </summary>
-        private static void ImportCharts(BlockValidator validator, List<ChartFile> toImport, Dictionary<string, XDocument> sent,
+        private static void ImportCharts(BlockValidator validator, List<ChartFile> toImport, Dictionary<string, XDocument> chartsBefore,
             IReadOnlyList<string> sequenceBefore, IReadOnlyDictionary<string, string> tasksBefore,
             Dictionary<ChartFile, CfcChartImportInfo> chartInfos, CfcChartImportResult result, string directory)
         {
@@ -293,7 +293,7 @@ namespace HmiExport
                 }
                 // For a new chart the task TIA Portal put it in is reported as a warning on the
                 // chart's task element.
-                foreach (ChartFile chart in attempts.Where(file => !sent.ContainsKey(file.GetChartName()) && exported.ContainsKey(file.GetChartName())))
+                foreach (ChartFile chart in attempts.Where(file => !chartsBefore.ContainsKey(file.GetChartName()) && exported.ContainsKey(file.GetChartName())))
                 {
                     tasksAfter.TryGetValue(chart.GetChartName(), out string task);
                     chart.AddWarning(ChartSequenceRules.DescribeTaskChange(chart.GetChartName(), task), ChartSequenceRules.FindTaskElement(chart.Document));
@@ -310,8 +310,8 @@ namespace HmiExport
                     }
                     // A chart that TIA Portal holds exactly as before the import while the file
                     // differs counts as dropped, not as imported with differences; a new chart
-                    // (not in sent) can only be dropped by being absent from the export.
-                    if (sent.TryGetValue(file.GetChartName(), out XDocument before) && ChartComparer.CompareCharts(before, afterDocument, true, 1).Count == 0
+                    // (not in chartsBefore) can only be dropped by being absent from the export.
+                    if (chartsBefore.TryGetValue(file.GetChartName(), out XDocument before) && ChartComparer.CompareCharts(before, afterDocument, true, 1).Count == 0
                         && ChartComparer.CompareCharts(file.Document, afterDocument, true, 1).Count > 0)
                     {
                         retry.Add(file);   // TIA Portal quietly dropped the chart
