@@ -552,7 +552,7 @@ namespace HmiExport
                 HashSet<string> screens = ReadNamesInFolder(screenPath, "Screens", ReadName, "*.*", plan);
                 if (screens != null)
                 {
-                    Collect(CollectUnifiedScreens(hmi), screenNames, screenPath, screens, ScreenWritebackScope, plan);
+                    Collect(CollectUnifiedScreens(hmi), screenNames, screenPath, screens, UnifiedScreenKind, plan);
                 }
             }
 
@@ -563,7 +563,7 @@ namespace HmiExport
                 HashSet<string> tagTables = ReadNamesInFolder(tagPath, "Tag tables", UnifiedTagTableName, "*.*", plan);
                 if (tagTables != null)
                 {
-                    Collect(CollectUnifiedTagTables(hmi), tagTableNames, tagPath, tagTables, TagTableWritebackScope, plan);
+                    Collect(CollectUnifiedTagTables(hmi), tagTableNames, tagPath, tagTables, UnifiedTagTableKind, plan);
                     // Tag export files for the matched subfolder are searched below "HMI Tags"
                     // plus the matched names, for example "HMI Tags/Line1/Motors".
                     string tagsPath = Path.Combine(new[] { tagPath }.Concat(tagTableNames).ToArray());
@@ -579,7 +579,7 @@ namespace HmiExport
             foreach (ObjectFiles.CatalogEntry entry in ObjectFiles.Catalog)
             {
                 KeyValuePair<string, int> kind;
-                if (!entry.IsRequired || !AlarmWritebackKind.TryGetValue(entry.Name, out kind))
+                if (!entry.IsRequired || !AlarmKinds.TryGetValue(entry.Name, out kind))
                 {
                     continue;
                 }
@@ -962,17 +962,17 @@ namespace HmiExport
         /// Unified screens use primary order 80 and screen groups 90, so groups are deleted after
         /// their screens.
         /// </summary>
-        private static readonly ObjectKind ScreenWritebackScope = new ObjectKind("Screen", "Screen group", 80, 90);
+        private static readonly ObjectKind UnifiedScreenKind = new ObjectKind("Screen", "Screen group", 80, 90);
         /// <summary>
         /// Tag tables use 20 and tag table groups 30; tags (10) go before both.
         /// </summary>
-        private static readonly ObjectKind TagTableWritebackScope = new ObjectKind("Tag table", "Tag table group", 20, 30);
+        private static readonly ObjectKind UnifiedTagTableKind = new ObjectKind("Tag table", "Tag table group", 20, 30);
 
         /// <summary>
         /// Ordinal keys must match the catalog composition names exactly. The values give the label
         /// and primary order: alarms 40, alarm classes 50, logs 60, connections 70.
         /// </summary>
-        private static readonly Dictionary<string, KeyValuePair<string, int>> AlarmWritebackKind = new Dictionary<string, KeyValuePair<string, int>>(StringComparer.Ordinal)
+        private static readonly Dictionary<string, KeyValuePair<string, int>> AlarmKinds = new Dictionary<string, KeyValuePair<string, int>>(StringComparer.Ordinal)
             {
                 { "DiscreteAlarms", new KeyValuePair<string, int>("Discrete alarm", 40) },
                 { "AnalogAlarms", new KeyValuePair<string, int>("Analog alarm", 40) },
