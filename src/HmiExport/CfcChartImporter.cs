@@ -120,7 +120,7 @@ namespace HmiExport
                     tasksBefore = before.MergeProperties();
                 }
 
-                ISet<string> differentNamedFilesPresent = new HashSet<string>(pendingCharts.Select(file => file.GetChartName()), StringComparer.Ordinal);
+                ISet<string> pendingChartNames = new HashSet<string>(pendingCharts.Select(file => file.GetChartName()), StringComparer.Ordinal);
                 // The block type names are collected only when some chart uses a changed block;
                 // otherwise an empty set keeps the later lookups cheap and false.
                 ISet<string> otherTypesInDevice = usedBlocksByChart.Count > 0
@@ -159,7 +159,7 @@ namespace HmiExport
                     // Connections in TIA Portal to charts that are not among the pending files are
                     // carried into the file first, so the comparison and the import do not see
                     // them as removed.
-                    ChartFileImporter.PreserveForeignConnections(file, before, differentNamedFilesPresent);
+                    ChartFileImporter.PreserveForeignConnections(file, before, pendingChartNames);
                     // unchanged charts stay away, only real differences are imported
                     if (ChartComparer.CompareCharts(file.Document, before, true, 1).Count == 0)
                     {
