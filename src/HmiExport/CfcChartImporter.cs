@@ -97,7 +97,7 @@ namespace HmiExport
 
             try
             {
-                Dictionary<string, XDocument> sent = new Dictionary<string, XDocument>(StringComparer.Ordinal);
+                Dictionary<string, XDocument> chartsBefore = new Dictionary<string, XDocument>(StringComparer.Ordinal);
                 IReadOnlyList<string> sequenceBefore = Array.Empty<string>();
                 IReadOnlyDictionary<string, string> tasksBefore = new Dictionary<string, string>(StringComparer.Ordinal);
                 bool checkData = pendingCharts.Count > 0;
@@ -114,17 +114,17 @@ namespace HmiExport
                     foreach (ChartContext chart in before.GetAllItems()
                         .Where(chart => pendingCharts.Any(file => file.GetChartName() == chart.GetName())))
                     {
-                        sent[chart.GetName()] = chart.GetDocument();
+                        chartsBefore[chart.GetName()] = chart.GetDocument();
                     }
                     sequenceBefore = before.GetDistinctNames();
                     tasksBefore = before.MergeProperties();
                 }
 
-                ISet<string> differentNamedFilesPresent = new HashSet<string>(pendingCharts.Select(file => file.GetChartName()), StringComparer.Ordinal);
+                ISet<string> pendingChartNames = new HashSet<string>(pendingCharts.Select(file => file.GetChartName()), StringComparer.Ordinal);
                 // The block type names are collected only when some chart uses a changed block;
                 // otherwise an empty set keeps the later lookups cheap and false.
                 ISet<string> otherTypesInDevice = usedBlocksByChart.Count > 0
-                    ? BlockTypeUpdates.CollectBlockTypeNames(sent.Values) : (ISet<string>)new HashSet<string>(StringComparer.Ordinal);
+                    ? BlockTypeUpdates.CollectBlockTypeNames(chartsBefore.Values) : new HashSet<string>(StringComparer.Ordinal);
 
                 List<ChartFile> toImport = new List<ChartFile>();
                 List<ChartFile> chartsWithChangedBlocks = new List<ChartFile>();
@@ -134,7 +134,7 @@ namespace HmiExport
                     // A chart missing from the export read before the import is new; with
                     // checkData off nothing was read, so every pending chart lands here and gets
                     // the status "imported" instead of "created".
-                    if (!sent.TryGetValue(file.GetChartName(), out XDocument before))
+                    if (!chartsBefore.TryGetValue(file.GetChartName(), out XDocument before))
                     {
                         if (BlockTypeUpdates.ApplyPendingMessage(file, usedBlocksByChart, otherTypesInDevice)
                             || BlockTypeUpdates.ApplyNeedsUpdateIssue(file, usedBlockNames))
@@ -159,7 +159,7 @@ namespace HmiExport
                     // Connections in TIA Portal to charts that are not among the pending files are
                     // carried into the file first, so the comparison and the import do not see
                     // them as removed.
-                    ChartFileImporter.PreserveForeignConnections(file, before, differentNamedFilesPresent);
+                    ChartFileImporter.PreserveForeignConnections(file, before, pendingChartNames);
                     // unchanged charts stay away, only real differences are imported
                     if (ChartComparer.CompareCharts(file.Document, before, true, 1).Count == 0)
                     {
@@ -197,7 +197,7 @@ namespace HmiExport
                 Stopwatch importStopwatch = Stopwatch.StartNew();
                 if (toImport.Count > 0)
                 {
-                    ImportCharts(validator, toImport, sent, sequenceBefore, tasksBefore, chartInfos, result, directory);
+                    ImportCharts(validator, toImport, chartsBefore, sequenceBefore, tasksBefore, chartInfos, result, directory);
                 }
                 result.ImportMs = importStopwatch.ElapsedMilliseconds;
 
@@ -230,7 +230,7 @@ namespace HmiExport
         /// compares the result with the files. When TIA Portal dropped the import because of errors in some
         /// charts, the other dropped charts are imported once more in a second round.
         /// </summary>
-        private static void ImportCharts(BlockValidator validator, List<ChartFile> toImport, Dictionary<string, XDocument> sent,
+        private static void ImportCharts(BlockValidator validator, List<ChartFile> toImport, Dictionary<string, XDocument> chartsBefore,
             IReadOnlyList<string> sequenceBefore, IReadOnlyDictionary<string, string> tasksBefore,
             Dictionary<ChartFile, CfcChartImportInfo> chartInfos, CfcChartImportResult result, string directory)
         {
@@ -293,7 +293,7 @@ namespace HmiExport
                 }
                 // For a new chart the task TIA Portal put it in is reported as a warning on the
                 // chart's task element.
-                foreach (ChartFile chart in attempts.Where(file => !sent.ContainsKey(file.GetChartName()) && exported.ContainsKey(file.GetChartName())))
+                foreach (ChartFile chart in attempts.Where(file => !chartsBefore.ContainsKey(file.GetChartName()) && exported.ContainsKey(file.GetChartName())))
                 {
                     tasksAfter.TryGetValue(chart.GetChartName(), out string task);
                     chart.AddWarning(ChartSequenceRules.DescribeTaskChange(chart.GetChartName(), task), ChartSequenceRules.FindTaskElement(chart.Document));
@@ -310,8 +310,8 @@ namespace HmiExport
                     }
                     // A chart that TIA Portal holds exactly as before the import while the file
                     // differs counts as dropped, not as imported with differences; a new chart
-                    // (not in sent) can only be dropped by being absent from the export.
-                    if (sent.TryGetValue(file.GetChartName(), out XDocument before) && ChartComparer.CompareCharts(before, afterDocument, true, 1).Count == 0
+                    // (not in chartsBefore) can only be dropped by being absent from the export.
+                    if (chartsBefore.TryGetValue(file.GetChartName(), out XDocument before) && ChartComparer.CompareCharts(before, afterDocument, true, 1).Count == 0
                         && ChartComparer.CompareCharts(file.Document, afterDocument, true, 1).Count > 0)
                     {
                         retry.Add(file);   // TIA Portal quietly dropped the chart
@@ -408,36 +408,36 @@ namespace HmiExport
         {
             // Each block name maps to the kind the first chart used it as and to every chart using
             // it; a chart can be listed more than once, hence Distinct below.
-            Dictionary<string, (string, List<ChartFile>)> folders = new Dictionary<string, (string, List<ChartFile>)>(StringComparer.Ordinal);
+            Dictionary<string, (string, List<ChartFile>)> usedBlocks = new Dictionary<string, (string, List<ChartFile>)>(StringComparer.Ordinal);
             foreach (ChartFile file in addedCharts.Where(chart => chart.Chart != null))
             {
                 foreach ((string name, string kind) in BlockTypeUpdates.FindUsedBlockTypes(file.Document, file.Chart))
                 {
-                    if (!folders.TryGetValue(name, out (string, List<ChartFile>) value))
+                    if (!usedBlocks.TryGetValue(name, out (string, List<ChartFile>) value))
                     {
-                        folders[name] = value = (kind, new List<ChartFile>());
+                        usedBlocks[name] = value = (kind, new List<ChartFile>());
                     }
                     value.Item2.Add(file);
                 }
             }
-            if (folders.Count == 0)
+            if (usedBlocks.Count == 0)
             {
                 return new HashSet<string>(StringComparer.Ordinal);
             }
 
-            Dictionary<string, PlcBlock> dictionary = new Dictionary<string, PlcBlock>(StringComparer.Ordinal);
-            CollectBlocks(plcSoftware.BlockGroup, dictionary);
-            HashSet<string> stringSet = new HashSet<string>(StringComparer.Ordinal);
-            foreach (KeyValuePair<string, (string, List<ChartFile>)> item in folders)
+            Dictionary<string, PlcBlock> blocks = new Dictionary<string, PlcBlock>(StringComparer.Ordinal);
+            CollectBlocks(plcSoftware.BlockGroup, blocks);
+            HashSet<string> namedBlockTypes = new HashSet<string>(StringComparer.Ordinal);
+            foreach (KeyValuePair<string, (string, List<ChartFile>)> item in usedBlocks)
             {
-                string text = null;
-                if (!dictionary.TryGetValue(item.Key, out PlcBlock value))
+                string problem = null;
+                if (!blocks.TryGetValue(item.Key, out PlcBlock value))
                 {
-                    text = "The block " + item.Key + " (" + ((item.Value.Item1 == "FunctionBlock") ? "FB" : "FC") + ") is not in the program of " + plcSoftware.Name + " - export it to TIA Portal first: TIA Portal cancels the import of charts that use a block it does not have.";
+                    problem = "The block " + item.Key + " (" + ((item.Value.Item1 == "FunctionBlock") ? "FB" : "FC") + ") is not in the program of " + plcSoftware.Name + " - export it to TIA Portal first: TIA Portal cancels the import of charts that use a block it does not have.";
                 }
                 else if ((item.Value.Item1 == "FunctionBlock") ? !(value is FB) : !(value is FC))
                 {
-                    text = item.Key + " is " + value.GetType().Name + " in TIA Portal, the chart uses it as " + ((item.Value.Item1 == "FunctionBlock") ? "FB" : "FC") + ".";
+                    problem = item.Key + " is " + value.GetType().Name + " in TIA Portal, the chart uses it as " + ((item.Value.Item1 == "FunctionBlock") ? "FB" : "FC") + ".";
                 }
                 else if (!IsCompiled(value))
                 {
@@ -445,26 +445,26 @@ namespace HmiExport
                     // the check of the chart files (ValidateCfcCharts with a device) calls it so.
                     if (!addIssues)
                     {
-                        foreach (ChartFile item2 in item.Value.Item2.Distinct())
+                        foreach (ChartFile chart in item.Value.Item2.Distinct())
                         {
-                            item2.AddWarning("The block " + item.Key + " is not compiled - the export to TIA Portal compiles it first (TIA Portal imports charts only with compiled blocks).", null);
+                            chart.AddWarning("The block " + item.Key + " is not compiled - the export to TIA Portal compiles it first (TIA Portal imports charts only with compiled blocks).", null);
                         }
                         continue;
                     }
                     bool compiled = CompileBlock(value, out IReadOnlyList<string> messages);
-                    IReadOnlyList<string> stringList = BlockTypeUpdates.CollectBlockTypeNames(messages);
-                    stringSet.UnionWith(stringList);
+                    IReadOnlyList<string> blockTypeNames = BlockTypeUpdates.CollectBlockTypeNames(messages);
+                    namedBlockTypes.UnionWith(blockTypeNames);
                     if (!compiled)
                     {
                         // Block type names in the compile messages give the most specific message;
                         // the outdated types of this export come next, a general hint last.
-                        if (stringList.Count > 0)
+                        if (blockTypeNames.Count > 0)
                         {
-                            text = BlockTypeUpdates.BuildBlockNotCompiledMessage(item.Key, stringList);
+                            problem = BlockTypeUpdates.BuildBlockNotCompiledMessage(item.Key, blockTypeNames);
                         }
                         else if (outdatedTypes != null && outdatedTypes.Count > 0)
                         {
-                            text = $"The block {item.Key} is not compiled and does not compile - TIA Portal imports charts only with compiled blocks. "
+                            problem = $"The block {item.Key} is not compiled and does not compile - TIA Portal imports charts only with compiled blocks. "
                                 + $"This export also wrote {BlockTypeUpdates.JoinNames(outdatedTypes)}, whose block type "
                                 + $"STEP 7 CFC has and which needs the block type update. In TIA Portal: Charts > Chart sequence & extras > tab "
                                 + $"Block types - select the blocks under \"Block types imported in CFC\" - Update block(s) - OK "
@@ -473,20 +473,20 @@ namespace HmiExport
                         }
                         else
                         {
-                            text = "The block " + item.Key + " is not compiled and does not compile - TIA Portal imports charts only with compiled blocks. Compile the program of " + plcSoftware.Name + " and fix its errors; when " + item.Key + " was changed, STEP 7 CFC also needs a block type update. In TIA Portal: Charts > Chart sequence & extras > tab Block types - select the blocks under \"Block types imported in CFC\" - Update block(s) - OK (TIA Portal Openness cannot do this).";
+                            problem = "The block " + item.Key + " is not compiled and does not compile - TIA Portal imports charts only with compiled blocks. Compile the program of " + plcSoftware.Name + " and fix its errors; when " + item.Key + " was changed, STEP 7 CFC also needs a block type update. In TIA Portal: Charts > Chart sequence & extras > tab Block types - select the blocks under \"Block types imported in CFC\" - Update block(s) - OK (TIA Portal Openness cannot do this).";
                         }
                     }
                 }
-                if (text == null)
+                if (problem == null)
                 {
                     continue;
                 }
-                foreach (ChartFile item3 in item.Value.Item2.Distinct())
+                foreach (ChartFile chart in item.Value.Item2.Distinct())
                 {
-                    item3.AddError(text, null);
+                    chart.AddError(problem, null);
                 }
             }
-            return stringSet;
+            return namedBlockTypes;
         }
 
         /// <summary>Indexes the blocks of a block group and its subgroups by name; the first block of a name wins.</summary>

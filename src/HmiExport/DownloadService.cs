@@ -223,14 +223,14 @@ namespace HmiExport
         /// </summary>
         private static global::Siemens.Engineering.Connection.IConfiguration FindTargetInterface(ConnectionConfiguration configuration)
         {
-            foreach (ConfigurationMode item in configuration.Modes.Cast<ConfigurationMode>())
+            foreach (ConfigurationMode mode in configuration.Modes.Cast<ConfigurationMode>())
             {
-                foreach (ConfigurationPcInterface item2 in item.PcInterfaces.Cast<ConfigurationPcInterface>())
+                foreach (ConfigurationPcInterface pcInterface in mode.PcInterfaces.Cast<ConfigurationPcInterface>())
                 {
-                    ConfigurationTargetInterface configurationTargetInterface = item2.TargetInterfaces.Cast<ConfigurationTargetInterface>().FirstOrDefault();
+                    ConfigurationTargetInterface configurationTargetInterface = pcInterface.TargetInterfaces.Cast<ConfigurationTargetInterface>().FirstOrDefault();
                     if (configurationTargetInterface != null)
                     {
-                        if (item2.TargetInterfaces.Count > 1)
+                        if (pcInterface.TargetInterfaces.Count > 1)
                         {
                             configuration.ApplyConfiguration(configurationTargetInterface);
                         }
@@ -273,8 +273,7 @@ namespace HmiExport
             string text = value ?? string.Empty;
             for (int i = 0; i < text.Length; i++)
             {
-                char character = text[i];
-                secureString.AppendChar(character);
+                secureString.AppendChar(text[i]);
             }
             secureString.MakeReadOnly();
             return secureString;
@@ -346,11 +345,9 @@ namespace HmiExport
 
             internal bool ReinitNotAllowed()
             {
-                ReinitOption? applied = appliedMode;
-                ReinitOption notAllowed = ReinitOption.NotAllowed;
                 // True only once a reinitialization prompt has been recorded with the NotAllowed
                 // mode.
-                return applied.GetValueOrDefault() == notAllowed && applied.HasValue;
+                return appliedMode.GetValueOrDefault() == ReinitOption.NotAllowed && appliedMode.HasValue;
             }
 
             internal object BuildResult()

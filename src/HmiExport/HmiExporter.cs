@@ -275,7 +275,7 @@ namespace HmiExport
         /// </summary>
         private static string MakeFolder(string rootFolder, string typeName)
         {
-            return Path.Combine(Enumerable.Concat((IEnumerable<string>)new string[] { rootFolder }, ExportFormat.GetObjectType(typeName).FolderSegments).ToArray());
+            return Path.Combine(Enumerable.Concat(new string[] { rootFolder }, ExportFormat.GetObjectType(typeName).FolderSegments).ToArray());
         }
 
         /// <summary>
@@ -284,9 +284,9 @@ namespace HmiExport
         /// </summary>
         private static string MakeDirectory(string path, string dir)
         {
-            string d = Path.Combine(path, ScreenFile.SanitizeFileName(dir));
-            Directory.CreateDirectory(d);
-            return d;
+            string folder = Path.Combine(path, ScreenFile.SanitizeFileName(dir));
+            Directory.CreateDirectory(folder);
+            return folder;
         }
 
         /// <summary>

@@ -92,8 +92,8 @@ namespace HmiExport
                             willDelete = previewOnly,
                             orphans = plan.OrderedPlannedDeletions.Select(d => d.Description).ToList(),
                             count = 0,
-                            keptOrphans = plan.ScreenPaths,
-                            warnings = plan.TagPaths
+                            keptOrphans = plan.KeptOrphans,
+                            warnings = plan.Warnings
                         };
                     }
 
@@ -117,7 +117,7 @@ namespace HmiExport
                     {
                         // A failed transaction setup does not stop deletion; the fallback is
                         // reported in the warnings.
-                        plan.TagPaths.Add("No undoable transaction (" + exception.Message + ") - deleted one by one");
+                        plan.Warnings.Add("No undoable transaction (" + exception.Message + ") - deleted one by one");
                     }
 
                     try
@@ -154,8 +154,8 @@ namespace HmiExport
                         willDelete = false,
                         deleted = deleted,
                         count = deleted.Count,
-                        keptOrphans = plan.ScreenPaths,
-                        warnings = plan.TagPaths,
+                        keptOrphans = plan.KeptOrphans,
+                        warnings = plan.Warnings,
                         deleteErrors = deleteErrors
                     };
                 }
@@ -412,7 +412,7 @@ namespace HmiExport
                     {
                         // Kept orphans are reported instead of deleted and mark the folder as not
                         // fully planned, so their folders stay too.
-                        plan.ScreenPaths.Add(kind.Label + " " + JoinPath(path, entry.Name) + " - " + keepReason);
+                        plan.KeptOrphans.Add(kind.Label + " " + JoinPath(path, entry.Name) + " - " + keepReason);
                         allPlanned = false;
                     }
                     else
@@ -481,7 +481,7 @@ namespace HmiExport
             // deletion of every object of that type.
             if (namesInFolder.Count == 0)
             {
-                plan.TagPaths.Add(objectType + ": " + path + " holds none of them - nothing deleted");
+                plan.Warnings.Add(objectType + ": " + path + " holds none of them - nothing deleted");
                 return null;
             }
 
@@ -552,7 +552,7 @@ namespace HmiExport
                 HashSet<string> screens = ReadNamesInFolder(screenPath, "Screens", ReadName, "*.*", plan);
                 if (screens != null)
                 {
-                    Collect(CollectUnifiedScreens(hmi), screenNames, screenPath, screens, ScreenWritebackScope, plan);
+                    Collect(CollectUnifiedScreens(hmi), screenNames, screenPath, screens, UnifiedScreenKind, plan);
                 }
             }
 
@@ -563,7 +563,7 @@ namespace HmiExport
                 HashSet<string> tagTables = ReadNamesInFolder(tagPath, "Tag tables", UnifiedTagTableName, "*.*", plan);
                 if (tagTables != null)
                 {
-                    Collect(CollectUnifiedTagTables(hmi), tagTableNames, tagPath, tagTables, TagTableWritebackScope, plan);
+                    Collect(CollectUnifiedTagTables(hmi), tagTableNames, tagPath, tagTables, UnifiedTagTableKind, plan);
                     // Tag export files for the matched subfolder are searched below "HMI Tags"
                     // plus the matched names, for example "HMI Tags/Line1/Motors".
                     string tagsPath = Path.Combine(new[] { tagPath }.Concat(tagTableNames).ToArray());
@@ -579,7 +579,7 @@ namespace HmiExport
             foreach (ObjectFiles.CatalogEntry entry in ObjectFiles.Catalog)
             {
                 KeyValuePair<string, int> kind;
-                if (!entry.IsRequired || !AlarmWritebackKind.TryGetValue(entry.Name, out kind))
+                if (!entry.IsRequired || !AlarmKinds.TryGetValue(entry.Name, out kind))
                 {
                     continue;
                 }
@@ -739,8 +739,7 @@ namespace HmiExport
                     object isDefault = engineeringObject.GetAttribute("IsDefault");
                     if (isDefault is bool)
                     {
-                        bool defaultValue = (bool)isDefault;
-                        return defaultValue;
+                        return (bool)isDefault;
                     }
                 }
             }
@@ -963,17 +962,17 @@ namespace HmiExport
         /// Unified screens use primary order 80 and screen groups 90, so groups are deleted after
         /// their screens.
         /// </summary>
-        private static readonly ObjectKind ScreenWritebackScope = new ObjectKind("Screen", "Screen group", 80, 90);
+        private static readonly ObjectKind UnifiedScreenKind = new ObjectKind("Screen", "Screen group", 80, 90);
         /// <summary>
         /// Tag tables use 20 and tag table groups 30; tags (10) go before both.
         /// </summary>
-        private static readonly ObjectKind TagTableWritebackScope = new ObjectKind("Tag table", "Tag table group", 20, 30);
+        private static readonly ObjectKind UnifiedTagTableKind = new ObjectKind("Tag table", "Tag table group", 20, 30);
 
         /// <summary>
         /// Ordinal keys must match the catalog composition names exactly. The values give the label
         /// and primary order: alarms 40, alarm classes 50, logs 60, connections 70.
         /// </summary>
-        private static readonly Dictionary<string, KeyValuePair<string, int>> AlarmWritebackKind = new Dictionary<string, KeyValuePair<string, int>>(StringComparer.Ordinal)
+        private static readonly Dictionary<string, KeyValuePair<string, int>> AlarmKinds = new Dictionary<string, KeyValuePair<string, int>>(StringComparer.Ordinal)
             {
                 { "DiscreteAlarms", new KeyValuePair<string, int>("Discrete alarm", 40) },
                 { "AnalogAlarms", new KeyValuePair<string, int>("Analog alarm", 40) },
@@ -988,22 +987,22 @@ namespace HmiExport
         private sealed class DeletionPlan
         {
             private readonly List<PlannedDeletion> _deletions = new List<PlannedDeletion>();
-            private readonly List<string> _screenPaths = new List<string>();
-            private readonly List<string> _tagPaths = new List<string>();
+            private readonly List<string> _keptOrphans = new List<string>();
+            private readonly List<string> _warnings = new List<string>();
 
-            internal List<string> ScreenPaths
+            internal List<string> KeptOrphans
             {
                 get
                 {
-                    return _screenPaths;
+                    return _keptOrphans;
                 }
             }
 
-            internal List<string> TagPaths
+            internal List<string> Warnings
             {
                 get
                 {
-                    return _tagPaths;
+                    return _warnings;
                 }
             }
 

@@ -81,22 +81,22 @@ namespace HmiExport
 
                     // Collects the file names written or confirmed in this run. The comparison
                     // ignores case so that the left-over check matches Windows file names.
-                    var existingFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                    var exportedFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
                     foreach (var textList in textLists)
                     {
-                        ExportSingleTextList(textList, exportPath, existingFiles, exportMessages, stats);
+                        ExportSingleTextList(textList, exportPath, exportedFiles, exportMessages, stats);
                     }
 
-                    WarnAboutLeftOverFiles(exportPath, existingFiles, exportMessages);
+                    WarnAboutLeftOverFiles(exportPath, exportedFiles, exportMessages);
 
                     return (object)new
                     {
                         Success = true,
                         Total = stats.Sum(),
-                        Successful = stats.firstPart,
-                        Errors = stats.secondPart,
-                        Unchanged = stats.thirdPart,
+                        Successful = stats.succeeded,
+                        Errors = stats.failed,
+                        Unchanged = stats.skipped,
                         Messages = exportMessages
                     };
                 }
@@ -115,7 +115,7 @@ namespace HmiExport
         private static void ExportSingleTextList(
             PlcAlarmUserTextlist textList,
             string exportPath,
-            HashSet<string> existingFiles,
+            HashSet<string> exportedFiles,
             List<ExportMessage> exportMessages,
             ValueTotals stats)
         {
@@ -142,7 +142,7 @@ namespace HmiExport
                 // left files behind. Its messages become the details of the error.
                 if (exportResult != null && exportResult.State == DocumentResultState.Error)
                 {
-                    stats.secondPart++;
+                    stats.failed++;
                     exportMessages.Add(ExportMessage.Error(
                         textList.Name, "PlcAlarmTextList", "TIA Portal could not export the text list",
                         string.Join(Environment.NewLine, warnings), exportedFilePath));
@@ -153,7 +153,7 @@ namespace HmiExport
                 var writtenFiles = Directory.GetFiles(tempDir);
                 if (writtenFiles.Length == 0)
                 {
-                    stats.secondPart++;
+                    stats.failed++;
                     exportMessages.Add(ExportMessage.Error(
                         textList.Name, "PlcAlarmTextList", "TIA Portal wrote no document for the text list",
                         null, exportedFilePath));
@@ -166,7 +166,7 @@ namespace HmiExport
                     var targetPath = Path.Combine(exportPath, Path.GetFileName(writtenFile));
                     // Recorded even when the content is unchanged, so the file is not reported as
                     // a left-over.
-                    existingFiles.Add(Path.GetFileName(writtenFile));
+                    exportedFiles.Add(Path.GetFileName(writtenFile));
 
                     // A byte comparison keeps the file untouched, timestamp included, when the
                     // content is the same. For example, an identical 2 KB document is read twice
@@ -182,12 +182,12 @@ namespace HmiExport
                 // it counts as unchanged.
                 if (wroteChanges)
                 {
-                    stats.firstPart++;
+                    stats.succeeded++;
                     exportMessages.Add(ExportMessage.Success(textList.Name, "PlcAlarmTextList", exportedFilePath, "Exported (text list document)"));
                 }
                 else
                 {
-                    stats.thirdPart++;
+                    stats.skipped++;
                     exportMessages.Add(ExportMessage.Info(textList.Name, "PlcAlarmTextList", "No changes"));
                 }
 
@@ -199,7 +199,7 @@ namespace HmiExport
             }
             catch (Exception ex)
             {
-                stats.secondPart++;
+                stats.failed++;
                 exportMessages.Add(ExportMessage.Error(textList.Name, "PlcAlarmTextList", "Could not export the text list", ex.Message, exportedFilePath));
             }
             finally

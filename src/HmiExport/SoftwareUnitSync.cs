@@ -71,8 +71,8 @@ namespace HmiExport
                     // A missing or unparsable _unit.json gives null here. That ends up in the
                     // "Missing or invalid 'name'" result below.
                     JObject metadata = ReadUnitMetadata(unitFolder);
-                    string name = metadata?.GetValue("name")?.ToString();
-                    if (string.IsNullOrWhiteSpace(name))
+                    string unitName = metadata?.GetValue("name")?.ToString();
+                    if (string.IsNullOrWhiteSpace(unitName))
                     {
                         return (object)new
                         {
@@ -81,7 +81,6 @@ namespace HmiExport
                             messages = messages
                         };
                     }
-                    string unitName = name;
                     string kind = metadata?.GetValue("kind")?.ToString();
                     UnitLookup.UnitKind? unitKind = UnitLookup.ParseKind(kind);
                     string author = metadata?.GetValue("author")?.ToString();
@@ -336,7 +335,7 @@ namespace HmiExport
             });
         }
 
-        public async Task<object> ExportUnitAsync(Project currentProject, string deviceName, string unitFolder, bool dryRun = false)
+        public async Task<object> DeleteOrphanedUnitItemsAsync(Project currentProject, string deviceName, string unitFolder, bool dryRun = false)
         {
             return await Task.Run(delegate
             {
@@ -420,7 +419,7 @@ namespace HmiExport
             // Blocks on the async import. This runs inside Task.Run already, so no UI context is
             // captured. SkipUnchanged leaves files that have not changed alone, and StopOnError
             // false lets the rest of the folder continue after one failure.
-            object result = _xmlExportToTia.ImportFolderAsync(project, deviceName, unitName, kind, partFolder, new ExportOptions2
+            object result = _xmlExportToTia.ImportFolderAsync(project, deviceName, unitName, kind, partFolder, new FolderImportOptions
             {
                 Verbose = verbose,
                 Recursive = true,
