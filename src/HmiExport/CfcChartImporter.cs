@@ -85,7 +85,7 @@ namespace HmiExport
                 FolderPath = file.GetChartGroup(),
                 FilePath = file.GetFullPath()
             });
-            // pendingCharts holds the files IsRejected passes; the rest never get a status here
+            // pendingCharts holds the files IsRejected does not reject; the rest never get a status here
             // and are only reported through their file messages in Finish.
             List<ChartFile> pendingCharts = orderedFiles
                 .Where(file => !ElementChecks.IsRejected(file, sendLog, chartOrder[file])).ToList();
